@@ -1,0 +1,8 @@
+namespace BravoLia.Application;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+public class Class1
+{
+}

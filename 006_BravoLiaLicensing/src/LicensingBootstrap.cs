@@ -1,0 +1,5 @@
+namespace BravoLia.Licensing;
+
+public class LicensingBootstrap
+{
+}

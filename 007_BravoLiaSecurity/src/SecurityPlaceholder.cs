@@ -1,0 +1,6 @@
+namespace BravoLia.Security
+{
+    public class SecurityPlaceholder
+    {
+    }
+}
