@@ -115,3 +115,24 @@ public class TpeReportFilter
     /// </summary>
     public int Limit { get; set; } = 100;
 }
+
+/// <summary>
+/// A ready-made terminal profile offered by auto-detection (TpeAutoDetector.GetDefaultProfileTemplates);
+/// CreateDeviceFromTemplate turns it into a TpeDevice.
+/// </summary>
+public class TpeProfileTemplate
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public string Brand { get; set; } = string.Empty;
+    public string Model { get; set; } = string.Empty;
+    public string ConnectionType { get; set; } = "SIMULATOR";
+    public string ProtocolType { get; set; } = "SIMULATOR";
+    public int DefaultPort { get; set; }
+    public string? DefaultComPort { get; set; }
+    public int BaudRate { get; set; } = 9600;
+    public int TimeoutSeconds { get; set; } = 60;
+    public string Icon { get; set; } = string.Empty;
+    public string Color { get; set; } = string.Empty;
+}
