@@ -93,6 +93,18 @@ namespace BravoLia.Hardware.Tpe
                     throw new IOException("Réponse vide reçue du terminal TPE.");
                 }
 
+                // Le terminal répond une ligne JSON : un statut autre que APPROVED est un refus.
+                using (var replyDoc = JsonDocument.Parse(responseLine))
+                {
+                    var reply = replyDoc.RootElement;
+                    string replyStatus = reply.TryGetProperty("status", out var st) ? st.GetString() ?? "" : "APPROVED";
+                    if (!string.Equals(replyStatus, "APPROVED", StringComparison.OrdinalIgnoreCase))
+                    {
+                        progress?.Report(new TpeProgressStatus { StepCode = "DECLINED", Message = "Transaction refusée par le TPE.", Percentage = 100, IsCompleted = true, IsSuccess = false });
+                        return new TpePaymentResponse { Success = false, Status = "DECLINED", ResponseCode = reply.TryGetProperty("responseCode", out var rc) ? rc.GetString() : null, ResponseMessage = reply.TryGetProperty("message", out var msg) ? msg.GetString() ?? "" : "REFUSE PAR TPE", RawData = responseLine, Timestamp = DateTime.UtcNow };
+                    }
+                }
+
                 progress?.Report(new TpeProgressStatus { StepCode = "APPROVED", Message = "Transaction TPE validée avec succès !", Percentage = 100, IsCompleted = true, IsSuccess = true });
 
                 return new TpePaymentResponse
