@@ -642,11 +642,11 @@ namespace BravoLia.UI
                 // 2. Insérer vente comptable
                 conn.Execute(@"
                         INSERT INTO sales (
-                            id, tenant_id, store_id, sale_number, sub_total, tax_amount, total_amount,
-                            payment_method, sale_source, status, user_id, user_name, created_at
+                            id, tenant_id, store_id, document_number, sub_total, tax_total, total_amount,
+                            payment_method, sale_source, status, user_id, created_at
                         ) VALUES (
                             @id, @tenantId, @storeId, @num, @tot, 0, @tot,
-                            @pm, 'POS', 'COMPLETED', '00000000-0000-0000-0000-000000000000', @cashier, @now
+                            @pm, 'POS', 'COMPLETED', '00000000-0000-0000-0000-000000000000', @now
                         );
                     ", new
                 {
@@ -656,7 +656,6 @@ namespace BravoLia.UI
                     num = saleNum,
                     tot = subTotal,
                     pm = paymentMethod,
-                    cashier = _cashierName,
                     now = now
                 });
 

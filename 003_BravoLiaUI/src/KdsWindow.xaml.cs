@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Dapper;
 using BravoLia.Persistence;
-using BravoLia.Core.Entities;
 
 namespace BravoLia.UI
 {
@@ -138,31 +137,6 @@ namespace BravoLia.UI
         private void BtnRefresh_Click(object sender, RoutedEventArgs e)
         {
             RefreshKdsOrders();
-        }
-
-        /// <summary>
-        /// This is a snapshot of one order row plus its displayed items. It is rebuilt on every
-        /// refresh and never written back.
-        /// </summary>
-        private class KdsOrderCard
-        {
-            public string OrderId { get; set; } = "";
-            public string OrderNumber { get; set; } = "";
-            public int SequenceNumber { get; set; }
-            public string OrderSource { get; set; } = "";
-            public string TerminalCode { get; set; } = "";
-            public string OrderType { get; set; } = "";
-            public string Status { get; set; } = "";
-            public DateTime CreatedAt { get; set; }
-            public string CustomerName { get; set; } = "";
-            public List<KdsOrderItemDisplay> Items { get; set; } = new List<KdsOrderItemDisplay>();
-            
-            /// <summary>
-            /// Waiting time is measured against UtcNow, so CreatedAt is compared as a UTC value.
-            /// For example, created at 12:00:00 and now 12:07:05 displays "7m 05s".
-            /// </summary>
-            public TimeSpan ElapsedTime => DateTime.UtcNow - CreatedAt;
-            public string ElapsedFormatted => $"{ElapsedTime.TotalMinutes:0}m {ElapsedTime.Seconds:00}s";
         }
 
         public void RefreshKdsOrders()

@@ -14,10 +14,26 @@ namespace BravoLia.UI
         /// </summary>
         public Customer Customer { get; set; } = null!;
         public string DisplayName { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string Code { get; set; } = string.Empty;
+        public string Phone { get; set; } = string.Empty;
+        public decimal CurrentDebt { get; set; }
     }
 
     public class ProductLookupItem
     {
+        public ProductLookupItem() { }
+
+        /// <summary>
+        /// Same display as the document form list, e.g. "Café [Réf: CAF-01] - 2.500 DT (Stock: 12)".
+        /// </summary>
+        public ProductLookupItem(Product p)
+        {
+            Id = p.Id;
+            Product = p;
+            DisplayName = $"{p.Name} [Réf: {p.Sku}] - {p.SellingPrice:0.000} DT (Stock: {p.CurrentStock:0.##})";
+        }
+
         public Guid Id { get; set; }
         public Product Product { get; set; } = null!;
         public string DisplayName { get; set; } = string.Empty;

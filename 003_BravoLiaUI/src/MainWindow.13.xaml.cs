@@ -6,9 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using BravoLia.Core.Interfaces;
 using BravoLia.Core.Models;
-using BravoLia.Persistence.Sqlite;
 using BravoLia.Printing;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,22 +1,12 @@
 using BravoLia.Application.Services;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using BravoLia.Core.Interfaces;
 using BravoLia.Core.Models;
-using BravoLia.Persistence.Connection;
 using BravoLia.Persistence.Repositories;
-using BravoLia.Security.Services;
-using BravoLia.Security.Seeding;
-using BravoLia.Security.Enums;
-using BravoLia.Security.Models;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using BravoLia.Printing.Pdf;
-using BravoLia.Printing.Services;
-using BravoLia.Printing.Models;
-using BravoLia.UI.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows.Threading;
 

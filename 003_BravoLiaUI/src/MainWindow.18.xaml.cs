@@ -27,9 +27,9 @@ public partial class MainWindow : Window
             // normal-sale lines only if the cart gives zero or is empty.
             amount = _cartItems.Sum(i => i.TotalLine);
         }
-        if (amount <= 0.0m && _normalSaleLines != null && _normalSaleLines.Any())
+        if (amount <= 0.0m && _normalSaleItems != null && _normalSaleItems.Any())
         {
-            amount = _normalSaleLines.Sum(i => i.Total);
+            amount = _normalSaleItems.Sum(i => i.TotalTTC);
         }
         if (amount <= 0.0m)
         {

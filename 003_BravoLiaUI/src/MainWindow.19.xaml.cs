@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using BravoLia.Application.DependencyInjection;
 using BravoLia.Core.Models;
 using BravoLia.Printing;
 using BravoLia.Security;

@@ -11,10 +11,7 @@ using System.Windows.Threading;
 using BravoLia.Core.Models;
 using BravoLia.Persistence.Repositories;
 using BravoLia.Application;
-using BravoLia.Sync.Services;
 using BravoLia.Backup.Services;
-using BravoLia.Security.Services;
-using BravoLia.Printing.Services;
 using BravoLia.Licensing;
 using System.Collections.Generic;
 

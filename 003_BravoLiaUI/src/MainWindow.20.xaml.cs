@@ -39,7 +39,7 @@ namespace BravoLia.UI
                 // The status update and the refund movement below run as separate calls with no
                 // shared transaction, so a failure after this line leaves the ticket voided with
                 // no cash-out recorded; the catch only reports it.
-                conn.Execute("UPDATE sales SET status = 'VOIDED', updated_at = @Now WHERE id = @Id;", new { Id = _selectedSaleForVoid.Id.ToString(), Now = DateTime.UtcNow.ToString("o") });
+                conn.Execute("UPDATE sales SET status = 'VOIDED', voided_at = @Now WHERE id = @Id;", new { Id = _selectedSaleForVoid.Id.ToString(), Now = DateTime.UtcNow.ToString("o") });
 
                 // The refund is logged only when a cash session is open; voiding with no session
                 // marks the ticket VOIDED but records no money leaving the drawer.

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Dapper;
 using BravoLia.Core.Models;
-using BravoLia.Persistence.Database;
 using BravoLia.Persistence.Repositories;
 using QRCoder;
 using Microsoft.Win32;
@@ -33,7 +32,7 @@ namespace BravoLia.UI
                 if (!string.IsNullOrWhiteSpace(query))
                 {
                     filtered = filtered.Where(o =>
-                        (!string.IsNullOrWhiteSpace(o.OrderNo) && o.OrderNo.ToLowerInvariant().Contains(query)) ||
+                        (!string.IsNullOrWhiteSpace(o.OrderNumber) && o.OrderNumber.ToLowerInvariant().Contains(query)) ||
                         (!string.IsNullOrWhiteSpace(o.CustomerName) && o.CustomerName.ToLowerInvariant().Contains(query)) ||
                         (!string.IsNullOrWhiteSpace(o.TableNumber) && o.TableNumber.ToLowerInvariant().Contains(query)) ||
                         (!string.IsNullOrWhiteSpace(o.Notes) && o.Notes.ToLowerInvariant().Contains(query)));
@@ -45,27 +44,27 @@ namespace BravoLia.UI
                 // the behaviour.
                 if (!string.IsNullOrWhiteSpace(dateFilter) && !dateFilter.StartsWith("Toutes", StringComparison.OrdinalIgnoreCase))
                 {
-                    // The cutoff uses the UTC date, while OrderDate is compared by its own date
+                    // The cutoff uses the UTC date, while CreatedAt is compared by its own date
                     // part. Near midnight, "today" can differ from the local calendar day.
                     var now = DateTime.UtcNow.Date;
                     if (dateFilter.IndexOf("Aujourd'hui", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        filtered = filtered.Where(o => o.OrderDate.Date == now);
+                        filtered = filtered.Where(o => o.CreatedAt.Date == now);
                     }
                     else if (dateFilter.IndexOf("Hier", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        filtered = filtered.Where(o => o.OrderDate.Date == now.AddDays(-1));
+                        filtered = filtered.Where(o => o.CreatedAt.Date == now.AddDays(-1));
                     }
                     else if (dateFilter.IndexOf("semaine", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         // A window of 7 days back, inclusive, for example 8 calendar days
                         // including today. Orders dated in the future give a negative difference
                         // and also pass.
-                        filtered = filtered.Where(o => (now - o.OrderDate.Date).TotalDays <= 7);
+                        filtered = filtered.Where(o => (now - o.CreatedAt.Date).TotalDays <= 7);
                     }
                     else if (dateFilter.IndexOf("mois", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        filtered = filtered.Where(o => (now - o.OrderDate.Date).TotalDays <= 30);
+                        filtered = filtered.Where(o => (now - o.CreatedAt.Date).TotalDays <= 30);
                     }
                 }
 

@@ -5,18 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Dapper;
 
-using BravoLia.Application.Interfaces;
 using BravoLia.Application.Services;
-using BravoLia.Core.DTOs;
-using BravoLia.Core.Entities;
-using BravoLia.Persistence.Connection;
 using BravoLia.Persistence.Repositories;
-using BravoLia.Printing.Services;
-using BravoLia.Sync.Services;
-using BravoLia.Licensing.Services;
 using BravoLia.Backup.Services;
-using BravoLia.Security.Services;
-using BravoLia.Hardware.Services;
 
 
 namespace BravoLia.UI

@@ -1,17 +1,12 @@
 using BravoLia.Application;
 using BravoLia.Application.Fleet;
-using BravoLia.Application.Services.Audit;
 using BravoLia.Backup;
 using BravoLia.Core.Constants;
 using BravoLia.Core.Models;
 using BravoLia.Licensing;
-using BravoLia.Persistence.Database;
 using BravoLia.Persistence.Repositories;
-using BravoLia.Persistence.Services;
 using BravoLia.Printing;
 using BravoLia.Security;
-using BravoLia.Security.Services;
-using BravoLia.Sync.Services;
 using BravoLia.UI.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;

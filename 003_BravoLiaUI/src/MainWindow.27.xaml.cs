@@ -12,14 +12,11 @@ using QRCoder;
 using Microsoft.Extensions.DependencyInjection;
 using BravoLia.Application;
 using BravoLia.Core;
-using BravoLia.Core.Enums;
-using BravoLia.Core.Interfaces;
 using BravoLia.Core.Models;
 using BravoLia.Persistence;
 using BravoLia.Printing;
 using BravoLia.Sync;
 using BravoLia.Hardware;
-using BravoLia.UI.Helpers;
 
 namespace BravoLia.UI;
 

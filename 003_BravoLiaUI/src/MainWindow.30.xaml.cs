@@ -11,9 +11,6 @@ using BravoLia.Hardware;
 using BravoLia.Persistence;
 using BravoLia.Sync;
 using BravoLia.UI.Services;
-using BravoLia.UI.Views;
-using BravoLia.UI.Views.Admin;
-using BravoLia.Licensing.Api;
 
 namespace BravoLia.UI;
 

@@ -8,21 +8,9 @@ using System.Net.Sockets;
 using System.IO;
 using Microsoft.Data.Sqlite;
 using QRCoder;
-using BravoLia.Application.Sales;
-using BravoLia.Application.Sales.Models;
-using BravoLia.Application.Products;
-using BravoLia.Application.Customers;
-using BravoLia.Application.Suppliers;
-using BravoLia.Application.Inventory;
-using BravoLia.Application.Purchases;
-using BravoLia.Application.Settings;
-using BravoLia.Application.Cash;
-using BravoLia.Application.Notifications;
 
 using BravoLia.Core.Models;
-using BravoLia.Core.Enums;
 using BravoLia.Core.Services;
-using BravoLia.Core.Exceptions;
 using DrawingPoint = System.Drawing.Point;
 using DrawingColor = System.Drawing.Color;
 

@@ -4,16 +4,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Dapper;
-using BravoLia.Application.UseCases;
-using BravoLia.Application.Sales;
-using BravoLia.Application.Flow;
-using BravoLia.Application.Accounting;
 using BravoLia.Core.Models;
 using BravoLia.Printing;
-using BravoLia.UI.Dialogs;
 using BravoLia.Hardware;
 using BravoLia.Persistence.Repositories;
-using BravoLia.Application.Inventory;
 
 namespace BravoLia.UI
 {

@@ -562,7 +562,7 @@ namespace BravoLia.UI
                         // All cart state is reset, including promo and evaluation, before
                         // UpdateTotals runs, so the totals are recomputed from an empty cart.
                         _cartItems.Clear();
-                        _normalSaleLines.Clear();
+                        _normalSaleItems.Clear();
                         _currentCartPromoCode = null;
                         _currentCartEvaluation = null;
                         _selectedCartItem = null;

@@ -46,7 +46,7 @@ namespace BravoLia.UI
                 cust = _customerService.GetCustomers(null, false).FirstOrDefault();
             }
 
-            decimal subTotal = _currentDocFormLines.Sum(x => x.HtLine);
+            decimal subTotal = _currentDocFormLines.Sum(x => x.TotalHT);
             decimal taxTotal = _currentDocFormLines.Sum(x => x.TaxAmount);
             // Only invoices carry the fixed 1.000 stamp tax. Every other type adds zero.
             decimal stampTax = _currentCreatingDocType == "FACTURE" ? 1.000m : 0.000m;

@@ -1,6 +1,4 @@
 using BravoLia.Application;
-using BravoLia.Core.Enums;
-using BravoLia.Core.Interfaces;
 using BravoLia.Core.Models;
 using BravoLia.Persistence;
 using System;

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using BravoLia.Application.Fleet;
 using BravoLia.Core.Models;
 using BravoLia.Persistence;
-using BravoLia.Persistence.Sqlite;
 using BravoLia.Printing;
 
 namespace BravoLia.UI;

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using BravoLia.Core.Models;
-using BravoLia.UI.Helpers;
-using BravoLia.UI.Controls;
 using Microsoft.Win32;
 
 namespace BravoLia.UI;
@@ -384,22 +382,6 @@ public partial class MainWindow
         // The theme is applied after loading, so list items created by LoadSettingsCategories are
         // themed too.
         ApplyThemeToLogicalTree(ViewSettings, _isLightMode);
-    }
-
-    private class SettingCategoryViewModel
-    {
-        /// <summary>
-        /// This is a mutable copy of a service category, so the fixed tabs can be changed without
-        /// touching the service data.
-        /// </summary>
-        public Guid Id { get; set; }
-        public string Code { get; set; } = "";
-        public string Title { get; set; } = "";
-        public string Description { get; set; } = "";
-        public string Icon { get; set; } = "";
-        public int Level { get; set; }
-        public int SortOrder { get; set; }
-        public bool IsActive { get; set; }
     }
 
     /// <summary>

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using BravoLia.Core.Models;
-using BravoLia.Persistence.SQLite;
 
 namespace BravoLia.UI
 {

@@ -34,6 +34,7 @@ namespace BravoLia.UI
             public decimal WithholdingAmount { get; set; }
             public decimal NetAmount { get; set; }
             public string Notes { get; set; } = "";
+            public string DateFormatted => Date.ToString("dd/MM/yyyy");
         }
 
         private List<WithholdingRegistryEntry> _withholdingEntries = new();

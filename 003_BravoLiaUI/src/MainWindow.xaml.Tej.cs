@@ -463,29 +463,4 @@ namespace BravoLia.UI
 
         #endregion
     }
-
-    // ViewModel affiché dans le DataGrid des bénéficiaires TEJ
-    public class TejEmployeeRowViewModel
-    {
-        public Guid Id { get; set; }
-        public string EmployeeCin { get; set; } = "";
-        public string EmployeeFullName { get; set; } = "";
-        public string JobTitle { get; set; } = "";
-        public string PeriodDisplay { get; set; } = "";
-        public string GrossAmountFormatted { get; set; } = "0.000 DT";
-        public string SocialSecurityAmountFormatted { get; set; } = "0.000 DT";
-        public string NetTaxableAmountFormatted { get; set; } = "0.000 DT";
-        public string WithholdingTaxAmountFormatted { get; set; } = "0.000 DT";
-        public string NetPaidAmountFormatted { get; set; } = "0.000 DT";
-
-        public decimal GrossSalary { get; set; }
-        public decimal SocialSecurity { get; set; }
-        public decimal TaxWithheld { get; set; }
-        public decimal NetPaid { get; set; }
-
-        /// <summary>
-        /// Holds the full record so edit can fill fields not shown in the grid.
-        /// </summary>
-        public EmployeeWithholdingRecord? SourceRecord { get; set; }
-    }
 }

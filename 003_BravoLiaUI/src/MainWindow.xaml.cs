@@ -284,5 +284,203 @@ namespace BravoLia.UI
         /// Records which screen opened the quick add dialog; null means none is pending.
         /// </summary>
         private string? _quickAddSource = null;
+
+        // ==========================================
+        // IDENTITE DU POSTE (ids posés par SqliteDatabaseContext.SeedDefaultData)
+        // ==========================================
+        private readonly Guid _tenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
+        private readonly Guid _storeId = Guid.Parse("22222222-2222-2222-2222-222222222222");
+        /// <summary>
+        /// The main terminal POS-01, which also holds the seeded TPE device and cash session.
+        /// </summary>
+        private readonly Guid _terminalId = Guid.Parse("33333333-3333-3333-3333-333333333333");
+        /// <summary>
+        /// The seeded cashier "caissier1"; used as the operator when no user is at hand.
+        /// </summary>
+        private readonly Guid _cashierId = Guid.Parse("55555555-5555-5555-5555-555555555555");
+
+        // ==========================================
+        // ETAT DES ECRANS (listes chargées, filtres, saisies en cours)
+        // ==========================================
+        private List<CartItem> _cartItems = new();
+        private List<CreditSaleEntry>? _creditSales = null;
+        private List<DocumentLineItem> _currentDocFormLines = new();
+        private string? _currentCreatingDocType = null;
+        private string _numpadBuffer = "";
+        private string _numpadTargetMode = "QTY";
+        private string _posSaleMode = "Vente Directe";
+        private DateTime _lastActivityTime = DateTime.UtcNow;
+        private string? _lastCompletedSaleReceipt = null;
+        private string _selectedPaymentMethod = "CASH";
+        /// <summary>
+        /// Only an explicit "false" setting turns VAT off (LoadVatSetting), so it starts on.
+        /// </summary>
+        private bool _applyVatOnSales = true;
+        /// <summary>
+        /// Menu permissions of the signed-in user, keyed by sub-menu code and by menu code.
+        /// </summary>
+        private Dictionary<string, EffectiveMenuPermission> _sessionPermissions = new();
+        private List<EffectiveMenuPermission> _rbacAllPermissionRows = new();
+        /// <summary>
+        /// Bound once to DataGridRbacPermissions and refilled in place, so it must notify the grid.
+        /// </summary>
+        private System.Collections.ObjectModel.ObservableCollection<EffectiveMenuPermission> _rbacPermissionRows = new();
+        private string? _rbacSelectedRoleCode = null;
+        private List<PermissionTreeNodeViewModel> _currentPermissionTree = new();
+        private List<UserPermissionDisplayItem> _allUserPermissionItems = new();
+        private List<User>? _allUsers = null;
+        private List<Product> _allProducts = new();
+        private List<Product> _allAvailablePromoProducts = new();
+        private List<Customer> _allPosCustomers = new();
+        private List<Order> _allLoadedOrders = new();
+        private List<CentralAccountingDocumentItem> _allCentralAccountingDocuments = new();
+        private List<SettingCategoryViewModel> _allSettingCategories = new();
+        private List<GenericSettingViewModel> _currentGenericSettings = new();
+        private List<TejEmployeeRowViewModel> _allTejEmployees = new();
+        private List<NormalSaleItemViewModel> _normalSaleItems = new();
+        private List<OrderItemViewModel> _orderFormItems = new();
+        private List<PurchaseInvoiceItemViewModel> _currentPurchaseLines = new();
+        private List<ProductRecipeItem> _currentRecipeItems = new();
+        private List<PackItem> _currentPackItems = new();
+        private List<FabricationIngredientPreview> _fabIngredientsPreview = new();
+        private List<InventoryItemViewModel> _inventorySheet = new();
+        private List<DenominationCountItem> _denominations = new();
+        private List<KioskCartItem> _kioskCart = new();
+        private List<ManuelCreditProduitItem> _manuelCreditProduitsList = new();
+        private List<WaiterOrder> _waiterOrders = new();
+        private List<WaiterOrderLine> _currentCommandeServeurLines = new();
+        private List<WaiterOrderDisplayItem> _waiterOrdersList = new();
+        private string _currentOrderSourceFilter = "ALL";
+        private string _currentOrderDateFilter = "ALL";
+        private string _currentOrderSortHour = "DESC";
+        private string _currentOrderTableFilter = "";
+        private string? _currentPosOrderSearchStatus = null;
+        private string _currentKdsStation = "";
+        private string _currentReportCategory = "SALES";
+        private string _selectedMealCaptureMode = "SCAN";
+        private string? _previewedTicketBody = null;
+        private bool _isCylafenAdminUnlocked = false;
+
+        // ==========================================
+        // CHEMINS ET REFERENTIELS
+        // ==========================================
+        private static readonly string ProductImagesDir = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "POSVEEP", "data", "product_images");
+        /// <summary>
+        /// Per-user choice of light or dark theme ("light" / "dark").
+        /// </summary>
+        private static readonly string ThemeConfigFilePath = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "POSVEEP", "theme.cfg");
+        /// <summary>
+        /// Known destinations: approximate road distance from Tunis in km, then latitude and
+        /// longitude. ResolveDestination takes the first name found in the text, so Tunis comes
+        /// last (it is contained in "Tunisie").
+        /// </summary>
+        private static readonly Dictionary<string, (decimal Km, double Lat, double Lon)> TunisianDestinations = new()
+        {
+            ["Ariana"] = (8m, 36.8625, 10.1956),
+            ["Ben Arous"] = (10m, 36.7531, 10.2189),
+            ["Manouba"] = (12m, 36.8101, 10.0956),
+            ["Bizerte"] = (66m, 37.2744, 9.8739),
+            ["Nabeul"] = (67m, 36.4561, 10.7376),
+            ["Hammamet"] = (64m, 36.4000, 10.6167),
+            ["Zaghouan"] = (57m, 36.4029, 10.1429),
+            ["Béja"] = (105m, 36.7256, 9.1817),
+            ["Jendouba"] = (154m, 36.5011, 8.7802),
+            ["Tabarka"] = (175m, 36.9544, 8.7580),
+            ["Le Kef"] = (170m, 36.1742, 8.7049),
+            ["Siliana"] = (127m, 36.0849, 9.3708),
+            ["Sousse"] = (143m, 35.8256, 10.6360),
+            ["Monastir"] = (162m, 35.7643, 10.8113),
+            ["Mahdia"] = (204m, 35.5047, 11.0622),
+            ["Kairouan"] = (156m, 35.6781, 10.0963),
+            ["Sfax"] = (270m, 34.7406, 10.7603),
+            ["Sidi Bouzid"] = (265m, 35.0382, 9.4849),
+            ["Kasserine"] = (290m, 35.1676, 8.8365),
+            ["Gafsa"] = (350m, 34.4250, 8.7842),
+            ["Tozeur"] = (435m, 33.9197, 8.1335),
+            ["Kébili"] = (490m, 33.7044, 8.9690),
+            ["Gabès"] = (405m, 33.8815, 10.0982),
+            ["Médenine"] = (480m, 33.3549, 10.5055),
+            ["Djerba"] = (510m, 33.8750, 10.8575),
+            ["Tataouine"] = (530m, 32.9297, 10.4518),
+            ["Tunis"] = (0m, 36.8065, 10.1815)
+        };
+
+        /// <summary>
+        /// Services come from App.ServiceProvider before InitializeComponent, so handlers that
+        /// XAML raises while loading (Checked, SelectionChanged, TextChanged) find them set. The
+        /// window then opens on the login panel with the top navigation hidden.
+        /// </summary>
+        public MainWindow()
+        {
+            var sp = App.ServiceProvider;
+            _sqliteContext = sp.GetRequiredService<BravoLia.Persistence.SqliteDatabaseContext>();
+            _salesService = sp.GetRequiredService<BravoLia.Application.SalesService>();
+            _stockService = sp.GetRequiredService<BravoLia.Application.StockService>();
+            _sessionService = sp.GetRequiredService<BravoLia.Application.CashSessionService>();
+            _expenseService = sp.GetRequiredService<BravoLia.Application.ExpenseService>();
+            _depositService = sp.GetRequiredService<BravoLia.Application.BankDepositService>();
+            _dashboardService = sp.GetRequiredService<BravoLia.Application.DashboardService>();
+            _orderService = sp.GetRequiredService<BravoLia.Application.OrderService>();
+            _saleQrService = sp.GetRequiredService<BravoLia.Application.ISaleQrService>();
+            _deliveryService = sp.GetRequiredService<BravoLia.Application.DeliveryService>();
+            _customerService = sp.GetRequiredService<BravoLia.Application.CustomerService>();
+            _promotionService = sp.GetRequiredService<BravoLia.Application.PromotionService>();
+            _loyaltyService = sp.GetRequiredService<BravoLia.Application.LoyaltyService>();
+            _supplierService = sp.GetRequiredService<BravoLia.Application.SupplierService>();
+            _purchaseService = sp.GetRequiredService<BravoLia.Application.PurchaseService>();
+            _purchaseRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.PurchaseRepository>();
+            _commercialService = sp.GetRequiredService<BravoLia.Application.CommercialService>();
+            _restaurantService = sp.GetRequiredService<BravoLia.Application.RestaurantService>();
+            _zakatService = sp.GetRequiredService<BravoLia.Application.ZakatService>();
+            _docService = sp.GetRequiredService<BravoLia.Application.DocumentationService>();
+            _reportingService = sp.GetRequiredService<BravoLia.Application.ReportingService>();
+            _settingsService = sp.GetRequiredService<BravoLia.Application.SettingsService>();
+            _syncEngine = sp.GetRequiredService<BravoLia.Sync.SyncQueueEngine>();
+            _cloudClient = sp.GetRequiredService<BravoLia.Sync.CyvariaCloudClient>();
+            _cloudSyncService = sp.GetRequiredService<BravoLia.Sync.CloudSyncService>();
+            _licenseManager = sp.GetRequiredService<BravoLia.Licensing.LicenseManager>();
+            _backupService = sp.GetRequiredService<BravoLia.Backup.BackupService>();
+            _networkConfigService = sp.GetRequiredService<BravoLia.Application.NetworkConfigService>();
+            _syncRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.SyncQueueRepository>();
+            _productRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.ProductRepository>();
+            _mealCardRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.RestaurantCardRepository>();
+            _mealCardService = sp.GetRequiredService<BravoLia.Application.RestaurantCardPaymentService>();
+            _stockRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.StockRepository>();
+            _salesRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.SalesRepository>();
+            _userRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.UserRepository>();
+            _userService = sp.GetRequiredService<BravoLia.Application.UserService>();
+            _backupRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.BackupRepository>();
+            _tpeService = sp.GetRequiredService<BravoLia.Application.TpeService>();
+            _tpeRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.TpeRepository>();
+            _businessProfileService = sp.GetService<IBusinessProfileService>();
+
+            // The till session left open on this terminal (null when none is open).
+            _currentSession = sp.GetRequiredService<BravoLia.Persistence.Repositories.CashSessionRepository>().GetActiveSession(_terminalId);
+
+            InitializeComponent();
+
+            if (GridCart != null) GridCart.ItemsSource = _cartItems;
+            // The denominations grid inside the modal binds to this list (ItemsSource="{Binding}").
+            if (ModalDenominations != null) ModalDenominations.DataContext = _denominations;
+
+            InitTheme();
+            LoadVatSetting();
+            InitDenominationsList();
+            InitKiosk();
+            RefreshSyncStatus();
+
+            if (_businessProfileService != null)
+            {
+                _dynamicMenuEngine = new BravoLia.UI.Services.DynamicMenuEngine(this, _businessProfileService, _tenantId);
+                try { _dynamicMenuEngine.ApplyCurrentProfile(); } catch { }
+            }
+
+            // Start state: nothing but the login panel until BtnPerformLogin_Click succeeds.
+            HideAllViews();
+            SetTopNavVisibility(false);
+            if (ViewLogin != null) ViewLogin.Visibility = Visibility.Visible;
+        }
     }
 }

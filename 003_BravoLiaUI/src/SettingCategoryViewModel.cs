@@ -86,8 +86,8 @@ namespace BravoLia.UI
         };
 
         /// <summary>
-        /// The badge background is the same for every level.
+        /// The badge background is the same for every level; ApplyTheme sets it per theme.
         /// </summary>
-        public string IconBadgeBackground => "#1E293B";
+        public string IconBadgeBackground { get; set; } = "#1E293B";
     }
 }

@@ -650,7 +650,6 @@ namespace BravoLia.Persistence
                     usage_limit INTEGER NOT NULL DEFAULT 0,
                     usage_limit_per_customer INTEGER NOT NULL DEFAULT 0,
                       check_stock_available INTEGER NOT NULL DEFAULT 0,
-                    Écheck_stock_available INTEGER NOT NULL DEFAULT 1,
                     times_used INTEGER NOT NULL DEFAULT 0,
                     total_discount_given REAL NOT NULL DEFAULT 0.0,
                     total_revenue_generated REAL NOT NULL DEFAULT 0.0,

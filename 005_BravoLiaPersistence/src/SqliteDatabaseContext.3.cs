@@ -343,9 +343,7 @@ public partial class SqliteDatabaseContext
         // engine, not on this line.
         EnsureColumnExists(conn, "promotions", "usage_limit", "INTEGER NOT NULL DEFAULT 0");
         EnsureColumnExists(conn, "promotions", "usage_limit_per_customer", "INTEGER NOT NULL DEFAULT 0");
-        // The column name is used exactly as written, with its leading accented letter. Queries
-        // must quote it with the same spelling.
-        EnsureColumnExists(conn, "promotions", "Écheck_stock_available", "INTEGER NOT NULL DEFAULT 1");
+        EnsureColumnExists(conn, "promotions", "check_stock_available", "INTEGER NOT NULL DEFAULT 1");
         EnsureColumnExists(conn, "promotions", "times_used", "INTEGER NOT NULL DEFAULT 0");
         EnsureColumnExists(conn, "promotions", "total_discount_given", "REAL NOT NULL DEFAULT 0.0");
         EnsureColumnExists(conn, "promotions", "total_revenue_generated", "REAL NOT NULL DEFAULT 0.0");
@@ -990,13 +988,11 @@ public partial class SqliteDatabaseContext
         // v3.2.6 Payment Audit Trail Tables (VENTES)
         EnsureColumnExists(conn, "sale_payments", "amount_received", "REAL");
         EnsureColumnExists(conn, "sale_payments", "change_given", "REAL");
-        // Column names starting with the accented letter are used exactly as written, here and in
-        // the invoice and supplier payment blocks below.
-        EnsureColumnExists(conn, "sale_payments", "Écheck_number", "TEXT");
+        EnsureColumnExists(conn, "sale_payments", "check_number", "TEXT");
         EnsureColumnExists(conn, "sale_payments", "bank_name", "TEXT");
         EnsureColumnExists(conn, "sale_payments", "drawer_name", "TEXT");
-        EnsureColumnExists(conn, "sale_payments", "Écheck_issued_date", "TEXT");
-        EnsureColumnExists(conn, "sale_payments", "Écheck_due_date", "TEXT");
+        EnsureColumnExists(conn, "sale_payments", "check_issued_date", "TEXT");
+        EnsureColumnExists(conn, "sale_payments", "check_due_date", "TEXT");
         EnsureColumnExists(conn, "sale_payments", "wire_reference", "TEXT");
         EnsureColumnExists(conn, "sale_payments", "emitting_bank", "TEXT");
         EnsureColumnExists(conn, "sale_payments", "wire_date", "TEXT");
@@ -1022,11 +1018,11 @@ public partial class SqliteDatabaseContext
 
         EnsureColumnExists(conn, "invoice_payments", "amount_received", "REAL");
         EnsureColumnExists(conn, "invoice_payments", "change_given", "REAL");
-        EnsureColumnExists(conn, "invoice_payments", "Écheck_number", "TEXT");
+        EnsureColumnExists(conn, "invoice_payments", "check_number", "TEXT");
         EnsureColumnExists(conn, "invoice_payments", "bank_name", "TEXT");
         EnsureColumnExists(conn, "invoice_payments", "drawer_name", "TEXT");
-        EnsureColumnExists(conn, "invoice_payments", "Écheck_issued_date", "TEXT");
-        EnsureColumnExists(conn, "invoice_payments", "Écheck_due_date", "TEXT");
+        EnsureColumnExists(conn, "invoice_payments", "check_issued_date", "TEXT");
+        EnsureColumnExists(conn, "invoice_payments", "check_due_date", "TEXT");
         EnsureColumnExists(conn, "invoice_payments", "wire_reference", "TEXT");
         EnsureColumnExists(conn, "invoice_payments", "emitting_bank", "TEXT");
         EnsureColumnExists(conn, "invoice_payments", "wire_date", "TEXT");
@@ -1048,10 +1044,10 @@ public partial class SqliteDatabaseContext
         EnsureColumnExists(conn, "invoice_payments", "payment_status", "TEXT DEFAULT 'RECU'");
         EnsureColumnExists(conn, "invoice_payments", "notes", "TEXT");
 
-        EnsureColumnExists(conn, "supplier_payments", "Écheck_number", "TEXT");
+        EnsureColumnExists(conn, "supplier_payments", "check_number", "TEXT");
         EnsureColumnExists(conn, "supplier_payments", "bank_name", "TEXT");
         EnsureColumnExists(conn, "supplier_payments", "drawer_name", "TEXT");
-        EnsureColumnExists(conn, "supplier_payments", "Écheck_due_date", "TEXT");
+        EnsureColumnExists(conn, "supplier_payments", "check_due_date", "TEXT");
         EnsureColumnExists(conn, "supplier_payments", "wire_reference", "TEXT");
         EnsureColumnExists(conn, "supplier_payments", "bill_of_exchange_number", "TEXT");
         EnsureColumnExists(conn, "supplier_payments", "due_date", "TEXT");

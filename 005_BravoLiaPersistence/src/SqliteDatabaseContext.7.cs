@@ -1,5 +1,4 @@
 using System;
-using BravoLia.Core.Entities;
 using Microsoft.Data.Sqlite;
 using Dapper;
 

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Security.Cryptography;
-using BravoLia.Core.Interfaces;
 using BravoLia.Core.Models;
 using Microsoft.Data.Sqlite;
 using Dapper;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text.Json;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using BravoLia.Core.Domain;
 
 namespace BravoLia.Persistence
 {
@@ -32,6 +31,13 @@ namespace BravoLia.Persistence
 
             // Habilitar conversão transparente de colunas snake_case do SQLite para propriedades C# PascalCase
             DefaultTypeMap.MatchNamesWithUnderscores = true;
+
+            // Dapper binds its built-in types (Guid, DateTime, decimal) before looking at handlers:
+            // removing those mappings lets the handlers below also write parameters.
+            foreach (var t in new[] { typeof(Guid), typeof(Guid?), typeof(DateTime), typeof(DateTime?), typeof(decimal), typeof(decimal?) })
+            {
+                SqlMapper.RemoveTypeMap(t);
+            }
 
             // Converter Guid para String e vice-versa nativamente em todas as consultas Dapper
             SqlMapper.AddTypeHandler(new GuidTypeHandler());

@@ -19,7 +19,7 @@ namespace BravoLia.Core.Models
         public string LoyaltyTierName { get; set; } = string.Empty;
         public decimal MaxCreditLimit { get; set; }
         public string? Notes { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public DateTime CreatedAt { get; set; }
     }
 
@@ -40,6 +40,9 @@ namespace BravoLia.Core.Models
         public string? Notes { get; set; }
         public Guid UserId { get; set; }
         public DateTime CreatedAt { get; set; }
+        public string? AcquisitionSource { get; set; }
+        public string? CommercialName { get; set; }
+        public List<QuoteItem> Items { get; set; } = new();
     }
 
     public class QuoteItem
@@ -75,6 +78,7 @@ namespace BravoLia.Core.Models
         public string? Notes { get; set; }
         public Guid UserId { get; set; }
         public DateTime CreatedAt { get; set; }
+        public List<DeliveryNoteItem> Items { get; set; } = new();
     }
 
     public class Invoice
@@ -99,6 +103,15 @@ namespace BravoLia.Core.Models
         public string? Notes { get; set; }
         public Guid UserId { get; set; }
         public DateTime CreatedAt { get; set; }
+        public string? AcquisitionSource { get; set; }
+        public string? CommercialName { get; set; }
+        public string? EInvoiceStatus { get; set; }
+        public string? EInvoiceTtnRef { get; set; }
+        public DateTime? EInvoiceSignedAt { get; set; }
+        public string? EInvoiceQrData { get; set; }
+        public List<InvoiceItem> Items { get; set; } = new();
+        public decimal RemainingAmount => TotalAmount - PaidAmount;
+        public List<InvoicePayment> Payments { get; set; } = new();
     }
 
     public class CreditNote
@@ -113,11 +126,12 @@ namespace BravoLia.Core.Models
         public decimal SubTotal { get; set; }
         public decimal TaxTotal { get; set; }
         public decimal TotalAmount { get; set; }
-        public int RestockArticles { get; set; }
+        public bool RestockArticles { get; set; }
         public string Status { get; set; } = string.Empty;
         public string? Reason { get; set; }
         public Guid UserId { get; set; }
         public DateTime CreatedAt { get; set; }
+        public List<CreditNoteItem> Items { get; set; } = new();
     }
 
     public class ReturnRecord
@@ -135,6 +149,7 @@ namespace BravoLia.Core.Models
         public decimal TotalRefunded { get; set; }
         public string ActionTaken { get; set; } = string.Empty;
         public DateTime CreatedAt { get; set; }
+        public List<ReturnItem> Items { get; set; } = new();
     }
 
     public class CustomerAccountEntry

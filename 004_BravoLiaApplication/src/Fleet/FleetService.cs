@@ -36,7 +36,7 @@ namespace BravoLia.Application.Fleet
         public FleetVehicle GetVehicleById(Guid id) =>
             _fleetRepo.GetVehicleById(id);
 
-        public (bool success, string message) SaveVehicle(FleetVehicle vehicle)
+        public (bool Success, string Message) SaveVehicle(FleetVehicle vehicle)
         {
             if (string.IsNullOrWhiteSpace(vehicle.RegistrationNumber))
                 return (false, "L'immatriculation du véhicule est obligatoire.");
@@ -69,9 +69,9 @@ namespace BravoLia.Application.Fleet
 
         /// <summary>
         /// Corrections carry a reason and the name of the authoriser. The result reports whether it
-        /// succeeded, a message and the daily kilometres worked out by the repository.
+        /// succeeded, a message and the vehicle's mileage before this reading.
         /// </summary>
-        public (bool ok, string message, decimal dailyKm) RecordMileage(Guid vehicleId, decimal newMileage, string source = "MANUEL",
+        public (bool Success, string Message, decimal CurrentVehicleMileage) RecordMileage(Guid vehicleId, decimal newMileage, string source = "MANUEL",
             Guid? userId = null, string userName = null, bool isCorrection = false, string correctionReason = null, string authorizedBy = null) =>
             _fleetRepo.RecordVehicleMileage(vehicleId, newMileage, source, userId, userName, isCorrection, correctionReason, authorizedBy);
 
@@ -98,7 +98,7 @@ namespace BravoLia.Application.Fleet
         public FleetDriver GetDriverById(Guid id) =>
             _fleetRepo.GetDriverById(id);
 
-        public (bool success, string message) SaveDriver(FleetDriver driver)
+        public (bool Success, string Message) SaveDriver(FleetDriver driver)
         {
             if (string.IsNullOrWhiteSpace(driver.LastName) || string.IsNullOrWhiteSpace(driver.FirstName))
                 return (false, "Le nom et prénom du chauffeur sont obligatoires.");
@@ -513,7 +513,7 @@ namespace BravoLia.Application.Fleet
         public List<FleetMaintenance> GetMaintenances(Guid tenantId, Guid? vehicleId = null, string status = null) =>
             _fleetRepo.GetMaintenances(tenantId, vehicleId, status);
 
-        public (bool success, string message) SaveMaintenance(FleetMaintenance m)
+        public (bool Success, string Message) SaveMaintenance(FleetMaintenance m)
         {
             if (string.IsNullOrWhiteSpace(m.Description))
                 return (false, "La description de l'intervention est obligatoire.");
@@ -598,7 +598,7 @@ namespace BravoLia.Application.Fleet
         public FleetTire GetTireById(Guid id) =>
             _fleetRepo.GetTireById(id);
 
-        public (bool success, string message) SaveTire(FleetTire t)
+        public (bool Success, string Message) SaveTire(FleetTire t)
         {
             if (t.VehicleId == Guid.Empty) return (false, "Le véhicule associé est requis.");
             if (string.IsNullOrWhiteSpace(t.Brand)) return (false, "La marque du pneumatique est requise.");
@@ -620,7 +620,7 @@ namespace BravoLia.Application.Fleet
         public void DeleteTire(Guid id, bool hardDelete = false) =>
             _fleetRepo.DeleteTire(id, hardDelete);
 
-        public (bool success, string message) DismountTire(Guid id, decimal dismountMileage, DateTime dismountDate, string newStatus = "RECHANGE", string notes = null)
+        public (bool Success, string Message) DismountTire(Guid id, decimal dismountMileage, DateTime dismountDate, string newStatus = "RECHANGE", string notes = null)
         {
             var tire = _fleetRepo.GetTireById(id);
             if (tire == null) return (false, "Pneumatique introuvable.");

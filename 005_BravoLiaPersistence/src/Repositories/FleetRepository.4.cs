@@ -74,11 +74,11 @@ namespace BravoLia.Persistence.Repositories
                     // invoice number falls back to the repair order number.
                     string expSql = @"
                         INSERT INTO fleet_expenses (
-                            id, tenant_id, vehicle_id, expense_type, category, amount,
+                            id, tenant_id, vehicle_id, category, amount,
                             expense_date, supplier_name, invoice_number, payment_status,
                             notes, created_at
                         ) VALUES (
-                            @Id, @TenantId, @VehicleId, 'ENTRETIEN', @Category, @Amount,
+                            @Id, @TenantId, @VehicleId, @Category, @Amount,
                             @ExpenseDate, @SupplierName, @InvoiceNumber, 'PAYE',
                             @Notes, @Now
                         );";
@@ -331,9 +331,9 @@ namespace BravoLia.Persistence.Repositories
             // 5. Documents administratifs actifs et audits d'odomètre
             dto.Documents = conn.Query<FleetDocument>(@"
                 SELECT id as Id, document_type as DocumentType, document_number as DocumentNumber,
-                       expiry_date as ExpiryDate, alert_days_before as AlertDaysBefore, is_active as IsActive
+                       expiry_date as ExpiryDate, reminder_days_before as ReminderDaysBefore, is_archived as IsArchived
                 FROM fleet_documents 
-                WHERE vehicle_id = @Id AND is_active = 1
+                WHERE vehicle_id = @Id AND COALESCE(is_archived, 0) = 0
                 ORDER BY expiry_date ASC;", new { Id = vehicleId.ToString() }).ToList();
 
             // The audit list is capped at ten in the order the history method returns.

@@ -468,9 +468,8 @@ namespace BravoLia.Persistence.Repositories
 
         #region Cost Centers Management
         /// <summary>
-        /// Returns active cost centres together with archived ones, so archived codes can still be
-        /// shown on older records. This depends on a status column that InsertCostCenter never
-        /// sets.
+        /// Returns active cost centres together with archived (inactive) ones, so archived codes can
+        /// still be shown on older records.
         /// </summary>
         public List<FleetCostCenter> GetCostCenters(Guid tenantId)
         {
@@ -478,15 +477,13 @@ namespace BravoLia.Persistence.Repositories
             return conn.Query<FleetCostCenter>(@"
                 SELECT id as Id, tenant_id as TenantId, code as Code, name as Name, region as Region, description as Description, is_active as IsActive
                 FROM fleet_cost_centers
-                WHERE tenant_id = @TenantId AND (is_active = 1 OR status = 'ARCHIVE')
+                WHERE tenant_id = @TenantId
                 ORDER BY code ASC;", new { TenantId = tenantId.ToString() }).ToList();
         }
 
         public void InsertCostCenter(FleetCostCenter cc)
         {
             using var conn = CreateConnection();
-            // Rows inserted here leave status unset, so an inactive centre created through this
-            // method never matches the reader's filter.
             conn.Execute(@"
                 INSERT INTO fleet_cost_centers (id, tenant_id, code, name, region, description, is_active)
                 VALUES (@Id, @TenantId, @Code, @Name, @Region, @Description, @IsActive);",

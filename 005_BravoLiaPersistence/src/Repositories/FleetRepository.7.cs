@@ -6,7 +6,6 @@ using System.Text.Json;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using BravoLia.Core.Models;
-using BravoLia.Persistence.Data;
 
 namespace BravoLia.Persistence.Repositories
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using Dapper;
 using BravoLia.Core.Models;
-using BravoLia.Persistence.Data;
 using Microsoft.Data.Sqlite;
 
 namespace BravoLia.Persistence.Repositories;
@@ -162,10 +161,10 @@ public class SaleQrRepository : ISaleQrRepository
         int claimed = connection.Execute(sqlClaim, new { token = qr.QrToken, now = now.ToString("o") });
         if (claimed == 0) return false;
 
-        // Update customer credit balance
+        // Update customer credit balance (customers keep one balance, debt_balance: the cashback lowers it)
         string sqlUpdateCustomer = @"
                 UPDATE customers 
-                SET balance = balance + @amt, updated_at = @now 
+                SET debt_balance = debt_balance - @amt 
                 WHERE id = @custId;
             ";
         connection.Execute(sqlUpdateCustomer, new { amt = qr.CashbackAmount, custId = customerId.ToString(), now = now.ToString("o") });
@@ -196,7 +195,7 @@ public class SaleQrRepository : ISaleQrRepository
         // Update customer loyalty points
         string sqlUpdateCustomer = @"
                 UPDATE customers 
-                SET loyalty_points = loyalty_points + @pts, updated_at = @now 
+                SET loyalty_points = loyalty_points + @pts 
                 WHERE id = @custId;
             ";
         connection.Execute(sqlUpdateCustomer, new { pts = qr.LoyaltyPoints, custId = customerId.ToString(), now = now.ToString("o") });

@@ -221,15 +221,17 @@ namespace BravoLia.Persistence.Repositories
                         var productExists = connection.QueryFirstOrDefault<int>("SELECT COUNT(1) FROM products WHERE id = @id;", new { id = item.ProductId.ToString() }, transaction: transaction) > 0;
                         if (!productExists)
                         {
-                            // Missing products are created with stock 100, category CAT-001 and
-                            // active, so the sale line's product_id always has a matching row.
+                            // Missing products are created active, in category CAT-001 (else the first
+                            // category) and unit 'u' (else the first unit), so the sale line's product_id
+                            // has a matching row.
                             var sqlInsertProduct = @"
                                 INSERT OR IGNORE INTO products (
-                                    id, tenant_id, category_id, name, barcode, price, cost_price,
-                                    stock_quantity, is_active, created_at
+                                    id, tenant_id, category_id, name, barcode, selling_price, purchase_price,
+                                    sku, unit_id, is_active, created_at, updated_at
                                 ) VALUES (
-                                    @Id, @TenantId, @CategoryId, @Name, @Barcode, @Price, @CostPrice,
-                                    100, 1, @CreatedAt
+                                    @Id, @TenantId, COALESCE((SELECT id FROM categories WHERE id = @CategoryId), (SELECT id FROM categories ORDER BY sort_order LIMIT 1)),
+                                    @Name, @Barcode, @Price, @CostPrice,
+                                    @Barcode, (SELECT id FROM units ORDER BY code = 'u' DESC LIMIT 1), 1, @CreatedAt, @CreatedAt
                                 );";
                             connection.Execute(sqlInsertProduct, new
                             {

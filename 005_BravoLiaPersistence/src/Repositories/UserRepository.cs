@@ -249,7 +249,7 @@ namespace BravoLia.Persistence.Repositories
             });
         }
 
-        public void UpdatePassword(Guid userId, string passwordHash, bool mustChangePassword = false)
+        public void UpdatePassword(Guid userId, string passwordHash, bool forceChange = false)
         {
             using var connection = _context.CreateConnection();
             string now = DateTime.UtcNow.ToString("o");
@@ -267,7 +267,7 @@ namespace BravoLia.Persistence.Repositories
             {
                 userId = userId.ToString(),
                 passwordHash,
-                mustChange = mustChangePassword ? 1 : 0,
+                mustChange = forceChange ? 1 : 0,
                 now
             });
         }

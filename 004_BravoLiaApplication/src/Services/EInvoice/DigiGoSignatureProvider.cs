@@ -28,7 +28,7 @@ namespace BravoLia.Application.Services.EInvoice
             return providerName == "DIGIGO" ? (ISignatureProvider)_digiGoProvider : (ISignatureProvider)_localProvider;
         }
 
-        public (bool success, string signedXml, string certThumbprint, string errorMessage) Sign(string xml, TenantEInvoiceConfiguration config)
+        public (bool IsSuccess, string SignedXml, string Hash, string ErrorMessage) Sign(string xml, TenantEInvoiceConfiguration config)
         {
             var provider = GetProvider(config?.SignatureProvider ?? "LOCAL_CERTIFICATE");
             return provider.SignTeifXml(xml, config);

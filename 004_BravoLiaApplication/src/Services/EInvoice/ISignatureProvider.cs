@@ -8,7 +8,7 @@ namespace BravoLia.Application.Services.EInvoice
     public interface ISignatureProvider
     {
         /// <summary>
-        /// Returns a tuple whose Error field carries the reason when IsSuccess is false.
+        /// SignTeifXml returns a tuple whose errorMessage carries the reason when success is false.
         /// </summary>
         string ProviderName { get; }
         /// <summary>
@@ -16,7 +16,7 @@ namespace BravoLia.Application.Services.EInvoice
         /// </summary>
         bool CanSign { get; }
 
-        (bool IsSuccess, string Error, string SignedXml, string SignatureHash) SignTeifXml(
+        (bool success, string signedXml, string certThumbprint, string errorMessage) SignTeifXml(
             string originalXml,
             TenantEInvoiceConfiguration config);
     }
