@@ -22,3 +22,28 @@ public class DatabaseTests
         Assert.True(conn2.ExecuteScalar<long>("SELECT COUNT(*) FROM users") > 0);
     }
 }
+
+public class TypeHandlerTests
+{
+    [Fact]
+    public void Guid_nullable_date_and_decimal_read_back_exactly_as_written()
+    {
+        using var t = new TestDatabase();
+        var repo = new BravoLia.Persistence.Repositories.SalesRepository(t.Db);
+        var due = new DateTime(2026, 12, 31, 10, 15, 30, DateTimeKind.Utc);
+        var sale = new BravoLia.Core.Models.Sale { DocumentNumber = "VTE-TH-1", TotalAmount = 12.345m, PaidAmount = 12.345m };
+        var payment = new BravoLia.Core.Models.SalePayment { Method = "CHECK", Amount = 12.345m, CheckNumber = "CHQ-1", CheckDueDate = due, CheckIssuedDate = null };
+        sale.Payments.Add(payment);
+
+        repo.SaveSale(sale);
+        var back = repo.GetSaleDetail(sale.Id);
+
+        Assert.Equal(sale.Id, back.Id);
+        var p = Assert.Single(back.Payments);
+        Assert.Equal(payment.Id, p.Id);
+        Assert.Equal(sale.Id, p.SaleId);
+        Assert.Equal(12.345m, p.Amount);
+        Assert.Equal(due, p.CheckDueDate!.Value.ToUniversalTime());
+        Assert.Null(p.CheckIssuedDate);
+    }
+}
