@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using BravoLia.Core.Models;
+using BravoLia.Application;
 
 namespace BravoLia.UI
 {

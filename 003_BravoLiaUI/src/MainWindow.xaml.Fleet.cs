@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         if (_fleetServiceInstance == null) return;
         // Only unread alerts are listed, so an acknowledged alert drops out of the grid on the
         // next refresh.
-        var alerts = _fleetServiceInstance.GetAlerts(_tenantId, unreadOnly: true);
+        var alerts = _fleetServiceInstance.GetAlerts(_tenantId, onlyUnack: true);
         if (GridFleetAlerts != null) GridFleetAlerts.ItemsSource = alerts;
     }
 

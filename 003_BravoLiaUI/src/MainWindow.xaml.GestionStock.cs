@@ -493,9 +493,9 @@ public partial class MainWindow
             var order = _stockService.LaunchFabrication(
                 storeId: _storeId,
                 compositeProductId: compositeId,
-                quantityToProduce: targetQty,
-                cashierId: _cashierId,
-                cashierName: "Sami Exemple",
+                quantity: targetQty,
+                userId: _cashierId,
+                userName: "Sami Exemple",
                 notes: "Fabrication atelier"
             );
 

@@ -319,7 +319,7 @@ private void ShowReportPreview(string title, string body)
             // included. Otherwise the tab shows an empty list.
             if (TabLivEnCours.IsChecked == true) { GridDeliveries.ItemsSource = _deliveryService.GetDeliveries("EN_LIVRAISON", null).ToList(); }
             else if (TabLivCRUD.IsChecked == true) { GridDeliveries.ItemsSource = _deliveryService.GetDeliveries(null, null).ToList(); }
-            else if (TabLivHist.IsChecked == true) { GridDeliveries.ItemsSource = _deliveryService.GetDeliveries("LIVRéE", null).ToList(); }
+            else if (TabLivHist.IsChecked == true) { GridDeliveries.ItemsSource = _deliveryService.GetDeliveries("LIVRÉE", null).ToList(); }
             // The theme is reapplied because a new item source rebuilds the grid rows, and the new
             // rows would not have it.
             if (ViewDeliveries != null) { ApplyThemeToLogicalTree(ViewDeliveries, _isLightMode); }
@@ -333,7 +333,7 @@ private void ShowReportPreview(string title, string body)
                 {
                     // The course is set to the same status as the in-transit button, but only here
                     // are the driver's id and name passed with it.
-                    _deliveryService.UpdateDeliveryStatus(delivery.Id, "EN_COURSE", driver.Id, driver.Name);
+                    _deliveryService.UpdateDeliveryStatus(delivery.Id, "EN_LIVRAISON", driver.Id, driver.Name);
                     MessageBox.Show($"Course {delivery.DeliveryNumber} assignée avec succès au livreur '{driver.Name}' !", "Assignation Réussie", MessageBoxButton.OK, MessageBoxImage.Information);
                     LoadDeliveriesView();
                 }
@@ -348,7 +348,7 @@ private void ShowReportPreview(string title, string body)
             {
                 // A null driver is passed here. What happens to a driver already assigned is up to
                 // the service.
-                _deliveryService.UpdateDeliveryStatus(delivery.Id, "EN_COURSE", null, null);
+                _deliveryService.UpdateDeliveryStatus(delivery.Id, "EN_LIVRAISON", null, null);
                 MessageBox.Show("Course " + delivery.DeliveryNumber + " marquée 'En Course' / En route vers le client !", "Statut Mis à Jour", MessageBoxButton.OK, MessageBoxImage.Information);
                 LoadDeliveriesView();
             }
@@ -363,8 +363,8 @@ private void ShowReportPreview(string title, string body)
                 // status unchanged.
                 if (MessageBox.Show($"Confirmer la livraison de la course {delivery.DeliveryNumber} au client '{delivery.CustomerName}' ?\nMontant : {delivery.TotalAmount:N3} DT", "Confirmation Livraison", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    _deliveryService.UpdateDeliveryStatus(delivery.Id, "LIVRéE", null, null);
-                    MessageBox.Show("Course " + delivery.DeliveryNumber + " marquée 'LIVRéE' avec succès !", "Livraison Terminée", MessageBoxButton.OK, MessageBoxImage.Information);
+                    _deliveryService.UpdateDeliveryStatus(delivery.Id, "LIVRÉE", null, null);
+                    MessageBox.Show("Course " + delivery.DeliveryNumber + " marquée 'LIVRÉE' avec succès !", "Livraison Terminée", MessageBoxButton.OK, MessageBoxImage.Information);
                     LoadDeliveriesView();
                 }
             }

@@ -465,7 +465,7 @@ namespace BravoLia.Application
                 CustomerName = inv.CustomerName,
                 SubTotal = inv.SubTotal,
                 TaxTotal = inv.TaxTotal,
-                TotalAmount = inv.TotalAmount,
+                TotalAmount = inv.TotalAmount - inv.StampTax, // le timbre fiscal de la facture n'est pas remboursé
                 RestockArticles = restock,
                 Status = "ACTIF",
                 Reason = reason,

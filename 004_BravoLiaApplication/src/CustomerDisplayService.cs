@@ -139,7 +139,7 @@ namespace BravoLia.Application
                     FROM orders
                     WHERE status NOT IN ('SERVED', 'SERVIE', 'COMPLETED', 'ARCHIVED', 'CANCELLED', 'ANNULEE', 'REJECTED')
                       AND (
-                          status IN ('CONFIRMED', 'CONFIRMEE', 'SENT_TO_KITCHEN', 'IN_PREPARATION', 'READY', 'PAID', 'PAYE', 'WAITING_CASHIER')
+                          status IN ('CONFIRMED', 'CONFIRMÉE', 'SENT_TO_KITCHEN', 'IN_PREPARATION', 'READY', 'PAID', 'PAYÉ', 'WAITING_CASHIER')
                           OR (order_source IN ('KIOSK', 'WAITER', 'TABLET') AND status IN ('DRAFT', 'PENDING_PAYMENT', 'WAITING_CASHIER', 'NEW'))
                       )
                     ORDER BY created_at ASC;";

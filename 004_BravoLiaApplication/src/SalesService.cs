@@ -441,7 +441,8 @@ namespace BravoLia.Application
             // Generate ref number SUSP-YYYY-XXXXXX
             using (var conn = _context.CreateConnection())
             {
-                int count = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM suspended_sales;") + 1;
+                // Next after the highest stored number: a count would repeat a number still held once a resumed sale is deleted.
+                int count = conn.ExecuteScalar<int>("SELECT COALESCE(MAX(CAST(substr(reference_number, 11) AS INTEGER)), 0) FROM suspended_sales;") + 1;
                 sale.ReferenceNumber = $"SUSP-{DateTime.UtcNow:yyyy}-{count:D6}";
                 sale.CreatedAt = DateTime.UtcNow;
                 _suspRepo.SaveSuspendedSale(sale);

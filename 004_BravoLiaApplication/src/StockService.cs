@@ -477,7 +477,8 @@ namespace BravoLia.Application
                 }
                 else
                 {
-                    _stockRepo.UpdateStockQuantity(conn, tran, storeId, productId, quantity);
+                    // The UI sends a positive quantity; a SORTIE takes it out.
+                    _stockRepo.UpdateStockQuantity(conn, tran, storeId, productId, type == "SORTIE" ? -quantity : quantity);
                 }
 
                 // Record audit ledger log

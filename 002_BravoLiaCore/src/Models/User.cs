@@ -49,6 +49,7 @@ namespace BravoLia.Core.Models
 
         // V1.1 Dynamic Permission Configuration dependency joins
         public string? RoleName { get; set; }
+        public string? CashierCode { get; set; }
         public string? RoleDescription { get; set; }
 
         // Dynamic UI UX Display Helpers

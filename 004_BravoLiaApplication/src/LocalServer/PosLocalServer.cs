@@ -36,7 +36,7 @@ namespace BravoLia.Application.LocalServer
         public async Task BroadcastAsync(string eventType, object data)
         {
             var payload = new { Event = eventType, Timestamp = DateTime.UtcNow, Data = data };
-            var json = JsonSerializer.Serialize(payload);
+            var json = JsonSerializer.Serialize(payload, PosLocalServer.JsonOptions);
             var bytes = Encoding.UTF8.GetBytes(json);
             var segment = new ArraySegment<byte>(bytes);
 
@@ -72,6 +72,9 @@ namespace BravoLia.Application.LocalServer
         private readonly ProductRepository _productRepo;
         private readonly BravoLia.Persistence.SqliteDatabaseContext _dbContext;
 
+        // The pages (WaiterWebApp, KdsWebApp, PairingWebApp) read camelCase names.
+        internal static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+
         public DeviceManager DeviceManager { get; } = new DeviceManager();
         public WebSocketHub WebSocketHub { get; } = new WebSocketHub();
         public PosLocalDiscoveryService DiscoveryService { get; }
@@ -87,13 +90,14 @@ namespace BravoLia.Application.LocalServer
             RestaurantService restaurantService,
             ProductRepository productRepo,
             BravoLia.Persistence.SqliteDatabaseContext dbContext,
-            int port = 8085)
+            int port = 8085,
+            int discoveryPort = 8086)
         {
             _restaurantService = restaurantService;
             _productRepo = productRepo;
             _dbContext = dbContext;
             _port = port;
-            DiscoveryService = new PosLocalDiscoveryService(8086, _port, "CYLAFEN Master Server");
+            DiscoveryService = new PosLocalDiscoveryService(discoveryPort, _port, "CYLAFEN Master Server");
         }
 
         public void Start()
@@ -240,7 +244,7 @@ namespace BravoLia.Application.LocalServer
                 if (path == "/api/products" && req.HttpMethod == "GET")
                 {
                     using var conn = _dbContext.CreateConnection();
-                    var products = conn.Query("SELECT id, name, sale_price as price, category_id, destination FROM products WHERE is_active = 1 LIMIT 200;").ToList();
+                    var products = conn.Query("SELECT id, name, selling_price as price, category_id, kitchen_station_code as destination FROM products WHERE is_active = 1 LIMIT 200;").ToList();
                     await WriteJsonResponseAsync(res, products);
                     return;
                 }
@@ -292,7 +296,7 @@ namespace BravoLia.Application.LocalServer
                     };
 
                     _restaurantService.SaveRestaurantOrder(order);
-                    _restaurantService.UpdateTableStatus(tableId, "OCCUPIED", total, waiterName, order.Id);
+                    _restaurantService.UpdateTableStatus(tableId, "OCCUPÉE", total, waiterName, order.Id);
 
                     // Sync native POS orders table as well for cashier visibility
                     try
@@ -377,7 +381,7 @@ namespace BravoLia.Application.LocalServer
                             Items = g.Select(i => new
                             {
                                 Id = i.Id,
-                                Name = i.ProductName,
+                                ProductName = i.ProductName,
                                 Quantity = (int)i.Quantity,
                                 Status = i.KitchenStatus
                             }).ToList()
@@ -480,7 +484,7 @@ namespace BravoLia.Application.LocalServer
         {
             res.StatusCode = statusCode;
             res.ContentType = "application/json; charset=utf-8";
-            var json = JsonSerializer.Serialize(data);
+            var json = JsonSerializer.Serialize(data, JsonOptions);
             var buffer = Encoding.UTF8.GetBytes(json);
             res.ContentLength64 = buffer.Length;
             await res.OutputStream.WriteAsync(buffer, 0, buffer.Length);

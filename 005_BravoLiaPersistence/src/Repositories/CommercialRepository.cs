@@ -321,6 +321,7 @@ namespace BravoLia.Persistence.Repositories
 
                 if (!exists)
                 {
+                    inv.CreatedAt = DateTime.Parse(now, null, System.Globalization.DateTimeStyles.RoundtripKind); // date lue ensuite par la comptabilité et l'impression
                     conn.Execute(@"
                         INSERT INTO invoices (id, tenant_id, store_id, quote_id, delivery_note_id, document_number, customer_id, customer_name, customer_tax_number, sub_total, discount_total, tax_total, stamp_tax, total_amount, paid_amount, status, due_date, notes, user_id, created_at)
                         VALUES (@Id, @TenantId, @StoreId, @QuoteId, @DeliveryNoteId, @DocumentNumber, @CustomerId, @CustomerName, @CustomerTaxNumber, @SubTotal, @DiscountTotal, @TaxTotal, @StampTax, @TotalAmount, @PaidAmount, @Status, @DueDate, @Notes, @UserId, @CreatedAt);",
@@ -347,6 +348,15 @@ namespace BravoLia.Persistence.Repositories
                             UserId = inv.UserId.ToString(),
                             CreatedAt = now
                         }, tran);
+
+                    // Payments entered with the invoice (already counted in PaidAmount)
+                    foreach (var pay in inv.Payments)
+                    {
+                        conn.Execute(@"
+                            INSERT INTO invoice_payments (id, invoice_id, method, amount, reference, payment_date, user_id)
+                            VALUES (@Id, @InvoiceId, @Method, @Amount, @Reference, @PaymentDate, @UserId);",
+                            new { Id = Guid.NewGuid().ToString(), InvoiceId = inv.Id.ToString(), pay.Method, pay.Amount, pay.Reference, PaymentDate = now, UserId = pay.UserId.ToString() }, tran);
+                    }
 
                     // Balance Auto-Sync: If invoice is on credit or not fully paid, add to customer's debt
                     if (inv.CustomerId.HasValue && inv.RemainingAmount > 0)
@@ -540,6 +550,7 @@ namespace BravoLia.Persistence.Repositories
 
                 // Credit notes are only ever inserted. There is no existence check or update
                 // branch as there is for quotes, delivery notes, invoices and orders.
+                cn.CreatedAt = DateTime.Parse(now, null, System.Globalization.DateTimeStyles.RoundtripKind);
                 conn.Execute(@"
                     INSERT INTO credit_notes (id, tenant_id, store_id, original_invoice_id, document_number, customer_id, customer_name, sub_total, tax_total, total_amount, restock_articles, status, reason, user_id, created_at)
                     VALUES (@Id, @TenantId, @StoreId, @OriginalInvoiceId, @DocumentNumber, @CustomerId, @CustomerName, @SubTotal, @TaxTotal, @TotalAmount, @RestockArticles, @Status, @Reason, @UserId, @CreatedAt);",

@@ -89,12 +89,13 @@ namespace BravoLia.Persistence.Repositories
             }
             else
             {
-                // debt_balance, loyalty fields and code are never changed here; debt changes only
-                // go through SettleDebt.
+                // code is never changed here. The loyalty fields are written back as LoyaltyService
+                // sets them, debt_balance as a credit sale (normal sale) raises it.
                 string sql = @"
                     UPDATE customers 
                     SET name = @Name, phone = @Phone, email = @Email, address = @Address, tax_id = @TaxId, 
-                        customer_type = @CustomerType, max_credit_limit = @MaxCreditLimit, notes = @Notes, is_active = @IsActive
+                        customer_type = @CustomerType, max_credit_limit = @MaxCreditLimit, notes = @Notes, is_active = @IsActive,
+                        loyalty_points = @LoyaltyPoints, loyalty_tier_name = @LoyaltyTierName, debt_balance = @DebtBalance
                     WHERE id = @Id;";
                 conn.Execute(sql, new {
                     Id = c.Id.ToString(),
@@ -106,7 +107,10 @@ namespace BravoLia.Persistence.Repositories
                     CustomerType = c.CustomerType,
                     MaxCreditLimit = c.MaxCreditLimit,
                     Notes = c.Notes,
-                    IsActive = c.IsActive ? 1 : 0
+                    IsActive = c.IsActive ? 1 : 0,
+                    LoyaltyPoints = c.LoyaltyPoints,
+                    LoyaltyTierName = c.LoyaltyTierName,
+                    DebtBalance = c.DebtBalance
                 });
             }
         }

@@ -151,11 +151,11 @@ namespace BravoLia.Persistence.Repositories
                 var tenantId = p.TenantId != Guid.Empty ? p.TenantId : Guid.Parse("11111111-1111-1111-1111-111111111111");
                 // Without a category, the first row in categories is used. With no ORDER BY, which
                 // row that is is not defined, and an empty table yields a newly generated id
-                // instead. Units follow the same rule below.
+                // instead. Units follow the same rule below, after the unit code the form picked.
                 var dbCategoryId = p.CategoryId != Guid.Empty ? p.CategoryId.ToString() : connection.ExecuteScalar<string>("SELECT id FROM categories LIMIT 1;");
                 if (dbCategoryId == null) { dbCategoryId = Guid.NewGuid().ToString(); }
 
-                var dbUnitId = p.UnitId != Guid.Empty ? p.UnitId.ToString() : connection.ExecuteScalar<string>("SELECT id FROM units LIMIT 1;");
+                var dbUnitId = p.UnitId != Guid.Empty ? p.UnitId.ToString() : connection.ExecuteScalar<string>("SELECT id FROM units WHERE code = @code LIMIT 1;", new { code = p.UnitCode }) ?? connection.ExecuteScalar<string>("SELECT id FROM units LIMIT 1;");
                 if (dbUnitId == null) { dbUnitId = Guid.NewGuid().ToString(); }
 
                 // Insert fallbacks: an empty barcode takes the SKU, so scanning the SKU finds the
@@ -272,7 +272,7 @@ namespace BravoLia.Persistence.Repositories
                         p.Name,
                         Description = p.Description,
                         CategoryId = p.CategoryId.ToString(),
-                        UnitId = p.UnitId.ToString(),
+                        UnitId = connection.ExecuteScalar<string>("SELECT id FROM units WHERE code = @code LIMIT 1;", new { code = p.UnitCode }) ?? p.UnitId.ToString(),
                         p.PurchasePrice,
                         p.SellingPrice,
                         p.TaxRate,

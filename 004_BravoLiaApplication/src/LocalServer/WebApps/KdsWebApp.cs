@@ -13,9 +13,9 @@ public static class KdsWebApp
     /// <summary>
     /// Returns a verbatim string literal, so every double quote inside the page is written as two
     /// double quotes. Any quote added to the HTML, CSS or script must be doubled the same way, or
-    /// the C# will not compile. Clicking an item badge moves it PENDING to COOKING to READY, and
-    /// any other status to SERVED. The footer buttons post COOKING or READY to the same status
-    /// route, using the order id in place of an item id. Fetch failures in loadKds are swallowed,
+    /// the C# will not compile. Clicking an item badge moves it EN_ATTENTE to EN_PRÉPARATION to
+    /// PRÊT, and any other status to SERVI (the repository's statuses). The footer buttons post
+    /// EN_PRÉPARATION or PRÊT for each item of the order. Fetch failures in loadKds are swallowed,
     /// so the last rendered cards stay on screen.
     /// </summary>
     public static string GetHtml()
@@ -61,9 +61,9 @@ public static class KdsWebApp
         .dish-qty { font-size: 16px; font-weight: 900; color: #38bdf8; width: 35px; }
         .dish-name { font-size: 14px; font-weight: 700; flex: 1; }
         .dish-status { font-size: 11px; font-weight: bold; padding: 4px 8px; border-radius: 6px; cursor: pointer; }
-        .status-PENDING { background: #7f1d1d; color: #fca5a5; }
-        .status-COOKING { background: #78350f; color: #fde68a; }
-        .status-READY { background: #064e3b; color: #6ee7b7; }
+        .status-EN_ATTENTE { background: #7f1d1d; color: #fca5a5; }
+        .status-EN_PRÉPARATION { background: #78350f; color: #fde68a; }
+        .status-PRÊT { background: #064e3b; color: #6ee7b7; }
 
         .card-footer { padding: 10px 14px; background: #0f172a; border-top: 1px solid var(--border); display: flex; gap: 8px; }
         .btn-action { flex: 1; padding: 10px; border: none; border-radius: 8px; font-weight: bold; font-size: 12px; cursor: pointer; }
@@ -131,22 +131,22 @@ public static class KdsWebApp
                             <div class=""dish-row"">
                                 <div class=""dish-qty"">${escapeHtml(item.quantity)}×</div>
                                 <div class=""dish-name"">${escapeHtml(item.productName)}</div>
-                                <div class=""dish-status status-${escapeHtml(item.status || 'PENDING')}"" onclick=""toggleItemStatus(${jsArg(item.id)}, ${jsArg(item.status)})"">
-                                    ${item.status === 'READY' ? '✓ PRÊT' : (item.status === 'COOKING' ? '&#x1F4B3; EN COURS' : '● EN ATTENTE')}
+                                <div class=""dish-status status-${escapeHtml(item.status || 'EN_ATTENTE')}"" onclick=""toggleItemStatus(${jsArg(item.id)}, ${jsArg(item.status)})"">
+                                    ${item.status === 'PRÊT' ? '✓ PRÊT' : (item.status === 'EN_PRÉPARATION' ? '&#x1F4B3; EN COURS' : '● EN ATTENTE')}
                                 </div>
                             </div>
                         `).join('')}
                     </div>
                     <div class=""card-footer"">
-                        <button class=""btn-action btn-cook"" onclick=""markOrderCooking(${jsArg(o.id)})"">EN PRÉPARATION</button>
-                        <button class=""btn-action btn-ready"" onclick=""markOrderReady(${jsArg(o.id)})"">TOUT EST PRÊT ✓</button>
+                        <button class=""btn-action btn-cook"" onclick=""markOrderCooking(${jsArg(o.orderId)})"">EN PRÉPARATION</button>
+                        <button class=""btn-action btn-ready"" onclick=""markOrderReady(${jsArg(o.orderId)})"">TOUT EST PRÊT ✓</button>
                     </div>
                 </div>
             `).join('');
         }
 
         async function toggleItemStatus(itemId, curStatus) {
-            const next = curStatus === 'PENDING' ? 'COOKING' : (curStatus === 'COOKING' ? 'READY' : 'SERVED');
+            const next = curStatus === 'EN_ATTENTE' ? 'EN_PRÉPARATION' : (curStatus === 'EN_PRÉPARATION' ? 'PRÊT' : 'SERVI');
             await fetch(`/api/kds/orders/${itemId}/status`, {
                 method: 'POST',
                 headers: { 'Content-Type': 'application/json' },
@@ -156,20 +156,23 @@ public static class KdsWebApp
         }
 
         async function markOrderCooking(orderId) {
-            await fetch(`/api/kds/orders/${orderId}/status`, {
-                method: 'POST',
-                headers: { 'Content-Type': 'application/json' },
-                body: JSON.stringify({ status: 'COOKING' })
-            });
-            loadKds();
+            await markOrderItems(orderId, 'EN_PRÉPARATION');
         }
 
         async function markOrderReady(orderId) {
-            await fetch(`/api/kds/orders/${orderId}/status`, {
-                method: 'POST',
-                headers: { 'Content-Type': 'application/json' },
-                body: JSON.stringify({ status: 'READY' })
-            });
+            await markOrderItems(orderId, 'PRÊT');
+        }
+
+        // The status route reads an item id: the order's items are posted one by one.
+        async function markOrderItems(orderId, status) {
+            const o = orders.find(x => x.orderId === orderId);
+            for (const item of (o ? o.items : [])) {
+                await fetch(`/api/kds/orders/${item.id}/status`, {
+                    method: 'POST',
+                    headers: { 'Content-Type': 'application/json' },
+                    body: JSON.stringify({ status })
+                });
+            }
             loadKds();
         }
 

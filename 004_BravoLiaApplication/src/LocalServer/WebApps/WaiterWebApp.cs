@@ -184,9 +184,9 @@ public static class WaiterWebApp
         function renderTables() {
             const grid = document.getElementById('tablesGrid');
             grid.innerHTML = tables.map(t => `
-                <div class=""table-card ${t.status === 'OCCUPIED' ? 'occupied' : ''} ${selectedTable && selectedTable.id === t.id ? 'selected' : ''}"" onclick=""selectTable(${jsArg(t.id)})"">
+                <div class=""table-card ${t.status === 'OCCUPÉE' ? 'occupied' : ''} ${selectedTable && selectedTable.id === t.id ? 'selected' : ''}"" onclick=""selectTable(${jsArg(t.id)})"">
                     <div class=""table-num"">${escapeHtml(t.tableNumber || t.name)}</div>
-                    <div class=""table-status"">${t.status === 'OCCUPIED' ? (t.currentTotal || 0).toFixed(3) + ' DT' : 'LIBRE'}</div>
+                    <div class=""table-status"">${t.status === 'OCCUPÉE' ? (t.currentTotal || 0).toFixed(3) + ' DT' : 'LIBRE'}</div>
                 </div>
             `).join('');
         }

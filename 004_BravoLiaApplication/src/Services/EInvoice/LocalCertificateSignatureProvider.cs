@@ -32,7 +32,7 @@ namespace BravoLia.Application.Services.EInvoice
                     }
                 }
 
-                thumbprint = cert?.Thumbprint ?? config?.CertificateThumbprint ?? ("MOCK_ANCE_" + Guid.NewGuid().ToString("N").Substring(0, 16).ToUpperInvariant());
+                thumbprint = cert?.Thumbprint ?? (string.IsNullOrWhiteSpace(config?.CertificateThumbprint) ? null : config.CertificateThumbprint) ?? ("MOCK_ANCE_" + Guid.NewGuid().ToString("N").Substring(0, 16).ToUpperInvariant());
 
                 using var sha256 = SHA256.Create();
                 byte[] xmlBytes = Encoding.UTF8.GetBytes(originalXml);
