@@ -497,10 +497,10 @@ namespace BravoLia.UI
                 }
 
                 using var connection = _sqliteContext.CreateConnection();
-                // One typed value is compared against the invoice number, receipt number and id
-                // columns. The first matching row is used.
+                // One typed value is compared against the document number and id columns. The
+                // first matching row is used.
                 var sale = connection.QueryFirstOrDefault<BravoLia.Core.Models.Sale>(
-                    "SELECT * FROM sales WHERE invoice_number = @num OR receipt_number = @num OR id = @num;", 
+                    "SELECT * FROM sales WHERE document_number = @num OR id = @num;", 
                     new { num = num });
 
                 if (sale == null)
