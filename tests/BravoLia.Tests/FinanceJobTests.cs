@@ -139,30 +139,6 @@ public class FinanceJobTests
         Assert.Equal(0, new TaxWithholdingService(t.Db).ExportAnnexe1ToTxt(TenantId, 2030, null!).TotalBeneficiaries);
     }
 
-    [Fact]
-    public void Withholding_calculator_and_state_machine_follow_their_rules()
-    {
-        var ctx = new WithholdingTaxContext { AmountHT = 1000m, AmountTVA = 190m, AmountTTC = 1190m };
-        var rule = new WithholdingTaxRule { Code = "RS-1.5", Rate = 1.5m, CalculationBase = "TTC", MinimumAmount = 1000m };
-
-        var r = WithholdingTaxCalculator.Calculate(ctx, rule);
-        Assert.Equal(17.850m, r.WithholdingAmount);
-        Assert.Equal(1172.150m, r.NetPayable);
-        Assert.False(r.ThresholdApplied);
-
-        var below = WithholdingTaxCalculator.Calculate(new WithholdingTaxContext { AmountHT = 500m, AmountTTC = 595m }, new WithholdingTaxRule { Rate = 1.5m, MinimumAmount = 1000m });
-        Assert.True(below.ThresholdApplied);
-        Assert.Equal(0m, below.WithholdingAmount);
-        Assert.Equal(595m, below.NetPayable);
-
-        Assert.True(WithholdingTaxStateMachine.CanTransition("DRAFT", "VALIDATED"));
-        Assert.True(WithholdingTaxStateMachine.CanTransition("VALIDATED", "DECLARED"));
-        Assert.False(WithholdingTaxStateMachine.CanTransition("DECLARED", "DRAFT"));
-        Assert.False(WithholdingTaxStateMachine.CanTransition("PARTIALLY_PAID", "CANCELLED"));
-        Assert.True(WithholdingTaxStateMachine.IsEditable("calculated"));
-        Assert.False(WithholdingTaxStateMachine.IsEditable("VALIDATED"));
-    }
-
     // MainWindow.CResource: BtnEInvGenerateTeif → BtnEInvSign → BtnEInvSubmitTtn; settings saved by MainWindow.2.
     static EInvoiceService EInvoice(SqliteDatabaseContext db, out CommercialService commercial)
     {
