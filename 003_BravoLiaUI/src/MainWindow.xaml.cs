@@ -456,8 +456,14 @@ namespace BravoLia.UI
             _tpeRepo = sp.GetRequiredService<BravoLia.Persistence.Repositories.TpeRepository>();
             _businessProfileService = sp.GetService<IBusinessProfileService>();
 
-            // The till session left open on this terminal (null when none is open).
-            _currentSession = sp.GetRequiredService<BravoLia.Persistence.Repositories.CashSessionRepository>().GetActiveSession(_terminalId);
+            // A first start has no user: the default accounts (with the cashier _cashierId that
+            // sales, sessions and stock movements point at) are written only then, so a changed
+            // password survives the next start.
+            if (!_userService.GetUsers(_tenantId).Any()) _userService.EnsureDefaultUsers(_tenantId);
+
+            // The till session left open on this terminal; with none open, one is opened as after a Z close.
+            _currentSession = sp.GetRequiredService<BravoLia.Persistence.Repositories.CashSessionRepository>().GetActiveSession(_terminalId)
+                ?? _sessionService.OpenSession(_tenantId, _storeId, 150.0m, _terminalId, _cashierId, "Caissier Démo", "Ouverture session au démarrage");
 
             InitializeComponent();
 

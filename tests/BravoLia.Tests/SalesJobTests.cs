@@ -228,4 +228,47 @@ public class SalesJobTests
         Assert.Equal("CREDIT", new SalesRepository(db).GetSaleDetail(creditSale.Id).Status);
         Assert.Equal(stock + 4, Stock(db, sandwich.Id));
     }
+
+    [Fact]
+    public void First_start_on_a_clean_seed_writes_the_accounts_and_a_session_then_the_admin_signs_in_and_sells()
+    {
+        using var t = new TestDatabase();
+        var path = Path.Combine(t.Folder, "clean.db");
+        var db = new SqliteDatabaseContext(path, forceCleanFactorySeed: true);
+        using (var c = db.CreateConnection())
+            foreach (var table in new[] { "users", "products", "customers", "suppliers", "promotions", "orders", "deliveries", "sales", "cash_sessions", "fleet_vehicles" })
+                Assert.Equal(0, c.ExecuteScalar<int>($"SELECT COUNT(*) FROM {table}"));
+
+        // The MainWindow constructor, as App builds the services.
+        UserService Users(SqliteDatabaseContext d) => new(new UserRepository(d), new RoleAndPermissionRepository(d), new AuditRepository(d), new SecurityPolicyRepository(d));
+        CashSession Start(SqliteDatabaseContext d)
+        {
+            var users = Users(d);
+            if (!users.GetUsers(TenantId).Any()) users.EnsureDefaultUsers(TenantId);
+            return new CashSessionRepository(d).GetActiveSession(TerminalId)
+                ?? new CashSessionService(d, new CashSessionRepository(d), new CashMovementRepository(d), new AuditRepository(d))
+                    .OpenSession(TenantId, StoreId, 150.0m, TerminalId, CashierId, "Caissier Démo", "Ouverture session au démarrage");
+        }
+        var session = Start(db);
+        Assert.Equal(150.0m, session.OpeningAmount);
+
+        // The login view's demo button: admin:admin123.
+        var (ok, message, admin) = Users(db).Authenticate("admin", "admin123", TenantId, TerminalId);
+        Assert.True(ok, message);
+
+        // As BtnSaveProductModal_Click saves a new article, then ProcessPayment("CASH") for the signed-in user.
+        var p = new Product { Id = Guid.NewGuid(), TenantId = TenantId, Sku = "ART-01", Name = "Article", SellingPrice = 11.9m, PurchasePrice = 6m, TaxRate = 19m,
+            CurrentStock = 10m, IsActive = true, AvailableForSale = true, AvailableInPos = true, TrackStock = true };
+        new ProductRepository(db).SaveProduct(p, StoreId);
+        var req = Checkout(session.Id, Line(Product(db, "ART-01"), 2));
+        (req.UserName, req.UserRole) = (admin.DisplayName ?? admin.Username, admin.RoleId);
+        var sale = Sales(db).ProcessCheckout(req, admin.RoleId, admin.RoleId.ToUpper().Contains("ADMIN"));
+        Assert.Equal("COMPLETED", new SalesRepository(db).GetSaleDetail(sale.Id).Status);
+        Assert.Equal(8m, Stock(db, p.Id));
+
+        // A changed password survives the next start, which reuses the open session.
+        Assert.True(Users(db).ChangePassword(admin.Id, "nouveau9", "nouveau9", admin.Id, "Admin", TerminalId).Success);
+        Assert.Equal(session.Id, Start(new SqliteDatabaseContext(path, forceCleanFactorySeed: true)).Id);
+        Assert.True(Users(db).Authenticate("admin", "nouveau9", TenantId, TerminalId).Success);
+    }
 }
