@@ -47,7 +47,7 @@ namespace BravoLia.UI
                 LaborCost = labor,
                 CompletedMileage = currentMileage,
                 CompletedDate = DateTime.UtcNow,
-                Status = "TERMINEE"
+                // Saved open: CompleteMaintenanceAndScheduleNext below closes it and posts its one expense.
             };
             // The Id is assigned before saving because the same Id is passed to
             // CompleteMaintenanceAndScheduleNext right after; both calls must refer to the same

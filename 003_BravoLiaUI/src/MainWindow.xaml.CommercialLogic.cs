@@ -227,6 +227,7 @@ namespace BravoLia.UI
                         _currentDocFormLines.Add(new DocumentLineItem
                         {
                             LineIndex = idx++,
+                            ProductId = item.ProductId,
                             Reference = "ART-" + item.ProductId.ToString().Substring(0, 6).ToUpper(),
                             Designation = item.ProductName,
                             Quantity = item.Quantity,

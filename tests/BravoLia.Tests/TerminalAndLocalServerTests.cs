@@ -129,13 +129,16 @@ public class TerminalAndLocalServerTests
         Assert.Contains("<html", await http.GetStringAsync("waiter"));
         Assert.Contains("<html", await http.GetStringAsync("kds"));
 
-        // The waiter page reads t.id, t.tableNumber, p.id, p.name, p.price, p.destination.
+        // The waiter page reads t.id, t.tableNumber, p.id, p.name, p.price, p.destination, p.categoryName.
         using var tables = JsonDocument.Parse(await http.GetStringAsync("api/restaurant/tables"));
         var t1 = tables.RootElement.EnumerateArray().Single(x => x.GetProperty("tableNumber").GetString() == "T1");
         var tableId = Guid.Parse(t1.GetProperty("id").GetString()!);
         using var products = JsonDocument.Parse(await http.GetStringAsync("api/products"));
         var p = products.RootElement.EnumerateArray().First(x => x.GetProperty("price").GetDecimal() > 0);
         Assert.Equal("CUISINE", p.GetProperty("destination").GetString());
+        var catalogProduct = new ProductRepository(t.Db).GetProductById(p.GetProperty("id").GetGuid(), StoreId)!;
+        Assert.False(string.IsNullOrEmpty(catalogProduct.CategoryName));
+        Assert.Equal(catalogProduct.CategoryName, p.GetProperty("categoryName").GetString());
 
         // sendOrderToKitchen: the cart as the page posts it.
         var cartLine = new { productId = p.GetProperty("id").GetString(), name = p.GetProperty("name").GetString(), price = p.GetProperty("price").GetDecimal(), qty = 2, destination = "CUISINE" };
@@ -151,9 +154,10 @@ public class TerminalAndLocalServerTests
         using (var conn = t.Db.CreateConnection())
             Assert.Equal("WAITING_CASHIER", conn.ExecuteScalar<string>("SELECT status FROM orders WHERE id = @id AND order_source = 'WAITER';", new { id = orderId.ToString() }));
 
-        // The KDS page reads o.orderId, o.items, item.id, item.productName, item.status.
+        // The KDS page reads o.orderId, o.tableName, o.items, item.id, item.productName, item.status.
         using var kds = JsonDocument.Parse(await http.GetStringAsync("api/kds/orders?station=ALL"));
         var card = kds.RootElement.EnumerateArray().Single(o => o.GetProperty("orderId").GetGuid() == orderId);
+        Assert.Equal("T1", card.GetProperty("tableName").GetString());
         var item = Assert.Single(card.GetProperty("items").EnumerateArray());
         Assert.Equal((cartLine.name, "EN_ATTENTE"), (item.GetProperty("productName").GetString(), item.GetProperty("status").GetString()));
         var itemId = item.GetProperty("id").GetGuid();

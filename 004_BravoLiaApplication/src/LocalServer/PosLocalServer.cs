@@ -244,7 +244,7 @@ namespace BravoLia.Application.LocalServer
                 if (path == "/api/products" && req.HttpMethod == "GET")
                 {
                     using var conn = _dbContext.CreateConnection();
-                    var products = conn.Query("SELECT id, name, selling_price as price, category_id, kitchen_station_code as destination FROM products WHERE is_active = 1 LIMIT 200;").ToList();
+                    var products = conn.Query("SELECT p.id, p.name, p.selling_price as price, p.category_id, c.name as categoryName, p.kitchen_station_code as destination FROM products p LEFT JOIN categories c ON p.category_id = c.id WHERE p.is_active = 1 LIMIT 200;").ToList();
                     await WriteJsonResponseAsync(res, products);
                     return;
                 }
@@ -371,13 +371,14 @@ namespace BravoLia.Application.LocalServer
                     if (stationQuery == "ALL") stationQuery = null;
 
                     var items = _restaurantService.GetKitchenOrders(stationQuery);
+                    using var conn = _dbContext.CreateConnection();
 
                     var groupedOrders = items.GroupBy(i => i.OrderId)
                         .Select(g => new
                         {
                             OrderId = g.Key,
                             OrderNumber = g.Key.ToString().Substring(0, 4).ToUpper(),
-                            TableNumber = "Table",
+                            TableName = conn.ExecuteScalar<string>("SELECT table_number FROM restaurant_orders WHERE id = @id;", new { id = g.Key.ToString() }),
                             Items = g.Select(i => new
                             {
                                 Id = i.Id,
