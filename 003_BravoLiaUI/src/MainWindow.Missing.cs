@@ -338,6 +338,11 @@ namespace BravoLia.UI
             if (ModalPriceLookup != null) ModalPriceLookup.Visibility = Visibility.Visible;
         }
 
+        private void BtnClosePriceLookup_Click(object sender, RoutedEventArgs e)
+        {
+            if (ModalPriceLookup != null) ModalPriceLookup.Visibility = Visibility.Collapsed;
+        }
+
         /// <summary>
         /// Validates the payment modal with the selected method. For cash the amount typed in the
         /// modal is the amount handed over.

@@ -178,8 +178,9 @@ namespace BravoLia.UI
 
         private void BtnQuickReorderAlert_Click(object sender, RoutedEventArgs e)
         {
+            // The alert rows are the repository's dynamic rows (ProductId, ProductName, CurrentStock…).
             var btn = sender as Button;
-            if (btn != null && btn.DataContext is Product p)
+            if (btn?.DataContext is IDictionary<string, object> row && _productRepo.GetProductById(Guid.Parse(row["ProductId"].ToString()!), _storeId) is Product p)
             {
                 OpenStockAdjustmentModal(p, "ENTREE");
             }
@@ -429,8 +430,9 @@ namespace BravoLia.UI
 
         private void BtnEditProduct_Click(object sender, RoutedEventArgs e)
         {
+            // The alert rows are the repository's dynamic rows (ProductId, ProductName, CurrentStock…).
             var btn = sender as Button;
-            if (btn != null && btn.DataContext is Product p)
+            if (btn?.DataContext is IDictionary<string, object> row && _productRepo.GetProductById(Guid.Parse(row["ProductId"].ToString()!), _storeId) is Product p)
             {
                 OpenProductModal(p);
             }
@@ -438,8 +440,9 @@ namespace BravoLia.UI
 
         private void BtnDeleteProduct_Click(object sender, RoutedEventArgs e)
         {
+            // The alert rows are the repository's dynamic rows (ProductId, ProductName, CurrentStock…).
             var btn = sender as Button;
-            if (btn != null && btn.DataContext is Product p)
+            if (btn?.DataContext is IDictionary<string, object> row && _productRepo.GetProductById(Guid.Parse(row["ProductId"].ToString()!), _storeId) is Product p)
             {
                 // This deactivates the article rather than deleting it, so stock movements and
                 // history that reference it remain.
