@@ -164,11 +164,22 @@ namespace BravoLia.UI
                     return;
                 }
 
+                _deliveryService.SaveDriver(new DeliveryDriver
+                {
+                    TenantId = _tenantId,
+                    Name = name,
+                    Phone = phone ?? "",
+                    Vehicle = CmbDriverFormVehicle?.Text ?? "",
+                    IsActive = ChkDriverFormActive?.IsChecked == true,
+                    IsAvailable = ChkDriverFormAvailable?.IsChecked == true
+                });
                 MessageBox.Show("✔ Livreur '" + name + "' enregistré avec succès et disponible pour les affectations !", "Livreur Cré", MessageBoxButton.OK, MessageBoxImage.Information);
                 if (ModalDriverForm != null)
                 {
                     ModalDriverForm.Visibility = Visibility.Collapsed;
                 }
+                // The delivery view's driver list picks up the new driver.
+                LoadDeliveriesView();
             }
             catch (Exception ex)
             {

@@ -103,6 +103,15 @@ public partial class MainWindow : Window
 
     private void BtnSaveCategorySettings_Click(object sender, RoutedEventArgs e)
     {
+        // The categories with a saver save through it, which shows its own message; the others
+        // keep this message only.
+        switch (_selectedSettingCategory?.Code)
+        {
+            case "COMPANY": SaveCompanySettings(); return;
+            case "SECURITY": SaveSecuritySettings(); return;
+            case "FEATURES": SaveFeatureFlagsSettings(); return;
+            case "NUMBERING": SaveSequencesSettings(); return;
+        }
         MessageBox.Show("Paramètres catégorie enregistrés avec succès.", "Paramètres", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 

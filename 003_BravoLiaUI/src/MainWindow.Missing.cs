@@ -861,8 +861,47 @@ namespace BravoLia.UI
             if (sender is Button btn && btn.DataContext is Supplier s)
             {
                 _editingSupplier = s;
+                TxtSupplierFormName.Text = s.Name;
+                TxtSupplierFormPhone.Text = s.Phone;
+                TxtSupplierFormTaxNumber.Text = s.TaxNumber ?? "";
                 if (ModalSupplierForm != null) ModalSupplierForm.Visibility = Visibility.Visible;
             }
+        }
+
+        private void BtnNewSupplier_Click(object sender, RoutedEventArgs e)
+        {
+            _editingSupplier = null;
+            TxtSupplierFormName.Text = "";
+            TxtSupplierFormPhone.Text = "";
+            TxtSupplierFormTaxNumber.Text = "";
+            ModalSupplierForm.Visibility = Visibility.Visible;
+        }
+
+        private void BtnCloseSupplierModal_Click(object sender, RoutedEventArgs e)
+        {
+            ModalSupplierForm.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Saves the supplier being edited, or a new one whose code the repository numbers
+        /// (FRN-0001...), then refreshes both supplier lists.
+        /// </summary>
+        private void BtnSaveSupplierModal_Click(object sender, RoutedEventArgs e)
+        {
+            string name = TxtSupplierFormName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom du fournisseur.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            var supplier = _editingSupplier ?? new Supplier { Id = Guid.NewGuid(), TenantId = _tenantId };
+            supplier.Name = name;
+            supplier.Phone = TxtSupplierFormPhone.Text.Trim();
+            supplier.TaxNumber = TxtSupplierFormTaxNumber.Text.Trim();
+            _supplierService.SaveSupplier(supplier);
+            ModalSupplierForm.Visibility = Visibility.Collapsed;
+            LoadSuppliersList();
+            LoadStockSuppliers();
         }
 
         /// <summary>
@@ -956,9 +995,10 @@ namespace BravoLia.UI
                 TxtPromoDescription.Text = p.Description ?? "";
                 SelectComboItemByTag(CmbPromoType, p.PromoType);
                 SelectComboItemByTag(CmbPromoPriority, p.Priority.ToString());
-                DpPromoStartDate.SelectedDate = p.StartDate;
+                // The dates are stored in UTC and picked as local days.
+                DpPromoStartDate.SelectedDate = p.StartDate.ToLocalTime();
                 TxtPromoStartTime.Text = p.StartTime ?? "00:00";
-                DpPromoEndDate.SelectedDate = p.EndDate;
+                DpPromoEndDate.SelectedDate = p.EndDate.ToLocalTime();
                 TxtPromoEndTime.Text = p.EndTime ?? "23:59";
 
                 // An empty day list means every day, as in the promotion engine.
@@ -974,6 +1014,11 @@ namespace BravoLia.UI
                 ChkDaySun.IsChecked = Allowed("Dimanche", "Sunday");
 
                 SelectComboItemByTag(CmbPromoTargetType, p.TargetType);
+                // The stored products and category are selected again, so a save keeps them.
+                List<string> Ids(string? json) { try { return System.Text.Json.JsonSerializer.Deserialize<List<string>>(json ?? "") ?? new List<string>(); } catch { return new List<string>(); } }
+                var productIds = Ids(p.ApplicableProductsJson);
+                foreach (var prod in _allAvailablePromoProducts.Where(x => productIds.Contains(x.Id.ToString()))) LstPromoProducts.SelectedItems.Add(prod);
+                if (Guid.TryParse(Ids(p.ApplicableCategoriesJson).FirstOrDefault(), out var categoryId)) CmbPromoCategory.SelectedValue = categoryId;
                 SelectComboItemByTag(CmbPromoCustomerGroup, p.TargetCustomerGroup);
                 TxtPromoValue.Text = p.Value.ToString("0.0##", CultureInfo.InvariantCulture);
                 TxtPromoMinSpend.Text = p.MinSpend.ToString("0.000", CultureInfo.InvariantCulture);
@@ -991,6 +1036,65 @@ namespace BravoLia.UI
                 UpdatePromoPreview(null, null);
                 ModalPromotionForm.Visibility = Visibility.Visible;
             }
+        }
+
+        /// <summary>
+        /// Reads the promotion form into the promotion being edited, or a new one, and saves it.
+        /// The days are picked as local dates and stored in UTC, the end date up to the last
+        /// second of its day, since the engine compares them with the cart's UTC time.
+        /// </summary>
+        private void BtnSavePromotion_Click(object sender, RoutedEventArgs e)
+        {
+            string name = TxtPromoName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom de l'offre.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            // An unreadable number counts as 0, like an empty one.
+            decimal Dec(TextBox box) => decimal.TryParse(box.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0m;
+            string TagOf(ComboBox combo, string fallback) => (combo.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? fallback;
+            int.TryParse(TagOf(CmbPromoPriority, "1"), out int priority);
+            int.TryParse(TxtPromoUsageLimit.Text, out int usageLimit);
+            int.TryParse(TxtPromoUsageLimitCustomer.Text, out int usageLimitPerCustomer);
+            var days = new[] { (ChkDayMon, "Lundi"), (ChkDayTue, "Mardi"), (ChkDayWed, "Mercredi"), (ChkDayThu, "Jeudi"), (ChkDayFri, "Vendredi"), (ChkDaySat, "Samedi"), (ChkDaySun, "Dimanche") }
+                .Where(d => d.Item1.IsChecked == true).Select(d => d.Item2).ToList();
+
+            var p = _selectedEditingPromotion ?? new Promotion { Id = Guid.NewGuid(), TenantId = _tenantId };
+            p.Name = name;
+            p.Code = TxtPromoCode.Text.Trim();
+            p.Description = TxtPromoDescription.Text.Trim();
+            p.PromoType = TagOf(CmbPromoType, "PERCENT");
+            p.Priority = priority;
+            p.StartDate = (DpPromoStartDate.SelectedDate ?? DateTime.Today).Date.ToUniversalTime();
+            p.EndDate = (DpPromoEndDate.SelectedDate ?? DateTime.Today).Date.AddDays(1).AddSeconds(-1).ToUniversalTime();
+            p.StartTime = TxtPromoStartTime.Text.Trim();
+            p.EndTime = TxtPromoEndTime.Text.Trim();
+            p.AllowedDaysJson = System.Text.Json.JsonSerializer.Serialize(days);
+            p.TargetType = TagOf(CmbPromoTargetType, "ALL");
+            p.ApplicableProductsJson = System.Text.Json.JsonSerializer.Serialize(LstPromoProducts.SelectedItems.OfType<Product>().Select(x => x.Id.ToString()).ToList());
+            p.ApplicableCategoriesJson = CmbPromoCategory.SelectedValue is Guid categoryId ? System.Text.Json.JsonSerializer.Serialize(new[] { categoryId.ToString() }) : null;
+            p.TargetCustomerGroup = TagOf(CmbPromoCustomerGroup, "ALL");
+            p.Value = Dec(TxtPromoValue);
+            p.MinSpend = Dec(TxtPromoMinSpend);
+            p.MaxDiscountAmount = Dec(TxtPromoMaxDiscount);
+            p.MinQuantity = Dec(TxtPromoMinQuantity);
+            p.GetQuantityY = Dec(TxtPromoGetQuantityY);
+            p.IsAutomatic = ChkPromoIsAutomatic.IsChecked == true;
+            p.RequiresCode = ChkPromoRequiresCode.IsChecked == true;
+            p.IsStackable = ChkPromoIsStackable.IsChecked == true;
+            p.IsActive = ChkPromoIsActive.IsChecked == true;
+            p.UsageLimit = usageLimit;
+            p.UsageLimitPerCustomer = usageLimitPerCustomer;
+
+            _promotionService.SavePromotion(p, _currentUser?.Id, GetCurrentUserName(), _terminalId.ToString());
+            ModalPromotionForm.Visibility = Visibility.Collapsed;
+            LoadPromotionsList();
+        }
+
+        private void BtnClosePromotionModal_Click(object sender, RoutedEventArgs e)
+        {
+            ModalPromotionForm.Visibility = Visibility.Collapsed;
         }
 
         private void BtnDeletePromotion_Click(object sender, RoutedEventArgs e)
@@ -1211,8 +1315,42 @@ namespace BravoLia.UI
             if (sender is Button btn && btn.DataContext is TpeDevice tpe)
             {
                 _editingTpe = tpe;
+                TxtTpeFormName.Text = tpe.Name;
+                TxtTpeFormTid.Text = tpe.TerminalIdTid;
+                TxtTpeFormMid.Text = tpe.MerchantIdMid;
+                TxtTpeFormIp.Text = tpe.IpAddress;
+                TxtTpeFormPort.Text = tpe.Port.ToString();
+                TxtTpeFormComPort.Text = tpe.ComPort;
                 if (ModalTpeForm != null) ModalTpeForm.Visibility = Visibility.Visible;
             }
+        }
+
+        private void BtnCloseTpeModal_Click(object sender, RoutedEventArgs e)
+        {
+            ModalTpeForm.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Saves the terminal opened from the grid. An unreadable port keeps the stored one.
+        /// </summary>
+        private void BtnSaveTpeModal_Click(object sender, RoutedEventArgs e)
+        {
+            if (_editingTpe == null) return;
+            string name = TxtTpeFormName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom du terminal.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            _editingTpe.Name = name;
+            _editingTpe.TerminalIdTid = TxtTpeFormTid.Text.Trim();
+            _editingTpe.MerchantIdMid = TxtTpeFormMid.Text.Trim();
+            _editingTpe.IpAddress = TxtTpeFormIp.Text.Trim();
+            if (int.TryParse(TxtTpeFormPort.Text.Trim(), out int port)) _editingTpe.Port = port;
+            _editingTpe.ComPort = TxtTpeFormComPort.Text.Trim();
+            _tpeService.SaveTpe(_editingTpe);
+            ModalTpeForm.Visibility = Visibility.Collapsed;
+            LoadTpeDevicesGrid();
         }
 
         private void BtnDeleteTpeFromGrid_Click(object sender, RoutedEventArgs e)
@@ -1344,8 +1482,37 @@ namespace BravoLia.UI
             if (sender is Button btn && btn.DataContext is Store store)
             {
                 _editingOrgStore = store;
+                TxtOrgStoreCode.Text = store.Code;
+                TxtOrgStoreName.Text = store.Name;
+                TxtOrgStoreAddress.Text = store.Address ?? "";
+                TxtOrgStoreCity.Text = store.City ?? "";
+                TxtOrgStorePhone.Text = store.Phone ?? "";
                 if (ModalOrgStoreForm != null) ModalOrgStoreForm.Visibility = Visibility.Visible;
             }
+        }
+
+        private void BtnCloseOrgStoreModal_Click(object sender, RoutedEventArgs e)
+        {
+            ModalOrgStoreForm.Visibility = Visibility.Collapsed;
+        }
+
+        private void BtnSaveOrgStoreModal_Click(object sender, RoutedEventArgs e)
+        {
+            if (_editingOrgStore == null) return;
+            string name = TxtOrgStoreName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom du magasin.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            _editingOrgStore.Code = TxtOrgStoreCode.Text.Trim();
+            _editingOrgStore.Name = name;
+            _editingOrgStore.Address = TxtOrgStoreAddress.Text.Trim();
+            _editingOrgStore.City = TxtOrgStoreCity.Text.Trim();
+            _editingOrgStore.Phone = TxtOrgStorePhone.Text.Trim();
+            _settingsService.SaveStore(_editingOrgStore);
+            ModalOrgStoreForm.Visibility = Visibility.Collapsed;
+            LoadOrgStoresGrid();
         }
 
         private void BtnDeleteOrgStore_Click(object sender, RoutedEventArgs e)
@@ -1364,8 +1531,37 @@ namespace BravoLia.UI
             if (sender is Button btn && btn.DataContext is Warehouse warehouse)
             {
                 _editingOrgWarehouse = warehouse;
+                TxtOrgWarehouseCode.Text = warehouse.Code;
+                TxtOrgWarehouseName.Text = warehouse.Name;
+                TxtOrgWarehouseAddress.Text = warehouse.Address ?? "";
+                TxtOrgWarehouseCity.Text = warehouse.City ?? "";
+                TxtOrgWarehousePhone.Text = warehouse.Phone ?? "";
                 if (ModalOrgWarehouseForm != null) ModalOrgWarehouseForm.Visibility = Visibility.Visible;
             }
+        }
+
+        private void BtnCloseOrgWarehouseModal_Click(object sender, RoutedEventArgs e)
+        {
+            ModalOrgWarehouseForm.Visibility = Visibility.Collapsed;
+        }
+
+        private void BtnSaveOrgWarehouseModal_Click(object sender, RoutedEventArgs e)
+        {
+            if (_editingOrgWarehouse == null) return;
+            string name = TxtOrgWarehouseName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom de l'entrepôt.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            _editingOrgWarehouse.Code = TxtOrgWarehouseCode.Text.Trim();
+            _editingOrgWarehouse.Name = name;
+            _editingOrgWarehouse.Address = TxtOrgWarehouseAddress.Text.Trim();
+            _editingOrgWarehouse.City = TxtOrgWarehouseCity.Text.Trim();
+            _editingOrgWarehouse.Phone = TxtOrgWarehousePhone.Text.Trim();
+            _settingsService.SaveWarehouse(_editingOrgWarehouse);
+            ModalOrgWarehouseForm.Visibility = Visibility.Collapsed;
+            LoadOrgWarehousesGrid();
         }
 
         private void BtnDeleteOrgWarehouse_Click(object sender, RoutedEventArgs e)

@@ -202,6 +202,14 @@ public class AccessAndSettingsJobTests
         settings.SaveWarehouse(warehouse);
         var wBack = settings.GetWarehouses(Tenant).Single(w => w.Code == "DEP-02");
         Assert.Equal((store.Id, "Magasin Sousse"), (wBack.StoreId, wBack.StoreName));
+        // BtnSaveOrgStoreModal_Click / BtnSaveOrgWarehouseModal_Click: listed rows edited and saved back.
+        var listed = settings.GetStores(Tenant).Single(s => s.Id == store.Id);
+        listed.Name = "Magasin Sousse Centre";
+        settings.SaveStore(listed);
+        wBack.Phone = "+216 73 111 111";
+        settings.SaveWarehouse(wBack);
+        Assert.Equal(("Magasin Sousse Centre", "Sousse"), settings.GetStores(Tenant).Where(s => s.Id == store.Id).Select(s => (s.Name, s.City)).Single());
+        Assert.Equal(("+216 73 111 111", store.Id), settings.GetWarehouses(Tenant).Where(w => w.Code == "DEP-02").Select(w => (w.Phone, w.StoreId)).Single());
     }
 
     [Fact]

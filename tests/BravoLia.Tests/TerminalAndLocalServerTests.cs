@@ -55,9 +55,12 @@ public class TerminalAndLocalServerTests
         var detected = new TpeDetectedDevice { Source = "NETWORK", DetectedBrand = "PAX", ConnectionType = "ETHERNET_IP", IpAddress = "127.0.0.1", Port = standIn.Port };
         var template = tpe.GetAvailableProfileTemplates().First(p => string.Equals(p.Brand, detected.DetectedBrand, StringComparison.OrdinalIgnoreCase));
         var created = tpe.CreateFromTemplate(template, detected, TenantId, StoreId);
-        created.TerminalIdTid = "TID-TEST";
-        created.MerchantIdMid = "MID-TEST";
         tpe.SaveTpe(created);
+        // BtnSaveTpeModal_Click: the listed terminal edited and saved back.
+        var listed = tpe.GetTpeList(TenantId, StoreId).Single(d => d.Id == created.Id);
+        listed.TerminalIdTid = "TID-TEST";
+        listed.MerchantIdMid = "MID-TEST";
+        tpe.SaveTpe(listed);
 
         var device = tpe.GetTpeById(created.Id)!;
         Assert.Equal(("127.0.0.1", standIn.Port, "ETHERNET_IP", "GENERIC_IP_JSON"), (device.IpAddress, device.Port, device.ConnectionType, device.ProtocolType));
