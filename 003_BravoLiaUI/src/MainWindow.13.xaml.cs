@@ -259,6 +259,7 @@ namespace BravoLia.UI
             TxtBackupRetentionDays.Text = "30";
             ChkBackupAutoZ.IsChecked = true;
             ChkBackupZip.IsChecked = true;
+            LoadBackupHistoryGrid();
         }
 
         private void BtnCreateBackupNow_Click(object sender, RoutedEventArgs e)
@@ -280,6 +281,7 @@ namespace BravoLia.UI
                     // is shown as 1.5 Ko.
                     MessageBox.Show($"Sauvegarde crée avec succès !\nFichier : {result.BackupFilePath}\nTaille : {result.SizeBytes / 1024.0:0.##} Ko",
                         "Sauvegarde Réussie", MessageBoxButton.OK, MessageBoxImage.Information);
+                    LoadBackupHistoryGrid();
                 }
                 else
                 {

@@ -141,10 +141,12 @@ namespace BravoLia.UI
 
         private void TabOrgStores_Checked(object sender, RoutedEventArgs e)
         {
+            LoadOrgStoresGrid();
         }
 
         private void TabOrgWarehouses_Checked(object sender, RoutedEventArgs e)
         {
+            LoadOrgWarehousesGrid();
         }
         private void TxtChangePwdNew_PasswordChanged(object sender, RoutedEventArgs e)
         {

@@ -453,6 +453,9 @@ public partial class MainWindow
         {
             List<PaymentMethodItem> payments = _settingsService.GetPaymentMethods(_tenantId).ToList();
             GridPaymentMethodsSettings.ItemsSource = payments;
+            LoadTpeDevicesGrid();
+            GridTpeProfileTemplates.ItemsSource = _tpeService.GetAvailableProfileTemplates();
+            _ = LoadDetectedTpeAsync();
         }
         private void BtnAddPaymentMethod_Click(object sender, RoutedEventArgs e)
         {

@@ -1297,6 +1297,21 @@ namespace BravoLia.UI
             GridTpeDevices.ItemsSource = _tpeService.GetTpeList(_tenantId, _storeId).ToList();
         }
 
+        /// <summary>
+        /// Fills the detected-terminal and driver grids from a USB, COM and driver scan (no
+        /// network sweep when the settings screen opens).
+        /// </summary>
+        private async Task LoadDetectedTpeAsync()
+        {
+            try
+            {
+                var report = await _tpeService.ScanTpeHardwareAsync(scanNetwork: false);
+                GridTpeDetectedDevices.ItemsSource = report.UsbDevices.Concat(report.ComDevices).ToList();
+                GridTpeDrivers.ItemsSource = report.InstalledDrivers;
+            }
+            catch { }
+        }
+
         private async void BtnTestTpeFromGrid_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button btn && btn.DataContext is TpeDevice tpe)
