@@ -97,7 +97,7 @@ namespace BravoLia.UI
                 {
                     // The document form binds CustomerLookupItem rather than Customer, so the list
                     // is rebuilt in that shape before the new id is selected.
-                    var custLookup = _customerService.GetCustomers().Select(c => new CustomerLookupItem { Id = c.Id, Code = c.Code, Name = c.Name }).ToList();
+                    var custLookup = _customerService.GetCustomers().Select(c => new CustomerLookupItem { Id = c.Id, Code = c.Code, Name = c.Name, Customer = c, DisplayName = $"{c.Name} ({c.Code}) - Tel: {c.Phone}" }).ToList();
                     CmbDocFormCustomer.ItemsSource = custLookup;
                     CmbDocFormCustomer.SelectedValue = newCust.Id;
                 }
@@ -157,7 +157,7 @@ namespace BravoLia.UI
                 // Refresh Document Dialog ComboBox list if visible and keep current customer selected
                 if (ModalDocumentForm.Visibility == Visibility.Visible)
                 {
-                    var custLookup = _customerService.GetCustomers().Select(c => new CustomerLookupItem { Id = c.Id, Code = c.Code, Name = c.Name }).ToList();
+                    var custLookup = _customerService.GetCustomers().Select(c => new CustomerLookupItem { Id = c.Id, Code = c.Code, Name = c.Name, Customer = c, DisplayName = $"{c.Name} ({c.Code}) - Tel: {c.Phone}" }).ToList();
                     CmbDocFormCustomer.ItemsSource = custLookup;
                     CmbDocFormCustomer.SelectedValue = _editingCustomer.Id;
                 }
