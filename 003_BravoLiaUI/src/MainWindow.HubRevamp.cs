@@ -80,6 +80,77 @@ namespace BravoLia.UI
         }
 
         // =======================================================
+        // VENTES, COMMANDES, ACHATS, RAPPORTS (barre du haut)
+        // =======================================================
+
+        /// <summary>
+        /// Items of the Ventes menu: the Tag (a VENTES.* menu code) picks the document list shown.
+        /// </summary>
+        private void MenuVentesDocuments_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllViews();
+            switch ((sender as FrameworkElement)?.Tag as string)
+            {
+                case "VENTES.LISTE": ViewSales.Visibility = Visibility.Visible; LoadSalesList(); break;
+                case "VENTES.DEVIS": ViewQuotes.Visibility = Visibility.Visible; LoadQuotesList(); break;
+                case "VENTES.BL": ViewDeliveryNotes.Visibility = Visibility.Visible; LoadBLList(); break;
+                case "VENTES.AVOIRS": ViewCreditNotes.Visibility = Visibility.Visible; LoadCreditNotesList(); break;
+                case "VENTES.BONSSORTIE": ViewStockOut.Visibility = Visibility.Visible; LoadStockOutList(); break;
+                case "VENTES.RETOURS": ViewReturns.Visibility = Visibility.Visible; LoadReturnsList(); break;
+            }
+        }
+
+        /// <summary>
+        /// The "Nouveau" button of each document list opens the creation form for the type in its Tag.
+        /// </summary>
+        private void BtnNewDocument_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.Tag is string docType) OpenDocumentCreationModal(docType);
+        }
+
+        private void NavCommandes_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllViews();
+            ViewOrders.Visibility = Visibility.Visible;
+            LoadOrders();
+        }
+
+        /// <summary>
+        /// Items of the Achats menu: the Tag (an ACHATS.* menu code) picks the purchases tab, or the
+        /// supplier directory of the stock view.
+        /// </summary>
+        private void MenuAchats_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllViews();
+            var code = (sender as FrameworkElement)?.Tag as string;
+            if (code == "ACHATS.FOURNISSEURS")
+            {
+                ViewStock.Visibility = Visibility.Visible;
+                ShowStockSubPanel("SUPPLIERS");
+                LoadSuppliersList();
+                LoadSupplierPayments();
+                return;
+            }
+            ViewPurchases.Visibility = Visibility.Visible;
+            switch (code)
+            {
+                case "ACHATS.NOUVEL_ACHAT": ShowAchatsTab("NEW"); InitNewPurchaseDocument("FA"); break;
+                case "ACHATS.COMMANDES": ShowAchatsTab("ORDERS"); break;
+                case "ACHATS.RECEPTIONS": ShowAchatsTab("RECEIPTS"); break;
+                case "ACHATS.FACTURES": ShowAchatsTab("INVOICES"); break;
+                case "ACHATS.RETOURS": ShowAchatsTab("RETURNS"); break;
+            }
+        }
+
+        private void NavRapports_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllViews();
+            ViewReports.Visibility = Visibility.Visible;
+            PopulateReportCashiersFilter();
+            LoadCurrentReport();
+        }
+
+        // =======================================================
         // VENTES EN ATTENTE & REMBOURSEMENTS
         // =======================================================
 

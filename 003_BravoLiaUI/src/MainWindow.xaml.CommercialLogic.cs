@@ -22,6 +22,7 @@ namespace BravoLia.UI
                 // Lines are cleared first so totals recalculated later never include lines from a
                 // previously opened document.
                 _currentDocFormLines.Clear();
+                GridDocFormItems.ItemsSource = _currentDocFormLines;
 
                 // Pre-fill default dates
                 TxtDocFormDate.Text = DateTime.Now.ToString("dd/MM/yyyy");

@@ -304,7 +304,7 @@ namespace BravoLia.UI
         // ==========================================
         private List<CartItem> _cartItems = new();
         private List<CreditSaleEntry>? _creditSales = null;
-        private List<DocumentLineItem> _currentDocFormLines = new();
+        private System.Collections.ObjectModel.ObservableCollection<DocumentLineItem> _currentDocFormLines = new();
         private string? _currentCreatingDocType = null;
         private string _numpadBuffer = "";
         private string _numpadTargetMode = "QTY";
