@@ -96,11 +96,13 @@ public class FleetJobTests
 
         // MainWindow.5 BtnSaveFleetMaintenance_Click: saved, then closed with the next one planned; one expense of its cost.
         var before = fleet.GetExpenses(TenantId, v.Id).Select(e => e.Id).ToList();
+        var monthCostBefore = fleet.GetFleetKpis(TenantId).MonthTotalFleetCost;
         var brakes = new FleetMaintenance { Id = Guid.NewGuid(), TenantId = TenantId, VehicleId = v.Id, Description = "Freins", PartsCost = 130m, LaborCost = 50m, CompletedMileage = 10900m, CompletedDate = DateTime.UtcNow };
         Assert.True(fleet.SaveMaintenance(brakes).Success);
         Assert.NotNull(fleet.CompleteMaintenanceAndScheduleNext(brakes.Id, 10900m, DateTime.UtcNow, 130m, 50m, "Clôturé via saisie de maintenance : Freins"));
         Assert.Equal("TERMINEE", fleet.GetMaintenances(TenantId).Single(m => m.Id == brakes.Id).Status);
         Assert.Equal(180m, Assert.Single(fleet.GetExpenses(TenantId, v.Id), e => !before.Contains(e.Id)).Amount);
+        Assert.Equal(monthCostBefore + 180m, fleet.GetFleetKpis(TenantId).MonthTotalFleetCost);
     }
 
     [Fact]

@@ -90,7 +90,7 @@ namespace BravoLia.Persistence.Repositories
                         Id = Guid.NewGuid().ToString(),
                         TenantId = m.TenantId.ToString(),
                         VehicleId = m.VehicleId.ToString(),
-                        Category = m.Category,
+                        Category = "Maintenance",
                         Amount = total,
                         ExpenseDate = completedDate.ToString("yyyy-MM-dd"),
                         SupplierName = m.GarageName ?? "Garage Partenaire",
