@@ -95,6 +95,8 @@ public partial class MainWindow : Window
             case "SUPPLIERS":
                 if (PanelStockSuppliers != null) PanelStockSuppliers.Visibility = Visibility.Visible;
                 LoadStockSuppliers();
+                LoadSuppliersList();
+                LoadSupplierPayments();
                 break;
         }
     }

@@ -430,9 +430,8 @@ namespace BravoLia.UI
 
         private void BtnEditProduct_Click(object sender, RoutedEventArgs e)
         {
-            // The alert rows are the repository's dynamic rows (ProductId, ProductName, CurrentStock…).
             var btn = sender as Button;
-            if (btn?.DataContext is IDictionary<string, object> row && _productRepo.GetProductById(Guid.Parse(row["ProductId"].ToString()!), _storeId) is Product p)
+            if (btn != null && btn.DataContext is Product p)
             {
                 OpenProductModal(p);
             }
@@ -440,9 +439,8 @@ namespace BravoLia.UI
 
         private void BtnDeleteProduct_Click(object sender, RoutedEventArgs e)
         {
-            // The alert rows are the repository's dynamic rows (ProductId, ProductName, CurrentStock…).
             var btn = sender as Button;
-            if (btn?.DataContext is IDictionary<string, object> row && _productRepo.GetProductById(Guid.Parse(row["ProductId"].ToString()!), _storeId) is Product p)
+            if (btn != null && btn.DataContext is Product p)
             {
                 // This deactivates the article rather than deleting it, so stock movements and
                 // history that reference it remain.
