@@ -161,7 +161,6 @@ public partial class MainWindow : Window
         {
             var view = FindName("ViewFidelite") as FrameworkElement;
             if (view != null) view.Visibility = Visibility.Visible;
-            foreach (var panel in new[] { "PanelLoyaltyTiers", "PanelLoyaltyCards", "PanelLoyaltyRewards", "PanelLoyaltyRules", "PanelLoyaltyLedger", "PanelLoyaltySegments" }) PopulateLoyaltySubPanelData(panel);
         }
         catch { }
     }
