@@ -127,8 +127,6 @@ namespace BravoLia.UI
             {
                 ViewStock.Visibility = Visibility.Visible;
                 ShowStockSubPanel("SUPPLIERS");
-                LoadSuppliersList();
-                LoadSupplierPayments();
                 return;
             }
             ViewPurchases.Visibility = Visibility.Visible;
