@@ -337,6 +337,15 @@ namespace BravoLia.UI
                     }
                 }
 
+                // A sale begun from a table's "Encaisser" closes the table's order and frees the table
+                if (_payingRestaurantOrder != null)
+                {
+                    _payingRestaurantOrder.Status = "CLÔTURÉ";
+                    _restaurantService.SaveRestaurantOrder(_payingRestaurantOrder);
+                    _restaurantService.UpdateTableStatus(_payingRestaurantOrder.TableId, "LIBRE");
+                    _payingRestaurantOrder = null;
+                }
+
                 // Clear inputs, reset selected customer and table, and refresh UI
                 _cartItems.Clear();
                 _currentCartPromoCode = null;

@@ -112,6 +112,7 @@ namespace BravoLia.UI
         private void BtnClearCart_Click(object sender, RoutedEventArgs e)
         {
             _cartItems.Clear();
+            _payingRestaurantOrder = null;
             _currentCartPromoCode = null;
             _selectedCartItem = null;
             UpdateSelectedProductBanner(null);

@@ -308,8 +308,7 @@ public partial class MainWindow : Window
         var doc = _fleetServiceInstance?.AnalyzeAndDetectDocument(fileName, extractedText, manualAmt);
         if (doc == null) return;
 
-        // Scanned documents are stored with Guid.Empty as tenant, not with the session tenant.
-        doc.TenantId = Guid.Empty;
+        doc.TenantId = _tenantId;
         if (TxtDetectedType != null && !string.IsNullOrWhiteSpace(TxtDetectedType.Text)) doc.DocumentType = TxtDetectedType.Text;
         if (TxtDetectedPlate != null && !string.IsNullOrWhiteSpace(TxtDetectedPlate.Text)) doc.VehicleRegistration = TxtDetectedPlate.Text;
         if (TxtDetectedSupplier != null && !string.IsNullOrWhiteSpace(TxtDetectedSupplier.Text)) doc.SupplierName = TxtDetectedSupplier.Text;

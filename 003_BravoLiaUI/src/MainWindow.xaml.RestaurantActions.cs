@@ -149,6 +149,7 @@ namespace BravoLia.UI
                 // The cart is emptied first so that checkout holds only this table's lines. Each
                 // line gets a fixed tax rate of 19, set on both the product and the cart line.
                 _cartItems.Clear();
+                _payingRestaurantOrder = activeOrder;
                 foreach (var item in activeOrder.Items)
                 {
                     _cartItems.Add(new CartItem

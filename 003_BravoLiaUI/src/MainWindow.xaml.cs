@@ -197,6 +197,7 @@ namespace BravoLia.UI
         private Guid? _selectedDetailOrderId = null;
         private Guid? _cancellingOrderId = null;
         private Guid? _payingOrderId = null;
+        private BravoLia.Core.Models.RestaurantOrder? _payingRestaurantOrder = null;
         /// <summary>
         /// Total shown in the order payment modal, captured when the modal opens so later cart
         /// changes do not alter the amount being paid.

@@ -64,10 +64,10 @@ namespace BravoLia.UI
 
                 decimal subTotal = _normalSaleItems.Sum(l => l.TotalHT);
                 decimal itemsTotal = _normalSaleItems.Sum(l => l.TotalTTC);
-                // A fixed stamp tax of 0.001 is added once per sale, not per line. For example,
-                // items totalling 10.000 give a total of 10.001. The same constant is repeated in
-                // the payment, change, balance and A4 handlers, so all of them must stay equal.
-                decimal stampTax = 0.001m;
+                // A fixed stamp tax of 1.000 is added once per sale, not per line. For example,
+                // items totalling 10.000 give a total of 11.000. The same constant is repeated in
+                // the totals, payment, change, balance and A4 handlers, so all of them must stay equal.
+                decimal stampTax = 1.000m;
                 decimal totalAmount = itemsTotal + stampTax;
                 // Tax is derived as TTC minus HT across all lines. The stamp tax is not part of
                 // it.
@@ -85,7 +85,7 @@ namespace BravoLia.UI
                     // TryParse leaves the deposit at 0, so the whole total becomes the balance
                     // due.
                     decimal.TryParse(TxtNormalSalePaidAmount?.Text?.Replace(',', '.').Replace("DT", "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out deposit);
-                    // A balance due is never negative. A deposit of 15 on a total of 10.001 gives
+                    // A balance due is never negative. A deposit of 15 on a total of 11.000 gives
                     // a balance of 0.
                     balanceDue = Math.Max(0m, totalAmount - deposit);
                     paid = deposit;
@@ -101,7 +101,7 @@ namespace BravoLia.UI
                     // to parse counts as 0 received, which gives no change.
                     decimal.TryParse(TxtNormalSaleCashReceived?.Text?.Replace(',', '.').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal cashReceived);
                     // Change is computed only when more than the total was received. For example,
-                    // 20 received on 10.001 gives 9.999.
+                    // 20 received on 11.000 gives 9.000.
                     if (cashReceived > totalAmount) change = cashReceived - totalAmount;
                 }
 
@@ -311,7 +311,7 @@ namespace BravoLia.UI
                     decimal debtBalance = _selectedNormalSaleCustomer?.DebtBalance ?? 0m;
                     // Before any deposit is typed, the projected debt adds the full document
                     // total. The paid-amount handler later replaces it with the remaining balance.
-                    decimal docTotal = _normalSaleItems.Sum(line => line.TotalTTC) + 0.001m;
+                    decimal docTotal = _normalSaleItems.Sum(line => line.TotalTTC) + 1.000m;
 
                     if (TxtNormalSaleCreditDebtBefore != null)
                         TxtNormalSaleCreditDebtBefore.Text = $"{debtBalance:N3} DT";
@@ -339,7 +339,7 @@ namespace BravoLia.UI
             {
                 // This uses the same total, including stamp tax, as the confirm handler, so the
                 // change shown matches what will be saved.
-                decimal total = _normalSaleItems.Sum(line => line.TotalTTC) + 0.001m;
+                decimal total = _normalSaleItems.Sum(line => line.TotalTTC) + 1.000m;
                 decimal.TryParse(TxtNormalSaleCashReceived?.Text?.Replace(',', '.').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal received);
                 decimal change = Math.Max(0m, received - total);
                 if (TxtNormalSaleCashChange != null)
@@ -352,9 +352,9 @@ namespace BravoLia.UI
         {
             try
             {
-                decimal total = _normalSaleItems.Sum(line => line.TotalTTC) + (0.001m);
+                decimal total = _normalSaleItems.Sum(line => line.TotalTTC) + (1.000m);
                 decimal.TryParse(TxtNormalSalePaidAmount?.Text?.Replace(',', '.').Replace("DT", "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal paid);
-                // For example, a total of 10.001 and a typed "4 DT" give a balance of 6.001.
+                // For example, a total of 11.000 and a typed "4 DT" give a balance of 7.000.
                 // Overpayment shows 0.
                 decimal balance = Math.Max(0m, total - paid);
                 if (TxtNormalSaleBalanceDue != null)
@@ -398,7 +398,7 @@ namespace BravoLia.UI
                 // This uses the same tax and stamp tax derivation as the confirm handler, so the
                 // preview totals agree with the saved sale.
                 decimal taxTotal = _normalSaleItems.Sum(l => l.TotalTTC) - subTotal;
-                decimal stampTax = 0.001m;
+                decimal stampTax = 1.000m;
                 decimal grandTotal = _normalSaleItems.Sum(l => l.TotalTTC) + stampTax;
 
                 var unified = new UnifiedDocument

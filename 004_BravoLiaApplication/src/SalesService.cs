@@ -123,13 +123,13 @@ namespace BravoLia.Application
                     }
                 }
 
-                decimal lineTax = Math.Max(0m, grossLine - item.DiscountAmount) * (item.TaxRate / 100m);
+                decimal lineTax = Math.Max(0m, grossLine - item.DiscountAmount) * item.TaxRate / (100m + item.TaxRate);
                 calculatedSubTotal += grossLine;
                 calculatedDiscountTotal += item.DiscountAmount;
                 calculatedTaxTotal += lineTax;
             }
 
-            decimal calculatedTotalAmount = Math.Max(0m, calculatedSubTotal - calculatedDiscountTotal + calculatedTaxTotal);
+            decimal calculatedTotalAmount = Math.Max(0m, calculatedSubTotal - calculatedDiscountTotal);
             
             // Sum payments and compute change
             decimal totalPaid = request.Payments.Sum(p => p.Amount);
@@ -189,7 +189,7 @@ namespace BravoLia.Application
                 {
                     var saleItemId = Guid.NewGuid();
                     decimal lineNet = (cartItem.Quantity * cartItem.UnitPrice) - cartItem.DiscountAmount;
-                    decimal lineTax = lineNet * (cartItem.TaxRate / 100m);
+                    decimal lineTax = lineNet * cartItem.TaxRate / (100m + cartItem.TaxRate);
 
                     // Fetch unit cost (PMP) for historical margin rendering
                     string costSql = "SELECT pmp_cost FROM stocks WHERE store_id = @sId AND product_id = @pId;";

@@ -49,7 +49,7 @@ public class CashJobTests
             {
                 TenantId = TenantId, StoreId = StoreId, TerminalId = TerminalId, SessionId = session.Id, UserId = CashierId, UserName = "Caissier",
                 UserRole = "ADMIN", CustomerName = "Client Passager",
-                Items = { new CartItem { Product = p, Quantity = 1m, UnitPrice = 10m, OriginalUnitPrice = 10m, TaxRate = 0m } },
+                Items = { new CartItem { Product = p, Quantity = 1m, UnitPrice = 10m, OriginalUnitPrice = 10m, TaxRate = 19m } },   // 10.000 VAT included
                 Payments = { new SalePayment { Method = "CASH", Amount = 10m } },
                 SubTotal = 10m, TotalAmount = 10m, PaidAmount = given, ChangeAmount = given - 10m
             }, "ADMIN", true);

@@ -68,6 +68,11 @@ public class FleetJobTests
         fleet.SaveVehicleCheck(new FleetVehicleCheck { TenantId = TenantId, VehicleId = v.Id, VehicleRegistration = v.RegistrationNumber, DriverId = d.Id, DriverName = d.FullName, OdometerReading = 10800m, TiresOk = false, Passed = false });
 
         Assert.Equal("POL-77", Assert.Single(fleet.GetDocuments(TenantId, v.Id)).DocumentNumber);
+        // MainWindow.xaml.Fleet BtnSaveScannedDoc_Click: analysed, stored under the session's tenant, then listed.
+        var scanned = fleet.AnalyzeAndDetectDocument("assurance_star.pdf", "Attestation assurance", 420m);
+        scanned.TenantId = TenantId;
+        new FleetRepository(t.Db).InsertDocument(scanned);
+        Assert.Contains(fleet.GetDocuments(TenantId), doc => doc.Id == scanned.Id && doc.DocumentType == "Assurance");
         var expenses = fleet.GetExpenses(TenantId, v.Id);
         Assert.Equal(new[] { "Carburant", "Lavage", "Maintenance", "Péage" }, expenses.Select(e => e.Category).OrderBy(c => c));
         Assert.Equal(100m, expenses.Single(e => e.Category == "Carburant").Amount);

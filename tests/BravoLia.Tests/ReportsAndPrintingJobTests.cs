@@ -24,7 +24,7 @@ public class ReportsAndPrintingJobTests
     {
         var p = new ProductRepository(db).GetProductsWithStock(StoreId).Single(x => x.Sku == sku);
         var line = new CartItem { Product = p, Quantity = qty, UnitPrice = p.SellingPrice, OriginalUnitPrice = p.SellingPrice, TaxRate = p.TaxRate };
-        decimal total = qty * p.SellingPrice * (1 + p.TaxRate / 100m);
+        decimal total = qty * p.SellingPrice;   // the till charges the VAT-included price
         return Sales(db).ProcessCheckout(new CheckoutRequest
         {
             TenantId = TenantId, StoreId = StoreId, TerminalId = TerminalId, UserId = CashierId, UserName = "Caissier", UserRole = "CASHIER",

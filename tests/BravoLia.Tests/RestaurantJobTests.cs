@@ -86,6 +86,16 @@ public class RestaurantJobTests
         svc.UpdateKitchenItemStatus(grill.Id, "SERVI");
         Assert.Empty(svc.GetKitchenOrders("GRILL"));
         Assert.NotNull(svc.GetActiveOrderByTable(t2.Id).Items.Single(i => i.Id == grill.Id).ServedAt);
+
+        // "Encaisser" on T2 (BtnRestoCheckout_Click), then the till's sale is stored (ProcessPayment): order closed, table freed.
+        var paying = svc.GetActiveOrderByTable(t2.Id);
+        paying.Status = "CLÔTURÉ";
+        svc.SaveRestaurantOrder(paying);
+        svc.UpdateTableStatus(paying.TableId, "LIBRE");
+        var freed = svc.GetTableById(t2.Id);
+        Assert.Equal("LIBRE", freed.Status);
+        Assert.Equal(0m, freed.CurrentTotal);
+        Assert.Null(svc.GetActiveOrderByTable(t2.Id));
     }
 
     [Fact]

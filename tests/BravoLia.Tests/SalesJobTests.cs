@@ -37,7 +37,7 @@ public class SalesJobTests
     // MainWindow.12 ProcessPayment("CASH")
     static CheckoutRequest Checkout(Guid sessionId, params CartItem[] items)
     {
-        decimal total = items.Sum(i => i.Quantity * i.UnitPrice);
+        decimal total = items.Sum(i => i.TotalLine);
         decimal given = Math.Ceiling(total + 5m);
         return new CheckoutRequest
         {
@@ -59,13 +59,21 @@ public class SalesJobTests
         decimal cocaBefore = Stock(db, coca.Id), eauBefore = Stock(db, eau.Id);
         var sessionId = OpenSession(db);
 
-        var sale = Sales(db).ProcessCheckout(Checkout(sessionId, Line(coca, 2), Line(eau, 1)), "CASHIER", false);
+        var discounted = Line(coca, 2);
+        discounted.DiscountAmount = 0.200m;   // 4.5 %, within the cashier's limit
+        var request = Checkout(sessionId, discounted, Line(eau, 1));   // 19 % and 7 %, prices VAT included
+
+        var sale = Sales(db).ProcessCheckout(request, "CASHIER", false);
 
         Assert.Matches(@"^VTE-\d{4}-000001$", sale.DocumentNumber);
         var stored = new SalesRepository(db).GetSaleDetail(sale.Id);
         Assert.Equal(sale.DocumentNumber, stored.DocumentNumber);
         Assert.Equal("COMPLETED", stored.Status);
         Assert.Equal(2, stored.Items.Count);
+        Assert.Equal(request.TotalAmount, stored.TotalAmount);   // what the till charged: 4.200 + 0.900
+        Assert.Equal(stored.TotalAmount, stored.PaidAmount);
+        Assert.Equal(4.200m, stored.Items.Single(i => i.ProductId == coca.Id).TotalLine);
+        Assert.Equal(4.200m * 19m / 119m + 0.900m * 7m / 107m, stored.TaxTotal, 3);
         Assert.Equal("CASH", Assert.Single(stored.Payments).Method);
         Assert.Equal(cocaBefore - 2, Stock(db, coca.Id));
         Assert.Equal(eauBefore - 1, Stock(db, eau.Id));
@@ -144,7 +152,7 @@ public class SalesJobTests
         // MainWindow_NormalSaleHandlers BtnNormalSaleConfirm_Click, cash, 2 sandwiches.
         decimal ht = Math.Round(sandwich.SellingPrice / (1m + sandwich.TaxRate / 100m), 3);
         decimal totalHt = Math.Round(2 * ht, 3), totalTtc = Math.Round(totalHt * (1m + sandwich.TaxRate / 100m), 3);
-        decimal total = totalTtc + 0.001m;
+        decimal total = totalTtc + 1.000m;   // one stamp, as UpdateNormalSaleTotals shows it
         var saleId = Guid.NewGuid();
         var sale = new Sale
         {
