@@ -165,29 +165,65 @@ public partial class MainWindow
         catch { }
     }
 
+    /// <summary>
+    /// Stores the order the form describes through OrderService.SaveOrder: customer, type (the
+    /// Tag of CmbOrderFormType), the lines of _orderFormItems, the delivery fee and the totals as
+    /// RecalculateOrderFormTotals computes them, and the paid amount if one is typed. An empty
+    /// order number lets the repository number it. Returns null when the form has no line.
+    /// </summary>
+    private Order? SaveOrderFromForm(string status)
+    {
+        if (_orderFormItems.Count == 0)
+        {
+            MessageBox.Show("Veuillez ajouter au moins un article à la commande.", "Commande Vide", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return null;
+        }
+
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        decimal.TryParse(TxtOrderDeliveryFee?.Text?.Trim(), System.Globalization.NumberStyles.Any, inv, out decimal deliveryFee);
+        decimal.TryParse(TxtOrderFormPaidAmount?.Text?.Trim(), System.Globalization.NumberStyles.Any, inv, out decimal paid);
+        deliveryFee = Math.Max(0m, deliveryFee);
+        paid = Math.Max(0m, paid);
+        var items = _orderFormItems.Select(i => new OrderItem
+        {
+            ProductId = i.ProductId, Sku = i.Sku, ProductName = i.Name, Quantity = i.Quantity, UnitPrice = i.UnitPrice,
+            DiscountAmount = i.DiscountAmount, TaxRate = i.TaxRate, TotalLine = i.TotalPrice,
+            TaxAmount = Math.Round(Math.Max(0, (i.Quantity * i.UnitPrice) - i.DiscountAmount) * (i.TaxRate / 100m), 3)
+        }).ToList();
+        decimal total = items.Sum(i => i.TotalLine) + deliveryFee;
+        // A customer entry that is not a Customer object, or an empty selection, falls back to
+        // a walk-in customer name.
+        var cust = CmbOrderFormCustomer?.SelectedItem as Customer;
+
+        var order = new Order
+        {
+            TenantId = _tenantId, StoreId = _storeId, TerminalId = _terminalId,
+            OrderNumber = TxtOrderFormNumber?.Text?.Trim() ?? "",
+            OrderType = (CmbOrderFormType?.SelectedItem as ComboBoxItem)?.Tag as string ?? "COMMANDE_CLIENT",
+            CustomerId = cust?.Id, CustomerName = cust?.Name ?? "Client Passager",
+            CustomerPhone = cust?.Phone ?? TxtOrderCustomerPhone?.Text ?? "", CustomerEmail = cust?.Email ?? TxtOrderCustomerEmail?.Text ?? "",
+            CustomerAddress = cust?.Address ?? "", CustomerTaxNumber = cust?.TaxId ?? "",
+            SubTotal = items.Sum(i => i.Quantity * i.UnitPrice), DiscountTotal = items.Sum(i => i.DiscountAmount),
+            TaxAmount = items.Sum(i => i.TaxAmount), DeliveryFee = deliveryFee, TotalAmount = total, PaidAmount = paid,
+            PaymentStatus = paid >= total ? "PAYE" : (paid > 0 ? "PARTIELLEMENT_PAYE" : "NON_PAYE"),
+            Status = status, UserId = OrderUserId, UserName = GetCurrentUserName(), Items = items
+        };
+        _orderService.SaveOrder(order);
+        return order;
+    }
+
+    private Guid OrderUserId => _currentUser?.Id ?? _cashierId;
+
     private void BtnSaveConfirmedOrder_Click(object sender, RoutedEventArgs e)
     {
         try
         {
-            if (_orderFormItems.Count == 0)
-            {
-                MessageBox.Show("Veuillez ajouter au moins un article à la commande.", "Commande Vide", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            // A customer entry that is not a Customer object, or an empty selection, falls back to
-            // a walk-in customer name.
-            var selectedCust = CmbOrderFormCustomer?.SelectedItem as Customer;
-            string custName = selectedCust?.Name ?? "Client Passager";
-            // A TextBox's Text is not null while the control exists. The generated
-            // CMD-yyyyMMdd-HHmm number is therefore used only when the control itself is absent.
-            string orderNum = TxtOrderFormNumber?.Text ?? $"CMD-{DateTime.Now:yyyyMMdd-HHmm}";
-            // This total leaves out the delivery fee, unlike the TTC figure shown on the form.
-            decimal total = _orderFormItems.Sum(i => i.TotalPrice);
+            var order = SaveOrderFromForm("CONFIRMÉE");
+            if (order == null) return;
 
             if (ModalOrderForm != null) ModalOrderForm.Visibility = Visibility.Collapsed;
 
-            MessageBox.Show($"Commande client {orderNum} enregistrée avec succès pour {custName} !\nTotal : {total:N3} DT.", "Commande Enregistrée", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show($"Commande client {order.OrderNumber} enregistrée avec succès pour {order.CustomerName} !\nTotal : {order.TotalAmount:N3} DT.", "Commande Enregistrée", MessageBoxButton.OK, MessageBoxImage.Information);
             LoadOrders();
         }
         catch (Exception ex)
@@ -200,15 +236,12 @@ public partial class MainWindow
     {
         try
         {
-            if (_orderFormItems.Count == 0)
-            {
-                MessageBox.Show("Veuillez ajouter au moins un article à la commande.", "Commande Vide", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
+            var order = SaveOrderFromForm("CONFIRMÉE");
+            if (order == null) return;
 
             var selectedCust = CmbOrderFormCustomer?.SelectedItem as Customer;
-            string custName = selectedCust?.Name ?? "Client Passager";
-            string docNum = TxtOrderFormNumber?.Text ?? $"CMD-{DateTime.Now:yyyyMMdd-HHmm}";
+            string custName = order.CustomerName;
+            string docNum = order.OrderNumber;
 
             // LineIndex is 1-based: the first item in the form list becomes line 1.
             var docLines = _orderFormItems.Select((it, idx) => new DocumentLineItem
@@ -224,8 +257,8 @@ public partial class MainWindow
                 TotalTTC = it.TotalPrice
             }).ToList();
 
-            // As in the confirm path, the document total is the sum of the line totals only, with
-            // no delivery fee.
+            // The printed total is the sum of the line totals only; the stored order adds the
+            // delivery fee to it.
             decimal total = _orderFormItems.Sum(i => i.TotalPrice);
 
             var unifiedDoc = new UnifiedDocument
@@ -273,6 +306,62 @@ public partial class MainWindow
         LoadOrders();
     }
 
+    /// <summary>
+    /// Opens an empty order form: no line, customers as Customer objects and products as
+    /// ProductLookupItem, the two shapes the form's handlers read.
+    /// </summary>
+    private void BtnNewOrder_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            _orderFormItems.Clear();
+            if (GridOrderFormItems != null)
+            {
+                GridOrderFormItems.ItemsSource = null;
+                GridOrderFormItems.ItemsSource = _orderFormItems;
+            }
+            foreach (var tb in new[] { TxtOrderFormNumber, TxtOrderCustomerPhone, TxtOrderCustomerEmail, TxtOrderFormQty, TxtOrderFormUnitPrice, TxtOrderFormDiscount, TxtOrderDeliveryFee, TxtOrderFormPaidAmount })
+                if (tb != null) tb.Text = "";
+            if (CmbOrderFormCustomer != null) CmbOrderFormCustomer.ItemsSource = _customerService.GetCustomers().ToList();
+            if (CmbOrderFormProduct != null) CmbOrderFormProduct.ItemsSource = _productRepo.GetProductsWithStock(_storeId).Select(p => new ProductLookupItem(p)).ToList();
+            RecalculateOrderFormTotals();
+            if (ModalOrderForm != null) ModalOrderForm.Visibility = Visibility.Visible;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Erreur : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// The order a button acts on: a grid row button's own Order, otherwise the order whose row
+    /// opened the modal.
+    /// </summary>
+    private static Guid? OrderIdOf(object sender, Guid? modalOrderId) =>
+        (sender as FrameworkElement)?.DataContext is Order o ? o.Id : modalOrderId;
+
+    /// <summary>
+    /// Runs one OrderService job on a stored order and shows what it did, or its refusal, then
+    /// reloads the list. An id no stored order has (a sample row) is refused as not found.
+    /// </summary>
+    private bool RunOrderJob(Guid? orderId, string title, Func<Guid, string> job)
+    {
+        bool done = false;
+        try
+        {
+            if (orderId == null || _orderService.GetOrderDetail(orderId.Value) == null)
+                throw new InvalidOperationException("Commande introuvable");
+            MessageBox.Show(job(orderId.Value), title, MessageBoxButton.OK, MessageBoxImage.Information);
+            done = true;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Erreur : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        LoadOrders();
+        return done;
+    }
+
     private void TxtSearchOrders_TextChanged(object sender, TextChangedEventArgs e)
     {
         ApplyOrdersFilter();
@@ -292,17 +381,26 @@ public partial class MainWindow
     {
         try
         {
+            _selectedDetailOrderId = OrderIdOf(sender, _selectedDetailOrderId);
             var modalDetail = FindName("ModalOrderDetail") as FrameworkElement;
             if (modalDetail != null) modalDetail.Visibility = Visibility.Visible;
         }
         catch { }
     }
 
-    private void BtnAdvanceOrderStatus_Click(object sender, RoutedEventArgs e) { }
+    private void BtnAdvanceOrderStatus_Click(object sender, RoutedEventArgs e) =>
+        RunOrderJob(OrderIdOf(sender, null), "Statut Commande", id => "Commande passée au statut " + _orderService.AdvanceOrderStatus(id, OrderUserId, GetCurrentUserName()) + ".");
+
+    /// <summary>The order the payment modal pays, set by the row (or detail) button that opened it.</summary>
+    private Guid? _orderPaymentModalOrderId;
+
     private void BtnOpenOrderPayment_Click(object sender, RoutedEventArgs e)
     {
         try
         {
+            _orderPaymentModalOrderId = OrderIdOf(sender, _selectedDetailOrderId);
+            if (TxtOrderPayModalAmount != null) TxtOrderPayModalAmount.Text = "";
+            if (TxtOrderModalCashReceived != null) TxtOrderModalCashReceived.Text = "";
             var modalPay = FindName("ModalOrderPayment") as FrameworkElement;
             if (modalPay != null) modalPay.Visibility = Visibility.Visible;
         }
@@ -311,17 +409,19 @@ public partial class MainWindow
 
     private void BtnCreateInvoiceFromGrid_Click(object sender, RoutedEventArgs e) 
     {
-        MessageBox.Show("Facture générée depuis la commande.", "Facture", MessageBoxButton.OK, MessageBoxImage.Information);
+        RunOrderJob(OrderIdOf(sender, _selectedDetailOrderId), "Facture", id => $"Facture {_orderService.CreateInvoiceFromOrder(id, OrderUserId).DocumentNumber} générée depuis la commande.");
     }
 
     private void BtnCreateBLFromGrid_Click(object sender, RoutedEventArgs e) 
     {
-        MessageBox.Show("Bon de livraison cré.", "BL", MessageBoxButton.OK, MessageBoxImage.Information);
+        RunOrderJob(OrderIdOf(sender, _selectedDetailOrderId), "BL", id => $"Bon de livraison {_orderService.CreateDeliveryNoteFromOrder(id, OrderUserId).DocumentNumber} créé.");
     }
     private void BtnOpenCancelOrderModal_Click(object sender, RoutedEventArgs e)
     {
         try
         {
+            _cancellingOrderId = OrderIdOf(sender, null);
+            if (TxtCancelOrderReason != null) TxtCancelOrderReason.Text = "";
             var modalCancel = FindName("ModalCancelOrder") as FrameworkElement;
             if (modalCancel != null) modalCancel.Visibility = Visibility.Visible;
         }
@@ -342,7 +442,8 @@ public partial class MainWindow
         catch { }
     }
 
-    private void BtnConfirmFromDetail_Click(object sender, RoutedEventArgs e) { }
+    private void BtnConfirmFromDetail_Click(object sender, RoutedEventArgs e) =>
+        RunOrderJob(_selectedDetailOrderId, "Commande", id => { _orderService.ConfirmOrder(id, OrderUserId, GetCurrentUserName()); return "Commande confirmée."; });
     private void BtnCancelFromDetail_Click(object sender, RoutedEventArgs e)
     {
         // Cancelling from the detail panel only closes the panel.
@@ -350,9 +451,12 @@ public partial class MainWindow
     }
     private void BtnCreateInvoiceFromDetail_Click(object sender, RoutedEventArgs e) { BtnCreateInvoiceFromGrid_Click(sender, e); }
     private void BtnCreateBLFromDetail_Click(object sender, RoutedEventArgs e) { BtnCreateBLFromGrid_Click(sender, e); }
-    private void BtnDeliverFromDetail_Click(object sender, RoutedEventArgs e) { }
-    private void BtnDuplicateFromDetail_Click(object sender, RoutedEventArgs e) { }
-    private void BtnMarkReadyFromDetail_Click(object sender, RoutedEventArgs e) { }
+    private void BtnDeliverFromDetail_Click(object sender, RoutedEventArgs e) =>
+        RunOrderJob(_selectedDetailOrderId, "Commande", id => { _orderService.MarkDelivered(id, OrderUserId, GetCurrentUserName()); return "Commande livrée."; });
+    private void BtnDuplicateFromDetail_Click(object sender, RoutedEventArgs e) =>
+        RunOrderJob(_selectedDetailOrderId, "Commande", id => $"Commande dupliquée en brouillon : {_orderService.DuplicateOrder(id).OrderNumber}.");
+    private void BtnMarkReadyFromDetail_Click(object sender, RoutedEventArgs e) =>
+        RunOrderJob(_selectedDetailOrderId, "Commande", id => { _orderService.MarkOrderReady(id, OrderUserId, GetCurrentUserName()); return "Commande prête."; });
     private void BtnPayFromDetail_Click(object sender, RoutedEventArgs e) { BtnOpenOrderPayment_Click(sender, e); }
     private void BtnPrintOrderA4FromDetail_Click(object sender, RoutedEventArgs e)
     {
@@ -362,7 +466,8 @@ public partial class MainWindow
     {
         MessageBox.Show("Ticket commande imprimé.", "Impression", MessageBoxButton.OK, MessageBoxImage.Information);
     }
-    private void BtnStartPrepFromDetail_Click(object sender, RoutedEventArgs e) { }
+    private void BtnStartPrepFromDetail_Click(object sender, RoutedEventArgs e) =>
+        RunOrderJob(_selectedDetailOrderId, "Commande", id => { _orderService.StartPreparation(id, OrderUserId, GetCurrentUserName()); return "Commande mise en préparation."; });
 
     #endregion
 
@@ -379,7 +484,18 @@ public partial class MainWindow
 
     private void BtnSaveDraftOrder_Click(object sender, RoutedEventArgs e)
     {
-        BtnCloseOrderFormModal_Click(sender, e);
+        try
+        {
+            var order = SaveOrderFromForm("BROUILLON");
+            if (order == null) return;
+            BtnCloseOrderFormModal_Click(sender, e);
+            MessageBox.Show($"Brouillon de commande {order.OrderNumber} enregistré.", "Brouillon", MessageBoxButton.OK, MessageBoxImage.Information);
+            LoadOrders();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Erreur : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     #endregion
@@ -399,12 +515,38 @@ public partial class MainWindow
     private void CmbOrderPayModalMethod_SelectionChanged(object sender, SelectionChangedEventArgs e) { }
     private void TxtOrderPayModalAmount_TextChanged(object sender, TextChangedEventArgs e) { }
     private void TxtOrderModalCashReceived_TextChanged(object sender, TextChangedEventArgs e) { }
-    private void BtnOrderPayModalPayAll_Click(object sender, RoutedEventArgs e) { }
+    private void BtnOrderPayModalPayAll_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var order = _orderPaymentModalOrderId.HasValue ? _orderService.GetOrderDetail(_orderPaymentModalOrderId.Value) : null;
+            if (order == null) throw new InvalidOperationException("Commande introuvable");
+            if (TxtOrderPayModalAmount != null) TxtOrderPayModalAmount.Text = order.RemainingAmount.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Erreur : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
 
     private void BtnConfirmOrderPayment_Click(object sender, RoutedEventArgs e)
     {
-        MessageBox.Show("Paiement commande enregistré.", "Paiement", MessageBoxButton.OK, MessageBoxImage.Information);
-        BtnCloseOrderPaymentModal_Click(sender, e);
+        if (!decimal.TryParse(TxtOrderPayModalAmount?.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal amount) || amount <= 0)
+        {
+            MessageBox.Show("Veuillez saisir un montant de paiement valide.", "Montant Requis", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        string method = (CmbOrderPayModalMethod?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "ESPÈCES";
+        // ProcessOrderPayment completes and invoices the order once its payments reach the total.
+        if (RunOrderJob(_orderPaymentModalOrderId, "Paiement", id =>
+            {
+                _orderService.ProcessOrderPayment(id, amount, method, null, OrderUserId, GetCurrentUserName());
+                var o = _orderService.GetOrderDetail(id)!;
+                return o.PaymentStatus == "PAYE"
+                    ? $"Commande {o.OrderNumber} soldée ({o.Status}). Facture : {o.LinkedInvoiceNumber}."
+                    : $"Paiement de {amount:N3} DT enregistré. Reste à payer : {o.RemainingAmount:N3} DT.";
+            }))
+            BtnCloseOrderPaymentModal_Click(sender, e);
     }
 
     #endregion
@@ -423,8 +565,14 @@ public partial class MainWindow
 
     private void BtnConfirmCancelOrder_Click(object sender, RoutedEventArgs e)
     {
-        MessageBox.Show("Commande annulée.", "Annulé", MessageBoxButton.OK, MessageBoxImage.Information);
-        BtnCloseCancelOrderModal_Click(sender, e);
+        string reason = TxtCancelOrderReason?.Text?.Trim() ?? "";
+        if (reason.Length == 0)
+        {
+            MessageBox.Show("Veuillez saisir le motif d'annulation.", "Motif Requis", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        if (RunOrderJob(_cancellingOrderId, "Annulé", id => { _orderService.CancelOrder(id, reason, OrderUserId, GetCurrentUserName()); return "Commande annulée."; }))
+            BtnCloseCancelOrderModal_Click(sender, e);
     }
 
     #endregion

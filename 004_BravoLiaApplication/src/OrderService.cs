@@ -120,8 +120,9 @@ namespace BravoLia.Application
             var order = _repo.GetOrderDetail(orderId);
             // Completion is judged on cumulative PaidAmount read back after the payment is stored,
             // so several partial payments trigger it once their sum reaches TotalAmount;
-            // overpayment also qualifies.
-            if (order != null && order.PaidAmount >= order.TotalAmount)
+            // overpayment also qualifies. A cancelled order keeps its status and gets no invoice:
+            // a late payment is only recorded.
+            if (order != null && order.PaidAmount >= order.TotalAmount && order.Status != "ANNULÉE")
             {
                 // Generate an Invoice document automatically if not exists
                 if (order.LinkedInvoiceId == null)
@@ -138,9 +139,8 @@ namespace BravoLia.Application
                     catch { /* Ignore to keep payment safe */ }
                 }
 
-                // Already closed or cancelled orders keep their status, so a late payment on a
-                // cancelled order does not reopen or complete it.
-                if (order.Status != "TERMINÉE" && order.Status != "ANNULÉE")
+                // An already closed order keeps its status.
+                if (order.Status != "TERMINÉE")
                 {
                     _repo.UpdateOrderStatus(orderId, "TERMINÉE", "Paiement intégral reçu — Vente réalisée et Facture générée", cashierId, cashierName);
                 }
@@ -215,6 +215,7 @@ namespace BravoLia.Application
         public Invoice CreateInvoiceFromOrder(Guid orderId, Guid userId)
         {
             var order = _repo.GetOrderDetail(orderId) ?? throw new InvalidOperationException("Commande introuvable");
+            if (order.LinkedInvoiceId != null) throw new InvalidOperationException("Commande déjà facturée : " + order.LinkedInvoiceNumber);
             
             var invoice = new Invoice
             {
