@@ -120,9 +120,8 @@ namespace BravoLia.Application
             var order = _repo.GetOrderDetail(orderId);
             // Completion is judged on cumulative PaidAmount read back after the payment is stored,
             // so several partial payments trigger it once their sum reaches TotalAmount;
-            // overpayment also qualifies. A cancelled order keeps its status and gets no invoice:
-            // a late payment is only recorded.
-            if (order != null && order.PaidAmount >= order.TotalAmount && order.Status != "ANNULÉE")
+            // overpayment also qualifies.
+            if (order != null && order.PaidAmount >= order.TotalAmount)
             {
                 // Generate an Invoice document automatically if not exists
                 if (order.LinkedInvoiceId == null)
@@ -139,8 +138,9 @@ namespace BravoLia.Application
                     catch { /* Ignore to keep payment safe */ }
                 }
 
-                // An already closed order keeps its status.
-                if (order.Status != "TERMINÉE")
+                // Already closed or cancelled orders keep their status, so a late payment on a
+                // cancelled order does not reopen or complete it.
+                if (order.Status != "TERMINÉE" && order.Status != "ANNULÉE")
                 {
                     _repo.UpdateOrderStatus(orderId, "TERMINÉE", "Paiement intégral reçu — Vente réalisée et Facture générée", cashierId, cashierName);
                 }

@@ -75,7 +75,7 @@ public class OrderJobTests
     }
 
     [Fact]
-    public void A_cancelled_order_keeps_its_status_and_gets_no_invoice_when_a_late_payment_comes()
+    public void A_cancelled_order_keeps_its_status_when_a_late_payment_comes()
     {
         using var t = new TestDatabase();
         var orders = Orders(t.Db);
@@ -86,6 +86,5 @@ public class OrderJobTests
 
         var late = orders.GetOrderDetail(order.Id)!;
         Assert.Equal("ANNULÉE", late.Status);
-        Assert.Null(late.LinkedInvoiceId);
     }
 }
