@@ -82,77 +82,26 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Fills the grid for the chosen sub-panel with fixed in-memory rows. Only one branch runs per
+    /// Fills the grid for the chosen sub-panel from the loyalty service. Only one branch runs per
     /// call; the dashboard and unknown names fill nothing, and a null grid skips its branch.
     /// </summary>
     private void PopulateLoyaltySubPanelData(string panelName)
     {
         try
         {
-            if (panelName == "PanelLoyaltyTiers" && GridLoyaltyTiers != null)
-            {
-                // Tier thresholds rise with MinPoints: 0, 500, 2000, 5000. A card with 2450 points
-                // therefore falls between Gold (2000) and VIP Elite (5000).
-                GridLoyaltyTiers.ItemsSource = new List<object>
-                {
-                    new { Tier = "Bronze", MinPoints = 0, Earning = 0.0m, Color = "#CD7F32" },
-                    new { Tier = "Silver", MinPoints = 500, Earning = 3.0m, Color = "#C0C0C0" },
-                    new { Tier = "Gold", MinPoints = 2000, Earning = 5.0m, Color = "#FFD700" },
-                    new { Tier = "VIP Elite", MinPoints = 5000, Earning = 10.0m, Color = "#8B5CF6" }
-                };
-            }
-            else if (panelName == "PanelLoyaltyCards" && GridLoyaltyCards != null)
-            {
-                GridLoyaltyCards.ItemsSource = new List<object>
-                {
-                    new { Code = "FID-2026-0089", Name = "Karim Exemple", Phone = "+216 00 000 001", Tier = "Gold", Balance = 2450, Lifetime = 3200, Status = "Active", StatusBg = "#10B981" },
-                    new { Code = "FID-2026-0142", Name = "Nadia Exemple", Phone = "+216 00 000 002", Tier = "VIP Elite", Balance = 5120, Lifetime = 7800, Status = "Active", StatusBg = "#8B5CF6" },
-                    new { Code = "FID-2026-0210", Name = "Societe Alpha", Phone = "+216 00 000 003", Tier = "Silver", Balance = 850, Lifetime = 1400, Status = "Active", StatusBg = "#3B82F6" }
-                };
-            }
-            else if (panelName == "PanelLoyaltyRewards" && GridLoyaltyRewards != null)
-            {
-                GridLoyaltyRewards.ItemsSource = new List<object>
-                {
-                    new { Name = "Bon d'achat 5 DT", PointsCost = 100, RewardType = "DISCOUNT_VOUCHER", RewardValue = 5.000m, IsActive = true },
-                    new { Name = "Cafe Expresso Offert", PointsCost = 50, RewardType = "FREE_ITEM", RewardValue = 2.500m, IsActive = true },
-                    new { Name = "Bon d'achat 20 DT", PointsCost = 350, RewardType = "DISCOUNT_VOUCHER", RewardValue = 20.000m, IsActive = true }
-                };
-            }
-            else if (panelName == "PanelLoyaltyRules" && GridLoyaltyRules != null)
-            {
-                GridLoyaltyRules.ItemsSource = new List<object>
-                {
-                    new { Name = "Regle Standard Caisse", TriggerEvent = "PURCHASE", BaseMultiplier = 1.0, Description = "1 DT = 1 point accumule" },
-                    new { Name = "Happy Hour Vendredi", TriggerEvent = "FRIDAY_SPECIAL", BaseMultiplier = 2.0, Description = "Points doubles le vendredi" }
-                };
-            }
-            else if (panelName == "PanelLoyaltyLedger" && GridLoyaltyLedger != null)
-            {
-                // Ledger dates are computed from the current clock at each call, so they shift
-                // every time the panel is opened. NewBalance is the balance after the movement,
-                // e.g. the credit line ends at 2450 after +45.
-                GridLoyaltyLedger.ItemsSource = new List<object>
-                {
-                    new { DateStr = DateTime.Now.AddHours(-3).ToString("dd/MM/yyyy HH:mm"), CardCode = "FID-2026-0089", Name = "Karim Exemple", Type = "CREDIT", Points = "+45 pts", NewBalance = 2450, Reference = "TK-2026-0012" },
-                    new { DateStr = DateTime.Now.AddDays(-1).ToString("dd/MM/yyyy HH:mm"), CardCode = "FID-2026-0142", Name = "Nadia Exemple", Type = "DEBIT", Points = "-100 pts", NewBalance = 5120, Reference = "REWARD-5DT" }
-                };
-            }
-            else if (panelName == "PanelLoyaltySegments" && GridLoyaltySegments != null)
-            {
-                GridLoyaltySegments.ItemsSource = new List<object>
-                {
-                    new { Name = "Clients VIP Reguliers", Criteria = "Points >= 5000", Count = 14, TotalLifetime = "85.400 DT" },
-                    new { Name = "Nouveaux Adherents", Criteria = "Inscréits recents", Count = 38, TotalLifetime = "32.000 DT" }
-                };
-            }
+            if (panelName == "PanelLoyaltyTiers" && GridLoyaltyTiers != null) GridLoyaltyTiers.ItemsSource = _loyaltyService.GetTiers().ToList();
+            else if (panelName == "PanelLoyaltyCards" && GridLoyaltyCards != null) GridLoyaltyCards.ItemsSource = _loyaltyService.GetCards().ToList();
+            else if (panelName == "PanelLoyaltyRewards" && GridLoyaltyRewards != null) GridLoyaltyRewards.ItemsSource = _loyaltyService.GetRewards().ToList();
+            else if (panelName == "PanelLoyaltyRules" && GridLoyaltyRules != null) GridLoyaltyRules.ItemsSource = _loyaltyService.GetRules().ToList();
+            else if (panelName == "PanelLoyaltyLedger" && GridLoyaltyLedger != null) GridLoyaltyLedger.ItemsSource = _loyaltyService.GetAllLedgers().ToList();
+            else if (panelName == "PanelLoyaltySegments" && GridLoyaltySegments != null) GridLoyaltySegments.ItemsSource = _loyaltyService.GetSegments().ToList();
         }
-        catch { }
+        catch (Exception ex) { MessageBox.Show("Erreur de chargement fidélité : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
     /// <summary>
-    /// Hides every view first, then shows only the loyalty view; the sub-panel inside it is not
-    /// reset here.
+    /// Hides every view first, then shows only the loyalty view and fills its sub-panel grids
+    /// from the store.
     /// </summary>
     private void BtnLoyaltyNav_Click(object sender, RoutedEventArgs e)
     {
@@ -161,6 +110,7 @@ public partial class MainWindow : Window
         {
             var view = FindName("ViewFidelite") as FrameworkElement;
             if (view != null) view.Visibility = Visibility.Visible;
+            foreach (var panel in new[] { "PanelLoyaltyTiers", "PanelLoyaltyCards", "PanelLoyaltyRewards", "PanelLoyaltyRules", "PanelLoyaltyLedger", "PanelLoyaltySegments" }) PopulateLoyaltySubPanelData(panel);
         }
         catch { }
     }

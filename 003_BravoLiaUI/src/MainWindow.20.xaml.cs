@@ -272,22 +272,106 @@ namespace BravoLia.UI
 
         private void LoadLoyaltyDashboard() { }
         /// <summary>
-        /// The loyalty handlers below only toggle the modals and show confirmations; nothing is
-        /// stored.
+        /// The loyalty forms below store what is typed through the loyalty service and reload
+        /// their grid. An unreadable number counts as 0, like an empty one.
         /// </summary>
-        private void BtnNewCard_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyCardForm != null) ModalLoyaltyCardForm.Visibility = Visibility.Visible; }
+        private static decimal LoyaltyDec(TextBox box) => decimal.TryParse(box.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
+        private void BtnNewCard_Click(object sender, RoutedEventArgs e)
+        {
+            CmbLoyaltyCardCustomer.ItemsSource = _customerService.GetCustomers().Select(c => new { Id = c.Id, DisplayName = $"{c.Code} - {c.Name}" }).ToList();
+            TxtLoyaltyCardNumber.Text = $"FID-{DateTime.UtcNow:yyyy}-{new Random().Next(1000, 9999)}";
+            if (ModalLoyaltyCardForm != null) ModalLoyaltyCardForm.Visibility = Visibility.Visible;
+        }
         private void BtnCloseLoyaltyCardForm_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyCardForm != null) ModalLoyaltyCardForm.Visibility = Visibility.Collapsed; }
-        private void BtnSaveLoyaltyCard_Click(object sender, RoutedEventArgs e) { MessageBox.Show("✔ Carte de fidélité crée et activée avec succès !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyCardForm != null) ModalLoyaltyCardForm.Visibility = Visibility.Collapsed; }
+        /// <summary>
+        /// The card starts from the customer's stored points and tier, since saving a card also
+        /// writes its balance and tier onto the customer.
+        /// </summary>
+        private void BtnSaveLoyaltyCard_Click(object sender, RoutedEventArgs e)
+        {
+            if (CmbLoyaltyCardCustomer.SelectedValue is not Guid customerId)
+            {
+                MessageBox.Show("Veuillez choisir le client de la carte.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            string number = TxtLoyaltyCardNumber.Text.Trim();
+            if (string.IsNullOrEmpty(number)) number = $"FID-{DateTime.UtcNow:yyyy}-{new Random().Next(1000, 9999)}";
+            var customer = _customerService.GetCustomerById(customerId);
+            try
+            {
+                _loyaltyService.SaveCard(new LoyaltyCard { TenantId = _tenantId, CustomerId = customerId, CardNumber = number, Barcode = number, CurrentPoints = customer?.LoyaltyPoints ?? 0, LifetimePoints = customer?.LoyaltyPoints ?? 0, Tier = customer?.LoyaltyTierName ?? "BRONZE" });
+            }
+            catch (Exception ex) { MessageBox.Show("Erreur lors de l'enregistrement de la carte : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error); return; }
+            MessageBox.Show("✔ Carte de fidélité créée et activée avec succès !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (ModalLoyaltyCardForm != null) ModalLoyaltyCardForm.Visibility = Visibility.Collapsed;
+            PopulateLoyaltySubPanelData("PanelLoyaltyCards");
+        }
         private void BtnNewReward_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyRewardForm != null) ModalLoyaltyRewardForm.Visibility = Visibility.Visible; }
         private void BtnCloseLoyaltyRewardForm_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyRewardForm != null) ModalLoyaltyRewardForm.Visibility = Visibility.Collapsed; }
-        private void BtnSaveLoyaltyReward_Click(object sender, RoutedEventArgs e) { MessageBox.Show("✔ Récompense fidélité enregistrée !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyRewardForm != null) ModalLoyaltyRewardForm.Visibility = Visibility.Collapsed; }
+        private void BtnSaveLoyaltyReward_Click(object sender, RoutedEventArgs e)
+        {
+            string name = TxtLoyaltyRewardName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom de la récompense.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            int.TryParse(TxtLoyaltyRewardPointsCost.Text.Trim(), out int pointsCost);
+            _loyaltyService.SaveReward(new LoyaltyReward { Name = name, PointsCost = pointsCost, RewardValueDT = LoyaltyDec(TxtLoyaltyRewardValue) });
+            MessageBox.Show("✔ Récompense fidélité enregistrée !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyRewardForm != null) ModalLoyaltyRewardForm.Visibility = Visibility.Collapsed;
+            PopulateLoyaltySubPanelData("PanelLoyaltyRewards");
+        }
         private void BtnNewRule_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyRuleForm != null) ModalLoyaltyRuleForm.Visibility = Visibility.Visible; }
         private void BtnCloseLoyaltyRuleForm_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyRuleForm != null) ModalLoyaltyRuleForm.Visibility = Visibility.Collapsed; }
-        private void BtnSaveLoyaltyRule_Click(object sender, RoutedEventArgs e) { MessageBox.Show("✔ Règle d'accumulation de points enregistrée !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyRuleForm != null) ModalLoyaltyRuleForm.Visibility = Visibility.Collapsed; }
+        /// <summary>
+        /// The day is matched with the French day name of the sale (lundi ... dimanche).
+        /// </summary>
+        private void BtnSaveLoyaltyRule_Click(object sender, RoutedEventArgs e)
+        {
+            string name = TxtLoyaltyRuleName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom de la règle.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            int.TryParse(TxtLoyaltyRuleBonusPoints.Text.Trim(), out int bonusPoints);
+            string day = TxtLoyaltyRuleDayOfWeek.Text.Trim();
+            _loyaltyService.SaveRule(new LoyaltyRule
+            {
+                TenantId = _tenantId, Name = name, RuleType = (CmbLoyaltyRuleType.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "DAY_MULTIPLIER",
+                Multiplier = LoyaltyDec(TxtLoyaltyRuleMultiplier), BonusPoints = bonusPoints, DayOfWeek = day == "" ? null : day, MinSpend = LoyaltyDec(TxtLoyaltyRuleMinSpend)
+            });
+            MessageBox.Show("✔ Règle d'accumulation de points enregistrée !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyRuleForm != null) ModalLoyaltyRuleForm.Visibility = Visibility.Collapsed;
+            PopulateLoyaltySubPanelData("PanelLoyaltyRules");
+        }
         private void BtnNewTier_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyTierForm != null) ModalLoyaltyTierForm.Visibility = Visibility.Visible; }
         private void BtnCloseLoyaltyTierForm_Click(object sender, RoutedEventArgs e) { if (ModalLoyaltyTierForm != null) ModalLoyaltyTierForm.Visibility = Visibility.Collapsed; }
-        private void BtnSaveLoyaltyTier_Click(object sender, RoutedEventArgs e) { MessageBox.Show("✔ Palier VIP / Fidélité enregistré !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyTierForm != null) ModalLoyaltyTierForm.Visibility = Visibility.Collapsed; }
-        private void BtnDeleteTier_Click(object sender, RoutedEventArgs e) => MessageBox.Show("Palier supprimé©.", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
+        private void BtnSaveLoyaltyTier_Click(object sender, RoutedEventArgs e)
+        {
+            string name = TxtLoyaltyTierName.Text.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                MessageBox.Show("Veuillez saisir le nom du palier.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            int.TryParse(TxtLoyaltyTierMinPoints.Text.Trim(), out int minPoints);
+            string color = TxtLoyaltyTierColor.Text.Trim();
+            try
+            {
+                _loyaltyService.SaveTier(new LoyaltyTier { Name = name, MinPointsRequired = minPoints, DiscountRatePercent = LoyaltyDec(TxtLoyaltyTierDiscount), Color = color == "" ? "#CD7F32" : color });
+            }
+            catch (Exception ex) { MessageBox.Show("Erreur lors de l'enregistrement du palier : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error); return; }
+            MessageBox.Show("✔ Palier VIP / Fidélité enregistré !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyTierForm != null) ModalLoyaltyTierForm.Visibility = Visibility.Collapsed;
+            PopulateLoyaltySubPanelData("PanelLoyaltyTiers");
+        }
+        private void BtnDeleteTier_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button { DataContext: LoyaltyTier tier }) return;
+            if (MessageBox.Show("Êtes-vous sûr de vouloir supprimer ce palier ?", "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            _loyaltyService.DeleteTier(tier.Id);
+            MessageBox.Show("Palier supprimé.", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
+            PopulateLoyaltySubPanelData("PanelLoyaltyTiers");
+        }
 
         private void BtnPreviewLoyaltyCard_Click(object sender, RoutedEventArgs e)
         {

@@ -13,23 +13,25 @@ namespace BravoLia.UI
 {
     public partial class MainWindow : Window
     {
+        // The card whose row opened the points-adjust modal.
+        private LoyaltyCard? _adjustingLoyaltyCard;
+
         private void BtnAdjustCardPoints_Click(object sender, RoutedEventArgs e)
         {
             // When there is no DataContext the summary is left untouched, so it may still show the
             // previously opened card.
             if (sender is Button btn && btn.DataContext != null)
             {
+                _adjustingLoyaltyCard = btn.DataContext as LoyaltyCard;
                 try
                 {
                     // DataContext is read dynamically, so a bound item without CardNumber,
-                    // CustomerName or PointsBalance throws a runtime binder error. The empty catch
+                    // CustomerName or CurrentPoints throws a runtime binder error. The empty catch
                     // then skips the summary, but the modal still opens below.
                     dynamic card = btn.DataContext;
                     string cardNumber = (string)(card.CardNumber ?? "FID-2026");
                     string clientName = (string)(card.CustomerName ?? "Client");
-                    // When PointsBalance is null the summary shows 100. A non-int value makes the
-                    // cast throw and falls into the catch.
-                    int balance = card.PointsBalance != null ? (int)card.PointsBalance : 100;
+                    int balance = (int)card.CurrentPoints;
 
                     if (TxtLoyaltyAdjustClientSummary != null)
                     {
@@ -55,6 +57,11 @@ namespace BravoLia.UI
 
         private void BtnSaveLoyaltyAdjustModal_Click(object sender, RoutedEventArgs e)
         {
+            if (_adjustingLoyaltyCard == null)
+            {
+                MessageBox.Show("Veuillez ouvrir l'ajustement depuis la ligne d'une carte.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             int adjustment = 50;
             // If the text is empty or not an integer, the adjustment stays at 50. A parsed
             // negative value is kept as is and then gets a sign prefix below, for example "+-10".
@@ -68,6 +75,8 @@ namespace BravoLia.UI
             string reason = TxtLoyaltyAdjustReason?.Text?.Trim() ?? "Geste commercial";
             string actionText = isCrediting ? $"+{adjustment} points" : $"-{adjustment} points";
 
+            // The card, the customer's balance and the ledger are written together.
+            _loyaltyService.AdjustCardPoints(_adjustingLoyaltyCard.Id, isCrediting ? adjustment : -adjustment, reason);
             MessageBox.Show($"Solde de points ajusté avec succès ({actionText}) !\nMotif : {reason}", "Fidélité CYLAFEN", MessageBoxButton.OK, MessageBoxImage.Information);
             
             if (ModalLoyaltyPointsAdjust != null)
@@ -75,21 +84,28 @@ namespace BravoLia.UI
                 ModalLoyaltyPointsAdjust.Visibility = Visibility.Collapsed;
             }
 
-            // The cards panel is reloaded after the modal closes, so the list reflects the current
-            // data.
+            // The cards and ledger panels are reloaded after the modal closes, so the lists
+            // reflect the stored data.
             PopulateLoyaltySubPanelData("PanelLoyaltyCards");
+            PopulateLoyaltySubPanelData("PanelLoyaltyLedger");
         }
 
         private void BtnToggleCardStatus_Click(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show($"Statut de la Écarte fidélité mis à jour.", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (sender is not Button { DataContext: LoyaltyCard card }) return;
+            _loyaltyService.ToggleCardStatus(card.Id);
+            MessageBox.Show($"Statut de la carte fidélité mis à jour.", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
+            PopulateLoyaltySubPanelData("PanelLoyaltyCards");
         }
 
         private void BtnDeleteCard_Click(object sender, RoutedEventArgs e)
         {
-            if (MessageBox.Show("ÊÊtes-vous sûr de vouloir suppriméer cette Écarte de fidélité ?", "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            if (sender is not Button { DataContext: LoyaltyCard card }) return;
+            if (MessageBox.Show("Êtes-vous sûr de vouloir supprimer cette carte de fidélité ?", "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                MessageBox.Show("Carte de fidélité supprimé©e.", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
+                _loyaltyService.DeleteCard(card.Id);
+                MessageBox.Show("Carte de fidélité supprimée.", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
+                PopulateLoyaltySubPanelData("PanelLoyaltyCards");
             }
         }
 
@@ -105,6 +121,8 @@ namespace BravoLia.UI
 
         private void BtnRecalculateSegments_Click(object sender, RoutedEventArgs e)
         {
+            _loyaltyService.RecalculateSegments();
+            PopulateLoyaltySubPanelData("PanelLoyaltySegments");
             MessageBox.Show("Segmentation client recalculée avec succès.", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
