@@ -99,8 +99,11 @@ public partial class MainWindow : Window
         catch (Exception ex) { MessageBox.Show("Erreur de chargement fidélité : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
+    // The loyalty sub-panel buttons carry their panel name in Tag.
+    private void BtnLoyaltySubPanel_Click(object sender, RoutedEventArgs e) => ShowLoyaltySubPanel((sender as Button)?.Tag as string ?? "");
+
     /// <summary>
-    /// Hides every view first, then shows only the loyalty view and fills its sub-panel grids
+    /// Hides every view first, then shows only the loyalty view on its cards sub-panel, filled
     /// from the store.
     /// </summary>
     private void BtnLoyaltyNav_Click(object sender, RoutedEventArgs e)
@@ -110,7 +113,7 @@ public partial class MainWindow : Window
         {
             var view = FindName("ViewFidelite") as FrameworkElement;
             if (view != null) view.Visibility = Visibility.Visible;
-            foreach (var panel in new[] { "PanelLoyaltyTiers", "PanelLoyaltyCards", "PanelLoyaltyRewards", "PanelLoyaltyRules", "PanelLoyaltyLedger", "PanelLoyaltySegments" }) PopulateLoyaltySubPanelData(panel);
+            ShowLoyaltySubPanel("PanelLoyaltyCards");
         }
         catch { }
     }

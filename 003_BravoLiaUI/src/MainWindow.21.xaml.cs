@@ -219,17 +219,16 @@ namespace BravoLia.UI
                 {
                     try
                     {
-                        // A failing or null result from the service leaves the list empty, and
-                        // that falls through to the sample orders below. A load error is therefore
-                        // never shown to the user.
+                        // A failing or null result from the service leaves the list empty. A load
+                        // error is therefore never shown to the user.
                         var loaded = _orderService.GetOrders(_storeId, null, null);
                         if (loaded != null) orders.AddRange(loaded);
                     }
                     catch { }
                 }
 
-                // Si vide, peupler des commandes d'exemple avec statuts variés
-                if (orders.Count == 0)
+                // Sans service de commandes, peupler des commandes d'exemple avec statuts variés
+                if (orders.Count == 0 && _orderService == null)
                 {
                     // Each sample order keeps SubTotal - DiscountTotal + TaxAmount = TotalAmount.
                     // For example, 45.000 + 8.550 = 53.550, and 85.000 - 5.000 + 15.200 = 95.200.
