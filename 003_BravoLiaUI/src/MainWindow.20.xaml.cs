@@ -273,9 +273,8 @@ namespace BravoLia.UI
         private void LoadLoyaltyDashboard() { }
         /// <summary>
         /// The loyalty forms below store what is typed through the loyalty service and reload
-        /// their grid. An unreadable number counts as 0, like an empty one.
+        /// their grid. An unreadable number counts as 0, like an empty one (ParsePriceInput).
         /// </summary>
-        private static decimal LoyaltyDec(TextBox box) => decimal.TryParse(box.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
         private void BtnNewCard_Click(object sender, RoutedEventArgs e)
         {
             CmbLoyaltyCardCustomer.ItemsSource = _customerService.GetCustomers().Select(c => new { Id = c.Id, DisplayName = $"{c.Code} - {c.Name}" }).ToList();
@@ -317,7 +316,7 @@ namespace BravoLia.UI
                 return;
             }
             int.TryParse(TxtLoyaltyRewardPointsCost.Text.Trim(), out int pointsCost);
-            _loyaltyService.SaveReward(new LoyaltyReward { Name = name, PointsCost = pointsCost, RewardValueDT = LoyaltyDec(TxtLoyaltyRewardValue) });
+            _loyaltyService.SaveReward(new LoyaltyReward { Name = name, PointsCost = pointsCost, RewardValueDT = ParsePriceInput(TxtLoyaltyRewardValue.Text) });
             MessageBox.Show("✔ Récompense fidélité enregistrée !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyRewardForm != null) ModalLoyaltyRewardForm.Visibility = Visibility.Collapsed;
             PopulateLoyaltySubPanelData("PanelLoyaltyRewards");
         }
@@ -339,7 +338,7 @@ namespace BravoLia.UI
             _loyaltyService.SaveRule(new LoyaltyRule
             {
                 TenantId = _tenantId, Name = name, RuleType = (CmbLoyaltyRuleType.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "DAY_MULTIPLIER",
-                Multiplier = LoyaltyDec(TxtLoyaltyRuleMultiplier), BonusPoints = bonusPoints, DayOfWeek = day == "" ? null : day, MinSpend = LoyaltyDec(TxtLoyaltyRuleMinSpend)
+                Multiplier = ParsePriceInput(TxtLoyaltyRuleMultiplier.Text), BonusPoints = bonusPoints, DayOfWeek = day == "" ? null : day, MinSpend = ParsePriceInput(TxtLoyaltyRuleMinSpend.Text)
             });
             MessageBox.Show("✔ Règle d'accumulation de points enregistrée !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyRuleForm != null) ModalLoyaltyRuleForm.Visibility = Visibility.Collapsed;
             PopulateLoyaltySubPanelData("PanelLoyaltyRules");
@@ -358,7 +357,7 @@ namespace BravoLia.UI
             string color = TxtLoyaltyTierColor.Text.Trim();
             try
             {
-                _loyaltyService.SaveTier(new LoyaltyTier { Name = name, MinPointsRequired = minPoints, DiscountRatePercent = LoyaltyDec(TxtLoyaltyTierDiscount), Color = color == "" ? "#CD7F32" : color });
+                _loyaltyService.SaveTier(new LoyaltyTier { Name = name, MinPointsRequired = minPoints, DiscountRatePercent = ParsePriceInput(TxtLoyaltyTierDiscount.Text), Color = color == "" ? "#CD7F32" : color });
             }
             catch (Exception ex) { MessageBox.Show("Erreur lors de l'enregistrement du palier : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             MessageBox.Show("✔ Palier VIP / Fidélité enregistré !", "Fidélité", MessageBoxButton.OK, MessageBoxImage.Information); if (ModalLoyaltyTierForm != null) ModalLoyaltyTierForm.Visibility = Visibility.Collapsed;
