@@ -455,7 +455,9 @@ namespace BravoLia.Hardware.Tpe
                         {
                             // The search is recursive. The first executable in enumeration order
                             // is taken as the main one, and its version is used.
-                            var exes = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories).Take(3).ToArray();
+                            string[] exes = Array.Empty<string>();
+                            try { exes = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories).Take(3).ToArray(); }
+                            catch { }
                             string ver = "1.0.0";
                             string mainExe = exes.FirstOrDefault() ?? "";
                             if (!string.IsNullOrEmpty(mainExe))
@@ -478,8 +480,8 @@ namespace BravoLia.Hardware.Tpe
                                 Version = ver,
                                 MainExecutable = mainExe,
                                 IsInstalled = true,
-                                IsServiceRunning = true,
-                                Status = "RUNNING"
+                                IsServiceRunning = false,
+                                Status = "STOPPED"
                             });
                             break;
                         }
