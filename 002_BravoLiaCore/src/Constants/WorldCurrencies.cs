@@ -125,8 +125,8 @@ public static class WorldCurrencies
     public static IReadOnlyList<CurrencyInfo> All => _all;
 
     /// <summary>
-    /// Returns null for null, empty or whitespace input, and also when nothing matches. A code,
-    /// symbol or label prefix is tested per entry in list order, and the first hit is returned.
+    /// Returns null for null, empty or whitespace input, and also when nothing matches. An exact
+    /// code or symbol is tried first in list order, then a label prefix, and the first hit is returned.
     /// </summary>
     public static CurrencyInfo? FindByCodeOrSymbol(string? codeOrSymbol)
     {
@@ -134,12 +134,12 @@ public static class WorldCurrencies
         // Input is trimmed so pasted values with spaces still match. The comparisons below ignore
         // case anyway, so the upper-casing does not change which entry matches.
         string clean = codeOrSymbol.Trim().ToUpperInvariant();
-        // Because the label test is a prefix match, a short input can hit an unrelated entry
-        // before an exact symbol further down. For example, "D" matches the first entry whose
-        // code, symbol or label fits, in list order.
+        // The label test is a prefix match, so it only runs when no code or symbol matches
+        // exactly. For example, "D" falls back to the first entry whose label fits, in list order.
         return _all.FirstOrDefault(c => 
             c.Code.Equals(clean, StringComparison.OrdinalIgnoreCase) || 
-            c.Symbol.Equals(clean, StringComparison.OrdinalIgnoreCase) ||
+            c.Symbol.Equals(clean, StringComparison.OrdinalIgnoreCase))
+            ?? _all.FirstOrDefault(c =>
             c.DisplayLabel.StartsWith(clean, StringComparison.OrdinalIgnoreCase));
     }
 }
