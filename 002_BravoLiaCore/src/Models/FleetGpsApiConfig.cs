@@ -35,9 +35,8 @@ namespace BravoLia.Core.Models
         // Webhook & Hardware Devices Mapping
         public string DeviceMappings { get; set; } = string.Empty; // JSON mapping (DeviceID -> Registration)
         /// <summary>
-        /// WebhookSecret reads and writes the same storage as DeviceMappings, so setting one
-        /// overwrites the other.
+        /// WebhookSecret has its own storage, separate from DeviceMappings.
         /// </summary>
-        public string WebhookSecret { get => DeviceMappings; set => DeviceMappings = value; }
+        public string WebhookSecret { get; set; } = string.Empty;
     }
 }
