@@ -78,7 +78,7 @@ namespace BravoLia.Core.Models
         public decimal Amount { get; set; }
         public string Currency { get; set; } = "DT";
         public string PaymentMethod { get; set; } = "CASH";
-        public string ReferenceType { get; set; } = "⚪ MANUAL";
+        public string ReferenceType { get; set; } = "MANUAL";
         public Guid? ReferenceId { get; set; }
         public string? DocumentNumber { get; set; }
         public string Reason { get; set; } = string.Empty;
