@@ -83,6 +83,11 @@ namespace BravoLia.UI
             catch
             {
                 // Fail gracefully
+                if (_clockTimer == null)
+                {
+                    StartTimers();
+                }
+                RefreshOrders();
             }
         }
 
