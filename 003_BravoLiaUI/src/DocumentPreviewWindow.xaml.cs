@@ -161,17 +161,20 @@ public partial class DocumentPreviewWindow : Window
 
             if (saveFileDialog.ShowDialog() == true)
             {
-                // The content is always written as HTML with a byte order mark, whichever
-                // extension or filter the user picked.
-                File.WriteAllText(saveFileDialog.FileName, _htmlContent, new System.Text.UTF8Encoding(true));
+                // The content is always written as HTML with a byte order mark; a .pdf name is
+                // saved with the .html extension so the file opens in the browser for PDF printing.
+                var exportPath = string.Equals(Path.GetExtension(saveFileDialog.FileName), ".pdf", StringComparison.OrdinalIgnoreCase)
+                    ? Path.ChangeExtension(saveFileDialog.FileName, ".html")
+                    : saveFileDialog.FileName;
+                File.WriteAllText(exportPath, _htmlContent, new System.Text.UTF8Encoding(true));
                 
-                var res = MessageBox.Show($"Document exporté avec succès :\n{saveFileDialog.FileName}\n\nSouhaitez-vous l'ouvrir immédiatement dans votre navigateur pour l'imprimer en PDF ?", "Export Réussi", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                var res = MessageBox.Show($"Document exporté avec succès :\n{exportPath}\n\nSouhaitez-vous l'ouvrir immédiatement dans votre navigateur pour l'imprimer en PDF ?", "Export Réussi", MessageBoxButton.YesNo, MessageBoxImage.Information);
                 if (res == MessageBoxResult.Yes)
                 {
                     // UseShellExecute must be true on .NET 8 to open a document file with its
                     // associated program; the default false would try to run the file as an
                     // executable.
-                    var psi = new System.Diagnostics.ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true };
+                    var psi = new System.Diagnostics.ProcessStartInfo(exportPath) { UseShellExecute = true };
                     System.Diagnostics.Process.Start(psi);
                 }
             }
