@@ -559,8 +559,10 @@ namespace BravoLia.UI
                 // before any reload.
                 item.ItemStatus = nextStatus;
 
-                // Automatiquement, si TOUS les plats affichés sont Prêts → la commande passe Ready
-                bool allReady = card.Items.All(i => i.ItemStatus == "READY");
+                // Automatiquement, si TOUS les plats de la commande sont Prêts → la commande passe Ready
+                bool allReady = card.Items.All(i => i.ItemStatus == "READY") &&
+                                conn.ExecuteScalar<int>("SELECT COUNT(*) FROM order_items WHERE order_id = @id AND (item_status IS NULL OR item_status <> 'READY');",
+                                                        new { id = card.OrderId }) == 0;
                 // Both branches end in a refresh, either directly or through MarkOrderReady, so
                 // the card is always rebuilt from the database.
                 if (allReady)
