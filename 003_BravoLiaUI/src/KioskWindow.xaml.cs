@@ -487,7 +487,7 @@ namespace BravoLia.UI
 
                     // Charger la couleur primaire de la borne
                     string primaryColor = conn.ExecuteScalar<string>("SELECT value FROM settings WHERE key = 'kiosk_primary_color'") ?? "#F59E0B";
-                    if (!string.IsNullOrWhiteSpace(primaryColor))
+                    if (!string.IsNullOrWhiteSpace(primaryColor) && IsValidColor(primaryColor.Trim()))
                     {
                         _primaryColorHex = primaryColor.Trim();
                     }
@@ -515,6 +515,12 @@ namespace BravoLia.UI
                 }
             }
             catch { }
+        }
+
+        private static bool IsValidColor(string hex)
+        {
+            try { return ColorConverter.ConvertFromString(hex) is Color; }
+            catch { return false; }
         }
 
         private void LoadCatalogData()
@@ -1051,8 +1057,8 @@ namespace BravoLia.UI
                 Guid orderId = Guid.NewGuid();
                 DateTime now = DateTime.UtcNow;
                 string nowStr = now.ToString("yyyy-MM-dd HH:mm:ss");
-                string sequenceNum = $"#{_dailySequence:00}";
-                string orderNumber = $"BORNE-{now:yyyyMMdd}-{_dailySequence:0000}";
+                string sequenceNum;
+                string orderNumber;
                 decimal total = _kioskCart.Sum(i => i.TotalPrice);
                 
                 // Le statut dépend du paiement
@@ -1062,6 +1068,11 @@ namespace BravoLia.UI
 
                 using (var conn = _dbContext.CreateConnection())
                 {
+                    if (conn.State != System.Data.ConnectionState.Open) conn.Open();
+                    using var tx = conn.BeginTransaction();
+                    _dailySequence = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM orders WHERE order_source = 'KIOSK' AND created_at LIKE @p;", new { p = now.ToString("yyyy-MM-dd") + "%" }, tx) + 1;
+                    sequenceNum = $"#{_dailySequence:00}";
+                    orderNumber = $"BORNE-{now:yyyyMMdd}-{_dailySequence:0000}";
                     conn.Execute(@"
                         INSERT INTO orders (
                             id, tenant_id, store_id, terminal_id, order_number, order_type,
@@ -1093,7 +1104,7 @@ namespace BravoLia.UI
                         termCode = _terminalCode,
                         kioskMode = _kioskMode,
                         seqNum = _dailySequence
-                    });
+                    }, tx);
 
                     // Insertion des lignes de commande avec leurs variantes
                     foreach (var kitem in _kioskCart)
@@ -1122,7 +1133,7 @@ namespace BravoLia.UI
                             requiresPrep = reqPrep,
                             stationCode = kitem.KitchenStationCode,
                             itemStatus = reqPrep == 1 ? "PENDING" : "READY"
-                        });
+                        }, tx);
                     }
 
                     // Ajouter l'événement audit
@@ -1138,9 +1149,11 @@ namespace BravoLia.UI
                             termCode = _terminalCode,
                             status = orderStatus,
                             notes = $"Commande #{orderNumber} creee sur la Borne Kiosk ({_orderType})"
-                        });
+                        }, tx);
                     }
                     catch { }
+
+                    tx.Commit();
                 }
 
                 // Affichage Confirmation Client
