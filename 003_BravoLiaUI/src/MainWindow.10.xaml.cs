@@ -163,11 +163,15 @@ public partial class MainWindow : Window
             // treats Guid.Empty as no filter, so this id must not be used by a real category.
             parents.Insert(0, new Category { Id = Guid.Empty, Name = "Toutes les familles" });
             // The selection is read before ItemsSource is replaced and set again afterwards.
-            // Setting it fires SelectionChanged, which calls this method once more; the second
-            // pass finds the same value, so the calls stop there.
+            // The SelectionChanged events raised meanwhile are ignored by the handler.
             var currentSelection = CmbStockFilterParentCat.SelectedValue as Guid?;
-            CmbStockFilterParentCat.ItemsSource = parents;
-            if (currentSelection.HasValue) CmbStockFilterParentCat.SelectedValue = currentSelection.Value;
+            _refreshingParentCatFilter = true;
+            try
+            {
+                CmbStockFilterParentCat.ItemsSource = parents;
+                if (currentSelection.HasValue) CmbStockFilterParentCat.SelectedValue = currentSelection.Value;
+            }
+            finally { _refreshingParentCatFilter = false; }
         }
     }
 
@@ -179,7 +183,11 @@ public partial class MainWindow : Window
             OpenCategoryModal(null, true, c.IsParentCategory ? c.Id : c.ParentId);
     }
     private void RadioCatFilter_Checked(object sender, RoutedEventArgs e) => LoadStockCategories();
-    private void CmbStockFilterParentCat_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => LoadStockCategories();
+    private bool _refreshingParentCatFilter;
+    private void CmbStockFilterParentCat_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (!_refreshingParentCatFilter) LoadStockCategories();
+    }
     private void TxtSearchStockCategories_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => LoadStockCategories();
     private void BtnRefreshStockCategories_Click(object sender, RoutedEventArgs e) => LoadStockCategories();
 
@@ -277,9 +285,8 @@ public partial class MainWindow : Window
         // An empty code falls back to "CAT", so several categories can end up with the same code.
         cat.Code = string.IsNullOrWhiteSpace(TxtCatCode.Text) ? "CAT" : TxtCatCode.Text.Trim();
         cat.Name = name;
-        // ParentId is read from the combo even when "main category" is checked, so a parent left
-        // selected there turns the category into a subcategory.
-        cat.ParentId = CmbCatParent.SelectedValue as Guid?;
+        // ParentId is read from the combo only when "subcategory" is checked.
+        cat.ParentId = (RadioModalCatSub?.IsChecked ?? false) ? CmbCatParent.SelectedValue as Guid? : null;
         cat.Icon = TxtCatIcon.Text.Trim();
         cat.Color = TxtCatColor.Text.Trim();
         // A sort order that is empty or not a whole number is stored as 0, not as the default of 1
