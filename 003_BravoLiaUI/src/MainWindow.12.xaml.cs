@@ -80,8 +80,7 @@ namespace BravoLia.UI
                 temp.AppendLine("========================================");
                 temp.AppendLine("    *** TICKET PROVISOIRE / TABLE ***   ");
                 temp.AppendLine("========================================");
-                _lastCompletedSaleReceipt = temp.ToString();
-                TxtThermalReceipt.Text = _lastCompletedSaleReceipt;
+                TxtThermalReceipt.Text = temp.ToString();
                 ModalReceipt.Visibility = Visibility.Visible;
             }
             else
@@ -323,7 +322,7 @@ namespace BravoLia.UI
                     try
                     {
                         decimal amountPaid = received > 0 ? received : newSale.TotalAmount;
-                        _orderService.ProcessOrderPayment(_payingOrderId.Value, amountPaid, "ESPÈCES", newSale.DocumentNumber, _currentUser?.Id ?? Guid.Empty, GetCurrentUserName());
+                        _orderService.ProcessOrderPayment(_payingOrderId.Value, amountPaid, method switch { "CASH" => "ESPÈCES", "CARD" => "CARTE", "TRANSFER" => "VIREMENT", _ => method }, newSale.DocumentNumber, _currentUser?.Id ?? Guid.Empty, GetCurrentUserName());
                         LogOrderEvent(_payingOrderId.Value.ToString(), "PAIEMENT_CAISSE", "EN_COURS_CAISSE", "TERMINÉE", "Paiement caisse encaissé #" + newSale.DocumentNumber + " par " + GetCurrentUserName());
                     }
                     catch (Exception)
