@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             {
                 ProductName = p.Name,
                 Quantity = qty,
-                Price = p.SellingPrice > 0 ? p.SellingPrice : 5.000m,
+                Price = p.SellingPrice,
                 Notes = ""
             });
 
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             Id = Guid.NewGuid(),
             TableNumber = tableNum,
             WaiterName = nomServeur,
-            TotalAmount = total > 0 ? total : 25.000m,
+            TotalAmount = total,
             Status = "PENDING",
             CreatedAt = DateTime.UtcNow,
             Lines = _currentCommandeServeurLines.ToList()
@@ -297,7 +297,6 @@ public partial class MainWindow : Window
             if (TxtNetworkServerIp != null) TxtNetworkServerIp.Text = config.ServerIp;
             if (TxtNetworkPort != null) TxtNetworkPort.Text = config.Port.ToString();
             if (TxtNetworkDbName != null) TxtNetworkDbName.Text = config.DatabaseName;
-            if (TxtNetworkDeviceId != null) TxtNetworkDeviceId.Text = config.TerminalId;
             if (ChkNetworkModeActive != null) ChkNetworkModeActive.IsChecked = config.IsNetworkEnabled;
 
             if (CmbNetworkRole != null)
@@ -311,6 +310,8 @@ public partial class MainWindow : Window
                     }
                 }
             }
+
+            if (TxtNetworkDeviceId != null) TxtNetworkDeviceId.Text = config.TerminalId;
 
             RefreshConnectedTerminalsGrid();
         }

@@ -46,9 +46,9 @@ public partial class MainWindow
                 qty = 1m;
 
             // An empty, unparsable or non-positive price falls back to the product's selling
-            // price. If that is also not positive, a fixed 5.000 is used instead.
+            // price.
             if (!decimal.TryParse(TxtOrderFormUnitPrice?.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal price) || price <= 0)
-                price = selectedProduct.SellingPrice > 0 ? selectedProduct.SellingPrice : 5.000m;
+                price = selectedProduct.SellingPrice;
 
             // If parsing fails, the out value is 0, so an empty or invalid discount means no
             // discount. A negative discount is also forced to 0 on the next line.
