@@ -337,6 +337,7 @@ namespace BravoLia.UI
                 {
                     // Open it in POS cart & trigger payment
                     BtnOpenOrderCardInPos_Click(sender, e);
+                    if (_payingOrderId != ord.Id) return;
                     OpenPosPaymentSelectionModal(0m);
                 }
             }
@@ -361,10 +362,10 @@ namespace BravoLia.UI
                         { 
                             OrderId = ord.Id, 
                             Action = "CRÉATION DE COMMANDE", 
-                            UserName = ord.ServerName ?? ord.UserName ?? "Serveur Alex", 
+                            UserName = ord.ServerName ?? ord.UserName ?? "N/A", 
                             Role = ord.OrderSource == "KIOSK" ? "BORNE" : "SERVEUR", 
-                            DeviceId = ord.DeviceId ?? "POS-SERVEUR-01", 
-                            Notes = $"Commande #{ord.OrderNumber} passée pour {ord.TableNumber ?? "Table 03"}", 
+                            DeviceId = ord.DeviceId ?? "-", 
+                            Notes = $"Commande #{ord.OrderNumber} passée pour {ord.TableNumber ?? "À Emporter"}", 
                             CreatedAt = ord.CreatedAt 
                         });
                         if (ord.Status == "READY" || ord.Status == "PRÊTE")
@@ -373,9 +374,9 @@ namespace BravoLia.UI
                             { 
                                 OrderId = ord.Id, 
                                 Action = "COMMANDE PRÊTE EN CUISINE", 
-                                UserName = ord.CookName ?? "Sam (Cuisinier)", 
+                                UserName = ord.CookName ?? "N/A", 
                                 Role = "CUISINIER", 
-                                DeviceId = "POS-CUISINE-01", 
+                                DeviceId = "-", 
                                 Notes = "Tous les plats sont cuits et dressés", 
                                 CreatedAt = ord.ReadyAt ?? ord.CreatedAt.AddMinutes(12) 
                             });
@@ -383,7 +384,7 @@ namespace BravoLia.UI
                     }
 
                     if (TxtOrderAuditTitle != null) TxtOrderAuditTitle.Text = "📜 HISTORIQUE DU TICKET #" + ord.OrderNumber;
-                    if (TxtOrderAuditSubtitle != null) TxtOrderAuditSubtitle.Text = $"Table : {ord.TableNumber ?? "-"} • Serveur : {ord.ServerName ?? "N/A"} • Caissier : {ord.CashierName ?? "Chris"} • Montant : {ord.FormattedTotal}";
+                    if (TxtOrderAuditSubtitle != null) TxtOrderAuditSubtitle.Text = $"Table : {ord.TableNumber ?? "-"} • Serveur : {ord.ServerName ?? "N/A"} • Caissier : {ord.CashierName ?? "N/A"} • Montant : {ord.FormattedTotal}";
                     
                     if (ListOrderAuditEvents != null) ListOrderAuditEvents.ItemsSource = events;
                     
