@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         }
         if (amount <= 0.0m)
         {
-            amount = 11.554m; // Valeur de démonstration par défaut
+            return; // Rien à encaisser
         }
 
         // This is set before any label or handler runs, because every later step, including the
@@ -166,6 +166,7 @@ public partial class MainWindow : Window
         if (PanelMixedForm != null) PanelMixedForm.Visibility = Visibility.Collapsed;
 
         // Activer le mode sélectionné
+        if (BtnModalConfirmFinalPayment != null) BtnModalConfirmFinalPayment.IsEnabled = method != "MIXED";
         switch (method)
         {
             // Focus goes straight to the received-amount box so the cashier can type without
@@ -224,6 +225,7 @@ public partial class MainWindow : Window
                 if (BorderMethodMixed != null) { BorderMethodMixed.Background = activeGreenBg; BorderMethodMixed.BorderBrush = activeGreenBorder; }
                 if (IconCheckMixed != null) IconCheckMixed.Visibility = Visibility.Visible;
                 if (PanelMixedForm != null) PanelMixedForm.Visibility = Visibility.Visible;
+                TxtModalMixed_TextChanged(this, null!);
                 break;
         }
 
@@ -369,6 +371,7 @@ public partial class MainWindow : Window
             // exceed the total.
             TxtModalMixedStatus.Text = $"🔴 Écart : {diff:0.000} DT restant à répartir";
             TxtModalMixedStatus.Foreground = (SolidColorBrush)new BrushConverter().ConvertFromString("#F87171");
+            if (BtnModalConfirmFinalPayment != null) BtnModalConfirmFinalPayment.IsEnabled = false;
         }
 
         UpdateModalReceiptPreview();
