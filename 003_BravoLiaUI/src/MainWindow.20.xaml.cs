@@ -37,30 +37,38 @@ namespace BravoLia.UI
 
                 using var conn = _sqliteContext.CreateConnection();
                 // The status update and the refund movement below run as separate calls with no
-                // shared transaction, so a failure after this line leaves the ticket voided with
-                // no cash-out recorded; the catch only reports it.
+                // shared transaction; if recording the refund fails, the previous status is
+                // restored before the catch reports the error.
                 conn.Execute("UPDATE sales SET status = 'VOIDED', voided_at = @Now WHERE id = @Id;", new { Id = _selectedSaleForVoid.Id.ToString(), Now = DateTime.UtcNow.ToString("o") });
 
                 // The refund is logged only when a cash session is open; voiding with no session
                 // marks the ticket VOIDED but records no money leaving the drawer.
-                if (_currentSession != null)
+                try
                 {
-                    _sessionService.RecordCashMovement(new CashMovement
+                    if (_currentSession != null)
                     {
-                        TenantId = _tenantId,
-                        StoreId = _storeId,
-                        TerminalId = _terminalId,
-                        SessionId = _currentSession.Id,
-                        UserId = _cashierId,
-                        UserName = _currentUser?.DisplayName ?? "Caissier",
-                        Type = "REFUND",
-                        Direction = "OUT",
-                        Amount = _selectedSaleForVoid.TotalAmount,
-                        Reason = "Annulation ticket " + _selectedSaleForVoid.InvoiceNumber,
-                        DocumentNumber = _selectedSaleForVoid.InvoiceNumber,
-                        Status = "ACTIVE",
-                        CreatedAt = DateTime.UtcNow
-                    });
+                        _sessionService.RecordCashMovement(new CashMovement
+                        {
+                            TenantId = _tenantId,
+                            StoreId = _storeId,
+                            TerminalId = _terminalId,
+                            SessionId = _currentSession.Id,
+                            UserId = _cashierId,
+                            UserName = _currentUser?.DisplayName ?? "Caissier",
+                            Type = "REFUND",
+                            Direction = "OUT",
+                            Amount = _selectedSaleForVoid.TotalAmount,
+                            Reason = "Annulation ticket " + _selectedSaleForVoid.InvoiceNumber,
+                            DocumentNumber = _selectedSaleForVoid.InvoiceNumber,
+                            Status = "ACTIVE",
+                            CreatedAt = DateTime.UtcNow
+                        });
+                    }
+                }
+                catch
+                {
+                    conn.Execute("UPDATE sales SET status = @Status, voided_at = @VoidedAt WHERE id = @Id;", new { Id = _selectedSaleForVoid.Id.ToString(), Status = _selectedSaleForVoid.Status, VoidedAt = _selectedSaleForVoid.VoidedAt?.ToString("o") });
+                    throw;
                 }
 
                 MessageBox.Show("Le ticket " + _selectedSaleForVoid.InvoiceNumber + " a été annulé avec succès.", "Ticket Annulé", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -119,9 +127,9 @@ namespace BravoLia.UI
         {
             try
             {
-                // Sales are reloaded only when the cached list is null or empty; a non-empty cache
-                // is reused, so new credit entries appear only after it is cleared elsewhere.
-                if (_creditSales == null || !_creditSales.Any()) LoadCreditSales();
+                // Sales are reloaded on every refresh so new credit entries appear.
+                LoadCreditSales();
+                if (_selectedCreditEntry != null) _selectedCreditEntry = _creditSales?.FirstOrDefault(c => c.Id == _selectedCreditEntry.Id);
                 if (GridEspaceCredit != null)
                 {
                     // Setting the source to null first forces the grid to rebind even when the
