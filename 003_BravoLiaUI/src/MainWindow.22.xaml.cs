@@ -229,9 +229,16 @@ namespace BravoLia.UI
                     return _sessionPermissions.Values.Any(p => (string.Equals(p.ParentMenuCode, menuCode, StringComparison.OrdinalIgnoreCase) || string.Equals(p.MenuCode, menuCode, StringComparison.OrdinalIgnoreCase)) && p.IsVisible);
                 }
                 // For a sub-menu code that has no entry of its own, or an action other than READ,
-                // only the menu's visibility counts. The action flags on the menu entry are not
-                // checked.
-                return p2.IsVisible;
+                // the menu must be visible and CREATE, UPDATE or DELETE also need the menu
+                // entry's matching action flag.
+                if (!p2.IsVisible) return false;
+                switch (action.ToUpperInvariant())
+                {
+                    case "CREATE": return p2.CanCreate;
+                    case "UPDATE": return p2.CanUpdate;
+                    case "DELETE": return p2.CanDelete;
+                    default: return true;
+                }
             }
 
             if (subMenuCode == "*" && action == "READ")
@@ -414,6 +421,8 @@ namespace BravoLia.UI
             }
             catch (Exception)
             {
+                _sessionPermissions.Clear();
+                SetTopNavVisibility(false);
             }
         }
         private void LoadDisplayMenuVisibilitySettings()
