@@ -32,7 +32,7 @@ namespace BravoLia.UI
                 sb.AppendLine(hr);
                 sb.AppendLine("Etablissement : POSVEEP Central Store");
                 sb.AppendLine($"Date Impression: {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
-                DateTime start = DpReportStart?.SelectedDate ?? DateTime.Today;
+                DateTime start = DpReportStart?.SelectedDate ?? DateTime.Today.AddDays(-30);
                 DateTime end = DpReportEnd?.SelectedDate ?? DateTime.Today;
                 sb.AppendLine($"Periode du    : {start:dd/MM/yyyy} au {end:dd/MM/yyyy}");
                 
@@ -48,12 +48,13 @@ namespace BravoLia.UI
             }
 
             var sales = new List<DetailedSaleReportRow>();
+            bool loadFailed = false;
             if (_reportingService != null)
             {
                 try
                 {
-                    // The query window defaults differ from the header: with no start date the
-                    // query reaches back 30 days while the header prints today. End gets one extra
+                    // The query window defaults match the header: with no start date the
+                    // query reaches back 30 days. End gets one extra
                     // day so sales made during the chosen last day are included, e.g. end 10/05
                     // queries up to 11/05.
                     var filter = new UniversalReportFilter
@@ -62,11 +63,16 @@ namespace BravoLia.UI
                         StartDate = DpReportStart?.SelectedDate ?? DateTime.Today.AddDays(-30),
                         EndDate = (DpReportEnd?.SelectedDate ?? DateTime.Today).AddDays(1)
                     };
-                    // Any failure from the reporting service is swallowed, so the report still
-                    // prints with zero sales and all totals at 0.
+                    // A failure from the reporting service is noted in the report, and the
+                    // figures below then show zero sales.
                     sales = _reportingService.GetDetailedSalesReport(filter)?.ToList() ?? new List<DetailedSaleReportRow>();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    loadFailed = true;
+                    sb.AppendLine($"ERREUR : chargement des ventes impossible ({ex.Message})");
+                    sb.AppendLine(dotLine);
+                }
             }
 
             decimal totalTTC = sales.Sum(s => s.TotalAmount);
@@ -96,7 +102,7 @@ namespace BravoLia.UI
                 // match several buckets and be counted twice. A null method matches no bucket and
                 // falls into the remainder.
                 decimal cashTotal = sales.Where(s => (s.PrimaryPaymentMethod?.Contains("Espece", StringComparison.OrdinalIgnoreCase) ?? false) || (s.PrimaryPaymentMethod?.Contains("CASH", StringComparison.OrdinalIgnoreCase) ?? false)).Sum(s => s.TotalAmount);
-                decimal cardTotal = sales.Where(s => (s.PrimaryPaymentMethod?.Contains("Carte", StringComparison.OrdinalIgnoreCase) ?? false) || (s.PrimaryPaymentMethod?.Contains("TPE", StringComparison.OrdinalIgnoreCase) ?? false)).Sum(s => s.TotalAmount);
+                decimal cardTotal = sales.Where(s => ((s.PrimaryPaymentMethod?.Contains("Carte", StringComparison.OrdinalIgnoreCase) ?? false) || (s.PrimaryPaymentMethod?.Contains("TPE", StringComparison.OrdinalIgnoreCase) ?? false)) && !((s.PrimaryPaymentMethod?.Contains("Restaurant", StringComparison.OrdinalIgnoreCase) ?? false) || (s.PrimaryPaymentMethod?.Contains("Repas", StringComparison.OrdinalIgnoreCase) ?? false) || (s.PrimaryPaymentMethod?.Contains("Pluxee", StringComparison.OrdinalIgnoreCase) ?? false))).Sum(s => s.TotalAmount);
                 decimal restoTotal = sales.Where(s => (s.PrimaryPaymentMethod?.Contains("Restaurant", StringComparison.OrdinalIgnoreCase) ?? false) || (s.PrimaryPaymentMethod?.Contains("Repas", StringComparison.OrdinalIgnoreCase) ?? false) || (s.PrimaryPaymentMethod?.Contains("Pluxee", StringComparison.OrdinalIgnoreCase) ?? false)).Sum(s => s.TotalAmount);
                 decimal checkTotal = sales.Where(s => s.PrimaryPaymentMethod?.Contains("Cheque", StringComparison.OrdinalIgnoreCase) ?? false).Sum(s => s.TotalAmount);
                 // The remainder is clamped at zero because overlapping matches can push the bucket
@@ -152,7 +158,7 @@ namespace BravoLia.UI
             if (incFooter)
             {
                 sb.AppendLine(">>> CLOTURE & CONTROLE <<<");
-                sb.AppendLine("Rapport certifie exact et conforme aux registres.");
+                sb.AppendLine(loadFailed ? "Rapport INCOMPLET : donnees de ventes non chargees." : "Rapport certifie exact et conforme aux registres.");
                 sb.AppendLine("\n\nSignature du Responsable :         Cachet Caisse :");
                 sb.AppendLine("__________________________         _______________");
                 sb.AppendLine("\n          *** FIN DU RAPPORT POSVEEP ***          ");
