@@ -63,11 +63,12 @@ namespace BravoLia.UI
             var selectedStatus = CmbCentralDocStatusFilter?.SelectedIndex ?? 0;
             // Status matching is a case-insensitive substring test on fragments, so several raw
             // statuses fall into one bucket, and one status can land in more than one bucket. For
-            // example, "NON_PAYE" contains both "NON" and "PAY", so it matches 1 and 2. A null
+            // example, "NON_PAYE" contains both "NON" and "PAY", but bucket 1 excludes statuses
+            // containing "NON", so it matches only 2. A null
             // status is treated as empty and matches no bucket.
             query = selectedStatus switch
             {
-                1 => query.Where(d => (d.Status ?? "").ToUpper().Contains("PAY") || (d.Status ?? "").ToUpper().Contains("REGL")),
+                1 => query.Where(d => ((d.Status ?? "").ToUpper().Contains("PAY") || (d.Status ?? "").ToUpper().Contains("REGL")) && !(d.Status ?? "").ToUpper().Contains("NON")),
                 2 => query.Where(d => (d.Status ?? "").ToUpper().Contains("NON") || (d.Status ?? "").ToUpper().Contains("ATTENTE") || (d.Status ?? "").ToUpper().Contains("EN_")),
                 3 => query.Where(d => (d.Status ?? "").ToUpper().Contains("VALID") || (d.Status ?? "").ToUpper().Contains("ACTIF")),
                 4 => query.Where(d => (d.Status ?? "").ToUpper().Contains("BROUILLON") || (d.Status ?? "").ToUpper().Contains("DRAFT")),
