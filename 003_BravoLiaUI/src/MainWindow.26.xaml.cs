@@ -266,7 +266,7 @@ namespace BravoLia.UI
                         // Every field is wrapped in double quotes and separated by ";". The amount
                         // is written as 0 when null and is formatted with N3 in the current
                         // culture.
-                        var line = $"\"{doc.DocumentNumber}\";\"{doc.FlowDirectionLabel}\";\"{doc.DocumentTypeLabel}\";\"{doc.DateFormatted}\";\"{doc.ThirdPartyName}\";\"{doc.ThirdPartyRole}\";\"{doc.OriginModule}\";\"{(doc.AmountTtc ?? 0):N3}\";\"{doc.Status}\";\"{doc.Notes?.Replace("\"", "\"\"")}\"";
+                        var line = $"\"{doc.DocumentNumber}\";\"{doc.FlowDirectionLabel}\";\"{doc.DocumentTypeLabel}\";\"{doc.DateFormatted}\";\"{doc.ThirdPartyName?.Replace("\"", "\"\"")}\";\"{doc.ThirdPartyRole}\";\"{doc.OriginModule}\";\"{(doc.AmountTtc ?? 0):N3}\";\"{doc.Status}\";\"{doc.Notes?.Replace("\"", "\"\"")}\"";
                         csv.AppendLine(line);
                     }
 

@@ -78,11 +78,12 @@ public partial class MainWindow : Window
             // hold more rows than the KPIs count.
             foreach (var item in _withholdingEntries)
             {
-                // Only name, operation type and notes are put in quotes, and embedded quotes are
-                // not doubled, so a semicolon or quote in any other field shifts the columns.
+                // Name, operation type and notes are always put in quotes; another text field is
+                // quoted only when it holds a semicolon, quote or line break. Embedded quotes are
+                // doubled, so such a character stays inside its column.
                 // Number formats use the current culture, e.g. 12.5 as 0.000 gives 12.500 or
                 // 12,500.
-                string row = $"{item.DateFormatted};{item.CertificateNumber};{item.ThirdPartyType};\"{item.ThirdPartyName}\";{item.TaxNumber};{item.DocRef};\"{item.OperationType}\";{item.GrossAmount:0.000};{item.VatRate:0};{item.VatAmount:0.000};{item.TotalTtc:0.000};{item.WithholdingRate:0.0};{item.WithholdingAmount:0.000};{item.NetAmount:0.000};\"{item.Notes}\"";
+                string row = $"{CsvField(item.DateFormatted)};{CsvField(item.CertificateNumber)};{CsvField(item.ThirdPartyType)};{CsvField(item.ThirdPartyName, true)};{CsvField(item.TaxNumber)};{CsvField(item.DocRef)};{CsvField(item.OperationType, true)};{item.GrossAmount:0.000};{item.VatRate:0};{item.VatAmount:0.000};{item.TotalTtc:0.000};{item.WithholdingRate:0.0};{item.WithholdingAmount:0.000};{item.NetAmount:0.000};{CsvField(item.Notes, true)}";
                 sb.AppendLine(row);
             }
 
@@ -99,6 +100,13 @@ public partial class MainWindow : Window
         {
             MessageBox.Show($"Erreur lors de l'export CSV : {ex.Message}", "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
         }
+    }
+
+    private static string CsvField(object? value, bool alwaysQuote = false)
+    {
+        string text = value?.ToString() ?? "";
+        bool quote = alwaysQuote || text.IndexOfAny(new[] { ';', '"', '\r', '\n' }) >= 0;
+        return quote ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
     }
 
     private void BtnSaveCategorySettings_Click(object sender, RoutedEventArgs e)

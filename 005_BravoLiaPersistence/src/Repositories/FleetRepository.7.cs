@@ -311,9 +311,8 @@ namespace BravoLia.Persistence.Repositories
                     var tires = GetTires(tenantId);
                     foreach (var t in tires)
                     {
-                        // Only maintenance descriptions have ";" replaced. Other text fields are
-                        // written raw, so a ";" inside them shifts the columns.
-                        sb.AppendLine($"{t.Id};{t.VehicleRegistration};{t.Position};{t.Brand};{t.Dimension};{t.Status};{t.MountMileage:N0};{(t.DismountMileage.HasValue ? t.DismountMileage.Value.ToString("N0") : "-")};{t.ExpectedLifespanKm:N0};{t.CurrentUsageKm:N0};{t.WearPercentage:F1}%;{t.Cost:F3}");
+                        // Free-text fields have ";" replaced with ",", so they cannot shift the columns.
+                        sb.AppendLine($"{t.Id};{t.VehicleRegistration};{t.Position};{t.Brand?.Replace(";", ",")};{t.Dimension?.Replace(";", ",")};{t.Status};{t.MountMileage:N0};{(t.DismountMileage.HasValue ? t.DismountMileage.Value.ToString("N0") : "-")};{t.ExpectedLifespanKm:N0};{t.CurrentUsageKm:N0};{t.WearPercentage:F1}%;{t.Cost:F3}");
                     }
                     break;
 
@@ -323,7 +322,7 @@ namespace BravoLia.Persistence.Repositories
                     var fuels = GetFuelTransactions(tenantId, null, fromDate, toDate);
                     foreach (var f in fuels)
                     {
-                        sb.AppendLine($"{f.Id};{f.VehicleRegistration};{f.DriverName};{f.TransactionDate:yyyy-MM-dd HH:mm};{f.FuelType};{f.QuantityLiters:F2};{f.PricePerLiter:F3};{f.TotalAmount:F3};{f.MileageAtFill:N0};{f.ConsumptionLitersPer100Km:F2};{f.StationName}");
+                        sb.AppendLine($"{f.Id};{f.VehicleRegistration};{f.DriverName?.Replace(";", ",")};{f.TransactionDate:yyyy-MM-dd HH:mm};{f.FuelType};{f.QuantityLiters:F2};{f.PricePerLiter:F3};{f.TotalAmount:F3};{f.MileageAtFill:N0};{f.ConsumptionLitersPer100Km:F2};{f.StationName?.Replace(";", ",")}");
                     }
                     break;
 
@@ -333,7 +332,7 @@ namespace BravoLia.Persistence.Repositories
                     var mains = GetMaintenances(tenantId);
                     foreach (var m in mains)
                     {
-                        sb.AppendLine($"{m.Id};{m.VehicleRegistration};{m.MaintenanceType};{m.Category};{m.Description?.Replace(";", ",")};{m.GarageName};{m.PartsCost:F3};{m.LaborCost:F3};{m.TotalCost:F3};{m.Status};{m.CreatedAt:yyyy-MM-dd}");
+                        sb.AppendLine($"{m.Id};{m.VehicleRegistration};{m.MaintenanceType};{m.Category};{m.Description?.Replace(";", ",")};{m.GarageName?.Replace(";", ",")};{m.PartsCost:F3};{m.LaborCost:F3};{m.TotalCost:F3};{m.Status};{m.CreatedAt:yyyy-MM-dd}");
                     }
                     break;
 
@@ -345,7 +344,7 @@ namespace BravoLia.Persistence.Repositories
                     {
                         // N0 and numeric formats follow the current culture, so separators in the
                         // output depend on the machine's locale.
-                        sb.AppendLine($"{v.Id};{v.InternalCode};{v.RegistrationNumber};{v.Brand};{v.Model};{v.Year};{v.VehicleType};{v.Status};{v.CurrentMileage:N0};{v.FuelType};{v.HealthScore}/100");
+                        sb.AppendLine($"{v.Id};{v.InternalCode};{v.RegistrationNumber};{v.Brand?.Replace(";", ",")};{v.Model?.Replace(";", ",")};{v.Year};{v.VehicleType};{v.Status};{v.CurrentMileage:N0};{v.FuelType};{v.HealthScore}/100");
                     }
                     break;
             }
