@@ -398,9 +398,10 @@ namespace BravoLia.UI
                 // the same encoding, so the round trip still works.
                 File.WriteAllText(CreditStorageFilePath, json, Encoding.UTF8);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore silencieusement en cas d'erreur d'écriture disque
+                // Erreur d'écriture disque : l'utilisateur est prévenu
+                MessageBox.Show($"Impossible d'enregistrer les crédits : {ex.Message}", "Erreur", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -412,21 +413,22 @@ namespace BravoLia.UI
                 {
                     string json = File.ReadAllText(CreditStorageFilePath, Encoding.UTF8);
                     var loaded = JsonSerializer.Deserialize<List<CreditSaleEntry>>(json);
-                    // An empty array in the file is treated the same as a missing file, so the
-                    // sample entries are loaded and then written over it.
-                    if (loaded != null && loaded.Any())
+                    // An empty array in the file is kept as an empty list.
+                    if (loaded != null)
                     {
                         _creditSales = loaded;
                         return;
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Fichier JSON illisible ou corrompu : données de démonstration
+                // Fichier JSON illisible ou corrompu : le fichier existant n'est pas remplacé
+                MessageBox.Show($"Impossible de lire les crédits : {ex.Message}", "Erreur", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
             }
 
-            // This point is reached on a missing, empty or unreadable file. If the list is already
+            // This point is reached on a missing file or one holding null. If the list is already
             // filled from earlier, it is kept and nothing is written.
             if (_creditSales == null || !_creditSales.Any())
             {
