@@ -141,7 +141,7 @@ namespace BravoLia.UI
                 case "LANGUAGE":
                 case "LOCALIZATION":
                     LoadLanguageSettings();
-                    PanelSetLanguage.Visibility = Visibility.Visible;
+                    if (PanelSetLanguage != null) PanelSetLanguage.Visibility = Visibility.Visible;
                     break;
 
                 case "DISPLAY":
