@@ -56,12 +56,17 @@ namespace BravoLia.UI
 
             // Enregistrement de la maintenance
             bool success = _fleetServiceInstance.SaveMaintenance(maintenance).Success;
-            // Closing and scheduling run only after a successful save. The dialog below is shown
-            // whether or not the save succeeded.
+            // Closing and scheduling run only after a successful save. On failure an error is
+            // shown and the modal stays open.
             if (success)
             {
                 // Mise à jour du véhicule et déclenchement automatique de la prochaine échéance
                 _fleetServiceInstance.CompleteMaintenanceAndScheduleNext(maintenance.Id, currentMileage, DateTime.UtcNow, parts, labor, $"Clôturé via saisie de maintenance : {description}");
+            }
+            else
+            {
+                MessageBox.Show("L'enregistrement de la maintenance a échoué.", "Erreur", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
             }
 
             if (ModalFleetMaintenance != null) ModalFleetMaintenance.Visibility = Visibility.Collapsed;
@@ -241,7 +246,7 @@ namespace BravoLia.UI
             if (TxtModalTireSupplier != null) TxtModalTireSupplier.Text = "Comptoir du Pneu";
             if (TxtModalTireMountMileage != null) TxtModalTireMountMileage.Text = "0";
             if (TxtModalTireLifespan != null) TxtModalTireLifespan.Text = "60000";
-            if (TxtModalTireCost != null) TxtModalTireCost.Text = "220.000";
+            if (TxtModalTireCost != null) TxtModalTireCost.Text = 220m.ToString("F3");
             if (TxtModalTireNotes != null) TxtModalTireNotes.Text = "";
             if (DpModalTireMountDate != null) DpModalTireMountDate.SelectedDate = DateTime.UtcNow;
 
