@@ -84,10 +84,11 @@ public partial class MainWindow : Window
                 // is escaped as a JavaScript string so quotes and line breaks cannot end the
                 // single-quoted bindPopup argument.
                 string popupJs = System.Web.HttpUtility.JavaScriptStringEncode(popupHtml);
-                // Coordinates are cut to four decimals. The format uses the current culture, so a
-                // culture with a comma decimal separator would write "35,1234" and split one
-                // coordinate into two array items.
-                return $@"L.circleMarker([{t.Latitude:F4}, {t.Longitude:F4}], {{
+                // Coordinates are cut to four decimals. The format uses the invariant culture, so
+                // the decimal separator is always a dot and each coordinate stays one array item.
+                string lat = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F4}", t.Latitude);
+                string lng = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F4}", t.Longitude);
+                return $@"L.circleMarker([{lat}, {lng}], {{
                         radius: 8,
                         fillColor: '{color}',
                         color: '#ffffff',
