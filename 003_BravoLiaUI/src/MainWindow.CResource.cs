@@ -465,10 +465,17 @@ public partial class MainWindow : Window
 
         if (sfd.ShowDialog() == true)
         {
-            // Written as UTF-8; WriteAllText overwrites an existing file that the user confirmed
-            // in the dialog.
-            System.IO.File.WriteAllText(sfd.FileName, _currentEInvoiceDoc.RawXmlContent, System.Text.Encoding.UTF8);
-            MessageBox.Show("Fichier TEIF brut enregistré dans :\n" + sfd.FileName, "Export Réussi", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                // Written as UTF-8; WriteAllText overwrites an existing file that the user confirmed
+                // in the dialog.
+                System.IO.File.WriteAllText(sfd.FileName, _currentEInvoiceDoc.RawXmlContent, System.Text.Encoding.UTF8);
+                MessageBox.Show("Fichier TEIF brut enregistré dans :\n" + sfd.FileName, "Export Réussi", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Erreur d'enregistrement du fichier : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
@@ -489,8 +496,15 @@ public partial class MainWindow : Window
 
         if (sfd.ShowDialog() == true)
         {
-            System.IO.File.WriteAllText(sfd.FileName, _currentEInvoiceDoc.SignedXmlContent, System.Text.Encoding.UTF8);
-            MessageBox.Show("Fichier TEIF signé enregistré dans :\n" + sfd.FileName, "Export Réussi", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                System.IO.File.WriteAllText(sfd.FileName, _currentEInvoiceDoc.SignedXmlContent, System.Text.Encoding.UTF8);
+                MessageBox.Show("Fichier TEIF signé enregistré dans :\n" + sfd.FileName, "Export Réussi", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Erreur d'enregistrement du fichier : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
