@@ -39,20 +39,20 @@ public partial class MainWindow
                 return;
             }
 
-            // Parsing uses the invariant culture with NumberStyles.Any, so "." is the decimal
-            // separator and "," is read as a thousands separator. For example, "1,5" parses as 15,
-            // not 1.5. An empty, unparsable, zero or negative quantity falls back to 1.
-            if (!decimal.TryParse(TxtOrderFormQty?.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal qty) || qty <= 0)
+            // Parsing uses the invariant culture with NumberStyles.Any after a comma is turned into
+            // a decimal point, so "1,5" and "1.5" both parse as 1.5. An empty, unparsable, zero or
+            // negative quantity falls back to 1.
+            if (!decimal.TryParse(TxtOrderFormQty?.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal qty) || qty <= 0)
                 qty = 1m;
 
             // An empty, unparsable or non-positive price falls back to the product's selling
             // price.
-            if (!decimal.TryParse(TxtOrderFormUnitPrice?.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal price) || price <= 0)
+            if (!decimal.TryParse(TxtOrderFormUnitPrice?.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal price) || price <= 0)
                 price = selectedProduct.SellingPrice;
 
             // If parsing fails, the out value is 0, so an empty or invalid discount means no
             // discount. A negative discount is also forced to 0 on the next line.
-            decimal.TryParse(TxtOrderFormDiscount?.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal discount);
+            decimal.TryParse(TxtOrderFormDiscount?.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal discount);
             if (discount < 0) discount = 0m;
 
             // A product with a tax rate of 0 or less is charged a 19% rate rather than being left
@@ -132,7 +132,7 @@ public partial class MainWindow
 
             decimal deliveryFee = 0m;
             // An unparsable delivery fee counts as 0, and a negative one is clamped to 0.
-            if (TxtOrderDeliveryFee != null && decimal.TryParse(TxtOrderDeliveryFee.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal df))
+            if (TxtOrderDeliveryFee != null && decimal.TryParse(TxtOrderDeliveryFee.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal df))
             {
                 deliveryFee = Math.Max(0m, df);
             }
@@ -146,7 +146,7 @@ public partial class MainWindow
             decimal totalTtc = _orderFormItems.Sum(i => i.TotalPrice) + deliveryFee;
             
             decimal paidAmount = 0m;
-            if (TxtOrderFormPaidAmount != null && decimal.TryParse(TxtOrderFormPaidAmount.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal pAmt))
+            if (TxtOrderFormPaidAmount != null && decimal.TryParse(TxtOrderFormPaidAmount.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal pAmt))
             {
                 paidAmount = Math.Max(0m, pAmt);
             }
@@ -180,8 +180,8 @@ public partial class MainWindow
         }
 
         var inv = System.Globalization.CultureInfo.InvariantCulture;
-        decimal.TryParse(TxtOrderDeliveryFee?.Text?.Trim(), System.Globalization.NumberStyles.Any, inv, out decimal deliveryFee);
-        decimal.TryParse(TxtOrderFormPaidAmount?.Text?.Trim(), System.Globalization.NumberStyles.Any, inv, out decimal paid);
+        decimal.TryParse(TxtOrderDeliveryFee?.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, inv, out decimal deliveryFee);
+        decimal.TryParse(TxtOrderFormPaidAmount?.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, inv, out decimal paid);
         deliveryFee = Math.Max(0m, deliveryFee);
         paid = Math.Max(0m, paid);
         var items = _orderFormItems.Select(i => new OrderItem
@@ -531,7 +531,7 @@ public partial class MainWindow
 
     private void BtnConfirmOrderPayment_Click(object sender, RoutedEventArgs e)
     {
-        if (!decimal.TryParse(TxtOrderPayModalAmount?.Text?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal amount) || amount <= 0)
+        if (!decimal.TryParse(TxtOrderPayModalAmount?.Text?.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal amount) || amount <= 0)
         {
             MessageBox.Show("Veuillez saisir un montant de paiement valide.", "Montant Requis", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

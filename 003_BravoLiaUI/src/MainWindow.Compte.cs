@@ -244,10 +244,10 @@ public partial class MainWindow
                 price = 5.000m; // Prix fictif par défaut si produit inconnu
 
             string qtyText = TxtManuelCreditProduitQte?.Text?.Trim() ?? "1";
-            // Quantity is parsed with invariant culture and NumberStyles.Any, so a comma is read
-            // as a group separator. Text that fails to parse, and any quantity of zero or below,
-            // becomes 1.
-            if (!decimal.TryParse(qtyText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal qty) || qty <= 0)
+            // Quantity is parsed with invariant culture and NumberStyles.Any, after a comma is
+            // turned into a decimal point. Text that fails to parse, and any quantity of zero or
+            // below, becomes 1.
+            if (!decimal.TryParse(qtyText.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal qty) || qty <= 0)
             {
                 qty = 1;
             }
@@ -318,7 +318,7 @@ public partial class MainWindow
         try
         {
             // Valider que des marchandises ont été ajoutées ou que le montant total est suffisant
-            string totalStr = TxtManuelCreditTotal?.Text?.Replace("DT", "").Trim() ?? "0";
+            string totalStr = TxtManuelCreditTotal?.Text?.Replace("DT", "").Replace(',', '.').Trim() ?? "0";
             // The total comes from the displayed text after any "DT" is removed. A file can only
             // be saved when that text parses to more than zero.
             if (!decimal.TryParse(totalStr, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal total) || total <= 0m)
@@ -330,7 +330,7 @@ public partial class MainWindow
             // With no selected tiers, the name falls back to the same default client that the
             // client list always puts first.
             string tiersName = CmbManuelTiers?.SelectedItem?.ToString() ?? "Client Passager";
-            string acompteStr = TxtManuelCreditAcompte?.Text?.Replace("DT", "").Trim() ?? "0";
+            string acompteStr = TxtManuelCreditAcompte?.Text?.Replace("DT", "").Replace(',', '.').Trim() ?? "0";
             // If the deposit does not parse, acompte stays 0 and the whole total counts as still
             // owed.
             decimal.TryParse(acompteStr, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal acompte);
@@ -436,7 +436,7 @@ public partial class MainWindow
 
     private void BtnConfirmerPaiementCredit_Click(object sender, RoutedEventArgs e)
     {
-        string text = TxtMontantPaiementCredit?.Text?.Replace("DT", "").Trim() ?? "0";
+        string text = TxtMontantPaiementCredit?.Text?.Replace("DT", "").Replace(',', '.').Trim() ?? "0";
         // An amount must parse and be above zero. "DT" is removed from the text first.
         if (!decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal amount) || amount <= 0m)
         {
