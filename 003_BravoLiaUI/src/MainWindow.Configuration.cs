@@ -65,9 +65,14 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                // Failures are only written to debug output, so a failing load leaves the previous
-                // tree on screen.
+                // Failures are only written to debug output; a failing load clears the tree so
+                // that no previous tree can be saved against the new target.
                 System.Diagnostics.Debug.WriteLine("RefreshPermissionsTree error: " + ex.Message);
+                _currentPermissionTree = null;
+                if (TreePermissions != null)
+                {
+                    TreePermissions.ItemsSource = null;
+                }
             }
         }
         /// <summary>
