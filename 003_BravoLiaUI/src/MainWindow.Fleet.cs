@@ -378,6 +378,8 @@ public partial class MainWindow
 
     // --- VEHICLE DAILY PRE-DEPARTURE CHECK LIST LOGIC ---
 
+    private bool _fleetChecksSampleShown;
+
     private void RefreshFleetChecks()
     {
         if (_fleetServiceInstance == null) return;
@@ -390,9 +392,10 @@ public partial class MainWindow
             allChecks.AddRange(_fleetServiceInstance.GetVehicleChecks(v.Id));
         }
 
-        // Seed mock checks if empty
-        if (!allChecks.Any() && vehicles.Any())
+        // Show mock checks if empty, only on the first load of this window
+        if (!_fleetChecksSampleShown && !allChecks.Any() && vehicles.Any())
         {
+            _fleetChecksSampleShown = true;
             var firstV = vehicles[0];
             var drivers = _fleetServiceInstance.GetDrivers(_tenantId);
             var driverName = drivers.FirstOrDefault()?.FullName ?? "Sami Trabelsi";
@@ -421,9 +424,7 @@ public partial class MainWindow
                 Passed = true,
                 Notes = "Véhicule en parfait état avant tournée commerciale."
             };
-            // Each sample is saved through the service and also added to the local list, so the
-            // grid shows it without reading the data again.
-            _fleetServiceInstance.SaveVehicleCheck(mockCheck);
+            // Each sample is only added to the local list for display and is not stored.
             allChecks.Add(mockCheck);
 
             // The failed sample is added only when a second vehicle exists. With a single vehicle,
@@ -452,7 +453,6 @@ public partial class MainWindow
                     Passed = false,
                     Notes = "Niveau d'huile moteur insuffisant détecté avant départ."
                 };
-                _fleetServiceInstance.SaveVehicleCheck(mockCheckProblem);
                 allChecks.Add(mockCheckProblem);
             }
         }
