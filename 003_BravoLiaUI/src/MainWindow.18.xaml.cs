@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             TxtMealCardTotalDue.Text = $"{_modalTotalToPay:N3} DT";
 
         if (TxtMealCardAmountInput != null)
-            TxtMealCardAmountInput.Text = $"{_modalTotalToPay:N3} DT";
+            TxtMealCardAmountInput.Text = $"{_modalTotalToPay.ToString("0.000", CultureInfo.InvariantCulture)} DT";
 
         // Synchroniser le ticket de la facture avec le panier actuel
         if (TxtTicketSubtotalHt != null)

@@ -20,9 +20,9 @@ public partial class MainWindow
     private void BtnLaunchMealCardPayment_Click(object sender, RoutedEventArgs e)
     {
         // Amount text may carry the "DT" suffix; it is stripped and parsed with invariant culture,
-        // so the decimal separator is always '.', never ','. Zero, negative or unparsable input
+        // with ',' accepted as the decimal separator like '.'. Zero, negative or unparsable input
         // stops here before any operator or service call.
-        if (!decimal.TryParse(TxtMealCardAmountInput.Text.Replace("DT", "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal amount) || amount <= 0)
+        if (!decimal.TryParse(TxtMealCardAmountInput.Text.Replace("DT", "").Trim().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal amount) || amount <= 0)
         {
             MessageBox.Show("Veuillez saisir un montant de Écarte repas valide supérieur à 0.000 DT.", "Montant Invalide", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -263,8 +263,8 @@ public partial class MainWindow
         op.AllowOffline = ChkMealOpAllowOffline.IsChecked ?? false;
 
         // An unparsable commission leaves the previous rate untouched; a "%" suffix is accepted,
-        // and the decimal separator must be '.'.
-        if (decimal.TryParse(TxtMealOpCommissionRate.Text.Replace("%", "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal commission))
+        // and the decimal separator may be '.' or ','.
+        if (decimal.TryParse(TxtMealOpCommissionRate.Text.Replace("%", "").Trim().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal commission))
         {
             op.CommissionRatePercent = commission;
         }
