@@ -52,11 +52,8 @@ public partial class MainWindow
                 // AJOUTER AUTOMATIQUEMENT au panier
                 AddProductToCart(exactMatchProduct);
 
-                // Vider le champ de recherche de manière différée pour un bip hyper-fluide
-                Dispatcher.InvokeAsync(() =>
-                {
-                    TxtSearch?.Clear();
-                }, System.Windows.Threading.DispatcherPriority.Background);
+                // Vider le champ de recherche immédiatement, avant la touche Entrée du scanner
+                TxtSearch?.Clear();
                 
                 // Returning here skips FilterProducts and leaves the suggestion list as it was, so
                 // only the cart changes on an exact match.
@@ -122,12 +119,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Any change of selection adds the product, including a change made with the arrow keys in the
-    /// search box. Each step through the list can therefore add one more item to the cart.
+    /// Only a selection made with the mouse adds the product. Selection changes made with the arrow
+    /// keys only move the highlight; Enter adds the highlighted item.
     /// </summary>
     private void ListPosProductSuggestions_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (ListPosProductSuggestions.SelectedItem is Product p)
+        if (Mouse.LeftButton == MouseButtonState.Pressed && ListPosProductSuggestions.SelectedItem is Product p)
         {
             AddProductToCart(p);
             TxtSearch.Clear();
@@ -220,12 +217,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Moving through the customer list with the arrow keys changes the selection, so each step
-    /// sets the sale customer in turn.
+    /// Only a selection made with the mouse sets the sale customer. Moving through the list with the
+    /// arrow keys only moves the highlight; Enter confirms it.
     /// </summary>
     private void ListPosCustomerSuggestions_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (ListPosCustomerSuggestions.SelectedItem is Customer c)
+        if (Mouse.LeftButton == MouseButtonState.Pressed && ListPosCustomerSuggestions.SelectedItem is Customer c)
         {
             SetPosCustomer(c);
             TxtPosCustomerSearch.Clear();
