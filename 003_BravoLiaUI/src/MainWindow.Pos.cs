@@ -19,6 +19,20 @@ namespace BravoLia.UI
             // previous values.
             if (_promotionService == null) return;
 
+            // Lines still holding the amount written by the previous promotion evaluation are
+            // reset, so that the promotion is evaluated again for them below.
+            foreach (var item in _cartItems)
+            {
+                if (!string.IsNullOrEmpty(item.PromotionName) && _currentCartEvaluation != null
+                    && _currentCartEvaluation.LineItemDiscounts.TryGetValue(item.Product.Id, out var previous)
+                    && item.DiscountAmount == previous.TotalDiscount)
+                {
+                    item.DiscountAmount = 0;
+                    item.PromotionName = null;
+                    item.PromotionCode = null;
+                }
+            }
+
             // Sum pre-discount gross amounts and explicit line-level discounts
             decimal grossSubTotal = _cartItems.Sum(i => i.Quantity * i.UnitPrice);
             // This sum is taken before promotions are written onto lines below. On the first
@@ -54,9 +68,9 @@ namespace BravoLia.UI
                     if (item.DiscountAmount == 0 && _currentCartEvaluation.LineItemDiscounts.TryGetValue(item.Product.Id, out var discount))
                     {
                         // Writing the promotion into DiscountAmount means the line is seen as
-                        // already discounted on the next call. From then on it keeps that value
-                        // even if the promotion no longer applies. The line total feeding
-                        // explicitLineDiscountTotal on the next call will include it.
+                        // discounted. On the next call it is reset first while it still matches
+                        // the previous promotion amount, so it is only kept if the promotion
+                        // still applies.
                         item.DiscountAmount = discount.TotalDiscount;
                         item.PromotionName = discount.PromotionName;
                         item.PromotionCode = _currentCartPromoCode;
@@ -337,7 +351,8 @@ namespace BravoLia.UI
             if (e.Key >= Key.F1 && e.Key <= Key.F12)
             {
                 e.Handled = true;
-                return;
+                if (e.Key != Key.F1 && e.Key != Key.F2 && e.Key != Key.F3 && e.Key != Key.F12)
+                    return;
             }
 
             // Keys are only captured while the POS view is shown, no listed modal is visible, and
