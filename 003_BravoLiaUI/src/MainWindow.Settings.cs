@@ -12,6 +12,8 @@ namespace BravoLia.UI;
 
 public partial class MainWindow
 {
+    private string _suggestedUsername = "";
+
     private void SaveCompanySettings()
     {
         // When no tenant row exists yet, a new one is created with the current tenant Id so the
@@ -105,9 +107,9 @@ public partial class MainWindow
                                  (u.Email?.ToLowerInvariant().Contains(query) ?? false) ||
                                  (u.CashierCode?.ToLowerInvariant().Contains(query) ?? false);
 
-            // Case-insensitive match of RoleId against the role Code only. Users whose RoleId
-            // stores a numeric Id will not match any specific role filter.
-            bool matchesRole = selectedRole == "ALL" || u.RoleId.Equals(selectedRole, StringComparison.OrdinalIgnoreCase);
+            // Case-insensitive match of RoleId against the role Code or its numeric Id as text.
+            bool matchesRole = selectedRole == "ALL" || u.RoleId.Equals(selectedRole, StringComparison.OrdinalIgnoreCase) ||
+                               ((CmbFilterUserRole?.SelectedItem as Role)?.Id.ToString().Equals(u.RoleId, StringComparison.OrdinalIgnoreCase) ?? false);
             
             // The status filter uses the Tag text of the selected ComboBoxItem and checks IsActive
             // only, not the Status string.
@@ -312,7 +314,7 @@ public partial class MainWindow
     private void TxtUserName_TextChanged(object sender, TextChangedEventArgs e)
     {
         // Suggest username from first letter firstname + lastname if adding new
-        if (_editingUser == null && string.IsNullOrWhiteSpace(TxtUserUsername.Text))
+        if (_editingUser == null && (string.IsNullOrWhiteSpace(TxtUserUsername.Text) || TxtUserUsername.Text == _suggestedUsername))
         {
             string first = TxtUserFirstName.Text.Trim().ToLowerInvariant();
             string last = TxtUserLastName.Text.Trim().ToLowerInvariant();
@@ -320,7 +322,8 @@ public partial class MainWindow
             {
                 // first is already known to be non-empty here, so the length check always passes.
                 string initial = first.Length > 0 ? first[0].ToString() : "";
-                TxtUserUsername.Text = (initial + last).Replace(" ", "");
+                _suggestedUsername = (initial + last).Replace(" ", "");
+                TxtUserUsername.Text = _suggestedUsername;
             }
         }
     }
