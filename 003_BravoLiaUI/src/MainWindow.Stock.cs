@@ -29,9 +29,12 @@ namespace BravoLia.UI
             }
 
             decimal price = 0;
-            // A price that cannot be parsed silently becomes 0, and the pack is saved with a zero
-            // selling price.
-            decimal.TryParse(TxtPackPrice.Text.Trim(), out price);
+            // A price that cannot be parsed is rejected before the pack is saved.
+            if (!decimal.TryParse(TxtPackPrice.Text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out price))
+            {
+                MessageBox.Show("Veuillez saisir un prix de vente valide pour le pack.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             // When editing, the existing pack keeps its id, tenant and type. Only a new pack gets
             // these set.
