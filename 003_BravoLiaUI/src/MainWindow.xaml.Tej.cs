@@ -298,12 +298,16 @@ namespace BravoLia.UI
                 DateTime startDate = DpTejEmpStartDate?.SelectedDate ?? new DateTime(fiscalYear, 1, 1);
                 DateTime endDate = DpTejEmpEndDate?.SelectedDate ?? new DateTime(fiscalYear, 12, 31);
 
-                decimal.TryParse(TxtTejEmpGrossAmount?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal gross);
-                decimal.TryParse(TxtTejEmpSocialSecurity?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal cnss);
-                decimal.TryParse(TxtTejEmpWithholding?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal withheld);
-                // The stored net is whatever the net field holds at save time, not recomputed
-                // here; it matches the preview only if the amount handler ran after the last edit.
-                decimal.TryParse(TxtTejEmpNetAmount?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal net);
+                if (!decimal.TryParse(TxtTejEmpGrossAmount?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal gross) ||
+                    !decimal.TryParse(TxtTejEmpSocialSecurity?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal cnss) ||
+                    !decimal.TryParse(TxtTejEmpWithholding?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal withheld) ||
+                    // The stored net is whatever the net field holds at save time, not recomputed
+                    // here; it matches the preview only if the amount handler ran after the last edit.
+                    !decimal.TryParse(TxtTejEmpNetAmount?.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal net))
+                {
+                    if (TxtModalTejError != null) TxtModalTejError.Text = "Montant invalide : veuillez saisir un nombre valide.";
+                    return;
+                }
 
                 var record = new EmployeeWithholdingRecord
                 {
