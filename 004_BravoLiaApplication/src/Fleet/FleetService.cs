@@ -540,7 +540,7 @@ namespace BravoLia.Application.Fleet
             // Si l'entretien est TERMINÉ :
             // 1. Mettre à jour le kilométrage actuel du véhicule
             // 2. Écrire dans la table des dépenses pour le ROI
-            if (m.Status == "TERMINEE")
+            if (m.Status == "TERMINEE" && (existing == null || existing.Status != "TERMINEE"))
             {
                 // A missing or zero completed mileage leaves the vehicle's odometer untouched.
                 if (m.CompletedMileage.HasValue && m.CompletedMileage.Value > 0)
@@ -920,6 +920,7 @@ namespace BravoLia.Application.Fleet
         {
             var mission = _fleetRepo.GetMissionById(missionId);
             if (mission == null) return (false, "Mission introuvable.");
+            if (mission.Status == "TERMINEE") return (false, $"La mission {mission.MissionNumber} est déjà clôturée.");
 
             // A start mileage of zero means it was not recorded, so any return mileage is
             // accepted.
@@ -931,8 +932,12 @@ namespace BravoLia.Application.Fleet
             mission.ActualReturn = actualReturn;
             // Clamped at zero so a missing start mileage cannot produce a negative distance.
             // Example: a start of 12,000 and a return of 12,350 gives 350 km. With a start of 0,
-            // the whole return reading counts as the distance.
-            mission.ActualDistanceKm = Math.Max(0, returnMileage - mission.StartMileage);
+            // the vehicle's odometer before this return stands for the start; without either,
+            // the distance is unknown and is stored as 0.
+            decimal startMileage = mission.StartMileage > 0 || !mission.VehicleId.HasValue
+                ? mission.StartMileage
+                : _fleetRepo.GetVehicleById(mission.VehicleId.Value)?.CurrentMileage ?? 0;
+            mission.ActualDistanceKm = startMileage > 0 ? Math.Max(0, returnMileage - startMileage) : 0;
             mission.Status = "TERMINEE";
             mission.AutoExpensesGenerated = true;
 
@@ -966,8 +971,8 @@ namespace BravoLia.Application.Fleet
                 _fleetRepo.InsertExpense(fleetExp);
                 totalRouteExpenses += exp.Amount;
             }
-            // Route expenses are added to any cost already on the mission. Calling this twice for
-            // the same mission therefore adds the costs twice and inserts the expenses twice.
+            // Route expenses are added to any cost already on the mission. A mission already
+            // closed is refused above, so the costs are not added or inserted twice.
             mission.ActualCost += totalRouteExpenses;
             _fleetRepo.UpdateMission(mission);
 
@@ -1027,11 +1032,11 @@ namespace BravoLia.Application.Fleet
             // 1. Classification par contenu (si texte présent) ou nom de fichier
             var combinedText = (fileName + " " + (textContent ?? "")).ToLowerInvariant();
 
-            // The branches are tested in this order and the first match wins. A name containing
-            // "carte grise" contains "carte", so it is classified as Assurance before the Carte
-            // grise branch is reached. Matching uses plain substrings, so short keys can also
+            // The branches are tested in this order and the first match wins. The "carte" key
+            // ignores "carte grise", so such a name reaches the Carte grise branch. Matching uses
+            // plain substrings, so short keys can also
             // match inside other words.
-            if (combinedText.Contains("assurance") || combinedText.Contains("star") || combinedText.Contains("comar") || combinedText.Contains("carte") || combinedText.Contains("gat") || combinedText.Contains("maghrebia"))
+            if (combinedText.Contains("assurance") || combinedText.Contains("star") || combinedText.Contains("comar") || (combinedText.Contains("carte") && !combinedText.Contains("carte grise")) || combinedText.Contains("gat") || combinedText.Contains("maghrebia"))
             {
                 doc.DetectedType = "Assurance";
                 doc.DocumentType = "Assurance";
@@ -1081,7 +1086,7 @@ namespace BravoLia.Application.Fleet
             else if (combinedText.Contains("ola")) doc.DetectedSupplier = "Ola Energy";
             else if (combinedText.Contains("star")) doc.DetectedSupplier = "STAR Assurances";
             else if (combinedText.Contains("comar")) doc.DetectedSupplier = "COMAR Assurances";
-            else if (combinedText.Contains("carte")) doc.DetectedSupplier = "CARTE Assurances";
+            else if (combinedText.Contains("carte") && !combinedText.Contains("carte grise")) doc.DetectedSupplier = "CARTE Assurances";
             doc.SupplierName = doc.DetectedSupplier;
 
             // 3. Extraction Matricule (format tunisien : chiffres + TU + chiffres)
