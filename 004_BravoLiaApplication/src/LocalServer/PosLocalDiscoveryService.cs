@@ -29,7 +29,7 @@ namespace BravoLia.Application.LocalServer
         {
             if (_isRunning) return;
             _isRunning = true;
-            _cts = new CancellationTokenSource();
+            var cts = _cts = new CancellationTokenSource();
 
             _ = Task.Run(async () =>
             {
@@ -65,9 +65,16 @@ namespace BravoLia.Application.LocalServer
                 {
                     // stopped normally
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // OS may block socket if in use, handled silently
+                    // OS may block socket if in use; the service is marked stopped so Start can run again
+                    if (ReferenceEquals(_cts, cts) && !cts.IsCancellationRequested)
+                    {
+                        System.Diagnostics.Debug.WriteLine($"Discovery listener stopped: {ex.Message}");
+                        _isRunning = false;
+                        _udpListener?.Close();
+                        _udpListener = null;
+                    }
                 }
             });
         }
