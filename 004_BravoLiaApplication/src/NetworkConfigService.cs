@@ -194,18 +194,20 @@ namespace BravoLia.Application
                         AssignedUser = term["user_name"]?.ToString() ?? "Utilisateur",
                         IpAddress = term["ip_address"]?.ToString() ?? "127.0.0.1",
                         Location = term.ContainsKey("location") && term["location"] != null ? term["location"].ToString() : "Comptoir",
-                        IsOnline = (term["status"]?.ToString() ?? "ONLINE") == "ONLINE",
+                        IsOnline = term["status"]?.ToString() is "ONLINE" or "CONNECTED",
                         LastSeen = "À l'instant"
                     });
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                return list;
+            }
 
             // Fournir une liste par défaut représentative si la base ne contient aucun terminal
             if (!list.Any())
             {
-                // These sample terminals are also returned when the query throws, because errors
-                // leave the list empty.
+                // These sample terminals are returned only when the query succeeds with no rows.
                 list.Add(new ConnectedTerminalInfo { Code = "POS-CAISSE-01", Name = "Caisse Comptoir / Café", Role = "CAISSE", WorkspaceType = "CAFE", AssignedUser = "Karim (Caissier)", IpAddress = "192.168.1.101", Location = "Comptoir", IsOnline = true, LastSeen = "En direct" });
                 list.Add(new ConnectedTerminalInfo { Code = "POS-RESTO-01", Name = "Caisse & Tables Restaurant", Role = "RESTAURANT", WorkspaceType = "RESTAURANT", AssignedUser = "Karim (Caissier)", IpAddress = "192.168.1.108", Location = "Salle Restaurant", IsOnline = true, LastSeen = "En direct" });
                 list.Add(new ConnectedTerminalInfo { Code = "POS-CUISINE-01", Name = "Écran Cuisine KDS Tactile", Role = "CUISINE", WorkspaceType = "CUISINE", AssignedUser = "Nabil (Cuisinier)", IpAddress = "192.168.1.102", Location = "Cuisine", IsOnline = true, LastSeen = "En direct" });
