@@ -374,11 +374,11 @@ namespace BravoLia.Application
                 CustomerId = order.CustomerId,
                 Items = order.Items.Select(i => new CartItem
                 {
-                    Product = new Product { Id = i.ProductId, Name = i.ProductName, SellingPrice = i.UnitPrice, TaxRate = 19m },
+                    Product = new Product { Id = i.ProductId, Name = i.ProductName, SellingPrice = i.UnitPrice, TaxRate = i.TaxRate },
                     Quantity = i.Quantity,
                     UnitPrice = i.UnitPrice,
                     DiscountAmount = i.DiscountAmount,
-                    TaxRate = 19m,
+                    TaxRate = i.TaxRate,
                     Notes = i.Notes
                 }).ToList(),
                 Payments = new List<SalePayment>
@@ -387,7 +387,7 @@ namespace BravoLia.Application
                 },
                 SubTotal = order.SubTotal,
                 DiscountTotal = order.DiscountTotal,
-                TaxTotal = order.TotalAmount * 19m / 119m,
+                TaxTotal = order.TaxAmount,
                 TotalAmount = order.TotalAmount,
                 PaidAmount = order.TotalAmount,
                 ChangeAmount = 0
