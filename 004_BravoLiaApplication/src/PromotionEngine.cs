@@ -331,7 +331,7 @@ namespace BravoLia.Application
                             else if (itm.Quantity >= X)
                             {
                                 // Moins qu'un pack complet, mais pourrait offrir des articles gratuits au mieux
-                                decimal partialFreeCount = Math.Min(Y, Math.Floor(itm.Quantity / X));
+                                decimal partialFreeCount = Math.Min(Y, Math.Floor(itm.Quantity - X));
                                 calculatedDiscount += partialFreeCount * originalPrice;
                             }
                         }
@@ -413,6 +413,9 @@ namespace BravoLia.Application
                     calculatedDiscount = promo.MaxDiscountAmount;
                 }
 
+                // La remise cumulée ne dépasse jamais le montant brut du panier
+                calculatedDiscount = Math.Min(calculatedDiscount, result.TotalGrossAmount - totalDiscount);
+
                 // A zero result, such as a tier not reached, is dropped with no rejection reason
                 // and does not block later offers.
                 if (calculatedDiscount > 0)
@@ -439,7 +442,7 @@ namespace BravoLia.Application
                 }
             }
 
-            // The total adds up each offer separately and is not capped at TotalGrossAmount.
+            // The total adds up each offer separately and never goes above TotalGrossAmount.
             result.TotalDiscountAmount = totalDiscount;
             return result;
         }
