@@ -189,9 +189,8 @@ namespace BravoLia.Application
                 return new RestaurantCardCancelResult { IsSuccess = false, Message = "Transaction introuvable." };
             }
 
-            // Only CANCELLED and VOIDED block a second cancel; a REFUNDED transaction can still be
-            // cancelled.
-            if (tx.Status == "CANCELLED" || tx.Status == "VOIDED")
+            // CANCELLED, VOIDED and REFUNDED all block a cancel.
+            if (tx.Status == "CANCELLED" || tx.Status == "VOIDED" || tx.Status == "REFUNDED")
             {
                 return new RestaurantCardCancelResult { IsSuccess = false, Message = "Cette transaction a déjà été annulé©e.", TransactionNumber = tx.TransactionNumber, Amount = tx.GrossAmount };
             }
@@ -239,8 +238,13 @@ namespace BravoLia.Application
                 return new RestaurantCardRefundResult { IsSuccess = false, Message = "Transaction introuvable." };
             }
 
-            // Amounts are checked against the full gross amount each time, not against earlier
-            // refunds, so repeated partial refunds can together exceed the sale.
+            // A cancelled, voided or already refunded transaction cannot be refunded again.
+            if (tx.Status == "CANCELLED" || tx.Status == "VOIDED" || tx.Status == "REFUNDED")
+            {
+                return new RestaurantCardRefundResult { IsSuccess = false, Message = "Cette transaction a déjà été annulée ou remboursée." };
+            }
+
+            // Amounts are checked against the full gross amount; only one refund is allowed.
             if (refundAmount <= 0 || refundAmount > tx.GrossAmount)
             {
                 return new RestaurantCardRefundResult { IsSuccess = false, Message = $"Montant de remboursement invalide (Montant max: {tx.GrossAmount:N3} DT)." };
@@ -375,15 +379,21 @@ namespace BravoLia.Application
                 if (string.IsNullOrWhiteSpace(line) || line.StartsWith("#") || line.StartsWith("Date") || line.StartsWith("Ref"))
                     continue;
 
-                // Any of the three separators splits, so a comma inside an amount such as "12,500"
-                // breaks it into separate fields.
-                var parts = line.Split(new[] { ';', ',', '\t' });
+                // One separator per line: semicolon if present, else tab, else comma, so a comma
+                // inside an amount such as "12,500" stays in its field.
+                char sep = line.IndexOf(';') >= 0 ? ';' : (line.IndexOf('\t') >= 0 ? '\t' : ',');
+                var parts = line.Split(sep);
                 if (parts.Length >= 2)
                 {
                     string refNum = parts[0].Trim();
+                    string amtText = parts[1].Replace("DT", "").Trim();
+                    if (sep != ',' && amtText.IndexOf('.') < 0)
+                    {
+                        amtText = amtText.Replace(',', '.');
+                    }
                     // Invariant culture reads "." as the decimal point; a "DT" suffix is dropped
                     // first. Lines whose amount fails to parse are skipped without error.
-                    if (decimal.TryParse(parts[1].Replace("DT", "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal amt))
+                    if (decimal.TryParse(amtText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal amt))
                     {
                         DateTime stmtDate = DateTime.UtcNow;
                         // The date is parsed with the current culture; a missing or unreadable
@@ -406,14 +416,16 @@ namespace BravoLia.Application
 
             foreach (var stmt in stmtRecords)
             {
-                // The first candidate wins, and equal amount alone counts as a match, so an
-                // unrelated transaction of the same amount can be paired.
+                // A reference match is tried first; equal amount alone counts as a match only when
+                // no unmatched transaction carries the reference.
                 var matchedPos = posTransactions.FirstOrDefault(p =>
                     !matchedPosIds.Contains(p.Id) &&
                     (p.TransactionNumber.Equals(stmt.Ref, StringComparison.OrdinalIgnoreCase) ||
                      p.AuthorizationCode.Equals(stmt.Ref, StringComparison.OrdinalIgnoreCase) ||
-                     p.DocumentNumber.Equals(stmt.Ref, StringComparison.OrdinalIgnoreCase) ||
-                     Math.Abs(p.GrossAmount - stmt.Amount) < 0.001m));
+                     p.DocumentNumber.Equals(stmt.Ref, StringComparison.OrdinalIgnoreCase)))
+                    ?? posTransactions.FirstOrDefault(p =>
+                    !matchedPosIds.Contains(p.Id) &&
+                     Math.Abs(p.GrossAmount - stmt.Amount) < 0.001m);
 
                 var item = new RestaurantCardReconciliationItem
                 {
