@@ -31,7 +31,7 @@ namespace BravoLia.Application
             {
                 // An empty Guid is treated like no store, so the audit covers every store. With a
                 // real store, rows whose store_id is NULL or empty are still counted in steps 1 to
-                // 4.
+                // 7.
                 string? storeFilter = (storeId.HasValue && storeId.Value != Guid.Empty) 
                     ? storeId.Value.ToString() 
                     : null;
@@ -125,7 +125,9 @@ namespace BravoLia.Application
                 // 5. Audit Check: Sales without any sale_items lines
                 var orphanedSalesCount = conn.ExecuteScalar<int>(@"
                 SELECT COUNT(*) FROM sales s
-                WHERE NOT EXISTS (SELECT 1 FROM sale_items si WHERE si.sale_id = s.id);");
+                WHERE NOT EXISTS (SELECT 1 FROM sale_items si WHERE si.sale_id = s.id)
+                  AND (@storeFilter IS NULL OR s.store_id = @storeFilter OR s.store_id IS NULL OR s.store_id = '');",
+                    new { storeFilter });
 
                 report.OrphanedSalesCount = orphanedSalesCount;
                 if (orphanedSalesCount == 0)
@@ -143,9 +145,11 @@ namespace BravoLia.Application
                     SELECT s.id, s.sub_total, COALESCE(SUM(si.total_line), 0.0) AS CalculatedLineTotal
                     FROM sales s
                     LEFT JOIN sale_items si ON si.sale_id = s.id
+                    WHERE (@storeFilter IS NULL OR s.store_id = @storeFilter OR s.store_id IS NULL OR s.store_id = '')
                     GROUP BY s.id, s.sub_total
                     HAVING ABS(s.sub_total - COALESCE(SUM(si.total_line), 0.0)) > 0.01
-                );");
+                );",
+                    new { storeFilter });
 
                 // Because of the LEFT JOIN, a sale with no lines is compared against 0. An orphan
                 // sale with a nonzero sub_total is therefore counted here and in
@@ -166,7 +170,9 @@ namespace BravoLia.Application
                 var missingPaymentsCount = conn.ExecuteScalar<int>(@"
                 SELECT COUNT(*) FROM sales s
                 WHERE s.status IN ('COMPLETED', 'PAID')
-                  AND NOT EXISTS (SELECT 1 FROM sale_payments sp WHERE sp.sale_id = s.id);");
+                  AND NOT EXISTS (SELECT 1 FROM sale_payments sp WHERE sp.sale_id = s.id)
+                  AND (@storeFilter IS NULL OR s.store_id = @storeFilter OR s.store_id IS NULL OR s.store_id = '');",
+                    new { storeFilter });
 
                 // Only COMPLETED and PAID sales are expected to have a sale_payments row.
                 // VALIDATED, CREDIT and other statuses are never counted here, even though
