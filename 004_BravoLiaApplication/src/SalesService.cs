@@ -69,7 +69,7 @@ namespace BravoLia.Application
         public Sale ProcessCheckout(CheckoutRequest request, string userRole = null, bool hasManagerApproval = false)
         {
             // Enforce backend RBAC security
-            string role = (userRole ?? request.UserRole ?? "CASHIER").Trim().ToUpperInvariant();
+            string role = (userRole ?? "CASHIER").Trim().ToUpperInvariant();
             if (role.Contains("ADMIN") || role.Contains("SUPERVISOR"))
             {
                 hasManagerApproval = true;
@@ -134,6 +134,10 @@ namespace BravoLia.Application
             // Sum payments and compute change
             decimal totalPaid = request.Payments.Sum(p => p.Amount);
             decimal changeAmount = Math.Max(0m, totalPaid - calculatedTotalAmount);
+            if (totalPaid < calculatedTotalAmount && (request.Payments.FirstOrDefault()?.Method ?? "CASH") != "CREDIT")
+            {
+                throw new InvalidOperationException("Montant payé insuffisant pour valider la vente.");
+            }
 
             return _context.RunTransaction((conn, tran) =>
             {
@@ -477,7 +481,7 @@ namespace BravoLia.Application
                 var sale = conn.QueryFirstOrDefault<Sale>("SELECT * FROM sales WHERE id = @id;", new { id = saleId.ToString() }, tran);
                 if (sale == null || sale.Status != "COMPLETED")
                 {
-                    return false; // Invalid sale state
+                    throw new InvalidOperationException("Vente introuvable ou non finalisée. Remboursement impossible."); // Invalid sale state
                 }
 
                 var items = conn.Query<SaleItem>("SELECT * FROM sale_items WHERE sale_id = @id;", new { id = saleId.ToString() }, tran).ToList();

@@ -181,7 +181,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public void Checkout_refuses_an_empty_cart_a_closed_session_and_a_discount_above_the_role_limit()
+    public void Checkout_refuses_an_empty_cart_a_closed_session_an_underpaid_sale_and_a_discount_above_the_role_limit()
     {
         using var t = new TestDatabase();
         var db = t.Db;
@@ -191,6 +191,9 @@ public class SalesJobTests
 
         Assert.Throws<InvalidOperationException>(() => sales.ProcessCheckout(Checkout(sessionId), "CASHIER", false));
         Assert.Throws<InvalidOperationException>(() => sales.ProcessCheckout(Checkout(Guid.NewGuid(), Line(coca, 1)), "CASHIER", false));
+        var underpaid = Checkout(sessionId, Line(coca, 2));
+        underpaid.Payments[0].Amount = coca.SellingPrice;
+        Assert.Throws<InvalidOperationException>(() => sales.ProcessCheckout(underpaid, "CASHIER", false));
 
         CheckoutRequest Discounted(decimal pct)
         {
@@ -200,6 +203,9 @@ public class SalesJobTests
         }
         Assert.Throws<InvalidOperationException>(() => sales.ProcessCheckout(Discounted(10), "CASHIER", false));
         Assert.Throws<InvalidOperationException>(() => sales.ProcessCheckout(Discounted(25), "MANAGER", false));
+        var declaredAdmin = Discounted(10);
+        declaredAdmin.UserRole = "ADMIN";   // a role named in the request grants nothing
+        Assert.Throws<InvalidOperationException>(() => sales.ProcessCheckout(declaredAdmin));
         Assert.Equal(10 * coca.SellingPrice * 0.1m, sales.ProcessCheckout(Discounted(10), "MANAGER", false).DiscountTotal);
         sales.ProcessCheckout(Discounted(10), "CASHIER", true);   // with manager approval
         sales.ProcessCheckout(Discounted(50), "ADMIN", false);
@@ -223,16 +229,16 @@ public class SalesJobTests
         Assert.Equal(0m, Stock(db, sandwich.Id));
 
         sales.ProcessRefund(sale.Id, CashierId, "Caissier", "Erreur de saisie");
-        sales.ProcessRefund(sale.Id, CashierId, "Caissier", "Erreur de saisie");
+        Assert.Throws<InvalidOperationException>(() => sales.ProcessRefund(sale.Id, CashierId, "Caissier", "Erreur de saisie"));
         Assert.Equal(stock + 5, Stock(db, sandwich.Id));
         Assert.Single(new CashMovementRepository(db).GetMovementsForSession(sessionId), m => m.Type == "REFUND");
 
-        // A credit sale is not COMPLETED: the refund leaves it as it is.
+        // A credit sale is not COMPLETED: the refund is refused and leaves it as it is.
         var credit = Checkout(sessionId, Line(sandwich, 1));
         credit.Payments[0].Method = "CREDIT";
         var creditSale = sales.ProcessCheckout(credit, "CASHIER", false);
         Assert.Equal("CREDIT", creditSale.Status);
-        sales.ProcessRefund(creditSale.Id, CashierId, "Caissier", "Annulation");
+        Assert.Throws<InvalidOperationException>(() => sales.ProcessRefund(creditSale.Id, CashierId, "Caissier", "Annulation"));
         Assert.Equal("CREDIT", new SalesRepository(db).GetSaleDetail(creditSale.Id).Status);
         Assert.Equal(stock + 4, Stock(db, sandwich.Id));
     }
