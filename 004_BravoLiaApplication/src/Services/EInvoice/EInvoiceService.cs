@@ -550,6 +550,7 @@ namespace BravoLia.Application.Services.EInvoice
             // EInvoiceDocument starts with.
             var oldStatus = doc.Status;
             doc.TeifXmlOriginal = xml;
+            doc.TeifXmlSigned = null;
             doc.TeifHash = hash;
             // The key is the tenant id and the invoice id, each as 32 hex digits with no hyphens
             // ("N" format), then the content hash, joined by colons. Regenerating unchanged
@@ -604,6 +605,10 @@ namespace BravoLia.Application.Services.EInvoice
             if (doc == null || string.IsNullOrWhiteSpace(doc.TeifXmlOriginal))
             {
                 return (false, doc, "Veuillez générer le TEIF avant de signer.");
+            }
+            if (doc.Status == "TEIF_INVALID")
+            {
+                return (false, doc, "Le TEIF est invalide, veuillez le corriger avant de signer.");
             }
 
             var config = GetConfiguration(doc.TenantId);
