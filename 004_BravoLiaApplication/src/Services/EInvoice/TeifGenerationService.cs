@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -22,7 +23,7 @@ namespace BravoLia.Application.Services.EInvoice
             };
 
             var sb = new StringBuilder();
-            using (var writer = XmlWriter.Create(sb, settings))
+            using (var writer = XmlWriter.Create(new Utf8StringWriter(sb), settings))
             {
                 writer.WriteStartDocument();
 
@@ -183,6 +184,13 @@ namespace BravoLia.Application.Services.EInvoice
                 "TRAITE" => "21",
                 _ => "10", // Cash
             };
+        }
+
+        private sealed class Utf8StringWriter : StringWriter
+        {
+            public Utf8StringWriter(StringBuilder sb) : base(sb, CultureInfo.InvariantCulture) { }
+
+            public override Encoding Encoding => new UTF8Encoding(false);
         }
     }
 }
