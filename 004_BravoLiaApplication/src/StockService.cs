@@ -152,10 +152,9 @@ namespace BravoLia.Application
                 // An ingredient missing from this store counts as zero stock, so any recipe that
                 // uses it caps production at 0.
                 decimal ingredientStock = ingredient?.CurrentStock ?? 0m;
-                // Loss percent is not applied here, so this maximum can exceed what
-                // LaunchFabrication accepts. With 10 kg of stock, 1 kg per unit and 10% loss, this
-                // gives 10, but fabricating 10 needs 11 kg.
-                decimal capacity = Math.Floor(ingredientStock / item.Quantity);
+                // Loss percent is applied here as in LaunchFabrication. With 10 kg of stock,
+                // 1 kg per unit and 10% loss, this gives 9, since fabricating 10 needs 11 kg.
+                decimal capacity = Math.Floor(ingredientStock / (item.Quantity * (1 + (item.LossPercent / 100m))));
                 if (capacity < maxProducible)
                 {
                     maxProducible = capacity;
@@ -460,14 +459,15 @@ namespace BravoLia.Application
                     // resets to the purchase cost.
                     decimal newPmp = newQty > 0 ? ((currentQty * currentPmp) + (quantity * unitCost)) / newQty : unitCost;
 
-                    // This UPDATE only touches an existing stock row. If none exists, no row is
-                    // changed while the movement below is still recorded.
+                    // This updates the existing stock row, or creates it when the store holds none.
                     const string updatePmpSql = @"
-                        UPDATE stocks 
-                        SET current_quantity = @newQty, pmp_cost = @newPmp, updated_at = @now
-                        WHERE store_id = @sId AND product_id = @pId;";
+                        INSERT INTO stocks (id, store_id, product_id, current_quantity, pmp_cost, updated_at)
+                        VALUES (@id, @sId, @pId, @newQty, @newPmp, @now)
+                        ON CONFLICT(store_id, product_id) DO UPDATE SET
+                            current_quantity = @newQty, pmp_cost = @newPmp, updated_at = @now;";
                     conn.Execute(updatePmpSql, new
                     {
+                        id = Guid.NewGuid().ToString(),
                         newQty,
                         newPmp,
                         now = utcNowStr,
