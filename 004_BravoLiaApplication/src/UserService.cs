@@ -82,7 +82,8 @@ namespace BravoLia.Application
             string actorUserName, 
             Guid terminalId)
         {
-            return CreateUser(user != null && user.TenantId != Guid.Empty ? user.TenantId : Guid.NewGuid(), user, password, confirmPassword, actorUserId, actorUserName, terminalId);
+            if (user != null && user.TenantId == Guid.Empty) return (false, "Le tenant de l'utilisateur est obligatoire.", null);
+            return CreateUser(user?.TenantId ?? Guid.Empty, user, password, confirmPassword, actorUserId, actorUserName, terminalId);
         }
 
         public (bool Success, string Message, User CreatedUser) CreateUser(
@@ -203,7 +204,7 @@ namespace BravoLia.Application
             // 2b. Role validation from the new dynamic RoleAndPermissionRepository
             if (string.IsNullOrWhiteSpace(user.RoleId))
             {
-                user.RoleId = "SUPER_ADMIN";
+                return (false, "Le rôle est obligatoire.");
             }
 
             var roles = _roleRepo.GetRoles(user.TenantId).ToList();
