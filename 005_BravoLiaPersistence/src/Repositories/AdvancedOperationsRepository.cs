@@ -143,10 +143,11 @@ namespace BravoLia.Persistence.Repositories
                 WHERE e.store_id = @storeId
                   AND (@sessionId IS NULL OR e.session_id = @sessionId)
                   AND (@status IS NULL OR e.status = @status)
+                  AND (@categoryCode IS NULL OR e.category_id IN (SELECT c.id FROM expense_categories c WHERE c.code = @categoryCode))
                 ORDER BY e.created_at DESC;";
             // Ids are bound as strings because they are stored as text. A Guid would not match
             // those rows.
-            return conn.Query<Expense>(sql, new { storeId = storeId.ToString(), sessionId = sessionId?.ToString(), status });
+            return conn.Query<Expense>(sql, new { storeId = storeId.ToString(), sessionId = sessionId?.ToString(), categoryCode, status });
         }
 
         /// <summary>
