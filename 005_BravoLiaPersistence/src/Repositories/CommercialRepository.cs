@@ -238,7 +238,7 @@ namespace BravoLia.Persistence.Repositories
                 }
 
                 // Lines are deleted and rewritten on every save, for new and existing notes alike.
-                // When deductStock is true, each rewritten line subtracts its quantity again.
+                // When deductStock is true, stock is deducted only when the note is first inserted.
                 conn.Execute("DELETE FROM delivery_note_items WHERE delivery_note_id = @id;", new { id = bl.Id.ToString() }, tran);
 
                 foreach (var item in bl.Items)
@@ -260,7 +260,7 @@ namespace BravoLia.Persistence.Repositories
 
                     // Delivery notes deduct stock by default, while SaveInvoice defaults to not
                     // deducting. Callers choose which document moves the stock.
-                    if (deductStock)
+                    if (deductStock && !exists)
                     {
                         // Stock is floored at zero. A stock of 3 and a line of 5 leave 0, not -2.
                         // A product without a stock row in this store is skipped, because the
@@ -430,7 +430,7 @@ namespace BravoLia.Persistence.Repositories
                             TotalLine = item.TotalLine
                         }, tran);
 
-                    if (deductStock)
+                    if (deductStock && !exists)
                     {
                         // Same zero floor and missing-row behaviour as the delivery-note
                         // deduction.
