@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using Dapper;
 using BravoLia.Core.Models;
 
@@ -33,6 +34,8 @@ namespace BravoLia.Persistence.Repositories
         public string GetNextDocumentNumber(Guid tenantId, string documentType, Guid? storeId = null, Guid? terminalId = null)
         {
             using var conn = _context.CreateConnection();
+            if (conn.State != ConnectionState.Open) conn.Open();
+            using var tx = conn.BeginTransaction();
 
             int currentYear = DateTime.UtcNow.Year;
 
@@ -44,7 +47,7 @@ namespace BravoLia.Persistence.Repositories
                   AND (store_id = @sId OR (store_id IS NULL AND @sId IS NULL))
                   AND (terminal_id = @termId OR (terminal_id IS NULL AND @termId IS NULL));";
 
-            var seq = conn.QueryFirstOrDefault<DocumentSequenceItem>(findSql, new { tId = tenantId.ToString(), type = documentType, sId = storeId?.ToString(), termId = terminalId?.ToString() });
+            var seq = conn.QueryFirstOrDefault<DocumentSequenceItem>(findSql, new { tId = tenantId.ToString(), type = documentType, sId = storeId?.ToString(), termId = terminalId?.ToString() }, tx);
 
             if (seq == null)
             {
@@ -94,7 +97,7 @@ namespace BravoLia.Persistence.Repositories
                     seq.Suffix,
                     seq.LastResetYear,
                     UpdatedAt = seq.UpdatedAt.ToString("o")
-                });
+                }, tx);
             }
 
             // Verify yearly reset
@@ -117,7 +120,8 @@ namespace BravoLia.Persistence.Repositories
 
             // Only the counter, the reset year and the timestamp are written. Prefix, suffix and
             // format settings come from the stored row.
-            conn.Execute(updateSql, new { c = seq.CurrentCounter, y = seq.LastResetYear, now, id = seq.Id.ToString() });
+            conn.Execute(updateSql, new { c = seq.CurrentCounter, y = seq.LastResetYear, now, id = seq.Id.ToString() }, tx);
+            tx.Commit();
 
             // format next value
             string paddedCounter = seq.CurrentCounter.ToString().PadLeft(seq.CounterLength, '0');
