@@ -361,21 +361,19 @@ namespace BravoLia.Persistence.Repositories
             // Step 1: Clean up any corrupted seeds (IDs starting with doc- or titles with weird characters)
             try
             {
-                // Removes only rows matching these patterns. In LIKE, '?' is a literal character,
-                // so any title containing a question mark is deleted too.
-                conn.Execute("DELETE FROM documentation_articles WHERE id LIKE 'doc-%' OR title LIKE '%Ã%' OR title LIKE '%ð%' OR title LIKE '%â%' OR title LIKE '%?%';");
+                // Removes only rows matching these patterns.
+                conn.Execute("DELETE FROM documentation_articles WHERE id LIKE 'doc-%' OR title LIKE '%Ã%' OR title LIKE '%ð%' OR title LIKE '%â€%';");
             }
             catch { }
 
             // Step 2: Force overwrite if title contains double-encoded patterns
             try
             {
-                // If any row still matches, the whole table is wiped, including articles users
-                // created.
-                int corruptedCount = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM documentation_articles WHERE title LIKE '%Ãƒ%' OR title LIKE '%📄%' OR title LIKE '%â%' OR title LIKE '%?%' OR short_description LIKE '%Ãƒ%';");
+                // If any row still matches, the matching rows are deleted.
+                int corruptedCount = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM documentation_articles WHERE title LIKE '%Ãƒ%' OR title LIKE '%📄%' OR title LIKE '%â€%' OR short_description LIKE '%Ãƒ%';");
                 if (corruptedCount > 0)
                 {
-                    conn.Execute("DELETE FROM documentation_articles;");
+                    conn.Execute("DELETE FROM documentation_articles WHERE title LIKE '%Ãƒ%' OR title LIKE '%📄%' OR title LIKE '%â€%' OR short_description LIKE '%Ãƒ%';");
                 }
             }
             catch { }
