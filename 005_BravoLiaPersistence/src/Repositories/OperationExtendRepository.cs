@@ -23,9 +23,7 @@ namespace BravoLia.Persistence.Repositories
         public IEnumerable<Warehouse> GetWarehouses(Guid tenantId)
         {
             using var connection = _context.CreateConnection();
-            // Besides the requested tenant, rows whose tenant_id is the fixed id written in this
-            // query are always returned. A tenantId of Guid.Empty satisfies the second condition,
-            // so active warehouses of every tenant come back. Inactive rows never appear. The
+            // Only warehouses of the requested tenant are returned. Inactive rows never appear. The
             // default warehouse sorts first, then the rest by name.
             const string sql = @"
                 SELECT 
@@ -45,7 +43,7 @@ namespace BravoLia.Persistence.Repositories
                     COALESCE(s.name, 'Non Assigné') AS StoreName
                 FROM warehouses w
                 LEFT JOIN stores s ON w.store_id = s.id
-                WHERE (w.tenant_id = @tId OR @tId = '00000000-0000-0000-0000-000000000000' OR w.tenant_id = '11111111-1111-1111-1111-111111111111')
+                WHERE w.tenant_id = @tId
                   AND w.is_active = 1
                 ORDER BY w.is_default DESC, w.name ASC;";
 
