@@ -227,10 +227,13 @@ namespace BravoLia.Persistence.Repositories
                     {
                         // Calcul séquentiel simple si non fourni
                         var seq = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM orders;", null, tran) + 1;
+                        var year = DateTime.UtcNow.Year;
+                        while (conn.ExecuteScalar<int>("SELECT COUNT(*) FROM orders WHERE order_number = @n;", new { n = $"CMD-{year}-{seq:D6}" }, tran) > 0) seq++;
                         // COUNT(*) runs over every tenant and every year. With 41 rows already
-                        // present, the number becomes CMD-<current UTC year>-000042. D6 pads to
+                        // present, the number becomes CMD-<current UTC year>-000042, moving up
+                        // past any number already taken. D6 pads to
                         // six digits and grows wider past 999999.
-                        order.OrderNumber = $"CMD-{DateTime.UtcNow.Year}-{seq:D6}";
+                        order.OrderNumber = $"CMD-{year}-{seq:D6}";
                     }
 
                     var insertSql = @"
@@ -814,7 +817,7 @@ namespace BravoLia.Persistence.Repositories
                     o.device_id AS DeviceId, o.device_name AS DeviceName,
                     o.paid_at AS PaidAt, o.order_source AS OrderSource
                 FROM orders o
-                WHERE (o.tenant_id = @tenantId OR o.tenant_id = '00000000-0000-0000-0000-000000000000' OR o.tenant_id IS NULL OR @tenantId = '11111111-1111-1111-1111-111111111111')";
+                WHERE o.tenant_id = @tenantId";
 
             // A blank value, "ALL" or "TOUTES" turns the status filter off; GetOrders uses "TOUT"
             // instead. The pending aliases mean not yet paid and not closed. A row with a NULL
@@ -913,7 +916,7 @@ namespace BravoLia.Persistence.Repositories
                 using var conn = _context.CreateConnection();
                 string sql = @"
                     SELECT COUNT(*) FROM orders 
-                    WHERE (tenant_id = @tenantId OR tenant_id = '00000000-0000-0000-0000-000000000000' OR tenant_id IS NULL OR @tenantId = '11111111-1111-1111-1111-111111111111')
+                    WHERE tenant_id = @tenantId
                       AND (@storeId IS NULL OR store_id = @storeId)
                       AND (payment_status NOT IN ('PAYÉ', 'PAYE'))
                       AND status NOT IN ('ANNULÉE', 'REFUSÉE', 'CANCELLED', 'TERMINÉE');";
