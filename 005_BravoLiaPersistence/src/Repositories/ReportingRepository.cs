@@ -32,7 +32,7 @@ public partial class ReportingRepository
                     COALESCE(SUM(total_amount), 0) AS Turnover,
                     COUNT(*) AS Count
                 FROM sales 
-                WHERE store_id = @storeId AND status = 'COMPLETED' AND date(created_at) = @today;";
+                WHERE (@storeId = '00000000-0000-0000-0000-000000000000' OR store_id = @storeId OR store_id IS NULL OR store_id = '') AND status = 'COMPLETED' AND date(created_at) = @today;";
 
         var todayRow = connection.QueryFirstOrDefault<dynamic>(todaySalesSql, new { storeId = storeId.ToString(), today = today });
         // Values arrive through dynamic as whatever SQLite returned, so Convert handles both
