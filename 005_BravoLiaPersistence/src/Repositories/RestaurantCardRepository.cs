@@ -52,9 +52,10 @@ namespace BravoLia.Persistence.Repositories
                     updated_at AS UpdatedAt
                 FROM restaurant_card_operators
                 WHERE (@includeInactive = 1 OR is_active = 1)
+                  AND (@storeId = '00000000-0000-0000-0000-000000000000' OR store_id = @storeId)
                 ORDER BY name ASC;";
 
-            return conn.Query<RestaurantCardOperator>(sql, new { includeInactive = includeInactive ? 1 : 0 });
+            return conn.Query<RestaurantCardOperator>(sql, new { includeInactive = includeInactive ? 1 : 0, storeId = storeId.ToString() });
         }
 
         public RestaurantCardOperator? GetOperatorById(Guid id)
