@@ -296,14 +296,25 @@ namespace BravoLia.Persistence.Repositories
                 {
                     conn.Execute("UPDATE restaurant_order_items SET order_id = @primaryOrderId WHERE order_id = @mergedOrderId;",
                                new { primaryOrderId = primaryT.ActiveOrderId.Value.ToString(), mergedOrderId = mergedT.ActiveOrderId.Value.ToString() }, tran);
+
+                    conn.Execute("UPDATE restaurant_orders SET total_amount = total_amount + COALESCE((SELECT total_amount FROM restaurant_orders WHERE id = @mergedOrderId), 0) WHERE id = @primaryOrderId;",
+                               new { primaryOrderId = primaryT.ActiveOrderId.Value.ToString(), mergedOrderId = mergedT.ActiveOrderId.Value.ToString() }, tran);
                     
                     conn.Execute("DELETE FROM restaurant_orders WHERE id = @mergedOrderId;",
                                new { mergedOrderId = mergedT.ActiveOrderId.Value.ToString() }, tran);
                 }
+                else if (mergedT.ActiveOrderId.HasValue)
+                {
+                    conn.Execute("UPDATE restaurant_orders SET table_id = @pId, table_number = @pNum WHERE id = @mergedOrderId;",
+                               new { pId = primaryTableId.ToString(), pNum = primaryT.TableNumber, mergedOrderId = mergedT.ActiveOrderId.Value.ToString() }, tran);
+
+                    conn.Execute("UPDATE restaurant_tables SET active_order_id = @mergedOrderId WHERE id = @pId;",
+                               new { pId = primaryTableId.ToString(), mergedOrderId = mergedT.ActiveOrderId.Value.ToString() }, tran);
+                }
 
                 // Totals add up, for example 42.50 + 18.00 = 60.50 on the primary table. Its
-                // waiter, active order and occupied_since are left as they were, and its status is
-                // forced to OCCUPÉE.
+                // waiter and occupied_since are left as they were, it takes the merged order only
+                // when it had none, and its status is forced to OCCUPÉE.
                 var newTotal = primaryT.CurrentTotal + mergedT.CurrentTotal;
                 conn.Execute("UPDATE restaurant_tables SET current_total = @newTotal, status = 'OCCUPÉE' WHERE id = @id;",
                            new { newTotal = newTotal, id = primaryTableId.ToString() }, tran);
@@ -446,18 +457,16 @@ namespace BravoLia.Persistence.Repositories
                         }, tran);
                 }
 
-                // Items are replaced rather than diffed. Every item, old or new, is reinserted
-                // with created_at set to this save's time. The preparation, ready and served
-                // timestamps are not among the inserted columns. Item ids are kept when non-empty,
-                // so callers can still address them afterwards.
-                conn.Execute("DELETE FROM restaurant_order_items WHERE order_id = @id;", new { id = order.Id.ToString() }, tran);
+                // Items absent from the order are removed. Existing items are updated in place,
+                // keeping their created_at and preparation, ready and served timestamps; new items
+                // are inserted with created_at set to this save's time. Item ids are kept when
+                // non-empty, so callers can still address them afterwards.
+                var keepIds = order.Items.Where(i => i.Id != Guid.Empty).Select(i => i.Id.ToString()).ToList();
+                conn.Execute("DELETE FROM restaurant_order_items WHERE order_id = @id AND id NOT IN @keepIds;", new { id = order.Id.ToString(), keepIds }, tran);
 
                 foreach (var item in order.Items)
                 {
-                    conn.Execute(@"
-                        INSERT INTO restaurant_order_items (id, order_id, product_id, product_name, quantity, unit_price, notes, station, kitchen_status, created_at)
-                        VALUES (@id, @ordId, @pId, @pName, @qty, @price, @notes, @st, @stat, @now);",
-                        new
+                    var itemParams = new
                         {
                             id = (item.Id == Guid.Empty ? Guid.NewGuid() : item.Id).ToString(),
                             ordId = order.Id.ToString(),
@@ -469,7 +478,17 @@ namespace BravoLia.Persistence.Repositories
                             st = string.IsNullOrEmpty(item.Station) ? "CUISINE" : item.Station,
                             stat = string.IsNullOrEmpty(item.KitchenStatus) ? "EN_ATTENTE" : item.KitchenStatus,
                             now = now
-                        }, tran);
+                        };
+                    var updated = conn.Execute(@"
+                        UPDATE restaurant_order_items
+                        SET product_id = @pId, product_name = @pName, quantity = @qty, unit_price = @price, notes = @notes, station = @st, kitchen_status = @stat
+                        WHERE id = @id AND order_id = @ordId;", itemParams, tran);
+                    if (updated == 0)
+                    {
+                        conn.Execute(@"
+                        INSERT INTO restaurant_order_items (id, order_id, product_id, product_name, quantity, unit_price, notes, station, kitchen_status, created_at)
+                        VALUES (@id, @ordId, @pId, @pName, @qty, @price, @notes, @st, @stat, @now);", itemParams, tran);
+                    }
                 }
 
                 // The table always follows the saved order. It becomes OCCUPÉE with the order's
