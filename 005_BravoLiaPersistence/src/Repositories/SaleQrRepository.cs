@@ -158,7 +158,9 @@ public class SaleQrRepository : ISaleQrRepository
             ";
         // The token from the loaded row is used rather than the caller's input, because GetByToken
         // also accepts a ticket number, which would not match qr_token here.
-        int claimed = connection.Execute(sqlClaim, new { token = qr.QrToken, now = now.ToString("o") });
+        if (connection.State != ConnectionState.Open) connection.Open();
+        using var tx = connection.BeginTransaction();
+        int claimed = connection.Execute(sqlClaim, new { token = qr.QrToken, now = now.ToString("o") }, tx);
         if (claimed == 0) return false;
 
         // Update customer credit balance (customers keep one balance, debt_balance: the cashback lowers it)
@@ -167,7 +169,9 @@ public class SaleQrRepository : ISaleQrRepository
                 SET debt_balance = debt_balance - @amt 
                 WHERE id = @custId;
             ";
-        connection.Execute(sqlUpdateCustomer, new { amt = qr.CashbackAmount, custId = customerId.ToString(), now = now.ToString("o") });
+        int credited = connection.Execute(sqlUpdateCustomer, new { amt = qr.CashbackAmount, custId = customerId.ToString(), now = now.ToString("o") }, tx);
+        if (credited == 0) return false;
+        tx.Commit();
 
         // Log scan
         RecordScan(qr.Id, "SMARTPHONE_SCAN", "CASHBACK", "SUCCESS", "127.0.0.1");
@@ -189,7 +193,9 @@ public class SaleQrRepository : ISaleQrRepository
                 SET loyalty_claimed = 1, loyalty_claimed_at = @now, updated_at = @now 
                 WHERE qr_token = @token AND loyalty_claimed = 0;
             ";
-        int claimed = connection.Execute(sqlClaim, new { token = qr.QrToken, now = now.ToString("o") });
+        if (connection.State != ConnectionState.Open) connection.Open();
+        using var tx = connection.BeginTransaction();
+        int claimed = connection.Execute(sqlClaim, new { token = qr.QrToken, now = now.ToString("o") }, tx);
         if (claimed == 0) return false;
 
         // Update customer loyalty points
@@ -198,7 +204,9 @@ public class SaleQrRepository : ISaleQrRepository
                 SET loyalty_points = loyalty_points + @pts 
                 WHERE id = @custId;
             ";
-        connection.Execute(sqlUpdateCustomer, new { pts = qr.LoyaltyPoints, custId = customerId.ToString(), now = now.ToString("o") });
+        int credited = connection.Execute(sqlUpdateCustomer, new { pts = qr.LoyaltyPoints, custId = customerId.ToString(), now = now.ToString("o") }, tx);
+        if (credited == 0) return false;
+        tx.Commit();
 
         // Log scan
         RecordScan(qr.Id, "SMARTPHONE_SCAN", "LOYALTY", "SUCCESS", "127.0.0.1");
