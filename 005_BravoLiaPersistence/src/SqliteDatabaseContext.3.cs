@@ -159,7 +159,7 @@ public partial class SqliteDatabaseContext
         EnsureColumnExists(conn, "quotes", "valid_until", "TEXT NOT NULL DEFAULT '2099-12-31T23:59:59Z'");
         EnsureColumnExists(conn, "quotes", "notes", "TEXT");
         EnsureColumnExists(conn, "quotes", "user_id", "TEXT NOT NULL DEFAULT '55555555-5555-5555-5555-555555555555'");
-        // This default is evaluated when the row is written, not fixed at a single value.
+        // Existing quotes get the upgrade time; EnsureColumnExists adds the column with a constant default.
         EnsureColumnExists(conn, "quotes", "created_at", "TEXT NOT NULL DEFAULT CURRENT_TIMESTAMP");
 
         // 8. Bons de Livraison v2.4.0

@@ -37,8 +37,12 @@ namespace BravoLia.Persistence
                     // SQLite cannot bind identifiers as parameters, so the table and column names
                     // are quoted by doubling any embedded double quote. For example, a"b becomes
                     // "a""b". The column definition is pasted in unchanged, so it must be valid
-                    // SQL from the caller.
+                    // SQL from the caller. An added column needs a constant default, so a
+                    // CURRENT_TIMESTAMP default is added as '' and existing rows get the upgrade time.
+                    bool stamped = columnDefinition.EndsWith("DEFAULT CURRENT_TIMESTAMP", StringComparison.OrdinalIgnoreCase);
+                    if (stamped) columnDefinition = columnDefinition[..^"CURRENT_TIMESTAMP".Length] + "''";
                     conn.Execute($"ALTER TABLE \"{tableName.Replace("\"", "\"\"")}\" ADD COLUMN \"{columnName.Replace("\"", "\"\"")}\" {columnDefinition};");
+                    if (stamped) conn.Execute($"UPDATE \"{tableName.Replace("\"", "\"\"")}\" SET \"{columnName.Replace("\"", "\"\"")}\" = @now;", new { now = DateTime.UtcNow.ToString("o") });
                 }
             }
             catch (Exception)
