@@ -4,6 +4,9 @@ namespace BravoLia.Printing;
 
 public static class A4DocumentBuilder
 {
+    // Escapes only the characters that HTML markup gives a meaning to, so accented text stays as typed.
+    private static string HtmlText(string? text) => (text ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+
     // Profil métier actif, utilisé quand aucun secteur n'est fourni. null = comportement par défaut.
     private static BravoLia.Core.Models.BusinessSectorDefinition? _activeSector = null;
     public static void SetActiveSector(BravoLia.Core.Models.BusinessSectorDefinition sector)
@@ -143,11 +146,11 @@ public static class A4DocumentBuilder
         }
         if (!string.IsNullOrEmpty(doc.CommercialName))
         {
-            sb.AppendLine($"      <div style=\"font-size: 10px; color: #64748B;\">Commercial : {doc.CommercialName}</div>");
+            sb.AppendLine($"      <div style=\"font-size: 10px; color: #64748B;\">Commercial : {HtmlText(doc.CommercialName)}</div>");
         }
         if (!string.IsNullOrEmpty(doc.AcquisitionSource))
         {
-            sb.AppendLine($"      <div style=\"font-size: 10px; color: #2563EB;\"><strong>Source :</strong> {doc.AcquisitionSource}</div>");
+            sb.AppendLine($"      <div style=\"font-size: 10px; color: #2563EB;\"><strong>Source :</strong> {HtmlText(doc.AcquisitionSource)}</div>");
         }
         sb.AppendLine($"      <div><span class=\"status-badge\">● {doc.Status}</span></div>");
         sb.AppendLine("    </td>");
@@ -171,12 +174,12 @@ public static class A4DocumentBuilder
         sb.AppendLine($"      <div class=\"party-title\">{(isSupplierOrder ? "INFORMATIONS FOURNISSEUR" : "INFORMATIONS CLIENT")}</div>");
         if (partyToDisplay != null)
         {
-            sb.AppendLine($"      <div class=\"party-name\">{partyToDisplay.Name}</div>");
-            if (!string.IsNullOrEmpty(partyToDisplay.ContactPerson)) sb.AppendLine($"      <div class=\"party-info\"><strong>Contact :</strong> {partyToDisplay.ContactPerson}</div>");
-            if (!string.IsNullOrEmpty(partyToDisplay.TaxId)) sb.AppendLine($"      <div class=\"party-info\"><strong>Matricule Fiscal :</strong> {partyToDisplay.TaxId}</div>");
-            if (!string.IsNullOrEmpty(partyToDisplay.Phone)) sb.AppendLine($"      <div class=\"party-info\"><strong>Téléphone :</strong> {partyToDisplay.Phone}</div>");
-            if (!string.IsNullOrEmpty(partyToDisplay.Email)) sb.AppendLine($"      <div class=\"party-info\"><strong>Email :</strong> {partyToDisplay.Email}</div>");
-            if (!string.IsNullOrEmpty(partyToDisplay.Address)) sb.AppendLine($"      <div class=\"party-info\"><strong>Adresse :</strong> {partyToDisplay.Address}</div>");
+            sb.AppendLine($"      <div class=\"party-name\">{HtmlText(partyToDisplay.Name)}</div>");
+            if (!string.IsNullOrEmpty(partyToDisplay.ContactPerson)) sb.AppendLine($"      <div class=\"party-info\"><strong>Contact :</strong> {HtmlText(partyToDisplay.ContactPerson)}</div>");
+            if (!string.IsNullOrEmpty(partyToDisplay.TaxId)) sb.AppendLine($"      <div class=\"party-info\"><strong>Matricule Fiscal :</strong> {HtmlText(partyToDisplay.TaxId)}</div>");
+            if (!string.IsNullOrEmpty(partyToDisplay.Phone)) sb.AppendLine($"      <div class=\"party-info\"><strong>Téléphone :</strong> {HtmlText(partyToDisplay.Phone)}</div>");
+            if (!string.IsNullOrEmpty(partyToDisplay.Email)) sb.AppendLine($"      <div class=\"party-info\"><strong>Email :</strong> {HtmlText(partyToDisplay.Email)}</div>");
+            if (!string.IsNullOrEmpty(partyToDisplay.Address)) sb.AppendLine($"      <div class=\"party-info\"><strong>Adresse :</strong> {HtmlText(partyToDisplay.Address)}</div>");
         }
         else
         {
@@ -186,12 +189,12 @@ public static class A4DocumentBuilder
         sb.AppendLine("    <td style=\"width: 4%;\"></td>");
         sb.AppendLine("    <td class=\"party-box\" style=\"width: 46%;\">");
         sb.AppendLine("      <div class=\"party-title\">RÉFÉRENCES &amp; LOGISTIQUE</div>");
-        if (!string.IsNullOrEmpty(doc.DeliveryAddress)) sb.AppendLine($"      <div class=\"party-info\"><strong>Adresse Livraison :</strong> {doc.DeliveryAddress}</div>");
-        if (!string.IsNullOrEmpty(doc.DriverName)) sb.AppendLine($"      <div class=\"party-info\"><strong>Transporteur / Chauffeur :</strong> {doc.DriverName}</div>");
-        if (!string.IsNullOrEmpty(doc.SourceWarehouse)) sb.AppendLine($"      <div class=\"party-info\"><strong>Origine :</strong> {doc.SourceWarehouse}</div>");
-        if (!string.IsNullOrEmpty(doc.DestinationWarehouse)) sb.AppendLine($"      <div class=\"party-info\"><strong>Destination :</strong> {doc.DestinationWarehouse}</div>");
-        if (!string.IsNullOrEmpty(doc.Reason)) sb.AppendLine($"      <div class=\"party-info\"><strong>Motif / Objet :</strong> {doc.Reason}</div>");
-        if (!string.IsNullOrEmpty(doc.PaymentTerms)) sb.AppendLine($"      <div class=\"party-info\"><strong>Conditions :</strong> {doc.PaymentTerms}</div>");
+        if (!string.IsNullOrEmpty(doc.DeliveryAddress)) sb.AppendLine($"      <div class=\"party-info\"><strong>Adresse Livraison :</strong> {HtmlText(doc.DeliveryAddress)}</div>");
+        if (!string.IsNullOrEmpty(doc.DriverName)) sb.AppendLine($"      <div class=\"party-info\"><strong>Transporteur / Chauffeur :</strong> {HtmlText(doc.DriverName)}</div>");
+        if (!string.IsNullOrEmpty(doc.SourceWarehouse)) sb.AppendLine($"      <div class=\"party-info\"><strong>Origine :</strong> {HtmlText(doc.SourceWarehouse)}</div>");
+        if (!string.IsNullOrEmpty(doc.DestinationWarehouse)) sb.AppendLine($"      <div class=\"party-info\"><strong>Destination :</strong> {HtmlText(doc.DestinationWarehouse)}</div>");
+        if (!string.IsNullOrEmpty(doc.Reason)) sb.AppendLine($"      <div class=\"party-info\"><strong>Motif / Objet :</strong> {HtmlText(doc.Reason)}</div>");
+        if (!string.IsNullOrEmpty(doc.PaymentTerms)) sb.AppendLine($"      <div class=\"party-info\"><strong>Conditions :</strong> {HtmlText(doc.PaymentTerms)}</div>");
         sb.AppendLine("    </td>");
         sb.AppendLine("  </tr>");
         sb.AppendLine("</table>");
@@ -244,15 +247,15 @@ public static class A4DocumentBuilder
         foreach (var line in doc.Lines)
         {
             sb.AppendLine("    <tr>");
-            sb.AppendLine($"      <td style=\"font-size: 10px; color: #475569;\">{line.Reference}</td>");
-            sb.AppendLine($"      <td><strong>{line.Designation}</strong>{(string.IsNullOrEmpty(line.Notes) ? "" : "<br><span style=\"font-size: 9.5px; color: #64748B;\">" + line.Notes + "</span>")}</td>");
+            sb.AppendLine($"      <td style=\"font-size: 10px; color: #475569;\">{HtmlText(line.Reference)}</td>");
+            sb.AppendLine($"      <td><strong>{HtmlText(line.Designation)}</strong>{(string.IsNullOrEmpty(line.Notes) ? "" : "<br><span style=\"font-size: 9.5px; color: #64748B;\">" + HtmlText(line.Notes) + "</span>")}</td>");
 
             if (doc.DocumentType == "BON_LIVRAISON" || doc.DocumentType == "BON_RECEPTION")
             {
                 sb.AppendLine($"      <td class=\"text-center\">{line.OrderedQuantity:0.##}</td>");
                 sb.AppendLine($"      <td class=\"text-center font-bold\">{line.Quantity:0.##}</td>");
                 sb.AppendLine($"      <td class=\"text-center\">{line.Unit}</td>");
-                sb.AppendLine($"      <td class=\"text-right\" style=\"font-size: 10px; color: #64748B;\">{line.Notes ?? "Conforme"}</td>");
+                sb.AppendLine($"      <td class=\"text-right\" style=\"font-size: 10px; color: #64748B;\">{HtmlText(line.Notes ?? "Conforme")}</td>");
             }
             else if (doc.DocumentType == "FICHE_INVENTAIRE")
             {
@@ -296,7 +299,7 @@ public static class A4DocumentBuilder
 
             if (!string.IsNullOrEmpty(doc.Notes))
             {
-                sb.AppendLine($"      <div style=\"margin-top: 10px; font-size: 10.5px; color: #475569;\"><strong>Remarques :</strong> {doc.Notes}</div>");
+                sb.AppendLine($"      <div style=\"margin-top: 10px; font-size: 10.5px; color: #475569;\"><strong>Remarques :</strong> {HtmlText(doc.Notes)}</div>");
             }
             sb.AppendLine("    </td>");
 
@@ -515,8 +518,8 @@ public static class A4DocumentBuilder
         sb.AppendLine("      </tr>");
         sb.AppendLine("    </table>");
 
-        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 6px;\">D&eacute;nomination de la personne ou de l'organisme payeur : <strong>{payerName}</strong></div>");
-        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 4px;\">Adresse : <strong>{payerAddress}</strong></div>");
+        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 6px;\">D&eacute;nomination de la personne ou de l'organisme payeur : <strong>{HtmlText(payerName)}</strong></div>");
+        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 4px;\">Adresse : <strong>{HtmlText(payerAddress)}</strong></div>");
         sb.AppendLine("  </div>");
 
         // 3. Section B - Table of retentions
@@ -606,8 +609,8 @@ public static class A4DocumentBuilder
         sb.AppendLine($"      <span style=\"margin-left: 12px;\">De s&eacute;jour pour les &eacute;trangers</span> <span class=\"cell-box\" style=\"vertical-align: middle;\">{(isNonResident ? "X" : "&nbsp;")}</span>");
         sb.AppendLine("    </div>");
 
-        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 6px;\">Nom, pr&eacute;nom ou raison social : <strong>{beneficiaryName}</strong></div>");
-        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 4px;\">Adresse professionnelle : <strong>{beneficiaryAddress}</strong></div>");
+        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 6px;\">Nom, pr&eacute;nom ou raison social : <strong>{HtmlText(beneficiaryName)}</strong></div>");
+        sb.AppendLine($"    <div style=\"font-size: 10pt; margin-top: 4px;\">Adresse professionnelle : <strong>{HtmlText(beneficiaryAddress)}</strong></div>");
         sb.AppendLine("  </div>");
 
         // 5. Footer declaration statement
@@ -763,7 +766,7 @@ public static class A4DocumentBuilder
         sb.AppendLine("<table class=\"info-table\">");
         sb.AppendLine("  <tr>");
         sb.AppendLine($"    <td><strong>Véhicule (Immatriculation) :</strong> <span style=\"font-size: 13px; font-weight: bold; color: {accentColor};\">{check.VehicleRegistration}</span></td>");
-        sb.AppendLine($"    <td><strong>Conducteur / Chauffeur :</strong> <strong>{check.DriverName}</strong></td>");
+        sb.AppendLine($"    <td><strong>Conducteur / Chauffeur :</strong> <strong>{HtmlText(check.DriverName)}</strong></td>");
         sb.AppendLine("  </tr>");
         sb.AppendLine("  <tr>");
         sb.AppendLine($"    <td><strong>Compteur Kilométrique :</strong> {check.OdometerReading:N0} km</td>");
@@ -796,14 +799,14 @@ public static class A4DocumentBuilder
         if (!string.IsNullOrWhiteSpace(check.Notes))
         {
             sb.AppendLine("<div style=\"background: #F8FAFC; border: 1px solid #CBD5E1; border-radius: 6px; padding: 8px 12px; margin-bottom: 14px; font-size: 11px;\">");
-            sb.AppendLine($"  <strong>Remarques / Observations du Conducteur :</strong> {check.Notes}");
+            sb.AppendLine($"  <strong>Remarques / Observations du Conducteur :</strong> {HtmlText(check.Notes)}");
             sb.AppendLine("</div>");
         }
 
         // 4. Signatures
         sb.AppendLine("<table class=\"sign-table\">");
         sb.AppendLine("  <tr>");
-        sb.AppendLine($"    <td class=\"sign-box\"><strong>Visa &amp; Signature du Conducteur :</strong><br><span style=\"font-size: 9.5px;\">{check.DriverName}</span><br><br><span style=\"font-size: 8.5px; color: #94A3B8;\">Atteste avoir effectué les vérifications obligatoires avant départ.</span></td>");
+        sb.AppendLine($"    <td class=\"sign-box\"><strong>Visa &amp; Signature du Conducteur :</strong><br><span style=\"font-size: 9.5px;\">{HtmlText(check.DriverName)}</span><br><br><span style=\"font-size: 8.5px; color: #94A3B8;\">Atteste avoir effectué les vérifications obligatoires avant départ.</span></td>");
         sb.AppendLine("    <td style=\"width: 4%;\"></td>");
         sb.AppendLine("    <td class=\"sign-box\"><strong>Visa &amp; Cachet Responsable Flotte / Chef de Parc :</strong><br><span style=\"font-size: 9.5px;\">Service Logistique POSVEEP</span><br><br><span style=\"font-size: 8.5px; color: #94A3B8;\">Autorisation de mise en route et départ dépôt.</span></td>");
         sb.AppendLine("  </tr>");
@@ -929,11 +932,11 @@ public static class A4DocumentBuilder
         sb.AppendLine("<table class=\"mission-table\">");
         sb.AppendLine("  <tr>");
         sb.AppendLine($"    <td style=\"width: 50%;\"><strong>Véhicule Affecté :</strong> <span style=\"font-weight: bold; font-size: 13px; color: {accentColor};\">{mission.VehicleRegistration ?? "Non assigné"}</span></td>");
-        sb.AppendLine($"    <td style=\"width: 50%;\"><strong>Conducteur Titulaire :</strong> <span style=\"font-weight: bold; font-size: 12px;\">{mission.DriverName ?? "Non assigné"}</span></td>");
+        sb.AppendLine($"    <td style=\"width: 50%;\"><strong>Conducteur Titulaire :</strong> <span style=\"font-weight: bold; font-size: 12px;\">{HtmlText(mission.DriverName ?? "Non assigné")}</span></td>");
         sb.AppendLine("  </tr>");
         sb.AppendLine("  <tr>");
-        sb.AppendLine($"    <td><strong>Lieu de Départ :</strong> {mission.DepartureLocation}</td>");
-        sb.AppendLine($"    <td><strong>Destination / Client :</strong> <span style=\"font-weight: bold;\">{mission.Destination}</span></td>");
+        sb.AppendLine($"    <td><strong>Lieu de Départ :</strong> {HtmlText(mission.DepartureLocation)}</td>");
+        sb.AppendLine($"    <td><strong>Destination / Client :</strong> <span style=\"font-weight: bold;\">{HtmlText(mission.Destination)}</span></td>");
         sb.AppendLine("  </tr>");
         sb.AppendLine("  <tr>");
         sb.AppendLine($"    <td><strong>Distance Estimée :</strong> {mission.EstimatedDistanceKm:N0} km</td>");
@@ -941,7 +944,7 @@ public static class A4DocumentBuilder
         sb.AppendLine("  </tr>");
         if (!string.IsNullOrWhiteSpace(mission.Notes))
         {
-            sb.AppendLine($"  <tr><td colspan=\"2\"><strong>Instructions Spécifiques :</strong> {mission.Notes}</td></tr>");
+            sb.AppendLine($"  <tr><td colspan=\"2\"><strong>Instructions Spécifiques :</strong> {HtmlText(mission.Notes)}</td></tr>");
         }
         sb.AppendLine("</table>");
         sb.AppendLine("</div>");
@@ -951,7 +954,7 @@ public static class A4DocumentBuilder
         sb.AppendLine("  <tr>");
         sb.AppendLine("    <td class=\"sign-box\"><strong>Ordre Émis par (Direction / Logistique) :</strong><br><span style=\"font-size: 9.5px;\">Service Exploitation &amp; Transport</span><br><br><span style=\"font-size: 8.5px; color: #94A3B8;\">Signature et cachet officiel de l'entreprise.</span></td>");
         sb.AppendLine("    <td style=\"width: 4%;\"></td>");
-        sb.AppendLine($"    <td class=\"sign-box\"><strong>Prise en Charge par le Chauffeur :</strong><br><span style=\"font-size: 9.5px;\">{mission.DriverName}</span><br><br><span style=\"font-size: 8.5px; color: #94A3B8;\">Atteste avoir reçu la mission et les documents rattachés.</span></td>");
+        sb.AppendLine($"    <td class=\"sign-box\"><strong>Prise en Charge par le Chauffeur :</strong><br><span style=\"font-size: 9.5px;\">{HtmlText(mission.DriverName)}</span><br><br><span style=\"font-size: 8.5px; color: #94A3B8;\">Atteste avoir reçu la mission et les documents rattachés.</span></td>");
         sb.AppendLine("  </tr>");
         sb.AppendLine("</table>");
 
