@@ -78,7 +78,9 @@ namespace BravoLia.Printing
                 long u = number % 1000;
                 // "mille" never takes "s" and one thousand has no "un", e.g. 2000 gives "deux
                 // mille".
-                string res = rem == 1 ? "mille" : ConvertNumber(rem) + " mille";
+                string thousands = ConvertNumber(rem);
+                if (thousands.EndsWith("cents") || thousands.EndsWith("vingts")) thousands = thousands.Substring(0, thousands.Length - 1);
+                string res = rem == 1 ? "mille" : thousands + " mille";
                 if (u == 0) return res;
                 return res + " " + ConvertNumber(u);
             }
