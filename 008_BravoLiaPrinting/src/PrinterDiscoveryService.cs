@@ -76,18 +76,10 @@ namespace BravoLia.Printing
             }
             catch (Exception)
             {
-                // Fallback: simuler des imprimantes standards si WMI/PowerShell pas accessible
+                // Découverte indisponible : aucune imprimante n'est signalée
             }
 
-            // Any failure or an empty list returns three fixed printers, so callers always get at
-            // least one entry and cannot tell a real list from this one.
-            if (results.Count == 0)
-            {
-                // Ajouter quelques imprimantes virtuelles/standards de démonstration
-                results.Add(new InstalledPrinterInfo { PrinterName = "Microsoft Print to PDF", IsDefault = true, DetectedType = "A4_OFFICE", Status = "Prête" });
-                results.Add(new InstalledPrinterInfo { PrinterName = "POS-80 Thermal Receipt Printer", IsDefault = false, DetectedType = "THERMAL_80", Status = "Connectée USB" });
-                results.Add(new InstalledPrinterInfo { PrinterName = "Xprinter XP-420B (Étiquettes)", IsDefault = false, DetectedType = "LABEL", Status = "Connectée USB" });
-            }
+            // Only the printers that discovery found are returned; the list may be empty.
 
             return results;
         }
