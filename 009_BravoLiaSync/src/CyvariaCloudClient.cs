@@ -131,7 +131,10 @@ public class CyvariaCloudClient
             {
                 // An empty or JSON null body on success is treated as success with a fixed
                 // message.
-                return await response.Content.ReadFromJsonAsync<SyncBatchResponse>(JsonOpts, ct).ConfigureAwait(false) 
+                string body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                if (string.IsNullOrWhiteSpace(body))
+                    return new SyncBatchResponse { Success = true, Message = "Synchronisation réussie" };
+                return JsonSerializer.Deserialize<SyncBatchResponse>(body, JsonOpts) 
                     ?? new SyncBatchResponse { Success = true, Message = "Synchronisation réussie" };
             }
 
@@ -190,7 +193,10 @@ public class CyvariaCloudClient
             if (response.IsSuccessStatusCode)
             {
                 // An empty success body counts every item in the batch as synced.
-                return await response.Content.ReadFromJsonAsync<SyncBatchResponse>(JsonOpts, ct).ConfigureAwait(false) 
+                string body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                if (string.IsNullOrWhiteSpace(body))
+                    return new SyncBatchResponse { Success = true, SyncedIds = batch.Items.Select(i => i.Id).ToList() };
+                return JsonSerializer.Deserialize<SyncBatchResponse>(body, JsonOpts) 
                     ?? new SyncBatchResponse { Success = true, SyncedIds = batch.Items.Select(i => i.Id).ToList() };
             }
 
