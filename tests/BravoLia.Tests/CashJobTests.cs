@@ -74,6 +74,9 @@ public class CashJobTests
         till.SellForCash(session, given: 20m);          // 10.000 kept, 10.000 given back
         till.Move(session, "DEPOSIT", "IN", 50m);        // BtnSubmitCashIn_Click
         till.Move(session, "WITHDRAWAL", "OUT", 30m);    // BtnSubmitCashOut_Click
+        // Manual movements keep the plain "MANUAL" reference type.
+        Assert.Equal(new[] { "MANUAL", "MANUAL" }, till.Movements.GetMovementsForSession(session.Id)
+            .Where(mv => mv.Type is "DEPOSIT" or "WITHDRAWAL").Select(mv => mv.ReferenceType));
 
         var m = till.Sessions.CalculateMetrics(session.Id);
         Assert.Equal((1, 10m, 10m), (m.TotalSalesCount, m.TotalSalesAmount, m.CashSalesAmount));

@@ -94,6 +94,10 @@ public class CommercialJobTests
         Assert.Equal("TRANSFORMÉ_BL", Assert.Single(svc.GetQuotes(StoreId)).Status);
         Assert.Equal(eauBefore - 10, Stock(db, eau.Id));
         Assert.Equal(croissantBefore - 4, Stock(db, croissant.Id));
+        // Saved again after a status change: its lines leave stock only once.
+        bl.Status = "LIVRÉ";
+        svc.SaveDeliveryNote(bl, true);
+        Assert.Equal(eauBefore - 10, Stock(db, eau.Id));
         var fromBl = svc.ConvertDeliveryNoteToInvoice(bl.Id, CashierId);
         Assert.Equal(eauBefore - 10, Stock(db, eau.Id));
         Assert.Equal("FACTURÉ", svc.GetDeliveryNoteDetail(bl.Id).Status);

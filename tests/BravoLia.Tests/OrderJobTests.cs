@@ -12,6 +12,7 @@ public class OrderJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
     static readonly Guid StoreId = Guid.Parse("22222222-2222-2222-2222-222222222222");
+    static readonly Guid TerminalId = Guid.Parse("33333333-3333-3333-3333-333333333333");
     static readonly Guid CashierId = Guid.Parse("55555555-5555-5555-5555-555555555555");
 
     // As App.ConfigureServices builds it.
@@ -72,6 +73,28 @@ public class OrderJobTests
 
         Assert.Throws<InvalidOperationException>(() => orders.CreateInvoiceFromOrder(order.Id, CashierId));
         Assert.Throws<InvalidOperationException>(() => orders.AdvanceOrderStatus(Guid.NewGuid(), CashierId, "Caissier"));
+
+        // Converted to a till sale, a 7% line keeps its own rate: 10.700 TTC carries 0.700 of tax.
+        var eau = new ProductRepository(t.Db).GetProductsWithStock(StoreId).Single(x => x.Sku == "BEV-02");
+        var o7 = new Order { TenantId = TenantId, StoreId = StoreId, CustomerName = "Client Passager", Status = "CONFIRMÉE", SubTotal = 10.7m, TaxAmount = 0.7m, TotalAmount = 10.7m, UserId = CashierId, UserName = "Caissier",
+            Items = { new OrderItem { ProductId = eau.Id, ProductName = eau.Name, Quantity = 1, UnitPrice = 10.7m, TaxRate = 7m, TaxAmount = 0.7m, TotalLine = 10.7m } } };
+        orders.SaveOrder(o7);
+        var session = new CashSessionRepository(t.Db).GetActiveSession(TerminalId)!;
+        Assert.Equal(0.700m, Math.Round(orders.ConvertOrderToSale(o7.Id, TerminalId, session.Id, CashierId, "CASH").TaxTotal, 3));
+
+        // The fast search shows only this tenant's orders.
+        var otherTenant = Guid.NewGuid();
+        using (var c = t.Db.CreateConnection())
+            c.Execute("INSERT INTO tenants (id, name, tax_number, address, phone, email, created_at, updated_at) VALUES (@id, 'Autre', '-', '-', '-', '-', '', '')", new { id = otherTenant.ToString() });
+        var foreign = new Order { TenantId = otherTenant, StoreId = StoreId, CustomerName = "Client Autre", Status = "BROUILLON", UserId = CashierId, UserName = "Caissier" };
+        orders.SaveOrder(foreign);
+        Assert.DoesNotContain(orders.SearchOrdersFast(TenantId, ""), o => o.Id == foreign.Id);
+
+        // A deleted draft lowers the order count: the next number must still be a free one.
+        var draft = FromForm(t.Db, "BROUILLON", out _);
+        var kept = FromForm(t.Db, "BROUILLON", out _);
+        Assert.True(orders.DeleteOrder(draft.Id));
+        Assert.NotEqual(kept.OrderNumber, FromForm(t.Db, "BROUILLON", out _).OrderNumber);
     }
 
     [Fact]
