@@ -51,6 +51,9 @@ public class FleetJobTests
         Assert.Equal("TERMINEE", done.Status);
         Assert.Equal(350m, done.ActualDistanceKm);
         Assert.Equal(10350m, fleet.GetVehicleById(v.Id).CurrentMileage);
+        // A mission already closed cannot be closed again.
+        Assert.False(fleet.CompleteMissionWithExpenses(TenantId, mission.Id, 10350m, DateTime.UtcNow,
+            new List<(string Category, decimal Amount, string Notes, string PaymentMethod, string SupplierName)> { ("Péage", 12.5m, "Autoroute", "Espèces", "Tunisie Autoroutes") }).success);
 
         // Fuel (MainWindow.4), maintenance and tyre (MainWindow.5), expense, incident and check (MainWindow.Fleet).
         var fuel = fleet.RecordFuelTransaction(new FleetFuelTransaction { TenantId = TenantId, VehicleId = v.Id, StationName = "Agil", QuantityLiters = 40m, PricePerLiter = 2.5m, MileageAtFill = 10750m });
@@ -73,6 +76,7 @@ public class FleetJobTests
         scanned.TenantId = TenantId;
         new FleetRepository(t.Db).InsertDocument(scanned);
         Assert.Contains(fleet.GetDocuments(TenantId), doc => doc.Id == scanned.Id && doc.DocumentType == "Assurance");
+        Assert.Equal("Carte grise", fleet.AnalyzeAndDetectDocument("carte grise.jpg").DocumentType);
         var expenses = fleet.GetExpenses(TenantId, v.Id);
         Assert.Equal(new[] { "Carburant", "Lavage", "Maintenance", "Péage" }, expenses.Select(e => e.Category).OrderBy(c => c));
         Assert.Equal(100m, expenses.Single(e => e.Category == "Carburant").Amount);
@@ -108,6 +112,25 @@ public class FleetJobTests
         Assert.Equal("TERMINEE", fleet.GetMaintenances(TenantId).Single(m => m.Id == brakes.Id).Status);
         Assert.Equal(180m, Assert.Single(fleet.GetExpenses(TenantId, v.Id), e => !before.Contains(e.Id)).Amount);
         Assert.Equal(monthCostBefore + 180m, fleet.GetFleetKpis(TenantId).MonthTotalFleetCost);
+        // A closed maintenance saved again (note edited) posts no second expense.
+        var expenseCount = fleet.GetExpenses(TenantId, v.Id).Count();
+        var oil = fleet.GetMaintenances(TenantId, v.Id).Single(m => m.Description == "Vidange");
+        oil.Notes = "Filtre changé";
+        Assert.True(fleet.SaveMaintenance(oil).Success);
+        Assert.Equal(expenseCount, fleet.GetExpenses(TenantId, v.Id).Count());
+
+        // A mission without start mileage runs from the vehicle's odometer (10 000 km).
+        var v2 = NewVehicle("9004 TUN 245");
+        Assert.True(fleet.SaveVehicle(v2).Success);
+        var trip = new FleetMission { TenantId = TenantId, Destination = "Bizerte", VehicleId = v2.Id, ScheduledDeparture = DateTime.UtcNow.AddHours(1), ScheduledReturn = DateTime.UtcNow.AddHours(3) };
+        Assert.True(fleet.CreateOrUpdateMission(trip).success);
+        Assert.True(fleet.CompleteMissionWithExpenses(TenantId, trip.Id, 10350m, DateTime.UtcNow, new()).success);
+        Assert.Equal(350m, fleet.GetMissionById(trip.Id).ActualDistanceKm);
+
+        // GPS settings page: device mappings and webhook secret are kept apart.
+        var gps = new FleetGpsApiConfig { TenantId = TenantId, ServerUrl = "https://gps.example.tn", DeviceMappings = "{\"IMEI-1\":\"9001 TUN 245\"}", WebhookSecret = "whsec-77" };
+        Assert.True(fleet.SaveGpsApiConfig(gps).Success);
+        Assert.Equal("{\"IMEI-1\":\"9001 TUN 245\"}", fleet.GetGpsApiConfig(TenantId).DeviceMappings);
     }
 
     [Fact]

@@ -65,6 +65,7 @@ public class RestaurantJobTests
         Assert.Equal(56m, t2Merged.CurrentTotal);
         Assert.Equal("LIBRE", svc.GetTableById(t3.Id).Status);
         Assert.Equal(3, svc.GetActiveOrderByTable(t2.Id).Items.Count);
+        Assert.Equal(56m, svc.GetActiveOrderByTable(t2.Id).TotalAmount);
         using (var conn = t.Db.CreateConnection())
         {
             Assert.Equal(1, conn.ExecuteScalar<int>("SELECT COUNT(*) FROM table_transfer_logs WHERE order_id = @id;", new { id = order.Id.ToString() }));
@@ -86,6 +87,9 @@ public class RestaurantJobTests
         svc.UpdateKitchenItemStatus(grill.Id, "SERVI");
         Assert.Empty(svc.GetKitchenOrders("GRILL"));
         Assert.NotNull(svc.GetActiveOrderByTable(t2.Id).Items.Single(i => i.Id == grill.Id).ServedAt);
+        // Re-saving the order keeps its items' kitchen timestamps.
+        svc.SaveRestaurantOrder(svc.GetActiveOrderByTable(t2.Id));
+        Assert.NotNull(svc.GetActiveOrderByTable(t2.Id).Items.Single(i => i.Id == grill.Id).ServedAt);
 
         // "Encaisser" on T2 (BtnRestoCheckout_Click), then the till's sale is stored (ProcessPayment): order closed, table freed.
         var paying = svc.GetActiveOrderByTable(t2.Id);
@@ -96,6 +100,13 @@ public class RestaurantJobTests
         Assert.Equal("LIBRE", freed.Status);
         Assert.Equal(0m, freed.CurrentTotal);
         Assert.Null(svc.GetActiveOrderByTable(t2.Id));
+
+        // Merging an occupied T3 into the empty T4: T4 takes T3's order.
+        var t4 = salle.Single(x => x.TableNumber == "T4");
+        var t3Order = NewOrder(t3, ("Salade", 1, 9m, "FROID"));
+        svc.SaveRestaurantOrder(t3Order);
+        svc.MergeTables(t4.Id, t3.Id, "Sami Trabelsi");
+        Assert.Equal(t3Order.Id, svc.GetActiveOrderByTable(t4.Id)?.Id);
     }
 
     [Fact]
@@ -205,6 +216,15 @@ public class RestaurantJobTests
         var second = svc.ProcessPayment(MealRequest(12m));
         Assert.True(svc.RefundTransaction(second.TransactionRecord!.Id, Guid.NewGuid(), 12m, "Remboursement client").IsSuccess);
         Assert.Equal("REFUNDED", repo.GetTransactionById(second.TransactionRecord.Id).Status);
+        // A cancelled transaction cannot be refunded.
+        Assert.False(svc.RefundTransaction(stored.Id, Guid.NewGuid(), 20m, "Remboursement client").IsSuccess);
+
+        // Two payments of 12.500: a line with a comma amount and the older one's ref pairs with it.
+        var older = svc.ProcessPayment(MealRequest(12.5m));
+        svc.ProcessPayment(MealRequest(12.5m));
+        var line = Assert.Single(svc.ReconcileStatement(PluxeeId, older.TransactionNumber + ";12,500;2026-01-01", Guid.NewGuid(), StoreId, TenantId).Items);
+        Assert.Equal(12.5m, line.StatementAmount);
+        Assert.Equal(older.TransactionRecord!.Id, line.PosTransactionId);
 
         using var conn = t.Db.CreateConnection();
         Assert.Equal(1, conn.ExecuteScalar<int>("SELECT COUNT(*) FROM audit_logs WHERE action = 'MEAL_CARD_CANCEL';"));
