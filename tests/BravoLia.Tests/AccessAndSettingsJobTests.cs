@@ -151,6 +151,11 @@ public class AccessAndSettingsJobTests
         Assert.False(users.CreateUser(Tenant, New("x3", "CASHIER"), "abc", "abc", Cashier, "Admin", Terminal).Success);
         Assert.Equal("Vous ne pouvez pas supprimer votre propre compte.", users.DeleteUser(Cashier, Cashier, "Admin", Terminal).Message);
         Assert.DoesNotContain(users.GetUsers(Tenant), u => u.Username.StartsWith("x"));
+        // Editing a user with no role selected is refused; the stored role stays.
+        var nour = users.CreateUser(Tenant, New("nour", "CASHIER"), "abcd", "abcd", Cashier, "Admin", Terminal).CreatedUser;
+        nour.RoleId = "";
+        Assert.False(users.UpdateUser(nour, null, null, Cashier, "Admin", Terminal).Success);
+        Assert.Equal("CASHIER", users.GetUserById(nour.Id).RoleId);
     }
 
     [Fact]

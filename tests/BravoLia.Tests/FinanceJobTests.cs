@@ -169,6 +169,8 @@ public class FinanceJobTests
         Assert.Contains("<DocumentID>" + inv.DocumentNumber + "</DocumentID>", doc.RawXmlContent);
         Assert.Contains("<TaxSchemeID>1234567A/M/000</TaxSchemeID>", doc.RawXmlContent);
         Assert.Equal(64, doc.CanonicalHashSha256.Length);
+        // The TEIF is hashed and sent as UTF-8, so it must declare utf-8.
+        Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", doc.RawXmlContent);
 
         var (signed, sdoc, signError) = svc.SignTeif(inv.Id, CashierId, "Administrateur");
         Assert.True(signed, signError);
@@ -206,11 +208,18 @@ public class FinanceJobTests
         Assert.False(ok);
         Assert.Equal("TEIF_INVALID", doc!.Status);
         Assert.Contains(validation.BusinessErrors, e => e.Contains("matricule fiscal ou CIN du client"));
+        // An invalid TEIF cannot be signed.
+        Assert.False(svc.SignTeif(big.Id, CashierId, "Admin").Success);
+        Assert.Equal("TEIF_INVALID", svc.GetEInvoiceDocument(big.Id)!.Status);
 
         // TTN non activée dans les paramètres : la passerelle simulée rejette l'envoi.
         var small = NewInvoice();
         commercial.SaveInvoice(small, false);
         Assert.True(svc.PrepareAndGenerateTeif(small.Id, CashierId, "Admin").AutoSubmitTriggered);
+        Assert.True(svc.SignTeif(small.Id, CashierId, "Admin").Success);
+        // Generating again drops the old signature: it must be signed again before sending.
+        svc.PrepareAndGenerateTeif(small.Id, CashierId, "Admin");
+        Assert.Equal("La facture doit être signée avant envoi à TTN.", (await svc.SubmitToTtnAsync(small.Id, CashierId, "Admin")).Error);
         Assert.True(svc.SignTeif(small.Id, CashierId, "Admin").Success);
         var (sent, rdoc, error) = await svc.SubmitToTtnAsync(small.Id, CashierId, "Admin");
         Assert.False(sent);

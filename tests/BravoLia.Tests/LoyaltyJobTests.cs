@@ -43,6 +43,14 @@ public class LoyaltyJobTests
         int balance = customers.GetCustomerById(customer.Id)!.LoyaltyPoints;
         Assert.Equal(customer.LoyaltyPoints + saleRow.PointsEarned, balance);
 
+        // The sale's QR rewards cannot be claimed for an unknown customer; the QR stays unclaimed.
+        var qrService = new SaleQrService(new SaleQrRepository(db), new SalesRepository(db), new ProductRepository(db));
+        var qr = qrService.GetOrCreateSaleQr(sale);
+        Assert.False(qrService.ClaimCashback(qr.QrToken, Guid.NewGuid()));
+        Assert.False(qrService.ClaimLoyaltyPoints(qr.QrToken, Guid.NewGuid()));
+        var qrAfter = new SaleQrRepository(db).GetBySaleId(sale.Id)!;
+        Assert.False(qrAfter.CashbackClaimed || qrAfter.LoyaltyClaimed);
+
         // BtnSaveLoyaltyCard_Click: the card starts from the customer's points and tier.
         var stored = customers.GetCustomerById(customer.Id)!;
         loyalty.SaveCard(new LoyaltyCard { TenantId = TenantId, CustomerId = customer.Id, CardNumber = "FID-2026-4242", Barcode = "FID-2026-4242",

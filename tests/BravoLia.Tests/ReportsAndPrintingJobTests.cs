@@ -162,6 +162,9 @@ public class ReportsAndPrintingJobTests
         Assert.Equal("vingt et un", FrenchNumberToWords.ConvertNumber(21));
         Assert.Equal("deux mille trois cent quarante-cinq", FrenchNumberToWords.ConvertNumber(2345));
         Assert.Equal("un million deux", FrenchNumberToWords.ConvertNumber(1000002));
+        // Cent and vingt take no s before mille.
+        Assert.Equal("deux cent mille", FrenchNumberToWords.ConvertNumber(200000));
+        Assert.Equal("Quatre-vingt mille dinars", FrenchNumberToWords.Convert(80000m));
         Assert.Equal("Zéro dinar", FrenchNumberToWords.Convert(0m));
         Assert.Equal("Un dinar et un millime", FrenchNumberToWords.Convert(1.001m));
         Assert.Equal("Cent euros et cinquante centimes", FrenchNumberToWords.Convert(100.5m, "EUR"));

@@ -267,8 +267,15 @@ public class StockPurchaseJobTests
             Id = products.GetRecipeForProduct(bread.Id)!.Id, CompositeProductId = bread.Id,
             Items = { new ProductRecipeItem { IngredientProductId = flour.Id, Quantity = 100m, LossPercent = 10m } }
         });
+        Assert.Equal(9m, stock.CalculateMaxFabricable(bread.Id, StoreId));   // 1000 g / 110 g, not 10
         stock.LaunchFabrication(StoreId, bread.Id, 2m, CashierId, "x");
         Assert.Equal(780m, StockOf(products, flour.Id));
+
+        // A purchase into a store with no stock row for the product creates the row.
+        var shop2 = new Store { TenantId = TenantId, Code = "MAG-02", Name = "Magasin Deux", Address = "Sfax", Phone = "" };
+        new StoreRepository(t.Db).SaveStore(shop2);
+        stock.RecordMovement(shop2.Id, flour.Id, "PURCHASE", 12m, 0.002m, "AJUSTEMENT_DIRECT", Guid.NewGuid(), CashierId);
+        Assert.Equal(12m, products.GetProductById(flour.Id, shop2.Id)!.CurrentStock);
 
         // A removal larger than the stock stops at zero.
         stock.RecordMovement(StoreId, salt.Id, "SORTIE", 8m, 0m, "AJUSTEMENT_DIRECT", Guid.NewGuid(), CashierId);
@@ -384,6 +391,17 @@ public class StockPurchaseJobTests
         // A deactivated offer is no longer evaluated.
         promotions.ToggleActive(first.Id, false);
         Assert.Equal("Priorité 2", promotions.EvaluateCart(cart).AppliedPromotions.Single().PromotionName);
+
+        // Buy 2 get 1 with only 2 units: the pack is incomplete, nothing is free.
+        promotions.ToggleActive(second.Id, false);
+        var bxgy = Promo("2+1", "BUY_X_GET_Y", 0m);
+        bxgy.MinQuantity = 2m; bxgy.GetQuantityY = 1m;
+        promotions.SavePromotion(bxgy);
+        Assert.Equal(0m, promotions.EvaluateCart(cart).TotalDiscountAmount);
+        // Two stackable 60% offers never take more than the 10.000 cart.
+        promotions.SavePromotion(Promo("60% A", "PERCENT", 60m));
+        promotions.SavePromotion(Promo("60% B", "PERCENT", 60m));
+        Assert.Equal(10m, promotions.EvaluateCart(cart).TotalDiscountAmount);
     }
 
     [Fact]
