@@ -19,7 +19,7 @@ public class AccessAndSettingsJobTests
     private static readonly Guid Terminal = Guid.Parse("33333333-3333-3333-3333-333333333333");
     private static readonly Guid Cashier = Guid.Parse("55555555-5555-5555-5555-555555555555");
 
-    // The demo users' stored password (SqliteDatabaseContext.6.cs); SecurityService.VerifyPassword
+    // The demo users' stored password (SqliteDatabaseContext.DefaultSeed.cs); SecurityService.VerifyPassword
     // compares a value not in its own hash format as plain text.
     private const string SeedPassword = "10000.rA9zH3V4kL8pQ2wX.Y8jKlMnOpQrStUvWxYz0123456789abcdef";
 
@@ -49,7 +49,7 @@ public class AccessAndSettingsJobTests
         Assert.True(ok, message);
         Assert.Equal(Cashier, user.Id);
         Assert.Equal("CASHIER", user.Role);
-        // ApplyUserSession (MainWindow.22) reads the effective permissions of the user's role.
+        // ApplyUserSession (MainWindow.SessionPermissions) reads the effective permissions of the user's role.
         var perms = users.GetEffectivePermissions(user.Id, user.Role, Tenant);
         Assert.True(perms.Single(p => p.MenuCode == "CAISSE" && p.SubMenuCode == "*").CanRead);
         Assert.False(perms.Single(p => p.MenuCode == "PARAMETRES" && p.SubMenuCode == "*").IsVisible);
@@ -182,7 +182,7 @@ public class AccessAndSettingsJobTests
         Assert.Equal("FV-0042", settings.GenerateNextDocumentNumber(Tenant, "FACTURE"));
         Assert.Equal("FV-0043", settings.GenerateNextDocumentNumber(Tenant, "FACTURE"));
 
-        // MainWindow.13: printer, security policy, feature flag.
+        // MainWindow.SystemSettings: printer, security policy, feature flag.
         settings.SavePrinter(new PrinterItem { Id = Guid.NewGuid(), TenantId = Tenant, StoreId = Store, Name = "Ticket comptoir", PrinterType = "THERMAL_58", InterfaceType = "RESEAU", IpAddress = "192.168.1.50" });
         var printer = settings.GetPrinters(Tenant).Single(p => p.Name == "Ticket comptoir");
         Assert.Equal(("THERMAL_58", "RESEAU", "192.168.1.50"), (printer.PrinterType, printer.InterfaceType, printer.IpAddress));
@@ -238,7 +238,7 @@ public class AccessAndSettingsJobTests
             if (before != null) File.WriteAllText(file, before); else File.Delete(file);
         }
 
-        // MainWindow.30: the sector switcher sets the profile; a new service reads it from the base.
+        // MainWindow.SectorProfile: the sector switcher sets the profile; a new service reads it from the base.
         new BusinessProfileService(t.Db).SetActiveProfile(Tenant, "PHARMACIE_PARAPHARMACIE", null);
         var profile = new BusinessProfileService(t.Db).GetActiveProfile(Tenant);
         Assert.Equal("PHARMACIE_PARAPHARMACIE", profile.ActiveSectorCode);

@@ -7,8 +7,8 @@ using Xunit;
 namespace BravoLia.Tests;
 
 /// <summary>
-/// Issue 5, jobs 11 and 12 (issue 4's test of the new services): the till session of MainWindow.9
-/// and MainWindow.12, expenses and bank deposits, through the services as App.ConfigureServices
+/// Issue 5, jobs 11 and 12 (issue 4's test of the new services): the till session of MainWindow.CashSessionAndTables
+/// and MainWindow.PosPaymentAndReceipt, expenses and bank deposits, through the services as App.ConfigureServices
 /// builds them, on a fresh database.
 /// </summary>
 public class CashJobTests

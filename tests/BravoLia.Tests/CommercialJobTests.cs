@@ -40,7 +40,7 @@ public class CommercialJobTests
         public decimal Tax => Math.Round(Qty * P.SellingPrice * (P.TaxRate / 100), 3);
     }
 
-    // MainWindow.8 SaveCreatedDocument("FACTURE") with a paid amount typed in the form.
+    // MainWindow.DocumentSaveAndCustomers SaveCreatedDocument("FACTURE") with a paid amount typed in the form.
     static Invoice NewInvoice(SqliteDatabaseContext db, Customer cust, decimal paidInput, params Line[] lines)
     {
         decimal total = Math.Round(lines.Sum(l => l.Ht) + lines.Sum(l => l.Tax) + 1.000m, 3);
@@ -173,8 +173,8 @@ public class CommercialJobTests
         Assert.Equal("CONSUMED", Assert.Single(delivered.Reservations).Status);
         Assert.NotNull(delivered.ReadyAt);
 
-        // MainWindow.15 BtnOpenOrderCardInPos_Click loads the order in the till, then
-        // MainWindow.12 ProcessPayment sells it and pays the order.
+        // MainWindow.PosOrderSearch BtnOpenOrderCardInPos_Click loads the order in the till, then
+        // MainWindow.PosPaymentAndReceipt ProcessPayment sells it and pays the order.
         var sessionId = new CashSessionRepository(db).GetActiveSession(TerminalId).Id;
         void Log(string action, string oldStatus, string newStatus) =>
             orders.LogOrderEvent(new OrderEvent { OrderId = order.Id, UserId = CashierId.ToString(), UserName = "Caissier", Role = "CAISSIER", DeviceId = "POS-CAISSE-01", Action = action, OldStatus = oldStatus, NewStatus = newStatus, CreatedAt = DateTime.UtcNow });
@@ -238,7 +238,7 @@ public class CommercialJobTests
         customers.SaveCustomer(selected);
         Assert.Equal(balanceDue, customers.GetCustomerById(cust.Id)!.DebtBalance);
 
-        // MainWindow.8: an unpaid invoice adds to the debt with a ledger entry.
+        // MainWindow.DocumentSaveAndCustomers: an unpaid invoice adds to the debt with a ledger entry.
         var inv = NewInvoice(db, cust, 0m, new Line(eau, 10));
         decimal debt = balanceDue + inv.TotalAmount;
         Assert.Equal(debt, customers.GetCustomerById(cust.Id)!.DebtBalance);

@@ -24,7 +24,7 @@ public class FinanceJobTests
         return (new CommercialService(repo, accounting, new ProductRepository(db), new StockRepository(db)), accounting);
     }
 
-    // MainWindow.8 BtnSaveDocForm (FACTURE): 100.000 HT + 19.000 TVA + 1.000 timbre.
+    // MainWindow.DocumentSaveAndCustomers BtnSaveDocForm (FACTURE): 100.000 HT + 19.000 TVA + 1.000 timbre.
     static Invoice NewInvoice(decimal unitPrice = 100m, string? taxNumber = "1234567M") => new()
     {
         TenantId = TenantId, StoreId = StoreId, CustomerName = "Société Alpha Services", CustomerTaxNumber = taxNumber,
@@ -139,7 +139,7 @@ public class FinanceJobTests
         Assert.Equal(0, new TaxWithholdingService(t.Db).ExportAnnexe1ToTxt(TenantId, 2030, null!).TotalBeneficiaries);
     }
 
-    // MainWindow.CResource: BtnEInvGenerateTeif → BtnEInvSign → BtnEInvSubmitTtn; settings saved by MainWindow.2.
+    // MainWindow.CResource: BtnEInvGenerateTeif → BtnEInvSign → BtnEInvSubmitTtn; settings saved by MainWindow.EInvoiceSettingsAndFleetDashboard.
     static EInvoiceService EInvoice(SqliteDatabaseContext db, out CommercialService commercial)
     {
         commercial = Services(db).Commercial;

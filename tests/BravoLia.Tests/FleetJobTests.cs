@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 8, job 6: fleet (MainWindow.Fleet, MainWindow.3-.7 → FleetService over FleetRepository).</summary>
+/// <summary>Issue 8, job 6: fleet (the MainWindow.Fleet* files → FleetService over FleetRepository).</summary>
 public class FleetJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
@@ -38,7 +38,7 @@ public class FleetJobTests
         var d = NewDriver();
         Assert.True(fleet.SaveDriver(d).Success);
 
-        // MainWindow.4 BtnSaveMission: planned, then closed with its route expenses (MainWindow.xaml.Fleet).
+        // MainWindow.FleetMissionsAndFuel BtnSaveMission: planned, then closed with its route expenses (MainWindow.xaml.Fleet).
         var mission = new FleetMission { TenantId = TenantId, Destination = "Sfax", ScheduledDeparture = DateTime.UtcNow.AddHours(1), ScheduledReturn = DateTime.UtcNow.AddHours(5),
             VehicleId = v.Id, DriverId = d.Id, StartMileage = 10000m, TransportRevenue = 300m, Status = "PLANIFIEE" };
         var planned = fleet.CreateOrUpdateMission(mission);
@@ -55,7 +55,7 @@ public class FleetJobTests
         Assert.False(fleet.CompleteMissionWithExpenses(TenantId, mission.Id, 10350m, DateTime.UtcNow,
             new List<(string Category, decimal Amount, string Notes, string PaymentMethod, string SupplierName)> { ("Péage", 12.5m, "Autoroute", "Espèces", "Tunisie Autoroutes") }).success);
 
-        // Fuel (MainWindow.4), maintenance and tyre (MainWindow.5), expense, incident and check (MainWindow.Fleet).
+        // Fuel (MainWindow.FleetMissionsAndFuel), maintenance and tyre (MainWindow.FleetMaintenanceAndTires), expense, incident and check (MainWindow.Fleet).
         var fuel = fleet.RecordFuelTransaction(new FleetFuelTransaction { TenantId = TenantId, VehicleId = v.Id, StationName = "Agil", QuantityLiters = 40m, PricePerLiter = 2.5m, MileageAtFill = 10750m });
         Assert.True(fuel.success, fuel.message);
         Assert.True(fleet.SaveMaintenance(new FleetMaintenance { TenantId = TenantId, VehicleId = v.Id, Description = "Vidange", Status = "TERMINEE", PartsCost = 80m, LaborCost = 40m, CompletedMileage = 10800m, CompletedDate = DateTime.UtcNow }).Success);
@@ -103,7 +103,7 @@ public class FleetJobTests
         Assert.Equal(220m, detailed.TotalSpentAllTime);
         Assert.Single(detailed.Documents);
 
-        // MainWindow.5 BtnSaveFleetMaintenance_Click: saved, then closed with the next one planned; one expense of its cost.
+        // MainWindow.FleetMaintenanceAndTires BtnSaveFleetMaintenance_Click: saved, then closed with the next one planned; one expense of its cost.
         var before = fleet.GetExpenses(TenantId, v.Id).Select(e => e.Id).ToList();
         var monthCostBefore = fleet.GetFleetKpis(TenantId).MonthTotalFleetCost;
         var brakes = new FleetMaintenance { Id = Guid.NewGuid(), TenantId = TenantId, VehicleId = v.Id, Description = "Freins", PartsCost = 130m, LaborCost = 50m, CompletedMileage = 10900m, CompletedDate = DateTime.UtcNow };

@@ -62,7 +62,7 @@ public class LicenceAndSyncJobTests
 
         Assert.Null(licenses.GetActiveLicense());
         Assert.Equal("NO_LICENSE", manager.ValidateLicense().FailureCode);
-        // MainWindow.13: heartbeat and the licence panel.
+        // MainWindow.SystemSettings: heartbeat and the licence panel.
         Assert.False(await manager.ValidateHeartbeatAsync());
         var details = manager.GetLicenseDetails();
         Assert.False(details.IsActive);
@@ -106,7 +106,7 @@ public class LicenceAndSyncJobTests
         var db = t.Db;
         var syncRepo = new SyncQueueRepository(db);
 
-        // A till sale (MainWindow.12 ProcessPayment) writes its sync_queue row.
+        // A till sale (MainWindow.PosPaymentAndReceipt ProcessPayment) writes its sync_queue row.
         var sales = new SalesService(db, new ProductRepository(db), new StockRepository(db), new CashMovementRepository(db),
             new SuspendedSaleRepository(db), syncRepo, new AuditRepository(db));
         var product = new ProductRepository(db).GetProductByBarcode("61912345002", Store)!;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>The Commandes screen (MainWindow.19): its form, row buttons and modals through OrderService.</summary>
+/// <summary>The Commandes screen (MainWindow.CustomerOrders): its form, row buttons and modals through OrderService.</summary>
 public class OrderJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");

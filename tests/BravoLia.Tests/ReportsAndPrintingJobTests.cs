@@ -19,7 +19,7 @@ public class ReportsAndPrintingJobTests
     static SalesService Sales(SqliteDatabaseContext db) => new(db, new ProductRepository(db), new StockRepository(db),
         new CashMovementRepository(db), new SuspendedSaleRepository(db), new SyncQueueRepository(db), new AuditRepository(db));
 
-    // MainWindow.12 ProcessPayment("CASH") for one line of a seeded product.
+    // MainWindow.PosPaymentAndReceipt ProcessPayment("CASH") for one line of a seeded product.
     static Sale Sell(SqliteDatabaseContext db, string sku, decimal qty, Guid? customerId = null)
     {
         var p = new ProductRepository(db).GetProductsWithStock(StoreId).Single(x => x.Sku == sku);
@@ -57,7 +57,7 @@ public class ReportsAndPrintingJobTests
         Assert.Equal(sumBefore.DailySalesCount + 2, sum.DailySalesCount);
         Assert.Equal(sumBefore.DailyTurnover + total, sum.DailyTurnover);
 
-        // MainWindow.6 LoadCurrentReport: the last 30 days up to the day after today.
+        // MainWindow.SalesReports LoadCurrentReport: the last 30 days up to the day after today.
         var filter = new UniversalReportFilter { StoreId = StoreId, StartDate = DateTime.Today.AddDays(-30), EndDate = DateTime.Today.AddDays(1) };
         var detailed = reporting.GetDetailedSalesReport(filter).ToList();
         var row1 = Assert.Single(detailed, r => r.Id == s1.Id);

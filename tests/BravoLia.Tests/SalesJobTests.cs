@@ -34,7 +34,7 @@ public class SalesJobTests
     // MainWindow.AddProductToCart builds the line from the product.
     static CartItem Line(Product p, decimal qty) => new() { Product = p, Quantity = qty, UnitPrice = p.SellingPrice, OriginalUnitPrice = p.SellingPrice, TaxRate = p.TaxRate };
 
-    // MainWindow.12 ProcessPayment("CASH")
+    // MainWindow.PosPaymentAndReceipt ProcessPayment("CASH")
     static CheckoutRequest Checkout(Guid sessionId, params CartItem[] items)
     {
         decimal total = items.Sum(i => i.TotalLine);
