@@ -139,7 +139,7 @@ public class FinanceJobTests
         Assert.Equal(0, new TaxWithholdingService(t.Db).ExportAnnexe1ToTxt(TenantId, 2030, null!).TotalBeneficiaries);
     }
 
-    // MainWindow.CResource: BtnEInvGenerateTeif → BtnEInvSign → BtnEInvSubmitTtn; settings saved by MainWindow.EInvoiceSettingsAndFleetDashboard.
+    // MainWindow.EInvoice: BtnEInvGenerateTeif → BtnEInvSign → BtnEInvSubmitTtn; settings saved by MainWindow.EInvoiceSettingsAndFleetDashboard.
     static EInvoiceService EInvoice(SqliteDatabaseContext db, out CommercialService commercial)
     {
         commercial = Services(db).Commercial;
