@@ -194,13 +194,13 @@ namespace BravoLia.Persistence
             // Category ids are kept in variables because InsertProduct receives them below. The
             // order in which categories are inserted sets nothing; sort_order is given explicitly.
             string catAlimId = Guid.NewGuid().ToString();
-            string catSnaksId = Guid.NewGuid().ToString();
+            string catSnacksId = Guid.NewGuid().ToString();
             string catRestoId = Guid.NewGuid().ToString();
             string catMatieresId = Guid.NewGuid().ToString();
 
             conn.Execute("INSERT INTO categories (id, name, color, icon, sort_order) VALUES (@id, 'Boissons & Jus', '#3B82F6', 'Coffee', 1);", new { id = catBoissonsId });
             conn.Execute("INSERT INTO categories (id, name, color, icon, sort_order) VALUES (@id, 'Alimentation & Épicerie', '#10B981', 'ShoppingBag', 2);", new { id = catAlimId });
-            conn.Execute("INSERT INTO categories (id, name, color, icon, sort_order) VALUES (@id, 'Snacks & Confiserie', '#F59E0B', 'Cookie', 3);", new { id = catSnaksId });
+            conn.Execute("INSERT INTO categories (id, name, color, icon, sort_order) VALUES (@id, 'Snacks & Confiserie', '#F59E0B', 'Cookie', 3);", new { id = catSnacksId });
             conn.Execute("INSERT INTO categories (id, name, color, icon, sort_order) VALUES (@id, 'Restauration & Plats', '#EF4444', 'Utensils', 4);", new { id = catRestoId });
             conn.Execute("INSERT INTO categories (id, name, color, icon, sort_order) VALUES (@id, 'Matières Premières (BOM)', '#8B5CF6', 'Layers', 5);", new { id = catMatieresId });
 
@@ -276,8 +276,8 @@ namespace BravoLia.Persistence
             InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "BEV-01", "61912345002", "Coca Cola Canette 33cl", catBoissonsId, unitPcsId, 1.200m, 2.200m, 19m, "Simple", 142m, 20m, 1);
             InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "BEV-02", "61912345003", "Eau Minérale Safia 1.5L", catBoissonsId, unitPcsId, 0.550m, 0.900m, 7m, "Simple", 210m, 30m, 1);
             InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "BEV-03", "61912345004", "Espresso Illy Intense", catBoissonsId, unitPcsId, 0.600m, 2.500m, 19m, "Simple", 500m, 50m, 1);
-            InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "SNK-01", "61912345005", "Chocolat Maestro Noisette", catSnaksId, unitPcsId, 1.800m, 3.200m, 19m, "Simple", 64m, 15m, 1);
-            InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "SNK-02", "61912345006", "Sandwich Club Thon Maïs", catSnaksId, unitPcsId, 2.800m, 5.500m, 19m, "Simple", 25m, 5m, 1);
+            InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "SNK-01", "61912345005", "Chocolat Maestro Noisette", catSnacksId, unitPcsId, 1.800m, 3.200m, 19m, "Simple", 64m, 15m, 1);
+            InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "SNK-02", "61912345006", "Sandwich Club Thon Maïs", catSnacksId, unitPcsId, 2.800m, 5.500m, 19m, "Simple", 25m, 5m, 1);
             InsertProduct(conn, Guid.NewGuid().ToString(), tId, sId, "ALM-01", "61912345007", "Croissant Pur Beurre Artisan", catAlimId, unitPcsId, 0.450m, 1.200m, 7m, "Simple", 48m, 10m, 1);
 
             // 8. Seed Loyalty Rewards

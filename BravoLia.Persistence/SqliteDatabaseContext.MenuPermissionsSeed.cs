@@ -20,7 +20,7 @@ namespace BravoLia.Persistence
             // Parameter order maps to is_visible, can_read, can_create, can_update, can_delete.
             // INSERT OR IGNORE means a row the unique constraints reject is silently skipped, so
             // the first insert for a key wins.
-            void Ins(string roleId, string menu, string sub, bool vis, bool e, bool op, bool or, bool px)
+            void Ins(string roleId, string menu, string sub, bool vis, bool canRead, bool canCreate, bool canUpdate, bool canDelete)
             {
                 conn.Execute(@"INSERT OR IGNORE INTO role_menu_permissions (id, role_id, menu_code, submenu_code, is_visible, can_read, can_create, can_update, can_delete)
                     VALUES (@id, @roleId, @menu, @sub, @vis, @r, @c, @u, @d);", new
@@ -30,10 +30,10 @@ namespace BravoLia.Persistence
                     menu,
                     sub,
                     vis = vis ? 1 : 0,
-                    r = e ? 1 : 0,
-                    c = op ? 1 : 0,
-                    u = or ? 1 : 0,
-                    d = px ? 1 : 0
+                    r = canRead ? 1 : 0,
+                    c = canCreate ? 1 : 0,
+                    u = canUpdate ? 1 : 0,
+                    d = canDelete ? 1 : 0
                 });
             }
 

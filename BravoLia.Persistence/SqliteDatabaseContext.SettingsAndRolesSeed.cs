@@ -15,7 +15,7 @@ namespace BravoLia.Persistence
             string tId = "11111111-1111-1111-1111-111111111111";
             // One timestamp reused for most created_at and updated_at values, so rows from a
             // single seeding run carry the same instant in ISO 8601 round-trip form.
-            string now2026 = DateTime.UtcNow.ToString("o");
+            string now = DateTime.UtcNow.ToString("o");
 
             // Every statement uses IF NOT EXISTS, so a table that already exists keeps its old
             // columns and no column added here reaches it. The whole script runs as one Execute
@@ -366,7 +366,7 @@ namespace BravoLia.Persistence
 
                     INSERT INTO roles (id, tenant_id, code, name, description, is_system, is_active, created_at)
                     VALUES (@rFleet, @tId, 'FLEET', 'Gestionnaire de Flotte', 'Véhicules, conducteurs, missions, carburant et maintenance', 1, 1, @now);
-                ", new { rSuper, rAdmin, rManager, rCashier, rStock, rCompta, rSeller, rServer, rDelivery, rFleet, tId, now = now2026 });
+                ", new { rSuper, rAdmin, rManager, rCashier, rStock, rCompta, rSeller, rServer, rDelivery, rFleet, tId, now = now });
 
                 // Code spellings are mixed: some use MODULE.RESOURCE.ACTION and others a lowercase
                 // dotted form. Checks elsewhere must match the exact Code string. Module and
@@ -481,7 +481,7 @@ namespace BravoLia.Persistence
                         conn.Execute(@"
                             INSERT INTO expense_categories (id, tenant_id, code, name, description, max_allowed_without_approval, is_active, created_at)
                             VALUES (@id, @tId, @code, @name, @desc, @limit, 1, @now);
-                        ", new { id = Guid.NewGuid().ToString(), tId, code = c.Code, name = c.Name, desc = c.Desc, limit = c.Limit, now = now2026 });
+                        ", new { id = Guid.NewGuid().ToString(), tId, code = c.Code, name = c.Name, desc = c.Desc, limit = c.Limit, now = now });
                     }
                 }
 
@@ -645,7 +645,7 @@ namespace BravoLia.Persistence
                     conn.Execute(@"
                         INSERT INTO document_sequences (id, tenant_id, document_type, prefix, include_year, current_counter, counter_length, reset_yearly, last_reset_year, updated_at)
                         VALUES (@id, @tId, @type, @pfx, 1, 0, @len, 1, 2026, @now);
-                    ", new { id = Guid.NewGuid().ToString(), tId, type = s.Type, pfx = s.Pfx, len = s.Len, now = now2026 });
+                    ", new { id = Guid.NewGuid().ToString(), tId, type = s.Type, pfx = s.Pfx, len = s.Len, now = now });
                 }
             }
 
@@ -658,7 +658,7 @@ namespace BravoLia.Persistence
                 conn.Execute(@"
                     INSERT INTO security_policies (id, tenant_id, session_timeout_minutes, max_login_attempts, lockout_duration_minutes, min_password_length, require_complex_password, password_expiry_days, auto_lock_screen_minutes, allow_quick_pin_login, updated_at)
                     VALUES (@id, @tId, 60, 5, 15, 4, 0, 0, 10, 1, @now);
-                ", new { id = Guid.NewGuid().ToString(), tId, now = now2026 });
+                ", new { id = Guid.NewGuid().ToString(), tId, now = now });
             }
 
             // 15. Feature Flags Seed
@@ -680,7 +680,7 @@ namespace BravoLia.Persistence
 
                     INSERT INTO feature_flags (id, tenant_id, feature_key, title, description, is_enabled, updated_at)
                     VALUES (@f5, @tId, 'FEATURE_ZAKAT', 'Calculateur de Zakat Commerciale', 'Évaluation du nisab et calcul de la zakat sur le stock', 1, @now);
-                ", new { f1 = Guid.NewGuid().ToString(), f2 = Guid.NewGuid().ToString(), f3 = Guid.NewGuid().ToString(), f4 = Guid.NewGuid().ToString(), f5 = Guid.NewGuid().ToString(), tId, now = now2026 });
+                ", new { f1 = Guid.NewGuid().ToString(), f2 = Guid.NewGuid().ToString(), f3 = Guid.NewGuid().ToString(), f4 = Guid.NewGuid().ToString(), f5 = Guid.NewGuid().ToString(), tId, now = now });
             }
 
             // 16. Zakat Settings Seed
@@ -692,7 +692,7 @@ namespace BravoLia.Persistence
                 conn.Execute(@"
                     INSERT INTO zakat_settings (id, nisab_gold_grams, gold_gram_price_dt, zakat_rate_percent, updated_at, nisab_method, nisab_manual_value, hawl_start_date, calculation_method)
                     VALUES (@id, 85.0, 225.0, 2.5, @now, 'GoldGrams85', 0.0, @hawlStart, 'Hanafi');
-                ", new { id = "zakat-default", now = now2026, hawlStart = new DateTime(DateTime.UtcNow.Year, 1, 1).ToString("o") });
+                ", new { id = "zakat-default", now = now, hawlStart = new DateTime(DateTime.UtcNow.Year, 1, 1).ToString("o") });
             }
 
             // 17. Backup Settings Seed
@@ -706,7 +706,7 @@ namespace BravoLia.Persistence
                 conn.Execute(@"
                     INSERT INTO backup_settings (id, tenant_id, auto_backup_on_z_close, backup_frequency_days, backup_directory_path, retention_days, compress_zip, last_backup_at, last_backup_status, updated_at)
                     VALUES (@id, @tId, 1, 1, @dir, 30, 1, @now, 'OK', @now);
-                ", new { id = Guid.NewGuid().ToString(), tId, dir = defDir, now = now2026 });
+                ", new { id = Guid.NewGuid().ToString(), tId, dir = defDir, now = now });
             }
 
             // 19. Setting Categories Seed

@@ -9,11 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using DrawingPoint = System.Windows.Point;
-using DrawingColor = System.Windows.Media.Color;
-using DrawingSize = System.Windows.Size;
-using DrawingRect = System.Windows.Rect;
-using DrawingLine = System.Windows.Shapes.Line;
 using BravoLia.Printing;
 using WpfMedia = System.Windows.Media;
 using WpfInput = System.Windows.Input;
@@ -246,7 +241,7 @@ namespace BravoLia.UI
         }
 
         // --- CLôTURE Z ---
-        private void LoadCleosureView()
+        private void LoadClosureView()
         {
             var metrics = _sessionService.CalculateMetrics(_currentSession!.Id);
             TxtCloseSessionNum.Text = "Session N° " + _currentSession.SessionNumber;
@@ -351,7 +346,7 @@ namespace BravoLia.UI
                 // Réouvrir une nouvelle session de caisse après clôture
                 _currentSession = _sessionService.OpenSession(_tenantId, _storeId, 150.0m, _terminalId, _cashierId, "Caissier Démo", "Nouvelle session après clôture Z");
                 // Reloading here shows totals for the new session instead of the one just closed.
-                LoadCleosureView();
+                LoadClosureView();
             }
             catch (Exception ex)
             {
@@ -386,7 +381,7 @@ namespace BravoLia.UI
 
                 // The till is reopened with the same fixed float as after a normal Z close.
                 _currentSession = _sessionService.OpenSession(_tenantId, _storeId, 150.0m, _terminalId, _cashierId, "Caissier Démo", "Ouverture session après forçage");
-                LoadCleosureView();
+                LoadClosureView();
             }
             catch (Exception ex)
             {
@@ -396,7 +391,7 @@ namespace BravoLia.UI
 
         private void BtnRefreshMovements_Click(object sender, RoutedEventArgs e)
         {
-            // This guard is needed because the method is also reached from LoadCleosureView and
+            // This guard is needed because the method is also reached from LoadClosureView and
             // from the refresh button.
             if (_currentSession == null) return;
 
@@ -417,7 +412,7 @@ namespace BravoLia.UI
             var btnAll = new Button
             {
                 Content = "Toutes les Zones",
-                Background = new WpfMedia.SolidColorBrush((DrawingColor)WpfMedia.ColorConverter.ConvertFromString("#3B82F6")),
+                Background = new WpfMedia.SolidColorBrush((WpfColor)WpfMedia.ColorConverter.ConvertFromString("#3B82F6")),
                 Foreground = WpfMedia.Brushes.White,
                 FontWeight = FontWeights.Bold,
                 FontSize = 11,
@@ -434,7 +429,7 @@ namespace BravoLia.UI
                 var btn = new Button
                 {
                     Content = z.Icon + " " + z.Name,
-                    Background = new WpfMedia.SolidColorBrush((DrawingColor)WpfMedia.ColorConverter.ConvertFromString("#334155")),
+                    Background = new WpfMedia.SolidColorBrush((WpfColor)WpfMedia.ColorConverter.ConvertFromString("#334155")),
                     Foreground = WpfMedia.Brushes.LightGray,
                     FontWeight = FontWeights.SemiBold,
                     FontSize = 11,
@@ -468,7 +463,7 @@ namespace BravoLia.UI
                 {
                     Width = 175,
                     Height = 125,
-                    Background = new WpfMedia.SolidColorBrush((DrawingColor)WpfMedia.ColorConverter.ConvertFromString(bgColor)),
+                    Background = new WpfMedia.SolidColorBrush((WpfColor)WpfMedia.ColorConverter.ConvertFromString(bgColor)),
                     CornerRadius = new CornerRadius(8),
                     Margin = new Thickness(8),
                     Padding = new Thickness(10),

@@ -63,7 +63,7 @@ namespace BravoLia.UI
         {
             HideAllViews();
             ViewClose.Visibility = Visibility.Visible;
-            LoadCleosureView();
+            LoadClosureView();
         }
 
         private void MenuRapportX_Click(object sender, RoutedEventArgs e)

@@ -62,25 +62,25 @@ namespace BravoLia.UI
             }
             else if (_cartItems != null && _cartItems.Any())
             {
-                var temp = new StringBuilder();
-                temp.AppendLine("========================================");
-                temp.AppendLine("        NOTE PROVISOIRE DE COMMANDE     ");
-                temp.AppendLine("========================================");
-                temp.AppendLine($"Date : {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
-                temp.AppendLine($"Opérateur : {_currentUser?.DisplayName ?? "Caissier"}");
-                temp.AppendLine($"Client : {_posSelectedCustomer?.Name ?? "Client Passager"}");
-                temp.AppendLine("----------------------------------------");
+                var provisionalNote = new StringBuilder();
+                provisionalNote.AppendLine("========================================");
+                provisionalNote.AppendLine("        NOTE PROVISOIRE DE COMMANDE     ");
+                provisionalNote.AppendLine("========================================");
+                provisionalNote.AppendLine($"Date : {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
+                provisionalNote.AppendLine($"Opérateur : {_currentUser?.DisplayName ?? "Caissier"}");
+                provisionalNote.AppendLine($"Client : {_posSelectedCustomer?.Name ?? "Client Passager"}");
+                provisionalNote.AppendLine("----------------------------------------");
                 foreach (var i in _cartItems)
                 {
-                    temp.AppendLine($"{i.Quantity}x {i.Product.Name,-20} {i.Quantity * i.UnitPrice,8:N3} DT");
+                    provisionalNote.AppendLine($"{i.Quantity}x {i.Product.Name,-20} {i.Quantity * i.UnitPrice,8:N3} DT");
                 }
-                temp.AppendLine("----------------------------------------");
-                temp.AppendLine($"SOUS-TOTAL HT : {_cartItems.Sum(i => i.Quantity * i.UnitPrice):N3} DT");
-                temp.AppendLine($"TOTAL TTC : {_cartItems.Sum(i => (i.Quantity * i.UnitPrice) - i.DiscountAmount):N3} DT");
-                temp.AppendLine("========================================");
-                temp.AppendLine("    *** TICKET PROVISOIRE / TABLE ***   ");
-                temp.AppendLine("========================================");
-                TxtThermalReceipt.Text = temp.ToString();
+                provisionalNote.AppendLine("----------------------------------------");
+                provisionalNote.AppendLine($"SOUS-TOTAL HT : {_cartItems.Sum(i => i.Quantity * i.UnitPrice):N3} DT");
+                provisionalNote.AppendLine($"TOTAL TTC : {_cartItems.Sum(i => (i.Quantity * i.UnitPrice) - i.DiscountAmount):N3} DT");
+                provisionalNote.AppendLine("========================================");
+                provisionalNote.AppendLine("    *** TICKET PROVISOIRE / TABLE ***   ");
+                provisionalNote.AppendLine("========================================");
+                TxtThermalReceipt.Text = provisionalNote.ToString();
                 ModalReceipt.Visibility = Visibility.Visible;
             }
             else
@@ -574,7 +574,7 @@ namespace BravoLia.UI
             ModalPosFinancials.Visibility = Visibility.Collapsed;
             HideAllViews();
             ViewClose.Visibility = Visibility.Visible;
-            LoadCleosureView();
+            LoadClosureView();
         }
 
         private void TxtSearch_GotFocus(object sender, RoutedEventArgs e)

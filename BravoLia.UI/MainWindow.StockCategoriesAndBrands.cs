@@ -112,9 +112,9 @@ public partial class MainWindow : Window
         Guid? catId = CmbFilterStockCategory?.SelectedValue as Guid?;
         // The "ALL" tag becomes null, which the catalog query treats as no type filter; any other
         // tag is passed on as it is.
-        string tipo = (CmbFilterStockType?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() is "ALL" ? null : (CmbFilterStockType?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString();
+        string typeFilter = (CmbFilterStockType?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() is "ALL" ? null : (CmbFilterStockType?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString();
 
-        var list = _stockService.GetCatalog(_storeId, search, catId, tipo, false);
+        var list = _stockService.GetCatalog(_storeId, search, catId, typeFilter, false);
         GridCatalog.ItemsSource = list;
     }
 

@@ -14,11 +14,7 @@ public static class SyncEntityTypes
     public const string KitchenItem = "KITCHEN_ITEM";
     public const string OnlineOrderStatus = "ONLINE_ORDER_STATUS";
     public const string StockMovement = "STOCK_MOVEMENT";
-    /// <summary>
-    /// The identifier contains accented letters; the stored value is the plain "STOCK_ADJUSTMENT",
-    /// so callers must use the name exactly as written.
-    /// </summary>
-    public const string StockAdéjàustment = "STOCK_ADJUSTMENT";
+    public const string StockAdjustment = "STOCK_ADJUSTMENT";
     public const string InventoryCount = "INVENTORY_COUNT";
     public const string Purchase = "PURCHASE";
     public const string SupplierPayment = "SUPPLIER_PAYMENT";
