@@ -302,7 +302,6 @@ public partial class MainWindow
     {
         // This modal test calls no service: it only echoes the form values with fixed text,
         // including a fixed 18 ms latency.
-        var name = TxtMealOpCode.Text.Trim().ToUpper();
         var displayName = TxtMealOpName.Text.Trim();
         var url = TxtMealOpApiUrl.Text.Trim();
         var mode = (CmbMealOpIntegrationMode.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "TPE";

@@ -272,7 +272,7 @@ namespace BravoLia.UI
                 return;
             }
 
-            decimal subTotal = _cartItems.Sum(i => (decimal)i.Quantity * i.UnitPrice);
+            decimal subTotal = _cartItems.Sum(i => i.Quantity * i.UnitPrice);
             decimal discountTotal = Math.Max(_cartItems.Sum(i => i.DiscountAmount), _currentCartEvaluation?.TotalDiscountAmount ?? 0m);
             decimal totalTtc = Math.Max(0m, subTotal - discountTotal);
 

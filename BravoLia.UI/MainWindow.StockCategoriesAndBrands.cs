@@ -23,7 +23,7 @@ public partial class MainWindow : Window
             if (b == null) continue;
             // The active button is found by its Tag, so each Tag must match a case in the switch
             // below exactly.
-            bool act = ((FrameworkElement)b).Tag as string == subTag;
+            bool act = b.Tag as string == subTag;
             b.Background = act ? new SolidColorBrush(Color.FromRgb(13, 148, 136)) : Brushes.Transparent;
             b.Foreground = act ? Brushes.White : new SolidColorBrush(Color.FromRgb(148, 163, 184));
         }

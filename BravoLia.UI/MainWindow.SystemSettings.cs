@@ -274,7 +274,7 @@ namespace BravoLia.UI
                     dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BravoLia", "Backups");
                 }
 
-                var result = _backupService.CreateBackup(dir, (bool)(ChkBackupZip.IsChecked == true));
+                var result = _backupService.CreateBackup(dir, ChkBackupZip.IsChecked == true);
                 if (result.Success)
                 {
                     // SizeBytes is shown in KiB with up to two decimals. For example, 1536 bytes

@@ -55,7 +55,7 @@ namespace BravoLia.UI
                 if (ModalAddRestaurantTable != null) { ModalAddRestaurantTable.Visibility = Visibility.Collapsed; }
                 // With no zone, null is passed so the plan reloads without a zone filter.
                 // Otherwise it reloads only the chosen zone.
-                LoadRestaurantTables(zoneId != Guid.Empty ? (Guid?)zoneId : null);
+                LoadRestaurantTables(zoneId != Guid.Empty ? zoneId : null);
                 MessageBox.Show($"Table '{tableNum}' (Capacité : {capacity} couverts) ajoutée avec succès au plan de salle !", "Table Restaurant Ajoutée", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex) { MessageBox.Show("Erreur lors de l'ajout de la table : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error); }

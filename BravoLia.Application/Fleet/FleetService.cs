@@ -159,7 +159,7 @@ namespace BravoLia.Application.Fleet
                     // The mission's own ID is excluded from the conflict search so that editing an
                     // existing mission does not clash with itself. A new mission (empty ID) passes
                     // null, so every overlapping mission counts.
-                    if (_fleetRepo.HasDriverConflict(driver.Id, mission.ScheduledDeparture, mission.ScheduledReturn, mission.Id == Guid.Empty ? (Guid?)null : mission.Id))
+                    if (_fleetRepo.HasDriverConflict(driver.Id, mission.ScheduledDeparture, mission.ScheduledReturn, mission.Id == Guid.Empty ? null : mission.Id))
                         return (false, $"Conflit détecté: Le chauffeur {driver.FullName} est déjà affecté à une autre mission sur ce créneau.");
 
                     mission.DriverName = driver.FullName;
@@ -182,7 +182,7 @@ namespace BravoLia.Application.Fleet
                     if (vehicle.InsuranceExpiryDate.HasValue && vehicle.InsuranceExpiryDate.Value.Date < DateTime.UtcNow.Date)
                         return (false, $"Affectation interdite: L'assurance du véhicule {vehicle.RegistrationNumber} est expirée ({vehicle.InsuranceExpiryDate:dd/MM/yyyy}).");
 
-                    if (_fleetRepo.HasVehicleConflict(vehicle.Id, mission.ScheduledDeparture, mission.ScheduledReturn, mission.Id == Guid.Empty ? (Guid?)null : mission.Id))
+                    if (_fleetRepo.HasVehicleConflict(vehicle.Id, mission.ScheduledDeparture, mission.ScheduledReturn, mission.Id == Guid.Empty ? null : mission.Id))
                         return (false, $"Conflit détecté: Le véhicule {vehicle.RegistrationNumber} est déjà affecté à une autre mission sur ce créneau.");
 
                     mission.VehicleRegistration = vehicle.RegistrationNumber;

@@ -42,10 +42,10 @@ namespace BravoLia.Persistence.Repositories
                 startDateStr = filter.StartDate.Date.ToString("yyyy-MM-dd"),
                 endDateStr = filter.EndDate.Date.ToString("yyyy-MM-dd"),
                 storeId = filter.StoreId?.ToString() ?? "00000000-0000-0000-0000-000000000000",
-                userId = (filter.UserId == null || filter.UserId == Guid.Empty) ? (string?)null : filter.UserId.Value.ToString(),
-                customerId = (filter.CustomerId == null || filter.CustomerId == Guid.Empty) ? (string?)null : filter.CustomerId.Value.ToString(),
-                supplierId = (filter.SupplierId == null || filter.SupplierId == Guid.Empty) ? (string?)null : filter.SupplierId.Value.ToString(),
-                productId = (filter.ProductId == null || filter.ProductId == Guid.Empty) ? (string?)null : filter.ProductId.Value.ToString()
+                userId = (filter.UserId == null || filter.UserId == Guid.Empty) ? null : filter.UserId.Value.ToString(),
+                customerId = (filter.CustomerId == null || filter.CustomerId == Guid.Empty) ? null : filter.CustomerId.Value.ToString(),
+                supplierId = (filter.SupplierId == null || filter.SupplierId == Guid.Empty) ? null : filter.SupplierId.Value.ToString(),
+                productId = (filter.ProductId == null || filter.ProductId == Guid.Empty) ? null : filter.ProductId.Value.ToString()
             };
 
             // Ventes retenues : mêmes statuts et même période que GetDetailedSalesReport.

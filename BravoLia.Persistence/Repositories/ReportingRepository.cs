@@ -164,14 +164,14 @@ public partial class ReportingRepository
         var endDateStr = filter.EndDate.Date.ToString("yyyy-MM-dd");
         var storeIdStr = filter.StoreId?.ToString() ?? "00000000-0000-0000-0000-000000000000";
         // A null or empty Guid becomes SQL NULL, which switches that filter off.
-        var userIdStr = (filter.UserId == null || filter.UserId == Guid.Empty) ? (string?)null : filter.UserId.Value.ToString();
-        var customerIdStr = (filter.CustomerId == null || filter.CustomerId == Guid.Empty) ? (string?)null : filter.CustomerId.Value.ToString();
-        var productIdStr = (filter.ProductId == null || filter.ProductId == Guid.Empty) ? (string?)null : filter.ProductId.Value.ToString();
+        var userIdStr = (filter.UserId == null || filter.UserId == Guid.Empty) ? null : filter.UserId.Value.ToString();
+        var customerIdStr = (filter.CustomerId == null || filter.CustomerId == Guid.Empty) ? null : filter.CustomerId.Value.ToString();
+        var productIdStr = (filter.ProductId == null || filter.ProductId == Guid.Empty) ? null : filter.ProductId.Value.ToString();
         // Blank or "ALL" means any method. Otherwise a payment matches exactly or by substring.
-        var paymentMethodStr = (!string.IsNullOrWhiteSpace(filter.PaymentMethod) && filter.PaymentMethod != "ALL") ? filter.PaymentMethod : (string?)null;
+        var paymentMethodStr = (!string.IsNullOrWhiteSpace(filter.PaymentMethod) && filter.PaymentMethod != "ALL") ? filter.PaymentMethod : null;
         // The trimmed text is matched as a substring of the document number, customer name or user
         // name.
-        var queryStr = !string.IsNullOrWhiteSpace(filter.SearchQuery) ? filter.SearchQuery.Trim() : (string?)null;
+        var queryStr = !string.IsNullOrWhiteSpace(filter.SearchQuery) ? filter.SearchQuery.Trim() : null;
 
         const string saleHeadersSql = @"
                 SELECT 

@@ -10,7 +10,6 @@ namespace BravoLia.Application.Services.EInvoice
 
         public (bool success, string signedXml, string certThumbprint, string errorMessage) SignTeifXml(string originalXml, TenantEInvoiceConfiguration config)
         {
-            string mockCloudThumbprint = "DIGIGO_CLOUD_" + (config?.TaxId ?? "TN");
             var localProvider = new LocalCertificateSignatureProvider();
             
             // Délégation à la signature locale
@@ -25,7 +24,7 @@ namespace BravoLia.Application.Services.EInvoice
 
         public ISignatureProvider GetProvider(string providerName)
         {
-            return providerName == "DIGIGO" ? (ISignatureProvider)_digiGoProvider : (ISignatureProvider)_localProvider;
+            return providerName == "DIGIGO" ? _digiGoProvider : _localProvider;
         }
 
         public (bool IsSuccess, string SignedXml, string Hash, string ErrorMessage) Sign(string xml, TenantEInvoiceConfiguration config)

@@ -37,7 +37,6 @@ namespace BravoLia.Application.Services.EInvoice
 
             // 1. Orientation URL
             bool isProd = config.TtnEnvironment == "PRODUCTION";
-            string wsUrl = isProd ? config.TtnProdWebServiceUrl : config.TtnTestWebServiceUrl;
 
             // 2. Vérifier l'identifiant adhérent
             if (string.IsNullOrWhiteSpace(config.TtnCustomerId))
