@@ -15,7 +15,7 @@ namespace BravoLia.UI;
 // ══════════════════════════════════════════════════════════════════════════════
 public partial class MainWindow
 {
-    #region 📝 Formulaire de Commande (FORM-01) Events & Logic
+    #region 📝 Formulaire de Commande Events & Logic
 
     private void BtnAddOrderFormItem_Click(object sender, RoutedEventArgs e)
     {
@@ -299,7 +299,7 @@ public partial class MainWindow
 
     #endregion
 
-    #region 🗂️ Grille des Commandes (CMD-01) Events
+    #region 🗂️ Grille des Commandes Events
 
     private void BtnRefreshOrders_Click(object sender, RoutedEventArgs e)
     {

@@ -22,7 +22,7 @@ namespace BravoLia.UI
 {
     public partial class MainWindow : Window
     {
-        #region 03_ParametresGeneraux_S4 — Facturation Électronique TTN Handlers
+        #region Facturation Électronique TTN Handlers
 
         private void RadioEInvEnv_Checked(object sender, RoutedEventArgs e)
         {
@@ -278,7 +278,7 @@ namespace BravoLia.UI
 
         #endregion
 
-        #region 04_Flotte_S1_Dashboard Fleet Handlers (Session 1 Complete)
+        #region Fleet Dashboard Handlers
 
         /// <summary>
         /// These are resolved from the container on every access, not cached. Code that reads them

@@ -448,7 +448,7 @@ namespace BravoLia.UI
 
         #endregion
 
-        #region Meal Cards Management (T59-T62 Desktop)
+        #region Meal Cards Management
 
         private void BtnSelectMealOperator_Click(object sender, RoutedEventArgs e)
         {

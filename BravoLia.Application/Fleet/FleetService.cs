@@ -898,7 +898,7 @@ namespace BravoLia.Application.Fleet
             _fleetRepo.GetVehicleEvaluations(vehicleId);
 
         // -------------------------------------------------------------------------
-        // PHASE V : AUDIT TRAIL ET ARCHIVAGE
+        // AUDIT TRAIL ET ARCHIVAGE
         // -------------------------------------------------------------------------
 
         public void ArchiveVehicle(Guid vehicleId, string reason, string user = "ADMIN") =>
@@ -911,7 +911,7 @@ namespace BravoLia.Application.Fleet
             _fleetRepo.GetAuditLogs(entityId, entityType, limit);
 
         // -------------------------------------------------------------------------
-        // PHASE W : LOGISTIQUE (TERMINER MISSION + DÉPENSES AUTO)
+        // LOGISTIQUE (TERMINER MISSION + DÉPENSES AUTO)
         // -------------------------------------------------------------------------
 
         public (bool success, string message) CompleteMissionWithExpenses(
@@ -1019,7 +1019,7 @@ namespace BravoLia.Application.Fleet
         }
 
         // -------------------------------------------------------------------------
-        // PHASE X : GED INTELLIGENTE & OCR PRO
+        // GED INTELLIGENTE & OCR PRO
         // -------------------------------------------------------------------------
 
         public FleetDocument AnalyzeAndDetectDocument(string fileName, string textContent = null, decimal? manualAmount = null)

@@ -60,7 +60,7 @@ public class CommercialJobTests
         return inv;
     }
 
-    // MainWindow.Missing BtnPayInvoice_Click: one cash payment of what remains.
+    // MainWindow.ViewsAndTemplateHandlers BtnPayInvoice_Click: one cash payment of what remains.
     static void PayRemaining(SqliteDatabaseContext db, Invoice inv) =>
         Commercial(db).RecordInvoicePayment(inv.Id, new InvoicePayment { Id = Guid.NewGuid(), InvoiceId = inv.Id, Method = "CASH",
             Amount = inv.TotalAmount - inv.PaidAmount, Reference = "Règlement Facture " + inv.DocumentNumber, PaymentDate = DateTime.UtcNow, UserId = CashierId });

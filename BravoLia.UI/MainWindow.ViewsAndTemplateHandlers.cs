@@ -15,8 +15,9 @@ using BravoLia.Hardware.Tpe;
 namespace BravoLia.UI
 {
     /// <summary>
-    /// Méthodes appelées par les autres fichiers de MainWindow et gestionnaires des modèles
-    /// (DataTemplate) câblés par MainWindow.g.cs, qu'aucun fichier ne définissait.
+    /// Navigation et vues, arbre des permissions, catalogue et panier de la caisse, borne, listes de
+    /// documents, achats, promotions, fidélité, retenue à la source, paramètres TPE/sauvegardes/organisation,
+    /// et gestionnaires des modèles (DataTemplate).
     /// </summary>
     public partial class MainWindow
     {
