@@ -8,7 +8,7 @@ using Xunit;
 namespace BravoLia.Tests;
 
 /// <summary>
-/// Sign-in, users and roles, settings and help articles (issue 7, jobs 1-3 and 6), through the
+/// Sign-in, users and roles, settings and help articles, through the
 /// services the program builds in App.xaml.cs and the calls the MainWindow handlers make.
 /// </summary>
 public class AccessAndSettingsJobTests

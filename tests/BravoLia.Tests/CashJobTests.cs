@@ -7,7 +7,7 @@ using Xunit;
 namespace BravoLia.Tests;
 
 /// <summary>
-/// Issue 5, jobs 11 and 12 (issue 4's test of the new services): the till session of MainWindow.CashSessionAndTables
+/// The till session of MainWindow.CashSessionAndTables
 /// and MainWindow.PosPaymentAndReceipt, expenses and bank deposits, through the services as App.ConfigureServices
 /// builds them, on a fresh database.
 /// </summary>
@@ -63,7 +63,7 @@ public class CashJobTests
     }
 
     [Fact]
-    public void Job11_session_opened_sale_cash_in_out_report_x_and_z_close_with_the_difference()
+    public void Session_opened_sale_cash_in_out_report_x_and_z_close_with_the_difference()
     {
         using var t = new TestDatabase();
         var till = new Till(t.Db);
@@ -125,7 +125,7 @@ public class CashJobTests
     }
 
     [Fact]
-    public void Job12_expense_under_its_category_and_bank_deposit_as_cash_movements()
+    public void Expense_under_its_category_and_bank_deposit_as_cash_movements()
     {
         using var t = new TestDatabase();
         var till = new Till(t.Db);

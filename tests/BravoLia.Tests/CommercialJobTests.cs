@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 5, jobs 4-6: commercial documents, customer orders, customers.</summary>
+/// <summary>Commercial documents, customer orders, customers.</summary>
 public class CommercialJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
@@ -66,7 +66,7 @@ public class CommercialJobTests
             Amount = inv.TotalAmount - inv.PaidAmount, Reference = "Règlement Facture " + inv.DocumentNumber, PaymentDate = DateTime.UtcNow, UserId = CashierId });
 
     [Fact]
-    public void Job4_quote_becomes_delivery_note_then_invoice_and_the_other_documents_are_saved_and_listed()
+    public void Quote_becomes_delivery_note_then_invoice_and_the_other_documents_are_saved_and_listed()
     {
         using var t = new TestDatabase();
         var db = t.Db;
@@ -144,7 +144,7 @@ public class CommercialJobTests
     }
 
     [Fact]
-    public void Job5_customer_order_goes_through_its_statuses_is_paid_at_the_till_and_logs_its_events()
+    public void Customer_order_goes_through_its_statuses_is_paid_at_the_till_and_logs_its_events()
     {
         using var t = new TestDatabase();
         var db = t.Db;
@@ -206,7 +206,7 @@ public class CommercialJobTests
     }
 
     [Fact]
-    public void Job6_customer_credit_sale_raises_debt_settlement_lowers_it_and_the_dossier_lists_it()
+    public void Customer_credit_sale_raises_debt_settlement_lowers_it_and_the_dossier_lists_it()
     {
         using var t = new TestDatabase();
         var db = t.Db;

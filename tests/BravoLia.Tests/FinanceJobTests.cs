@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 8, jobs 1-3: accounting entries, TEJ withholding export, e-invoicing TEIF.</summary>
+/// <summary>Accounting entries, TEJ withholding export, e-invoicing TEIF.</summary>
 public class FinanceJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
@@ -34,7 +34,7 @@ public class FinanceJobTests
     };
 
     [Fact]
-    public void Job1_invoice_payment_credit_note_and_till_sale_post_balanced_entries_listed_and_exported()
+    public void Invoice_payment_credit_note_and_till_sale_post_balanced_entries_listed_and_exported()
     {
         using var t = new TestDatabase();
         var (commercial, accounting) = Services(t.Db);
@@ -86,7 +86,7 @@ public class FinanceJobTests
 
     // MainWindow.xaml.Tej BtnSaveTejEmployeeModal / BtnTejExportTxt.
     [Fact]
-    public void Job2_employees_saved_for_a_year_export_as_TEJ_annexe1_fixed_layout()
+    public void Employees_saved_for_a_year_export_as_TEJ_annexe1_fixed_layout()
     {
         using var t = new TestDatabase();
         var svc = new TaxWithholdingService(t.Db);
@@ -152,7 +152,7 @@ public class FinanceJobTests
     }
 
     [Fact]
-    public async Task Job3_invoice_is_prepared_validated_signed_and_submitted_through_the_simulated_TTN()
+    public async Task Invoice_is_prepared_validated_signed_and_submitted_through_the_simulated_TTN()
     {
         using var t = new TestDatabase();
         var svc = EInvoice(t.Db, out var commercial);

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 8, job 6: fleet (the MainWindow.Fleet* files → FleetService over FleetRepository).</summary>
+/// <summary>Fleet (the MainWindow.Fleet* files → FleetService over FleetRepository).</summary>
 public class FleetJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
@@ -27,7 +27,7 @@ public class FleetJobTests
     };
 
     [Fact]
-    public void Job6_vehicle_driver_mission_and_operations_add_up_in_the_KPIs_and_360_view()
+    public void Vehicle_driver_mission_and_operations_add_up_in_the_KPIs_and_360_view()
     {
         using var t = new TestDatabase();
         var fleet = Fleet(t.Db);

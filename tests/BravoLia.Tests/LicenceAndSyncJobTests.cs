@@ -11,7 +11,7 @@ using Xunit;
 namespace BravoLia.Tests;
 
 /// <summary>
-/// Licence and cloud sync (issue 7, jobs 4-5), against the stand-ins in stubs/ on 127.0.0.1. The
+/// Licence and cloud sync, against the stand-ins in stubs/ on 127.0.0.1. The
 /// licence server stand-in always refuses: nothing here makes a key or passes the licence check.
 /// </summary>
 public class LicenceAndSyncJobTests

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 8, jobs 4-5: dashboard and reports, printing (ticket, A4, labels, QR).</summary>
+/// <summary>Dashboard and reports, printing (ticket, A4, labels, QR).</summary>
 public class ReportsAndPrintingJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
@@ -35,7 +35,7 @@ public class ReportsAndPrintingJobTests
     }
 
     [Fact]
-    public void Job4_two_sales_show_in_the_KPIs_dashboard_detailed_and_universal_reports()
+    public void Two_sales_show_in_the_KPIs_dashboard_detailed_and_universal_reports()
     {
         using var t = new TestDatabase();
         var db = t.Db;
@@ -98,7 +98,7 @@ public class ReportsAndPrintingJobTests
     }
 
     [Fact]
-    public void Job5_till_ticket_shows_lines_totals_payment_and_QR_reference()
+    public void Till_ticket_shows_lines_totals_payment_and_QR_reference()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture; // the printers format with the current culture
         using var t = new TestDatabase();
@@ -123,7 +123,7 @@ public class ReportsAndPrintingJobTests
     }
 
     [Fact]
-    public void Job5_A4_invoice_and_quote_show_party_lines_taxes_and_amount_in_words()
+    public void A4_invoice_and_quote_show_party_lines_taxes_and_amount_in_words()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture; // the printers format with the current culture
         var company = new CompanyDocumentSettings { CompanyName = "Société Démo", TaxNumber = "1234567A/M/000" };
@@ -176,7 +176,7 @@ public class ReportsAndPrintingJobTests
         && (10 - code.Take(12).Select((c, i) => (c - '0') * (i % 2 == 0 ? 1 : 3)).Sum() % 10) % 10 == code[12] - '0';
 
     [Fact]
-    public void Job5_product_labels_carry_name_price_and_a_valid_EAN13()
+    public void Product_labels_carry_name_price_and_a_valid_EAN13()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture; // the printers format with the current culture
         var item = new ProductLabelItem { Name = "Huile d'olive <1L>", Sku = "HUI-01", Barcode = "6191234567897", Price = 12.5m, PrintQuantity = 3 };

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 6, jobs 1-3 and 6: restaurant floor and kitchen, deliveries, meal cards, customer display.</summary>
+/// <summary>Restaurant floor and kitchen, deliveries, meal cards, customer display.</summary>
 public class RestaurantJobTests
 {
     private static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");

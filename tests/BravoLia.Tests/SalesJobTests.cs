@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 5, jobs 1-3: till sale with QR, hold/resume/refund, normal A4 sale.</summary>
+/// <summary>Till sale with QR, hold/resume/refund, normal A4 sale.</summary>
 public class SalesJobTests
 {
     static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
@@ -50,7 +50,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public void Job1_till_sale_is_stored_with_stock_cash_movement_and_a_verifiable_qr()
+    public void Till_sale_is_stored_with_stock_cash_movement_and_a_verifiable_qr()
     {
         using var t = new TestDatabase();
         var db = t.Db;
@@ -94,7 +94,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public void Job2_held_sales_are_listed_resumed_and_a_refund_puts_stock_back()
+    public void Held_sales_are_listed_resumed_and_a_refund_puts_stock_back()
     {
         using var t = new TestDatabase();
         var db = t.Db;
@@ -141,7 +141,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public void Job3_normal_sale_with_a_customer_is_stored_and_takes_stock_out()
+    public void Normal_sale_with_a_customer_is_stored_and_takes_stock_out()
     {
         using var t = new TestDatabase();
         var db = t.Db;

@@ -8,7 +8,7 @@ using Xunit;
 namespace BravoLia.Tests;
 
 /// <summary>
-/// Issue 5, jobs 7 to 10: purchasing, catalogue and stock, promotions, loyalty, each run through
+/// Purchasing, catalogue and stock, promotions, loyalty, each run through
 /// the services as MainWindow holds them (App.ConfigureServices) on a fresh database.
 /// </summary>
 public class StockPurchaseJobTests
@@ -48,7 +48,7 @@ public class StockPurchaseJobTests
     }
 
     [Fact]
-    public void Job7_purchase_order_receipt_invoice_payment_and_supplier_return()
+    public void Purchase_order_receipt_invoice_payment_and_supplier_return()
     {
         using var t = new TestDatabase();
         var products = new ProductRepository(t.Db);
@@ -168,7 +168,7 @@ public class StockPurchaseJobTests
     }
 
     [Fact]
-    public void Job8_catalogue_saved_movement_low_stock_alert_fabrication_and_pack()
+    public void Catalogue_saved_movement_low_stock_alert_fabrication_and_pack()
     {
         using var t = new TestDatabase();
         var products = new ProductRepository(t.Db);
@@ -298,7 +298,7 @@ public class StockPurchaseJobTests
     };
 
     [Fact]
-    public void Job9_promotions_change_the_cart_total_and_their_usage_is_counted()
+    public void Promotions_change_the_cart_total_and_their_usage_is_counted()
     {
         using var t = new TestDatabase();
         var db = t.Db;
@@ -405,7 +405,7 @@ public class StockPurchaseJobTests
     }
 
     [Fact]
-    public void Job10_loyalty_points_from_the_rules_tier_change_and_reward_redeemed()
+    public void Loyalty_points_from_the_rules_tier_change_and_reward_redeemed()
     {
         using var t = new TestDatabase();
         var loyaltyRepo = new LoyaltyRepository(t.Db);

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BravoLia.Tests;
 
-/// <summary>Issue 6, jobs 4 and 5: card terminals (TPE) and the local server for waiter tablets and KDS.</summary>
+/// <summary>Card terminals (TPE) and the local server for waiter tablets and KDS.</summary>
 public class TerminalAndLocalServerTests
 {
     private static readonly Guid TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111");
