@@ -316,8 +316,8 @@ namespace BravoLia.Application
                     {
                         using var client = new TcpClient();
                         var result = client.BeginConnect(ip, port, null, null);
-                        // Waits at most two seconds for the connect; if the wait times out,
-                        // control falls through to the local-database message below.
+                        // Waits at most two seconds for the connect; a timeout or a refused
+                        // connection is reported as a failure below.
                         var success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2.0));
                         if (success)
                         {
@@ -326,6 +326,7 @@ namespace BravoLia.Application
                         }
                     }
                     catch { }
+                    return (false, $"🔴 Serveur injoignable ({ip}:{port}).");
                 }
 
                 return (true, $"🟢 Connexion réussie ! Base de données centrale opérationnelle ({count} commandes enregistrées).");

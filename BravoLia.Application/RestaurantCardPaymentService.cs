@@ -92,12 +92,10 @@ namespace BravoLia.Application
             var op = _repository.GetOperatorById(request.OperatorId);
             if (op == null)
             {
-                // Lookup by id failed, so search the store's operators by code, then settle for
-                // the first active one; the fallback can pick a different operator than the one
-                // requested.
+                // Lookup by id failed, so search the store's operators by code; an unknown code
+                // is refused below rather than charged through another operator.
                 var allOps = _repository.GetOperators(request.StoreId, false).ToList();
-                op = allOps.FirstOrDefault(o => o.Code.Equals(request.OperatorCode, StringComparison.OrdinalIgnoreCase))
-                  ?? allOps.FirstOrDefault(o => o.IsActive);
+                op = allOps.FirstOrDefault(o => o.Code.Equals(request.OperatorCode, StringComparison.OrdinalIgnoreCase));
 
                 if (op == null)
                 {

@@ -105,7 +105,9 @@ namespace BravoLia.Application
                 decimal grossLine = item.Quantity * item.UnitPrice;
                 decimal discountPct = grossLine > 0 ? (item.DiscountAmount / grossLine) * 100m : 0m;
 
-                if (discountPct > 0 && !hasManagerApproval && !hasAutoPromotions)
+                // Only a line carrying one of the applied promotions is exempt from the role limits.
+                bool lineFromPromotion = hasAutoPromotions && !string.IsNullOrEmpty(item.PromotionName) && request.AppliedPromotions.Any(p => p.PromotionName == item.PromotionName);
+                if (discountPct > 0 && !hasManagerApproval && !lineFromPromotion)
                 {
                     if (role == "CASHIER" || role == "CAISSIER")
                     {

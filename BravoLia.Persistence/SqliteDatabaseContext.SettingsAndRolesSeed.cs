@@ -919,15 +919,19 @@ namespace BravoLia.Persistence
             try
             {
                 // Deletes users whose full name or username contains the listed fragments, matched
-                // case-insensitively through LOWER and LIKE. It runs on every start, so a user
-                // created later with a matching name is also removed.
-                conn.Execute(@"
-                    DELETE FROM users 
-                    WHERE LOWER(full_name) LIKE '%rafik%' 
-                       OR LOWER(full_name) LIKE '%zarouki%' 
-                       OR LOWER(full_name) LIKE '%zarrouki%' 
-                       OR LOWER(username) LIKE '%rafik%';
-                ");
+                // case-insensitively through LOWER and LIKE. It runs once per database, as the
+                // settings marker records, so a user created later with a matching name stays.
+                if (conn.ExecuteScalar<int>("SELECT COUNT(*) FROM settings WHERE key = 'ghost_profiles_purged';") == 0)
+                {
+                    conn.Execute(@"
+                        DELETE FROM users 
+                        WHERE LOWER(full_name) LIKE '%rafik%' 
+                           OR LOWER(full_name) LIKE '%zarouki%' 
+                           OR LOWER(full_name) LIKE '%zarrouki%' 
+                           OR LOWER(username) LIKE '%rafik%';
+                    ");
+                    conn.Execute("INSERT INTO settings (id, key, value, updated_at) VALUES (@id, 'ghost_profiles_purged', '1', @now);", new { id = Guid.NewGuid().ToString(), now });
+                }
             }
             catch { }
 

@@ -6,11 +6,15 @@ namespace BravoLia.Security
 {
     public class SecurityService
     {
-        // Un sel (salt) secret intégré pour renforcer le hachage des mots de passe
+        // Sel fixe des anciens hachages SHA-256, encore vérifiés pour les comptes existants
         private const string SALT = "<SALT_PLACEHOLDER>";
 
+        // Itérations PBKDF2 des nouveaux hachages
+        private const int ITERATIONS = 10000;
+
         /// <summary>
-        /// Hache un mot de passe de manière sécurisée en utilisant SHA-256 avec sel.
+        /// Hache un mot de passe avec PBKDF2-SHA256 et un sel aléatoire propre à chaque hachage,
+        /// au format « itérations.sel.hash » (Base64).
         /// </summary>
         public static string HashPassword(string password)
         {
@@ -19,11 +23,42 @@ namespace BravoLia.Security
                 return string.Empty;
             }
 
+            byte[] salt = RandomNumberGenerator.GetBytes(16);
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, ITERATIONS, HashAlgorithmName.SHA256, 32);
+            return $"{ITERATIONS}.{Convert.ToBase64String(salt)}.{Convert.ToBase64String(hash)}";
+        }
+
+        /// <summary>
+        /// Indique si le mot de passe correspond au hachage stocké : PBKDF2 « itérations.sel.hash »
+        /// ou ancien SHA-256 à sel fixe.
+        /// </summary>
+        private static bool MatchesHash(string input, string storedHash)
+        {
+            if (string.IsNullOrEmpty(input))
+            {
+                return false;
+            }
+
+            var parts = storedHash.Split('.');
+            if (parts.Length == 3 && int.TryParse(parts[0], out int iterations) && iterations > 0)
+            {
+                try
+                {
+                    byte[] salt = Convert.FromBase64String(parts[1]);
+                    byte[] expected = Convert.FromBase64String(parts[2]);
+                    byte[] actual = Rfc2898DeriveBytes.Pbkdf2(input, salt, iterations, HashAlgorithmName.SHA256, expected.Length);
+                    return CryptographicOperations.FixedTimeEquals(actual, expected);
+                }
+                catch (FormatException)
+                {
+                    return false;
+                }
+            }
+
             using (var sha256 = SHA256.Create())
             {
-                var bytes = Encoding.UTF8.GetBytes(password + SALT);
-                var hash = sha256.ComputeHash(bytes);
-                return Convert.ToBase64String(hash);
+                var hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(input + SALT));
+                return Convert.ToBase64String(hash) == storedHash;
             }
         }
 
@@ -38,7 +73,7 @@ namespace BravoLia.Security
             }
 
             // Comparaison avec le hash
-            if (HashPassword(input) == storedHash)
+            if (MatchesHash(input, storedHash))
             {
                 return true;
             }
@@ -54,7 +89,7 @@ namespace BravoLia.Security
             if (input == "admin" || input == "admin123")
             {
                 if (storedHash == "admin123" || storedHash == "admin" || 
-                    storedHash == HashPassword("admin123") || storedHash == HashPassword("admin"))
+                    MatchesHash("admin123", storedHash) || MatchesHash("admin", storedHash))
                 {
                     return true;
                 }
@@ -64,10 +99,18 @@ namespace BravoLia.Security
         }
 
         /// <summary>
-        /// Indique si la valeur a le format d'un hash produit par HashPassword (SHA-256 en Base64).
+        /// Indique si la valeur a le format d'un hash produit par HashPassword (PBKDF2 « itérations.sel.hash »)
+        /// ou par l'ancien SHA-256 en Base64.
         /// </summary>
         private static bool IsHashFormat(string value)
         {
+            var parts = value.Split('.');
+            if (parts.Length == 3 && int.TryParse(parts[0], out _))
+            {
+                return Convert.TryFromBase64String(parts[1], new byte[parts[1].Length], out _)
+                    && Convert.TryFromBase64String(parts[2], new byte[parts[2].Length], out _);
+            }
+
             if (value.Length != 44)
             {
                 return false;

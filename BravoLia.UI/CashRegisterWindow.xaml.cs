@@ -403,7 +403,13 @@ namespace BravoLia.UI
                 using var conn = _dbContext.CreateConnection();
                 var orderRow = conn.QueryFirstOrDefault("SELECT * FROM orders WHERE order_number = @code OR payment_reference = @code;", new { code = ticketCode });
 
-                if (orderRow != null)
+                // An order already settled is not loaded again, so it cannot be paid twice.
+                string paymentStatus = (string?)orderRow?.payment_status ?? "";
+                if (orderRow != null && (paymentStatus == "PAYE" || paymentStatus == "PAYÉ"))
+                {
+                    MessageBox.Show($"La commande {ticketCode} est déjà réglée.", "Commande Borne", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                else if (orderRow != null)
                 {
                     string id = (string)orderRow.id;
                     var itemsRows = conn.Query("SELECT * FROM order_items WHERE order_id = @id;", new { id }).ToList();
@@ -622,12 +628,14 @@ namespace BravoLia.UI
             {
                 decimal subTotal = _activeCart.Sum(i => i.TotalPrice);
                 Guid saleId = Guid.NewGuid();
-                // The number is made from the UTC date and a value from 1000 to 9998, e.g.
-                // "VTE-20240105-4821".
-                string saleNum = $"VTE-{DateTime.UtcNow:yyyyMMdd}-{new Random().Next(1000, 9999)}";
                 string now = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
                 using var conn = _dbContext.CreateConnection();
+                // The number is made from the UTC date and the day's next counter, e.g.
+                // "VTE-20240105-0001".
+                string dayPrefix = $"VTE-{DateTime.UtcNow:yyyyMMdd}-";
+                int lastOfDay = conn.ExecuteScalar<int?>("SELECT MAX(CAST(substr(document_number, @start) AS INTEGER)) FROM sales WHERE document_number LIKE @pattern;", new { start = dayPrefix.Length + 1, pattern = dayPrefix + "%" }) ?? 0;
+                string saleNum = $"{dayPrefix}{lastOfDay + 1:D4}";
 
                 // 1. Mettre à jour commande borne liée
                 if (!string.IsNullOrEmpty(_loadedOrderId))

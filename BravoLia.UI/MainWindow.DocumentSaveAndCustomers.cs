@@ -431,6 +431,8 @@ namespace BravoLia.UI
 
                 TxtCustName.Text = c.Name;
                 TxtCustTaxId.Text = c.TaxId ?? "";
+                // A customer stores no contact, so the field is cleared rather than left from an earlier form.
+                TxtCustContact.Clear();
                 TxtCustPhone.Text = c.Phone;
                 TxtCustEmail.Text = c.Email ?? "";
                 TxtCustAddress.Text = c.Address ?? "";

@@ -179,7 +179,7 @@ namespace BravoLia.UI
                 TerminalId = _terminalId,
                 SessionId = _currentSession.Id,
                 UserId = _cashierId,
-                UserName = "Karim Haddad",
+                UserName = GetCurrentUserName(),
                 CustomerName = selectedCustName,
                 SubTotal = subTotal,
                 DiscountTotal = discountTotal,
@@ -321,7 +321,7 @@ namespace BravoLia.UI
             {
                 // Any failure inside ProcessRefund keeps the modal open and shows the message, so
                 // the cashier can correct and retry.
-                _salesService.ProcessRefund(sale.Id, _cashierId, "Karim Haddad", reason);
+                _salesService.ProcessRefund(sale.Id, _cashierId, GetCurrentUserName(), reason);
                 ModalRefundSale.Visibility = Visibility.Collapsed;
                 MessageBox.Show($"Remboursement de la vente {docNum} ({sale.TotalAmount:N3} DT) validé avec succès !\nLes articles ont été réintégrés au stock et le mouvement de caisse a été enregistré.", "Remboursement Validé", MessageBoxButton.OK, MessageBoxImage.Information);
                 // The catalog is reloaded because the refund returns items to stock.

@@ -254,6 +254,23 @@ public partial class MainWindow : Window
 
     private void BtnConfirmKioskAdminPin_Click(object sender, RoutedEventArgs e)
     {
+        // The PIN is the kiosk's admin PIN from this terminal's kiosk config, or the config's
+        // default when none is stored, as the kiosk window reads it.
+        string adminPin = new KioskConfig().AdminPin;
+        try
+        {
+            using var conn = _sqliteContext.CreateConnection();
+            string? configJson = conn.ExecuteScalar<string>("SELECT config_json FROM terminals WHERE id = @id;", new { id = _terminalId.ToString() });
+            string? configuredPin = string.IsNullOrEmpty(configJson) ? null : JsonSerializer.Deserialize<KioskConfig>(configJson)?.AdminPin;
+            if (!string.IsNullOrEmpty(configuredPin)) adminPin = configuredPin;
+        }
+        catch { }
+        if (PwdKioskAdminPin.Password != adminPin)
+        {
+            MessageBox.Show("Code PIN administrateur incorrect.", "Borne Kiosk", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        PwdKioskAdminPin.Clear();
         BtnCancelKioskAdminPin_Click(sender, e);
         if (FindName("ViewBorneKiosk") is FrameworkElement kVm)
             kVm.Visibility = Visibility.Collapsed;

@@ -6,6 +6,7 @@ using BravoLia.Persistence.Repositories;
 using BravoLia.Printing;
 using BravoLia.Security;
 using BravoLia.Sync;
+using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using QRCoder;
 using System;
@@ -69,9 +70,7 @@ namespace BravoLia.UI
                 {
                     if (TxtNormalSaleDocNumber != null)
                     {
-                        // The suffix is random in 1000-9998 (the upper bound is exclusive), so the
-                        // same number can be produced twice.
-                        TxtNormalSaleDocNumber.Text = $"VNT-{DateTime.UtcNow:yyyy}-{new Random().Next(1000, 9999)}";
+                        TxtNormalSaleDocNumber.Text = NextNormalSaleNumber();
                     }
                 }
 
@@ -439,10 +438,22 @@ namespace BravoLia.UI
 
             if (TxtNormalSaleDocNumber != null)
             {
-                TxtNormalSaleDocNumber.Text = $"VNT-{DateTime.UtcNow:yyyy}-{new Random().Next(1000, 9999)}";
+                TxtNormalSaleDocNumber.Text = NextNormalSaleNumber();
             }
 
             UpdateNormalSaleTotals();
+        }
+
+        /// <summary>
+        /// The year's next normal-sale number: the highest stored VNT-yyyy- counter plus one,
+        /// e.g. "VNT-2026-0042".
+        /// </summary>
+        private string NextNormalSaleNumber()
+        {
+            string prefix = $"VNT-{DateTime.UtcNow:yyyy}-";
+            using var conn = _sqliteContext.CreateConnection();
+            int last = conn.ExecuteScalar<int?>("SELECT MAX(CAST(substr(document_number, @start) AS INTEGER)) FROM sales WHERE document_number LIKE @pattern;", new { start = prefix.Length + 1, pattern = prefix + "%" }) ?? 0;
+            return $"{prefix}{last + 1:D4}";
         }
     }
 }

@@ -72,7 +72,9 @@ namespace BravoLia.UI
         {
             if (_stockRepo == null || GridStockAllMovements == null) return;
 
-            var movements = _stockRepo.GetMovements(_storeId, null, 100).ToList();
+            // The filter's items carry the movement type in Tag; "Tous" (empty Tag) lists every type.
+            string? typeFilter = (CmbFilterMovementType?.SelectedItem as ComboBoxItem)?.Tag as string;
+            var movements = _stockRepo.GetMovements(_storeId, string.IsNullOrEmpty(typeFilter) ? null : typeFilter, 100).ToList();
             GridStockAllMovements.ItemsSource = movements;
         }
 

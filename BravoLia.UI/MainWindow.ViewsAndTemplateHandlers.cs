@@ -1227,7 +1227,7 @@ namespace BravoLia.UI
                 var entry = new WithholdingRegistryEntry
                 {
                     Id = Guid.NewGuid(),
-                    CertificateNumber = "RS-" + DateTime.Today.ToString("yyyyMM") + "-" + (_withholdingEntries.Count + 1).ToString("D3"),
+                    CertificateNumber = "RS-" + DateTime.Today.ToString("yyyyMM") + "-" + (_withholdingEntries.Select(x => int.TryParse(x.CertificateNumber.Split('-').Last(), out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1).ToString("D3"),
                     Date = DpRsDocDate?.SelectedDate ?? DateTime.Now,
                     ThirdPartyType = (CmbRsThirdPartyType?.SelectedIndex ?? 0) == 0 ? "FOURNISSEUR" : "CLIENT",
                     ThirdPartyName = (CmbRsThirdParty?.SelectedItem as ComboBoxItem)?.Tag switch

@@ -282,10 +282,9 @@ namespace BravoLia.UI
                 price = _selectedDocFormProduct.SellingPrice;
             }
 
-            // Lines are merged by product name, not id, so two products sharing a name collapse
-            // into one line; the merged line keeps its first unit price, ignoring the price just
-            // typed.
-            var docExisting = _currentDocFormLines.FirstOrDefault(l => l.Designation == _selectedDocFormProduct.Name);
+            // Lines are merged only for the same product at the same unit price; another price
+            // gives its own line.
+            var docExisting = _currentDocFormLines.FirstOrDefault(l => l.ProductId == _selectedDocFormProduct.Id && l.UnitPriceHT == price);
             if (docExisting != null)
             {
                 docExisting.Quantity += qty;

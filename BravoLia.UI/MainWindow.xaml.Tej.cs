@@ -321,7 +321,8 @@ namespace BravoLia.UI
                     JobTitle = job.ToUpperInvariant(),
                     PeriodStartDate = startDate,
                     PeriodEndDate = endDate,
-                    DaysWorked = 312,
+                    // 312 working days for the whole year, in proportion to the period's calendar days.
+                    DaysWorked = (int)Math.Round(312m * ((endDate.Date - startDate.Date).Days + 1) / (DateTime.IsLeapYear(fiscalYear) ? 366m : 365m)),
                     GrossSalary = gross,
                     GrossTaxableIncome = Math.Max(0m, gross - cnss),
                     SocialSecurityContributions = cnss,

@@ -18,6 +18,7 @@ namespace BravoLia.Core.Models
 
         public int TodayMissions { get; set; }
         public int TodayDeliveries { get; set; }
+        public int MonthDeliveries { get; set; }
         public int LateDeliveries { get; set; }
 
         public decimal TodayMileageKm { get; set; }
@@ -39,7 +40,7 @@ namespace BravoLia.Core.Models
         /// 1500 over 3000 km gives 0.500.
         /// </summary>
         public decimal AverageCostPerKm => MonthMileageKm > 0 ? Math.Round(MonthTotalFleetCost / MonthMileageKm, 3) : 0m;
-        public decimal AverageCostPerDelivery => TodayDeliveries > 0 ? Math.Round(MonthTotalFleetCost / Math.Max(1, TodayDeliveries), 3) : 0m;
+        public decimal AverageCostPerDelivery => MonthDeliveries > 0 ? Math.Round(MonthTotalFleetCost / MonthDeliveries, 3) : 0m;
 
         public int ActiveAlertsCount { get; set; }
     }

@@ -93,11 +93,13 @@ namespace BravoLia.Hardware.Tpe
                     throw new IOException("Réponse vide reçue du terminal TPE.");
                 }
 
-                // Le terminal répond une ligne JSON : un statut autre que APPROVED est un refus.
+                // Le terminal répond une ligne JSON : un statut absent ou autre que APPROVED est un refus.
+                string? authCode;
                 using (var replyDoc = JsonDocument.Parse(responseLine))
                 {
                     var reply = replyDoc.RootElement;
-                    string replyStatus = reply.TryGetProperty("status", out var st) ? st.GetString() ?? "" : "APPROVED";
+                    string replyStatus = reply.TryGetProperty("status", out var st) ? st.GetString() ?? "" : "";
+                    authCode = reply.TryGetProperty("authCode", out var ac) ? ac.GetString() : null;
                     if (!string.Equals(replyStatus, "APPROVED", StringComparison.OrdinalIgnoreCase))
                     {
                         progress?.Report(new TpeProgressStatus { StepCode = "DECLINED", Message = "Transaction refusée par le TPE.", Percentage = 100, IsCompleted = true, IsSuccess = false });
@@ -111,7 +113,7 @@ namespace BravoLia.Hardware.Tpe
                 {
                     Success = true,
                     Status = "APPROVED",
-                    AuthorizationCode = $"AUTH-{new Random().Next(100000, 999999)}",
+                    AuthorizationCode = authCode,
                     ProviderTransactionId = $"IP-{DateTime.UtcNow:yyyyMMdd}-{new Random().Next(1000, 9999)}",
                     CardScheme = "CB / VISA",
                     ApprovedAmount = request.Amount,

@@ -103,13 +103,20 @@ namespace BravoLia.Hardware.Tpe
                     int bytesRead = port.Read(readBuffer, 0, readBuffer.Length);
                     string responseStr = Encoding.ASCII.GetString(readBuffer, 0, bytesRead);
 
+                    // Le TPE répond par son code réponse : « 00 » est un accord ; tout autre code,
+                    // ou une réponse trop courte pour en porter un, est un refus.
+                    if (!responseStr.StartsWith("00"))
+                    {
+                        progress?.Report(new TpeProgressStatus { StepCode = "DECLINED", Message = "Transaction refusée par le TPE.", Percentage = 100, IsCompleted = true, IsSuccess = false });
+                        return new TpePaymentResponse { Success = false, Status = "DECLINED", ResponseCode = responseStr.Length >= 2 ? responseStr.Substring(0, 2) : null, ResponseMessage = "REFUS CARTE", RawData = responseStr, Timestamp = DateTime.UtcNow };
+                    }
+
                     progress?.Report(new TpeProgressStatus { StepCode = "APPROVED", Message = "Paiement TPE série validé !", Percentage = 100, IsCompleted = true, IsSuccess = true });
 
                     return new TpePaymentResponse
                     {
                         Success = true,
                         Status = "APPROVED",
-                        AuthorizationCode = $"AUTH-SER-{new Random().Next(100000, 999999)}",
                         ProviderTransactionId = $"SER-{DateTime.UtcNow:yyyyMMdd}-{new Random().Next(1000, 9999)}",
                         CardScheme = "CB",
                         ApprovedAmount = request.Amount,

@@ -24,7 +24,7 @@ namespace BravoLia.Hardware.Tpe
             if (connType == "USB_SERIAL" || proto.Contains("SERIAL") || proto.Contains("CONCERT"))
                 return _serialAdapter;
 
-            return _simulatedAdapter;
+            throw new NotSupportedException($"Type de connexion TPE non pris en charge : {device.ConnectionType} / {device.ProtocolType}.");
         }
     }
 }

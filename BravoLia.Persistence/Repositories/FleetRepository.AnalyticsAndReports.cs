@@ -188,6 +188,9 @@ namespace BravoLia.Persistence.Repositories
             using var conn = CreateConnection();
 
             string tIdStr = tenantId.ToString();
+            // The optional period bounds the money, distance and revenue sums below (the end day
+            // included); the counters describe the fleet as it stands.
+            var period = new { T = tIdStr, From = fromDate?.Date.ToString("yyyy-MM-dd"), To = toDate?.Date.AddDays(1).ToString("yyyy-MM-dd") };
 
             // Compteurs
             report.TotalVehiclesCount = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM fleet_vehicles WHERE tenant_id = @T AND status != 'ARCHIVE';", new { T = tIdStr });
@@ -201,16 +204,16 @@ namespace BravoLia.Persistence.Repositories
             report.ExpiringDocsCount = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM fleet_documents WHERE tenant_id = @T AND expiry_date <= @Exp;", new { T = tIdStr, Exp = expThreshold });
 
             // Financiers
-            report.TotalFuelCost = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(total_amount), 0) FROM fleet_fuel_transactions WHERE tenant_id = @T;", new { T = tIdStr });
-            decimal fuelVol = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(quantity_liters), 0) FROM fleet_fuel_transactions WHERE tenant_id = @T;", new { T = tIdStr });
+            report.TotalFuelCost = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(total_amount), 0) FROM fleet_fuel_transactions WHERE tenant_id = @T AND (@From IS NULL OR transaction_date >= @From) AND (@To IS NULL OR transaction_date < @To);", period);
+            decimal fuelVol = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(quantity_liters), 0) FROM fleet_fuel_transactions WHERE tenant_id = @T AND (@From IS NULL OR transaction_date >= @From) AND (@To IS NULL OR transaction_date < @To);", period);
 
-            report.TotalMaintenanceCost = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(parts_cost + labor_cost), 0) FROM fleet_maintenances WHERE tenant_id = @T;", new { T = tIdStr });
-            report.TotalTireCost = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(cost), 0) FROM fleet_tires WHERE tenant_id = @T;", new { T = tIdStr });
+            report.TotalMaintenanceCost = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(parts_cost + labor_cost), 0) FROM fleet_maintenances WHERE tenant_id = @T AND (@From IS NULL OR created_at >= @From) AND (@To IS NULL OR created_at < @To);", period);
+            report.TotalTireCost = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(cost), 0) FROM fleet_tires WHERE tenant_id = @T AND (@From IS NULL OR created_at >= @From) AND (@To IS NULL OR created_at < @To);", period);
             // Tires are left out here because TotalTireCost already counts them from fleet_tires.
             // Without this exclusion they would be counted twice.
-            report.TotalOtherExpenses = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(amount), 0) FROM fleet_expenses WHERE tenant_id = @T AND category NOT IN ('Carburant', 'Maintenance', 'Pneumatiques');", new { T = tIdStr });
+            report.TotalOtherExpenses = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(amount), 0) FROM fleet_expenses WHERE tenant_id = @T AND category NOT IN ('Carburant', 'Maintenance', 'Pneumatiques') AND (@From IS NULL OR expense_date >= @From) AND (@To IS NULL OR expense_date < @To);", period);
 
-            report.TotalDistanceKm = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(actual_distance_km), 0) FROM fleet_missions WHERE tenant_id = @T;", new { T = tIdStr });
+            report.TotalDistanceKm = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(actual_distance_km), 0) FROM fleet_missions WHERE tenant_id = @T AND (@From IS NULL OR mission_date >= @From) AND (@To IS NULL OR mission_date < @To);", period);
             // Falls back to summed odometers when no mission distance exists, which is the same
             // rule as the per-vehicle scoring.
             if (report.TotalDistanceKm <= 0) report.TotalDistanceKm = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(current_mileage), 0) FROM fleet_vehicles WHERE tenant_id = @T;", new { T = tIdStr });
@@ -227,7 +230,7 @@ namespace BravoLia.Persistence.Repositories
             {
                 // Revenue comes from a table outside the fleet module. Any failure leaves
                 // TotalRevenue at its default and the report is still returned.
-                report.TotalRevenue = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(total_amount), 0) FROM orders WHERE tenant_id = @T AND status = 'COMPLETED';", new { T = tIdStr });
+                report.TotalRevenue = conn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(total_amount), 0) FROM orders WHERE tenant_id = @T AND status = 'COMPLETED' AND (@From IS NULL OR created_at >= @From) AND (@To IS NULL OR created_at < @To);", period);
             }
             catch { /* Silent */ }
 

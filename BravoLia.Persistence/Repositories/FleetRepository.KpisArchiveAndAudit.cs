@@ -121,6 +121,10 @@ public partial class FleetRepository
                 SELECT COUNT(*) FROM fleet_mission_stops s 
                 INNER JOIN fleet_missions m ON s.mission_id = m.id 
                 WHERE m.tenant_id = @T AND m.mission_date = @Today AND s.status = 'LIVRE';", new { T = t, Today = today });
+        kpis.MonthDeliveries = conn.ExecuteScalar<int>(@"
+                SELECT COUNT(*) FROM fleet_mission_stops s 
+                INNER JOIN fleet_missions m ON s.mission_id = m.id 
+                WHERE m.tenant_id = @T AND m.mission_date >= @MonthStart AND s.status = 'LIVRE';", new { T = t, MonthStart = monthStart });
         // Counts missions, not stops: any mission not yet finished or cancelled whose scheduled
         // departure is before now. The comparison is textual against a round-trip "o" timestamp,
         // so it only holds if scheduled_departure is stored in the same UTC ISO format.

@@ -425,8 +425,8 @@ namespace BravoLia.Persistence.Repositories
                         lastName = seed.LastName,
                         email = seed.Email,
                         phone = seed.Phone,
-                        pwd = seed.Password,
-                        pin = seed.Pin,
+                        pwd = BravoLia.Security.SecurityService.HashPassword(seed.Password),
+                        pin = BravoLia.Security.SecurityService.HashPassword(seed.Pin),
                         roleId = seed.RoleId,
                         now
                     });
@@ -444,8 +444,8 @@ namespace BravoLia.Persistence.Repositories
                         fullName = seed.FullName,
                         firstName = seed.FirstName,
                         lastName = seed.LastName,
-                        pwd = seed.Password,
-                        pin = seed.Pin,
+                        pwd = BravoLia.Security.SecurityService.HashPassword(seed.Password),
+                        pin = BravoLia.Security.SecurityService.HashPassword(seed.Pin),
                         existingId
                     });
                 }

@@ -1,8 +1,8 @@
 // STAND-IN, not part of the product: a payment terminal (TPE) reached over TCP, as the
 // GENERIC_IP_JSON protocol of GenericEthernetIpTpeAdapter expects. It listens on 127.0.0.1 only,
 // reads one JSON line per connection ({command, txnId, amount, currency, tid, mid, cashier}) and
-// answers one JSON line: APPROVED for an amount above zero and within the card's limit, DECLINED
-// otherwise.
+// answers one JSON line: APPROVED with an authorization code for an amount above zero and within
+// the card's limit, DECLINED otherwise.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,6 +15,7 @@ public sealed class TerminalStandIn : IDisposable
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly decimal _cardLimit;
     private readonly CancellationTokenSource _stop = new();
+    private int _authorizations;
 
     /// <summary>Requests received, as the JSON lines the terminal read.</summary>
     public List<string> Received { get; } = new();
@@ -51,6 +52,7 @@ public sealed class TerminalStandIn : IDisposable
                     status = approved ? "APPROVED" : "DECLINED",
                     responseCode = approved ? "00" : "51",
                     message = approved ? "APPROUVE" : "PROVISION INSUFFISANTE",
+                    authCode = approved ? (++_authorizations).ToString("D6") : null,
                     txnId = request.GetProperty("txnId").GetString(),
                     amount
                 });

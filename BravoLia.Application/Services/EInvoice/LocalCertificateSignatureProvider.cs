@@ -32,6 +32,11 @@ namespace BravoLia.Application.Services.EInvoice
                     }
                 }
 
+                // Un certificat configuré signe avec sa clé privée ; introuvable ou sans clé, rien n'est signé.
+                using var privateKey = cert?.GetRSAPrivateKey();
+                if (!string.IsNullOrWhiteSpace(config?.CertificateThumbprint) && privateKey == null)
+                    return (false, string.Empty, string.Empty, "Certificat de signature introuvable ou sans clé privée.");
+
                 thumbprint = cert?.Thumbprint ?? (string.IsNullOrWhiteSpace(config?.CertificateThumbprint) ? null : config.CertificateThumbprint) ?? ("MOCK_ANCE_" + Guid.NewGuid().ToString("N").Substring(0, 16).ToUpperInvariant());
 
                 using var sha256 = SHA256.Create();
@@ -49,10 +54,10 @@ namespace BravoLia.Application.Services.EInvoice
         <ds:DigestValue>{b64Digest}</ds:DigestValue>
       </ds:Reference>
     </ds:SignedInfo>
-    <ds:SignatureValue>{Convert.ToBase64String(Encoding.UTF8.GetBytes("SIG_" + thumbprint + "_" + b64Digest))}</ds:SignatureValue>
+    <ds:SignatureValue>{(privateKey != null ? Convert.ToBase64String(privateKey.SignData(xmlBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) : Convert.ToBase64String(Encoding.UTF8.GetBytes("SIG_" + thumbprint + "_" + b64Digest)))}</ds:SignatureValue>
     <ds:KeyInfo>
       <ds:X509Data>
-        <ds:X509SubjectName>CN={config?.CompanyName ?? "ENTREPRISE"}, O=TUNTRUST, C=TN</ds:X509SubjectName>
+        <ds:X509SubjectName>CN={System.Security.SecurityElement.Escape(config?.CompanyName ?? "ENTREPRISE")}, O=TUNTRUST, C=TN</ds:X509SubjectName>
         <ds:X509Certificate>{thumbprint}</ds:X509Certificate>
       </ds:X509Data>
     </ds:KeyInfo>
