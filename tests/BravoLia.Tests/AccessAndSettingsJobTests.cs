@@ -102,6 +102,17 @@ public class AccessAndSettingsJobTests
         Assert.Equal("Sami Ben Ali", sami.FullName);
         Assert.Equal("Caissier / Opérateur Vente", sami.RoleName);
         Assert.True(users.Authenticate("sami", "secret1", Tenant, Terminal).Success);
+        // The same password gives a different stored hash for each user; a hash of the former
+        // SHA-256 form still signs in.
+        Assert.True(users.CreateUser(Tenant, new User { FirstName = "Rim", LastName = "Saidi", Username = "rim", RoleId = "CASHIER", TenantId = Tenant },
+            "secret1", "secret1", Cashier, "Admin", Terminal).Success);
+        using (var conn = t.Db.CreateConnection())
+        {
+            Assert.Equal(2, conn.ExecuteScalar<int>("SELECT COUNT(DISTINCT password_hash) FROM users WHERE username IN ('sami', 'rim')"));
+            var legacy = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("secret1<SALT_PLACEHOLDER>")));
+            conn.Execute("UPDATE users SET password_hash = @legacy WHERE username = 'rim'", new { legacy });
+        }
+        Assert.True(users.Authenticate("rim", "secret1", Tenant, Terminal).Success);
 
         sami.LastName = "Trabelsi";
         sami.RoleId = "MANAGER";
@@ -232,6 +243,13 @@ public class AccessAndSettingsJobTests
             Assert.Equal(("CLIENT", "192.168.1.20", 5433, "POS-01"), (loaded.Role, loaded.ServerIp, loaded.Port, loaded.TerminalId));
             // The terminal row with that code carries the address.
             Assert.Contains(network.GetConnectedTerminals(), x => x.Code == "POS-01" && x.IpAddress == "192.168.1.20");
+            // Testing a server that refuses the connection is a failure; one that listens succeeds.
+            var server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse("127.0.0.2"), 0);
+            server.Start();
+            int port = ((System.Net.IPEndPoint)server.LocalEndpoint).Port;
+            Assert.True(network.TestConnection("127.0.0.2", port).Success);
+            server.Stop();
+            Assert.False(network.TestConnection("127.0.0.2", port).Success);
         }
         finally
         {

@@ -16,10 +16,14 @@ public class DatabaseTests
             Assert.True(conn.ExecuteScalar<long>("SELECT COUNT(*) FROM users") > 0);
             Assert.True(conn.ExecuteScalar<long>("SELECT COUNT(*) FROM products") > 0);
         }
+        // A user added after the first start keeps his account on the next starts, whatever his name.
+        using (var conn = t.Db.CreateConnection())
+            conn.Execute("INSERT INTO users (id, tenant_id, username, full_name, password_hash, pin_code_hash, role_id, is_active, created_at) VALUES (@id, '11111111-1111-1111-1111-111111111111', 'rafik.b', 'Rafik Ben Salah', 'x', 'x', 'CASHIER', 1, '2026-01-01')", new { id = Guid.NewGuid().ToString() });
         t.Db.InitializeDatabase();
         var again = new SqliteDatabaseContext(t.FilePath);
         using var conn2 = again.CreateConnection();
         Assert.True(conn2.ExecuteScalar<long>("SELECT COUNT(*) FROM users") > 0);
+        Assert.Equal(1, conn2.ExecuteScalar<int>("SELECT COUNT(*) FROM users WHERE username = 'rafik.b'"));
     }
 }
 

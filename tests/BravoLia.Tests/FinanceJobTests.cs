@@ -159,6 +159,7 @@ public class FinanceJobTests
         var config = svc.GetConfiguration(TenantId);
         config.IsEnabled = true;
         config.TtnPartnerId = "ADH-0042";
+        config.CompanyName = "Ben Ali & Fils <SARL>";
         svc.SaveConfiguration(config);
         var inv = NewInvoice();
         commercial.SaveInvoice(inv, false);
@@ -226,5 +227,34 @@ public class FinanceJobTests
         Assert.Equal("REJECTED", rdoc!.Status);
         Assert.Equal("TTN_DISABLED", rdoc.ErrorCode);
         Assert.Contains("SUBMIT_TTN_REJECTED", svc.GetAuditLogs(small.Id).Select(l => l.Action));
+
+        // A configured certificate signs with its private key; one that cannot be found signs nothing.
+        var third = NewInvoice();
+        commercial.SaveInvoice(third, false);
+        svc.PrepareAndGenerateTeif(third.Id, CashierId, "Admin");
+        var config = svc.GetConfiguration(TenantId);
+        config.CertificateThumbprint = "00FF00FF00FF00FF00FF00FF00FF00FF00FF00FF";
+        svc.SaveConfiguration(config);
+        Assert.False(svc.SignTeif(third.Id, CashierId, "Admin").Success);
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        using var cert = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=Signature Test", rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+        store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+        store.Add(cert);
+        try
+        {
+            config.CertificateThumbprint = cert.Thumbprint;
+            svc.SaveConfiguration(config);
+            var (signed, sdoc, signError) = svc.SignTeif(third.Id, CashierId, "Admin");
+            Assert.True(signed, signError);
+            var value = System.Text.RegularExpressions.Regex.Match(sdoc!.SignedXmlContent, "<ds:SignatureValue>(.*?)</ds:SignatureValue>").Groups[1].Value;
+            Assert.True(rsa.VerifyData(System.Text.Encoding.UTF8.GetBytes(sdoc.TeifXmlOriginal), Convert.FromBase64String(value),
+                System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
+        }
+        finally
+        {
+            store.Remove(cert);
+        }
     }
 }

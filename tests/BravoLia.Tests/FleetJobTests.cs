@@ -89,6 +89,12 @@ public class FleetJobTests
         Assert.Equal(kpiBefore.MonthFuelLiters + 40m, kpi.MonthFuelLiters);
         Assert.Equal(kpiBefore.MonthMileageKm + 350m, kpi.MonthMileageKm);
         Assert.Equal(kpiBefore.MonthTotalFleetCost + 100m + 120m + 15m + 12.5m, kpi.MonthTotalFleetCost);
+        // The month's cost per delivery is spread over the month's deliveries, not today's.
+        Assert.Equal(10m, new FleetKpis { MonthTotalFleetCost = 300m, MonthDeliveries = 30, TodayDeliveries = 2 }.AverageCostPerDelivery);
+        // Dashboard analytics over a period count only that period's costs and distance.
+        Assert.True(fleet.GetFleetGlobalAnalytics(TenantId).TotalFuelCost >= 100m);
+        var period = fleet.GetFleetGlobalAnalytics(TenantId, DateTime.UtcNow.AddYears(2), DateTime.UtcNow.AddYears(3));
+        Assert.Equal((0m, 0m, 0m, 0m, 0m), (period.TotalFuelCost, period.TotalMaintenanceCost, period.TotalTireCost, period.TotalOtherExpenses, period.TotalRevenue));
 
         var v360 = fleet.GetVehicle360(v.Id);
         Assert.Equal(1, v360.MissionsCount);

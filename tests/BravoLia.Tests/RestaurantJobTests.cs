@@ -246,6 +246,13 @@ public class RestaurantJobTests
         Assert.False(declined.IsSuccess);
         Assert.Equal("DECLINED", repo.GetTransactionById(declined.TransactionRecord!.Id).Status);
 
+        // An unknown operator id and code is refused, not charged through another operator.
+        var unknown = MealRequest(10m);
+        (unknown.OperatorId, unknown.OperatorCode) = (Guid.NewGuid(), "INCONNU");
+        var unknownResult = svc.ProcessPayment(unknown);
+        Assert.False(unknownResult.IsSuccess);
+        Assert.Null(unknownResult.TransactionRecord);
+
         // A refund above the amount, or of an unknown transaction, is refused.
         var paid = svc.ProcessPayment(MealRequest(10m));
         Assert.False(svc.RefundTransaction(paid.TransactionRecord!.Id, Guid.NewGuid(), 10.5m, "x").IsSuccess);

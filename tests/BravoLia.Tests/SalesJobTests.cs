@@ -209,9 +209,21 @@ public class SalesJobTests
         Assert.Equal(10 * coca.SellingPrice * 0.1m, sales.ProcessCheckout(Discounted(10), "MANAGER", false).DiscountTotal);
         sales.ProcessCheckout(Discounted(10), "CASHIER", true);   // with manager approval
         sales.ProcessCheckout(Discounted(50), "ADMIN", false);
+        // An applied promotion exempts only the lines that carry it.
+        string promoId, promoName;
+        using (var p = db.CreateConnection())
+            (promoId, promoName) = p.QueryFirst<(string, string)>("SELECT id, name FROM promotions LIMIT 1");
+        var promo = new AppliedPromotionDetail { PromotionId = Guid.Parse(promoId), PromotionName = promoName, DiscountAmount = 1m };
+        var manualBesidePromo = Discounted(30);
+        manualBesidePromo.AppliedPromotions.Add(promo);
+        Assert.Throws<InvalidOperationException>(() => sales.ProcessCheckout(manualBesidePromo, "CASHIER", false));
+        var promoted = Discounted(30);
+        promoted.Items[0].PromotionName = promoName;
+        promoted.AppliedPromotions.Add(promo);
+        sales.ProcessCheckout(promoted, "CASHIER", false);
 
         using var c = db.CreateConnection();
-        Assert.Equal(3, c.ExecuteScalar<int>("SELECT COUNT(*) FROM sales WHERE session_id = @s", new { s = sessionId.ToString() }));
+        Assert.Equal(4, c.ExecuteScalar<int>("SELECT COUNT(*) FROM sales WHERE session_id = @s", new { s = sessionId.ToString() }));
     }
 
     [Fact]
@@ -265,6 +277,9 @@ public class SalesJobTests
         }
         var session = Start(db);
         Assert.Equal(150.0m, session.OpeningAmount);
+        // The default accounts' passwords and PINs are stored hashed, never as typed.
+        using (var c = db.CreateConnection())
+            Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM users WHERE password_hash IN ('admin123', '1234', 'manager123', 'stock123', 'commercial123') OR pin_code_hash IN ('1234', '0000', '1111', '2222', '3333')"));
 
         // The login view's demo button: admin:admin123.
         var (ok, message, admin) = Users(db).Authenticate("admin", "admin123", TenantId, TerminalId);

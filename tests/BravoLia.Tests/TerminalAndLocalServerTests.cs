@@ -42,6 +42,11 @@ public class TerminalAndLocalServerTests
         var zero = await tpe.ExecuteTpePaymentAsync(device, 0m, "TND", Guid.Empty, Guid.NewGuid(), Guid.NewGuid(), "Caissier");
         Assert.False(zero.Success);
         Assert.Null(TxStatus(t, device.Id, 0m));
+
+        // A connection type no adapter handles is refused, never sent to the simulator.
+        device.ConnectionType = "BLUETOOTH";
+        device.ProtocolType = "BT_SPP";
+        await Assert.ThrowsAsync<NotSupportedException>(() => tpe.ExecuteTpePaymentAsync(device, 12m, "TND", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "Caissier"));
     }
 
     [Fact]
@@ -72,6 +77,7 @@ public class TerminalAndLocalServerTests
         var approved = await tpe.ExecuteTpePaymentAsync(device, 40m, "TND", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "Caissier");
         Assert.True(approved.Success);
         Assert.Equal("APPROVED", TxStatus(t, device.Id, 40m));
+        Assert.Equal("000001", approved.AuthorizationCode);
 
         var declined = await tpe.ExecuteTpePaymentAsync(device, 150m, "TND", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "Caissier");
         Assert.False(declined.Success);
@@ -101,6 +107,23 @@ public class TerminalAndLocalServerTests
         var failed = await tpe.ExecuteTpePaymentAsync(device, 10m, "TND", Guid.Empty, Guid.NewGuid(), Guid.NewGuid(), "Caissier");
         Assert.False(failed.Success);
         Assert.Equal("ERROR", TxStatus(t, device.Id, 10m));
+
+        // A terminal whose reply carries no status has not approved the payment.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        device.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var terminal = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            using var stream = client.GetStream();
+            await new StreamReader(stream).ReadLineAsync();
+            await stream.WriteAsync(System.Text.Encoding.UTF8.GetBytes("{\"responseCode\":\"05\",\"message\":\"ERREUR LECTURE CARTE\"}\n"));
+        });
+        var unanswered = await tpe.ExecuteTpePaymentAsync(device, 11m, "TND", Guid.Empty, Guid.NewGuid(), Guid.NewGuid(), "Caissier");
+        await terminal;
+        listener.Stop();
+        Assert.False(unanswered.Success);
+        Assert.Equal("DECLINED", TxStatus(t, device.Id, 11m));
     }
 
     private static int FreeTcpPort()
