@@ -486,7 +486,8 @@ namespace BravoLia.Application
                     throw new InvalidOperationException("Vente introuvable ou non finalisée. Remboursement impossible."); // Invalid sale state
                 }
 
-                var items = conn.Query<SaleItem>("SELECT * FROM sale_items WHERE sale_id = @id;", new { id = saleId.ToString() }, tran).ToList();
+                // What the sale took out of stock: the sold product, or a recipe's ingredients, and nothing for a service.
+                var items = conn.Query<StockMovement>("SELECT product_id AS ProductId, -quantity AS Quantity, unit_cost AS UnitCost FROM stock_movements WHERE reference_id = @id AND reference_type IN ('SALE', 'SALE_BOM_RECIPE') AND quantity < 0;", new { id = saleId.ToString() }, tran).ToList();
                 var payments = conn.Query<SalePayment>("SELECT * FROM sale_payments WHERE sale_id = @id;", new { id = saleId.ToString() }, tran).ToList();
 
                 // Update Sale Status
@@ -502,7 +503,7 @@ namespace BravoLia.Application
                         StoreId = sale.StoreId,
                         Type = "RETURN",
                         Quantity = item.Quantity,
-                        UnitCost = item.UnitCostPmp,
+                        UnitCost = item.UnitCost,
                         ReferenceType = "SALE_REFUND",
                         ReferenceId = saleId,
                         UserId = userId,

@@ -461,7 +461,10 @@ namespace BravoLia.UI
                     var terminal = conn.QueryFirstOrDefault<Terminal>("SELECT * FROM terminals WHERE code = @code;", new { code = _terminalCode });
                     if (terminal != null && !string.IsNullOrEmpty(terminal.ConfigJson))
                     {
-                        var cfg = JsonSerializer.Deserialize<KioskConfig>(terminal.ConfigJson);
+                        // A config that cannot be read is reported, and the currency and sequence below still load.
+                        KioskConfig? cfg = null;
+                        try { cfg = JsonSerializer.Deserialize<KioskConfig>(terminal.ConfigJson); }
+                        catch (JsonException ex) { MessageBox.Show("Configuration de la borne illisible, mode et PIN par défaut appliqués : " + ex.Message, "Borne Kiosk", MessageBoxButton.OK, MessageBoxImage.Warning); }
                         if (cfg != null)
                         {
                             _kioskMode = cfg.Mode;
@@ -514,7 +517,10 @@ namespace BravoLia.UI
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Configuration de la borne non chargée, valeurs par défaut appliquées : " + ex.Message, "Borne Kiosk", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private static bool IsValidColor(string hex)

@@ -780,6 +780,7 @@ public partial class MainWindow
 
             // Supprimer la commande des attentes de service PDV
             _waiterOrdersList.Remove(o);
+            if (_selectedWaiterOrderDisplay == o) _selectedWaiterOrderDisplay = null;
             if (GridCommandesServeur != null)
             {
                 GridCommandesServeur.ItemsSource = null;

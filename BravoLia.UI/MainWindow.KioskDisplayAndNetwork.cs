@@ -264,7 +264,10 @@ public partial class MainWindow : Window
             string? configuredPin = string.IsNullOrEmpty(configJson) ? null : JsonSerializer.Deserialize<KioskConfig>(configJson)?.AdminPin;
             if (!string.IsNullOrEmpty(configuredPin)) adminPin = configuredPin;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Configuration de la borne non chargée, PIN par défaut appliqué : " + ex.Message, "Borne Kiosk", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
         if (PwdKioskAdminPin.Password != adminPin)
         {
             MessageBox.Show("Code PIN administrateur incorrect.", "Borne Kiosk", MessageBoxButton.OK, MessageBoxImage.Warning);

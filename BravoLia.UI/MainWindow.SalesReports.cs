@@ -45,6 +45,7 @@ namespace BravoLia.UI
                         // title and total are then reset so they no longer show the cancelled
                         // order.
                         _waiterOrdersList.Remove(order);
+                        if (_selectedWaiterOrderDisplay == order) _selectedWaiterOrderDisplay = null;
                         RefreshCommandesServeur();
                         if (GridCommandeServeurItems != null)
                         {

@@ -94,7 +94,7 @@ namespace BravoLia.UI
                         LblDocFormDueDate.Text = "Date Prévue Livraison";
                         PanelDocDeliverySpecifics.Visibility = Visibility.Visible;
                         // Delivery address starts from the first customer; the customer handler
-                        // later fills it only when the box is empty.
+                        // replaces it when another customer is chosen, unless it was retyped.
                         TxtDocFormDeliveryAddress.Text = _selectedDocFormCustomer?.Address ?? "Adresse de livraison";
                         TxtDocFormDriver.Text = "Chauffeur Nabil";
                         break;
@@ -165,6 +165,8 @@ namespace BravoLia.UI
 
         private void CmbDocFormCustomer_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // The address prefilled from the previous customer follows the new one; a typed address is kept.
+            string? previousAddress = _selectedDocFormCustomer?.Address ?? "Adresse de livraison";
             if (CmbDocFormCustomer.SelectedItem is CustomerLookupItem docSelectedCust)
             {
                 _selectedDocFormCustomer = docSelectedCust.Customer;
@@ -173,8 +175,7 @@ namespace BravoLia.UI
                 TxtDocCustTaxId.Text = $"MF : {_selectedDocFormCustomer.TaxId ?? "N/A"}";
                 TxtDocCustBalance.Text = $"Dette : {_selectedDocFormCustomer.DebtBalance:0.000} DT";
 
-                // An address already typed or prefilled is kept when the customer changes.
-                if (string.IsNullOrEmpty(TxtDocFormDeliveryAddress.Text))
+                if (string.IsNullOrEmpty(TxtDocFormDeliveryAddress.Text) || TxtDocFormDeliveryAddress.Text == previousAddress)
                     TxtDocFormDeliveryAddress.Text = _selectedDocFormCustomer.Address ?? "";
             }
             else if (CmbDocFormCustomer.SelectedItem is Customer rawC)
@@ -185,7 +186,7 @@ namespace BravoLia.UI
                 TxtDocCustTaxId.Text = $"MF : {_selectedDocFormCustomer.TaxId ?? "N/A"}";
                 TxtDocCustBalance.Text = $"Dette : {_selectedDocFormCustomer.DebtBalance:0.000} DT";
 
-                if (string.IsNullOrEmpty(TxtDocFormDeliveryAddress.Text))
+                if (string.IsNullOrEmpty(TxtDocFormDeliveryAddress.Text) || TxtDocFormDeliveryAddress.Text == previousAddress)
                     TxtDocFormDeliveryAddress.Text = _selectedDocFormCustomer.Address ?? "";
             }
         }

@@ -73,7 +73,7 @@ namespace BravoLia.UI
                 try
                 {
                     // The reason text is trimmed and passed as is, so an empty reason is accepted.
-                    _restaurantService.TransferTable(sourceId, targetId, _cashierId, "Sami Trabelsi", TxtTransferReason.Text.Trim());
+                    _restaurantService.TransferTable(sourceId, targetId, _cashierId, GetCurrentUserName(), TxtTransferReason.Text.Trim());
                     ModalTableTransfer.Visibility = Visibility.Collapsed;
                     MessageBox.Show("Transfert de table effectué avec succès !", "Table Transférérée", MessageBoxButton.OK, MessageBoxImage.Information);
                     // After a transfer the plan reloads without a zone filter, whatever zone was
@@ -111,7 +111,7 @@ namespace BravoLia.UI
                 if (primaryId == secondaryId) { MessageBox.Show("Veuillez sélectionner deux tables différentes pour la fusion.", "Erreur", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
                 try
                 {
-                    _restaurantService.MergeTables(primaryId, secondaryId, "Sami Trabelsi");
+                    _restaurantService.MergeTables(primaryId, secondaryId, GetCurrentUserName());
                     ModalTableMerge.Visibility = Visibility.Collapsed;
                     MessageBox.Show("Fusion de tables validée !", "Tables Fusionnées", MessageBoxButton.OK, MessageBoxImage.Information);
                     LoadRestaurantTables();
