@@ -253,6 +253,22 @@ public class SalesJobTests
         Assert.Throws<InvalidOperationException>(() => sales.ProcessRefund(creditSale.Id, CashierId, "Caissier", "Annulation"));
         Assert.Equal("CREDIT", new SalesRepository(db).GetSaleDetail(creditSale.Id).Status);
         Assert.Equal(stock + 4, Stock(db, sandwich.Id));
+
+        // A recipe sale took its ingredients and a service took nothing: the refund gives back just that.
+        var products = new ProductRepository(db);
+        Product New(string name, string type, decimal qty)
+        {
+            var p = new Product { Id = Guid.NewGuid(), TenantId = TenantId, Sku = "T-" + name, Name = name, UnitCode = "u", PurchasePrice = 1m, PmpCost = 1m,
+                SellingPrice = 5m, TaxRate = 19m, ProductType = type, CurrentStock = qty, IsActive = true, AvailableForSale = true, AvailableInPos = true, TrackStock = true };
+            products.SaveProduct(p, StoreId);
+            return p;
+        }
+        var (flour, pizza, delivery) = (New("Farine", "RawMaterial", 1000m), New("Pizza", "Composite", 0m), New("Livraison", "Service", 0m));
+        products.SaveRecipe(new ProductRecipe { Id = Guid.NewGuid(), CompositeProductId = pizza.Id, Items = { new ProductRecipeItem { IngredientProductId = flour.Id, Quantity = 200m } } });
+        var recipeSale = sales.ProcessCheckout(Checkout(sessionId, Line(pizza, 2), Line(delivery, 1)), "CASHIER", false);
+        Assert.Equal(600m, Stock(db, flour.Id));
+        sales.ProcessRefund(recipeSale.Id, CashierId, "Caissier", "Erreur de saisie");
+        Assert.Equal((1000m, 0m, 0m), (Stock(db, flour.Id), Stock(db, pizza.Id), Stock(db, delivery.Id)));
     }
 
     [Fact]
